@@ -1,0 +1,517 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+
+namespace Cam.Downgrade
+{
+    public static partial class Rebuild
+    {
+        /// <summary>
+        /// Builds a profile family from the outline loops in a new family document made from tpl.
+        /// It saves the family under a name not yet in usedNames, loads it into doc and returns its
+        /// first type. Any exception is logged and gives null.
+        /// </summary>
+        internal static Autodesk.Revit.DB.FamilySymbol MakeProfile(Autodesk.Revit.ApplicationServices.Application app, Autodesk.Revit.DB.Document doc, string tpl, string famDir, string family, string type, System.Collections.Generic.List<System.Collections.Generic.List<CurveDto>> loops, System.Collections.Generic.HashSet<string> usedNames)
+        {
+            Autodesk.Revit.DB.FamilySymbol result = null;
+            string diag = family + "|" + type;
+            Autodesk.Revit.DB.Document document = app.NewFamilyDocument(tpl);
+            try
+            {
+                var draft = new FilteredElementCollector(document).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().FirstOrDefault((ViewPlan v) => !v.IsTemplate);
+                using (var transaction = new Transaction(document, "CAM profile"))
+                {
+                    transaction.Start();
+                    Preprocessor.Attach(transaction);
+                    // Without a non-template plan view the curves are converted but not drawn, and
+                    // the family is saved with no outline.
+                    foreach (Autodesk.Revit.DB.Curve line in from c in loops.SelectMany((List<CurveDto> x) => x) select C(c))
+                    {
+                        if (draft != null)
+                        {
+                            document.FamilyCreate.NewDetailCurve(draft, line);
+                        }
+                    }
+                    var familyManager = document.FamilyManager;
+                    // Renames the template's type if it has one, or else creates one. A failure is
+                    // ignored, leaving the template's type name.
+                    if (familyManager.CurrentType != null && !string.IsNullOrWhiteSpace(type))
+                    {
+                        try { familyManager.RenameCurrentType(type); } catch { }
+                    }
+                    else if (familyManager.CurrentType == null && !string.IsNullOrWhiteSpace(type))
+                    {
+                        try { familyManager.NewType(type); } catch { }
+                    }
+                    Preprocessor.Commit(transaction);
+                }
+                string rootName = Safe(string.IsNullOrWhiteSpace(family) ? "Profile" : family);
+                string name = rootName;
+                if (usedNames.Contains(name))
+                {
+                    name = rootName + " (converted)";
+                }
+                // Add both tests and reserves the name. For example, if "Cornice" and "Cornice
+                // (converted)" are taken, the result is "Cornice (converted 2)". A name stays
+                // reserved even if saving or loading fails later.
+                for (int n = 2; !usedNames.Add(name); n++)
+                {
+                    name = rootName + " (converted " + n + ")";
+                }
+                string path = Path.Combine(famDir, name + ".rfa");
+                // Names are unique only within usedNames, so a file already on disk with the same
+                // name is overwritten.
+                document.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
+                document.Close(false);
+                // Cleared so the finally block does not close the document a second time.
+                document = null;
+                using (var transaction = new Transaction(doc, "CAM load profile"))
+                {
+                    transaction.Start();
+                    Preprocessor.Attach(transaction);
+                    if (doc.LoadFamily(path, out var family2) && family2 != null)
+                    {
+                        // Only the first type of the loaded family is used.
+                        result = doc.GetElement(family2.GetFamilySymbolIds().First()) as FamilySymbol;
+                    }
+                    Preprocessor.Commit(transaction);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Add("diag profile " + diag + ": " + ex.Message);
+            }
+            finally
+            {
+                if (document != null)
+                {
+                    try { document.Close(false); } catch { }
+                }
+            }
+            return result;
+        }
+        /// <summary>
+        /// Recreates each source sweep or reveal on its rebuilt walls and checks the result against
+        /// the source box. Each is then committed, or rolled back and reported as failed.
+        /// </summary>
+        private static void Sweeps(
+            Autodesk.Revit.ApplicationServices.Application app,
+            Autodesk.Revit.DB.Document doc,
+            CamModel m,
+            System.Collections.Generic.Dictionary<long, Autodesk.Revit.DB.Wall> walls,
+            System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.ElementId> mats,
+            Func<string, Tally> T,
+            string dir)
+        {
+            // With no profile template for this Revit version, no sweeps are made at all.
+            var tplName = Path.Combine(string.Format("C:\\ProgramData\\Autodesk\\RVT {0}\\Family Templates\\English", app.VersionNumber), "Metric Profile.rft");
+            if (!File.Exists(tplName))
+            {
+                Log.Add("wall sweeps: no profile family template (their looks are kept as shapes)");
+                return;
+            }
+            var famDir = Path.Combine(dir, "families_" + app.VersionNumber);
+            Directory.CreateDirectory(famDir);
+            var ids = new Dictionary<bool, ElementType>();
+            var has = new HashSet<long>(m.Shapes.Select(x => x.Id));
+            var profs = new System.Collections.Generic.Dictionary<string, FamilySymbol>();
+            // Case-insensitive and seeded with families already in doc, so a new profile family
+            // never takes the name of a loaded one.
+            var used = new System.Collections.Generic.HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Select((Family f) => f.Name), StringComparer.OrdinalIgnoreCase);
+            var made = new System.Collections.Generic.Dictionary<string, ElementId>();
+            int done = 0;
+            foreach (var d in m.Sweeps)
+            {
+                Log.Tick(done++, m.Sweeps.Count);
+                var row = ShapeRow(doc, d.Reveal ? "OST_Reveals" : "OST_Cornices");
+                var kind = d.Reveal ? "reveal" : "wall sweep";
+                try
+                {
+                    // A sweep is made only when every one of its host walls was rebuilt.
+                    var hs = d.Hosts.Select((long id) => walls.TryGetValue(id, out var r) ? r : null).ToList();
+                    if (hs.Any((Autodesk.Revit.DB.Wall h) => h == null))
+                    {
+                        Fail(kind + " " + d.Id + ": its wall was not rebuilt", d, row);
+                        continue;
+                    }
+                    var basis = SweepBasis(doc, d.Reveal);
+                    if (basis == null)
+                    {
+                        Fail(kind + " " + d.Id + ": no wall " + kind + " type in this Revit's template", d, row);
+                        continue;
+                    }
+                    var prof = Profile(app, doc, d, m, walls, profs, used, famDir);
+                    if (prof == null)
+                    {
+                        Fail(kind + " " + d.Id + ": its profile was not made", d, row);
+                        continue;
+                    }
+                    // One type per kind, type name, profile and material, for example
+                    // "S|Crown|12345|Oak". It is remade if the cached type no longer exists.
+                    var key = (d.Reveal ? "R|" : "S|") + d.Type + "|" + prof.Id.Value + "|" + d.Material;
+                    if (!made.TryGetValue(key, out var typ) || doc.GetElement(typ) == null)
+                    {
+                        using (var transaction = new Transaction(doc, "CAM wall sweep type"))
+                        {
+                            transaction.Start();
+                            Preprocessor.Attach(transaction);
+                            var name = string.IsNullOrWhiteSpace(d.Type) ? (d.Reveal ? "Reveal" : "Sweep") : d.Type;
+                            var taken = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(ElementType)).Cast<ElementType>().Where((ElementType x) => x.Category?.Id == basis.Category.Id).Select((ElementType x) => x.Name));
+                            var name2 = name;
+                            // "Crown" taken becomes "Crown (2)", then "Crown (3)", among types of
+                            // the basis category.
+                            for (int n = 2; taken.Contains(name2); n++)
+                            {
+                                name2 = string.Format("{0} ({1})", name, n);
+                            }
+                            var elementType = basis.Duplicate(name2);
+                            foreach (Parameter item in ((Autodesk.Revit.DB.Element)elementType).Parameters)
+                            {
+                                var bip = (item.Definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
+                                if (item.IsReadOnly || item.StorageType != StorageType.ElementId)
+                                {
+                                    continue;
+                                }
+                                // Only writable element-id parameters whose built-in name contains
+                                // PROFILE, or which already point at a family type of category
+                                // -2003000, get the new profile.
+                                if (!bip.ToString().Contains("PROFILE") && !(doc.GetElement(item.AsElementId()) is FamilySymbol familySymbol && familySymbol.Category != null && familySymbol.Category.Id.Value == -2003000L))
+                                {
+                                    continue;
+                                }
+                                try { item.Set(prof.Id); } catch { }
+                            }
+                            if (d.Material != null && mats.TryGetValue(d.Material, out var mat))
+                            {
+                                elementType.get_Parameter((BuiltInParameter)(-1002107))?.Set(mat);
+                            }
+                            if (Preprocessor.Commit(transaction) != TransactionStatus.Committed)
+                            {
+                                Fail(kind + " " + d.Id + ": its type was not made", d, row);
+                                continue;
+                            }
+                            // Cached only after a successful commit, so a failed type is tried
+                            // again for the next sweep.
+                            made[key] = typ = elementType.Id;
+                        }
+                    }
+                    var newIds = new System.Collections.Generic.List<ElementId>();
+                    string fail = null;
+                    double spill = 0.0;
+                    TransactionStatus kept0;
+                    using (var transaction = new Transaction(doc, "CAM wall sweep"))
+                    {
+                        transaction.Start();
+                        Preprocessor.Attach(transaction);
+                        var info = new WallSweepInfo(d.Reveal ? WallSweepType.Reveal : WallSweepType.Sweep, d.Vertical)
+                        {
+                            Distance = d.Distance,
+                            WallOffset = d.WallOffset,
+                            DefaultSetback = d.DefaultSetback,
+                            IsProfileFlipped = d.Flipped,
+                            CutsWall = d.CutsWall,
+                            IsCutByInserts = d.CutByInserts,
+                            ProfileId = prof.Id,
+                            DistanceMeasuredFrom = (DistanceMeasuredFrom)d.MeasuredFrom,
+                            WallSide = (WallSide)d.Side
+                        };
+                        if (d.Material != null && mats.TryGetValue(d.Material, out var profileFromId))
+                        {
+                            info.MaterialId = profileFromId;
+                        }
+                        // A wall listed twice gets only one sweep.
+                        foreach (Autodesk.Revit.DB.Wall item2 in hs.Distinct())
+                        {
+                            newIds.Add(WallSweep.Create(item2, typ, info).Id);
+                        }
+                        // Regenerated so the bounding boxes below reflect the new sweeps.
+                        doc.Regenerate();
+                        // A single sweep that came out at another height than its source is moved by its
+                        // offset, and moved back if that did not bring it closer.
+                        if (newIds.Count == 1 && d.Min != null && d.Max != null)
+                        {
+                            try
+                            {
+                                var box = doc.GetElement(newIds[0])?.get_BoundingBox(null);
+                                var drop = box == null ? 0.0 : d.Min.Z - box.Min.Z;
+                                // Moved only when it is more than 0.05 ft (about 1.5 cm) off, and
+                                // its height matches the source within Tolerance. That means a
+                                // shift, not a differing shape. A failure here leaves the sweep as
+                                // made, for the check below.
+                                if (box != null && Math.Abs(drop) > 0.05 && Math.Abs(box.Max.Z - box.Min.Z - (d.Max.Z - d.Min.Z)) < Tolerance)
+                                {
+                                    var p = doc.GetElement(newIds[0]).get_Parameter((BuiltInParameter)(-1012802));
+                                    if (p != null && !p.IsReadOnly)
+                                    {
+                                        var z = p.AsDouble();
+                                        p.Set(z + drop);
+                                        doc.Regenerate();
+                                        var b2 = doc.GetElement(newIds[0])?.get_BoundingBox(null);
+                                        // Restored if the move left no box or a larger gap than
+                                        // before.
+                                        if (b2 == null || Math.Abs(d.Min.Z - b2.Min.Z) > Math.Abs(drop))
+                                        {
+                                            p.Set(z - drop);
+                                            doc.Regenerate();
+                                        }
+                                    }
+                                }
+                            }
+                            catch { }
+                        }
+                        // Of several sweeps, those that do not lie within the source's box are removed.
+                        if (newIds.Count > 1 && d.Min != null && d.Max != null)
+                        {
+                            foreach (var x in newIds.ToList())
+                            {
+                                var box = doc.GetElement(x)?.get_BoundingBox(null);
+                                if (box == null)
+                                {
+                                    continue;
+                                }
+                                // Boxes count as near when they overlap the source box grown by
+                                // 0.5 ft and also stay within its grown height.
+                                var near = box.Max.Z > d.Min.Z - 0.5 && box.Min.Z < d.Max.Z + 0.5 && box.Max.X > d.Min.X - 0.5 && box.Min.X < d.Max.X + 0.5 && box.Max.Y > d.Min.Y - 0.5 && box.Min.Y < d.Max.Y + 0.5 && box.Min.Z > d.Min.Z - 0.5 && box.Max.Z < d.Max.Z + 0.5;
+                                // Count is tested again so at least one sweep always remains, even
+                                // when none lies near the source.
+                                if (!near && newIds.Count > 1)
+                                {
+                                    try { doc.Delete(x); newIds.Remove(x); } catch { }
+                                }
+                            }
+                            doc.Regenerate();
+                        }
+                        // MaxValue left in nwx means no sweep had a box.
+                        var nwx = double.MaxValue; var nwy = double.MaxValue; var nwz = double.MaxValue; var nxx = double.MinValue; var nxy = double.MinValue; var nxz = double.MinValue;
+                        foreach (var x in newIds)
+                        {
+                            var box = doc.GetElement(x)?.get_BoundingBox(null);
+                            if (box == null)
+                            {
+                                continue;
+                            }
+                            nwx = Math.Min(nwx, box.Min.X); nwy = Math.Min(nwy, box.Min.Y); nwz = Math.Min(nwz, box.Min.Z);
+                            nxx = Math.Max(nxx, box.Max.X); nxy = Math.Max(nxy, box.Max.Y); nxz = Math.Max(nxz, box.Max.Z);
+                        }
+                        if (nwx == double.MaxValue)
+                        {
+                            fail = "made without a shape";
+                        }
+                        else if (d.Min == null || d.Max == null)
+                        {
+                            fail = "no source box to check it against";
+                        }
+                        else
+                        {
+                            // Checked against the source's box: in height, across the wall and along it.
+                            var overH = Math.Max(Math.Abs(nwz - d.Min.Z), Math.Abs(nxz - d.Max.Z));
+                            var mid = (Rebuild.X(d.Min) + Rebuild.X(d.Max)) / 2;
+                            var nML = new Autodesk.Revit.DB.XYZ((nwx + nxx) / 2, (nwy + nxy) / 2, (nwz + nxz) / 2);
+                            var crv = (hs[0].Location as LocationCurve)?.Curve;
+                            // Wall direction is taken at the point of the host curve nearest the
+                            // source centre, at the curve's start height. Parameter 0 is used when
+                            // the projection fails.
+                            var wallDir = crv == null ? Autodesk.Revit.DB.XYZ.BasisX : crv.ComputeDerivatives(crv.Project(new Autodesk.Revit.DB.XYZ(mid.X, mid.Y, crv.GetEndPoint(0).Z))?.Parameter ?? 0, false).BasisX;
+                            Autodesk.Revit.DB.XYZ a = new Autodesk.Revit.DB.XYZ(wallDir.X, wallDir.Y, 0);
+                            // Flattened to plan, with the X axis used when the wall direction has
+                            // no horizontal part.
+                            a = a.GetLength() < 1e-9 ? Autodesk.Revit.DB.XYZ.BasisX : a.Normalize();
+                            // The wall direction turned 90 degrees in plan.
+                            var across = new Autodesk.Revit.DB.XYZ(-a.Y, a.X, 0);
+                            var rel = new Autodesk.Revit.DB.XYZ(nML.X - mid.X, nML.Y - mid.Y, 0);
+                            var off = Math.Abs(rel.DotProduct(across));
+                            var alongWall = Math.Abs(rel.DotProduct(a));
+                            // Largest plan gap between matching corners of the two boxes.
+                            var along = Math.Max(Math.Abs(nwx - d.Min.X), Math.Max(Math.Abs(nwy - d.Min.Y), Math.Max(Math.Abs(nxx - d.Max.X), Math.Abs(nxy - d.Max.Y))));
+                            // 0.15 ft (about 4.6 cm) across one wall, and twice that when the
+                            // sweep spans several walls.
+                            var tolerance = hs.Distinct().Count() == 1 ? 0.15 : 0.3;
+                            // Limits are 0.5 ft (15 cm) in height and 2 ft (61 cm) along the wall.
+                            // Lengths are in feet, so 0.6 ft prints as "18 cm".
+                            if (overH > 0.5 || off > tolerance || alongWall > 2 || along > 2)
+                            {
+                                fail = string.Format("{0:0} cm off in height, {1:0} cm across the wall, {2:0} cm along it", overH * 30.48, off * 30.48, Math.Max(alongWall, along) * 30.48);
+                            }
+                            // The largest gap is kept even when it passes, so a near match is
+                            // reported as lossy rather than exact.
+                            spill = Math.Max(overH, Math.Max(off, Math.Max(alongWall, along)));
+                        }
+                        if (fail != null)
+                        {
+                            // Rolling back also removes every sweep and any height move made in
+                            // this transaction.
+                            transaction.RollBack();
+                            kept0 = TransactionStatus.RolledBack;
+                        }
+                        else
+                        {
+                            kept0 = Preprocessor.Commit(transaction);
+                        }
+                    }
+                    if (fail != null)
+                    {
+                        Fail(string.Format("{0} {1}: {2}", kind, d.Id, fail), d, row);
+                        continue;
+                    }
+                    else if (kept0 != TransactionStatus.Committed)
+                    {
+                        Fail(string.Format("{0} {1}: Revit did not keep it", kind, d.Id), d, row);
+                        continue;
+                    }
+                    // A sweep counts only if all its parts still exist after the commit. Otherwise
+                    // the remaining parts are deleted too.
+                    if (newIds.Any((Autodesk.Revit.DB.ElementId x) => doc.GetElement(x) == null))
+                    {
+                        using (var t = new Transaction(doc, "CAM wall sweep removed"))
+                        {
+                            t.Start();
+                            Preprocessor.Attach(t);
+                            foreach (var x in newIds)
+                            {
+                                if (doc.GetElement(x) != null)
+                                {
+                                    try
+                                    {
+                                        doc.Delete(x);
+                                    }
+                                    catch
+                                    {
+                                    }
+                                }
+                            }
+                            Preprocessor.Commit(t);
+                        }
+                        Fail(string.Format("{0} {1}: Revit did not keep it", kind, d.Id), d, row);
+                        continue;
+                    }
+                    realSweepIds.Add(d.Id);
+                    // Only the first new sweep is recorded for the source id.
+                    NewIds[d.Id] = newIds[0];
+                    if (spill > Tolerance)
+                    {
+                        Add(row).Lossy(string.Format("{0} {1} differs by {2:0} cm", kind, d.Id, spill * 30.48));
+                    }
+                    else
+                    {
+                        Add(row).Made++;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Only the first line of the message is reported.
+                    Fail(string.Format("{0} {1}: {2}", kind, d.Id, ex.Message.Split('\n')[0].Trim()), d, row);
+                }
+            }
+        }
+        /// <summary>
+        /// The panel family type for each curtain wall panel that has a look of its own, by panel id.
+        /// </summary>
+        private static Dictionary<long, FamilySymbol> BuildPanelLooks(Autodesk.Revit.ApplicationServices.Application app, Autodesk.Revit.DB.Document doc, CamModel m, System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.ElementId> mats, Rebuild.Tally tally, string dir)
+        {
+            var byId = new Dictionary<long, FamilySymbol>();
+            var shapes = new Dictionary<long, ShapeDto>();
+            foreach (ShapeDto item in m.Shapes)
+            {
+                // Shapes whose definition is not in the model are left out, so their panels get no
+                // look.
+                if (item.Def != null && m.Defs.ContainsKey(item.Def))
+                {
+                    shapes[item.Id] = item;
+                }
+            }
+            // Only panels of kind "other" with a nonzero id and a known shape, each once.
+            var idsUsed = m.CurtainWalls.SelectMany((CurtainWallDto c) => c.Panels).Where((PanelDto p) => p.Kind == "other" && p.Id != 0L && shapes.ContainsKey(p.Id)).Select((PanelDto p) => p.Id).Distinct().ToList();
+            if (idsUsed.Count == 0)
+            {
+                return byId;
+            }
+            var defsUsed = idsUsed.Select((long id) => shapes[id].Def!).Distinct().ToList();
+            // Number of panels per definition, passed on to the family builder.
+            var countOf = idsUsed.GroupBy((long id) => shapes[id].Def!).ToDictionary((IGrouping<string, long> g) => g.Key, (IGrouping<string, long> g) => g.Count());
+            var fams = BuildFamilies(app, doc, m, mats, tally, dir, defsUsed, (BuiltInCategory bic) => bic == BuiltInCategory.OST_Windows ? "Metric Window - Curtain Wall.rft" : bic == BuiltInCategory.OST_Doors ? "Metric Door - Curtain Wall.rft" : "Metric Curtain Wall Panel.rft", countOf);
+            foreach (long item2 in idsUsed)
+            {
+                // Panels whose definition produced no family are left out of the result.
+                if (fams.TryGetValue(shapes[item2].Def!, out var value))
+                {
+                    byId[item2] = value;
+                }
+            }
+            return byId;
+        }
+        /// <summary>
+        /// Returns the box, in tf's frame, around solids that have faces, meshes and nested
+        /// instances, or null when none of these has points. Edges are tessellated so curved edges
+        /// widen the box, not only their ends.
+        /// </summary>
+        internal static Autodesk.Revit.DB.BoundingBoxXYZ SolidBox(GeometryElement ge, Autodesk.Revit.DB.Transform tf)
+        {
+            if (ge == null)
+            {
+                return null;
+            }
+            Autodesk.Revit.DB.BoundingBoxXYZ box = null;
+            void Add(Autodesk.Revit.DB.XYZ q)
+            {
+                q = tf.OfPoint(q);
+                if (box == null)
+                {
+                    box = new Autodesk.Revit.DB.BoundingBoxXYZ { Min = q, Max = q };
+                    return;
+                }
+                box.Min = new Autodesk.Revit.DB.XYZ(Math.Min(box.Min.X, q.X), Math.Min(box.Min.Y, q.Y), Math.Min(box.Min.Z, q.Z));
+                box.Max = new Autodesk.Revit.DB.XYZ(Math.Max(box.Max.X, q.X), Math.Max(box.Max.Y, q.Y), Math.Max(box.Max.Z, q.Z));
+            }
+            void Merge(Autodesk.Revit.DB.BoundingBoxXYZ g)
+            {
+                if (g == null)
+                {
+                    return;
+                }
+                // A nested box is axis-aligned in the same frame, so its two corners are enough to
+                // widen this one.
+                foreach (Autodesk.Revit.DB.XYZ p in new[] { g.Min, g.Max })
+                {
+                    // The nested box is already in the outer frame, so tf is set to identity for
+                    // the two corners and then restored, to keep them from being transformed
+                    // twice.
+                    var t = tf;
+                    tf = Autodesk.Revit.DB.Transform.Identity;
+                    Add(p);
+                    tf = t;
+                }
+            }
+            foreach (GeometryObject item in ge)
+            {
+                // Solids with no faces carry no shape and are skipped.
+                if (item is Solid s && s.Faces.Size > 0)
+                {
+                    foreach (Edge edge in s.Edges)
+                    {
+                        foreach (Autodesk.Revit.DB.XYZ p in edge.Tessellate())
+                        {
+                            Add(p);
+                        }
+                    }
+                }
+                else if (item is Mesh m)
+                {
+                    foreach (Autodesk.Revit.DB.XYZ p in m.Vertices)
+                    {
+                        Add(p);
+                    }
+                }
+                else if (item is GeometryInstance g)
+                {
+                    // The child geometry is in symbol coordinates, so its points pass through tf
+                    // composed with the instance's own transform.
+                    Merge(SolidBox(g.GetSymbolGeometry(), tf.Multiply(g.Transform)));
+                }
+            }
+            return box;
+        }
+    }
+}
