@@ -1,0 +1,21 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
+namespace Autodesk.Revit.DB.Analysis
+{
+public partial class PathOfTravel : Element
+{
+    public XYZ PathStart { get; internal set; }
+    public XYZ PathEnd { get; internal set; }
+    public void InsertWaypoint(XYZ point, int index) { throw new NotImplementedException(); }
+    public void Update() { throw new NotImplementedException(); }
+    public IList<XYZ> GetWaypoints() { throw new NotImplementedException(); }
+    public static PathOfTravel Create(View view, XYZ start, XYZ end, out PathOfTravelCalculationStatus status) { throw new NotImplementedException(); }
+}
+
+public enum PathOfTravelCalculationStatus {  }
+
+}

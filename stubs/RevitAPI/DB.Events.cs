@@ -1,0 +1,14 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
+namespace Autodesk.Revit.DB.Events
+{
+public partial class FailuresProcessingEventArgs : System.EventArgs
+{
+    public FailuresAccessor GetFailuresAccessor() { throw new NotImplementedException(); }
+}
+
+}

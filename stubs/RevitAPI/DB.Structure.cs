@@ -1,0 +1,11 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
+namespace Autodesk.Revit.DB.Structure
+{
+public enum StructuralType { NonStructural, Beam, Column }
+
+}
