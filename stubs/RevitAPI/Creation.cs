@@ -24,7 +24,6 @@ public partial class Document : ItemFactoryBase
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType st) { throw new NotImplementedException(); }
-    public FootPrintRoof NewFootPrintRoof(CurveArray footprint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping) { throw new NotImplementedException(); }
     public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd) { throw new NotImplementedException(); }
     public ModelCurveArray NewRoomBoundaryLines(SketchPlane sp, CurveArray curves, View view) { throw new NotImplementedException(); }
     public Room NewRoom(Level level, UV point) { throw new NotImplementedException(); }

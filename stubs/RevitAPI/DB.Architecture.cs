@@ -36,13 +36,6 @@ public partial class RoomTag : Element
     public bool HasLeader { get; internal set; }
 }
 
-public partial class SiteSubRegion
-{
-    public ElementId HostId { get; internal set; }
-    public TopographySurface TopographySurface { get; internal set; }
-    public IList<CurveLoop> GetBoundary() { throw new NotImplementedException(); }
-    public static SiteSubRegion Create(Document doc, IList<CurveLoop> loops, ElementId hostId) { throw new NotImplementedException(); }
-}
 
 public partial class Stairs : Element
 {
@@ -95,12 +88,5 @@ public partial class StairsType : ElementType
     public double MinTreadDepth { get; set; }
 }
 
-public partial class TopographySurface : Element
-{
-    public bool IsSiteSubRegion { get; internal set; }
-    public SiteSubRegion AsSiteSubRegion() { throw new NotImplementedException(); }
-    public IList<XYZ> GetPoints() { throw new NotImplementedException(); }
-    public static TopographySurface Create(Document doc, IList<XYZ> points) { throw new NotImplementedException(); }
-}
 
 }

@@ -6,10 +6,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 namespace Autodesk.Revit.DB
 {
-public partial class Arc : Curve
-{
-    public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc) { throw new NotImplementedException(); }
-}
 
 public partial class Area : SpatialElement
 {
@@ -27,12 +23,6 @@ public partial class AreaVolumeSettings
     public void SetSpatialElementBoundaryLocation(SpatialElementBoundaryLocation l, SpatialElementType t) { throw new NotImplementedException(); }
 }
 
-public partial class BasePoint : Element
-{
-    public XYZ Position { get; internal set; }
-    public static BasePoint GetProjectBasePoint(Document doc) { throw new NotImplementedException(); }
-    public static BasePoint GetSurveyPoint(Document doc) { throw new NotImplementedException(); }
-}
 
 public partial class BasicFileInfo
 {
@@ -55,47 +45,13 @@ public partial class BoundarySegment
     public Curve GetCurve() { throw new NotImplementedException(); }
 }
 
-public partial class BoundingBoxXYZ
-{
-    public BoundingBoxXYZ() { }
-    public XYZ Min { get; set; }
-    public XYZ Max { get; set; }
-    public Transform Transform { get; set; }
-}
 
-public enum BuiltInCategory { INVALID, OST_AreaSchemeLines, OST_Areas, OST_Ceilings, OST_Cornices, OST_CurtaSystem, OST_CurtainWallMullions, OST_CurtainWallPanels, OST_Dimensions, OST_Doors, OST_EdgeSlab, OST_Fascia, OST_Floors, OST_GenericModel, OST_Grids, OST_Gutter, OST_Levels, OST_Lines, OST_Mass, OST_Parts, OST_ProfileFamilies, OST_RailingHandRail, OST_RailingSupport, OST_RailingTermination, OST_RailingTopRail, OST_RoofSoffit, OST_Roofs, OST_RoomSeparationLines, OST_RoomTags, OST_Rooms, OST_Stairs, OST_StairsLandings, OST_StairsRailing, OST_StairsRailingBaluster, OST_StairsRuns, OST_StairsSupports, OST_TitleBlocks, OST_Walls, OST_Windows }
+public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000007, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2000020, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038 }
 
 public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH }
 
-public partial class Categories : IEnumerable
-{
-    public Category this[BuiltInCategory key] { get { throw new NotImplementedException(); } }
-    public Category NewSubcategory(Category parent, string name) { throw new NotImplementedException(); }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class Category
-{
-    public CategoryNameMap SubCategories { get; internal set; }
-    public bool AllowsBoundParameters { get; internal set; }
-    public bool IsTagCategory { get; internal set; }
-    public ElementId Id { get; internal set; }
-    public string Name { get; internal set; }
-    public CategoryType CategoryType { get; internal set; }
-    public Color LineColor { get; set; }
-    public static Category GetCategory(Document doc, ElementId id) { throw new NotImplementedException(); }
-    public static Category GetCategory(Document doc, BuiltInCategory id) { throw new NotImplementedException(); }
-    public GraphicsStyle GetGraphicsStyle(GraphicsStyleType t) { throw new NotImplementedException(); }
-    public ElementId GetLinePatternId(GraphicsStyleType t) { throw new NotImplementedException(); }
-    public void SetLinePatternId(ElementId id, GraphicsStyleType t) { throw new NotImplementedException(); }
-    public int? GetLineWeight(GraphicsStyleType t) { throw new NotImplementedException(); }
-    public void SetLineWeight(int w, GraphicsStyleType t) { throw new NotImplementedException(); }
-}
 
-public partial class CategoryNameMap : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public partial class CategorySet : IEnumerable
 {
@@ -106,48 +62,11 @@ public partial class CategorySet : IEnumerable
 
 public enum CategoryType { Model, Annotation }
 
-public partial class Ceiling : HostObject
-{
-    public ElementId SketchId { get; internal set; }
-    public static Ceiling Create(Document doc, IList<CurveLoop> profile, ElementId ceilingTypeId, ElementId levelId) { throw new NotImplementedException(); }
-}
 
-public partial class CeilingType : HostObjAttributes
-{
-}
 
-public partial class Color
-{
-    public bool IsValid { get; internal set; }
-    public byte Red { get; internal set; }
-    public byte Green { get; internal set; }
-    public byte Blue { get; internal set; }
-    public Color(byte r, byte g, byte b) { }
-}
 
-public partial class CompoundStructure
-{
-    public int VariableLayerIndex { internal get; set; }
-    public EndCapCondition EndCap { internal get; set; }
-    public OpeningWrappingCondition OpeningWrapping { internal get; set; }
-    public int GetFirstCoreLayerIndex() { throw new NotImplementedException(); }
-    public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) { throw new NotImplementedException(); }
-    public IList<CompoundStructureLayer> GetLayers() { throw new NotImplementedException(); }
-}
 
-public partial class CompoundStructureLayer
-{
-    public double Width { get; internal set; }
-    public MaterialFunctionAssignment Function { get; internal set; }
-    public ElementId MaterialId { get; internal set; }
-    public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId) { }
-}
 
-public partial class CopyPasteOptions
-{
-    public CopyPasteOptions() { }
-    public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler h) { throw new NotImplementedException(); }
-}
 
 public partial class CurtainGrid
 {
@@ -167,57 +86,13 @@ public partial class CurtainGridLine : Element
     public ElementSet AddMullions(Curve c, MullionType t, bool oneSegmentOnly) { throw new NotImplementedException(); }
 }
 
-public abstract partial class Curve : GeometryObject
-{
-    public Reference Reference { get; internal set; }
-    public bool IsBound { get; internal set; }
-    public double Length { get; internal set; }
-    public Reference GetEndPointReference(int index) { throw new NotImplementedException(); }
-    public XYZ GetEndPoint(int i) { throw new NotImplementedException(); }
-    public XYZ Evaluate(double p, bool normalized) { throw new NotImplementedException(); }
-    public Curve CreateTransformed(Transform t) { throw new NotImplementedException(); }
-    public IntersectionResult Project(XYZ p) { throw new NotImplementedException(); }
-    public double ComputeNormalizedParameter(double raw) { throw new NotImplementedException(); }
-    public Transform ComputeDerivatives(double p, bool normalized) { throw new NotImplementedException(); }
-    public Curve Clone() { throw new NotImplementedException(); }
-    public void MakeBound(double a, double b) { throw new NotImplementedException(); }
-}
 
-public partial class CurveArrArray : IEnumerable
-{
-    public CurveArray this[int key] { get { throw new NotImplementedException(); } }
-    public int Size { get; internal set; }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class CurveArray : IEnumerable
-{
-    public CurveArray() { }
-    public int Size { get; internal set; }
-    public void Append(Curve c) { throw new NotImplementedException(); }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class CurveElement : Element
-{
-    public GraphicsStyle LineStyle { get; set; }
-    public Curve GeometryCurve { get; internal set; }
-    public CurveElementType CurveElementType { get; internal set; }
-}
 
 public enum CurveElementType { ModelCurve, DetailCurve }
 
-public partial class CurveLoop : IEnumerable<Curve>, IEnumerable
-{
-    IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-    public static CurveLoop Create(IList<Curve> curves) { throw new NotImplementedException(); }
-    public IEnumerator<Curve> GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public abstract partial class Definition
-{
-    public string Name { get; internal set; }
-}
 
 public partial class DefinitionBindingMap : BindingMap
 {
@@ -251,9 +126,6 @@ public partial class Definitions
     public Definition Create(ExternalDefinitionCreationOptions o) { throw new NotImplementedException(); }
 }
 
-public partial class DetailCurve : CurveElement
-{
-}
 
 public partial class Dimension : Element
 {
@@ -318,35 +190,10 @@ public partial class DirectShapeType : ElementType
 
 public enum DisplayStyle {  }
 
-public enum DisplayUnit { IMPERIAL }
+public enum DisplayUnit { METRIC, IMPERIAL }
 
 public enum DistanceMeasuredFrom {  }
 
-public partial class Document
-{
-    public Autodesk.Revit.Creation.Document Create { get; internal set; }
-    public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate { get; internal set; }
-    public Settings Settings { get; internal set; }
-    public FamilyManager FamilyManager { get; internal set; }
-    public BindingMap ParameterBindings { get; internal set; }
-    public PhaseArray Phases { get; internal set; }
-    public string Title { get; internal set; }
-    public DisplayUnit DisplayUnitSystem { get; internal set; }
-    public ProjectLocation ActiveProjectLocation { get; internal set; }
-    public bool IsWorkshared { get; internal set; }
-    public Family OwnerFamily { get; internal set; }
-    public Element GetElement(ElementId id) { throw new NotImplementedException(); }
-    public void Regenerate() { throw new NotImplementedException(); }
-    public ICollection<ElementId> Delete(ElementId id) { throw new NotImplementedException(); }
-    public bool Close(bool save) { throw new NotImplementedException(); }
-    public void SaveAs(string path, SaveAsOptions o) { throw new NotImplementedException(); }
-    public bool LoadFamily(string path, out Family family) { throw new NotImplementedException(); }
-    public WorksetTable GetWorksetTable() { throw new NotImplementedException(); }
-    public WorksetId GetWorksetId(ElementId id) { throw new NotImplementedException(); }
-    public void EnableWorksharing(string sharedLevelsAndGridsName, string userWorksetName) { throw new NotImplementedException(); }
-    public Document EditFamily(Family f) { throw new NotImplementedException(); }
-    public ElementId GetDefaultElementTypeId(ElementTypeGroup g) { throw new NotImplementedException(); }
-}
 
 public enum DuplicateTypeAction { UseDestinationTypes }
 
@@ -354,22 +201,8 @@ public partial class DuplicateTypeNamesHandlerArgs
 {
 }
 
-public partial class Edge : GeometryObject
-{
-    public Reference Reference { get; internal set; }
-    public Curve AsCurve() { throw new NotImplementedException(); }
-    public IList<XYZ> Tessellate() { throw new NotImplementedException(); }
-}
 
-public partial class EdgeArray : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class EdgeArrayArray : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public abstract partial class EditScope : System.IDisposable
 {
@@ -377,58 +210,15 @@ public abstract partial class EditScope : System.IDisposable
     public void Dispose() { throw new NotImplementedException(); }
 }
 
-public partial class Element
-{
-    public ElementId Id { get; internal set; }
-    public string Name { get; set; }
-    public Category Category { get; internal set; }
-    public Document Document { get; internal set; }
-    public bool IsValidObject { get; internal set; }
-    public ElementId LevelId { get; internal set; }
-    public string UniqueId { get; internal set; }
-    public ParameterSet Parameters { get; internal set; }
-    public Location Location { get; internal set; }
-    public bool Pinned { get; set; }
-    public ElementId OwnerViewId { get; internal set; }
-    public GeometryObject GetGeometryObjectFromReference(Reference r) { throw new NotImplementedException(); }
-    public Parameter get_Parameter(BuiltInParameter p) { throw new NotImplementedException(); }
-    public Parameter LookupParameter(string name) { throw new NotImplementedException(); }
-    public GeometryElement get_Geometry(Options o) { throw new NotImplementedException(); }
-    public BoundingBoxXYZ get_BoundingBox(View v) { throw new NotImplementedException(); }
-    public ElementId GetTypeId() { throw new NotImplementedException(); }
-    public ElementId ChangeTypeId(ElementId typeId) { throw new NotImplementedException(); }
-    public IList<ElementId> GetDependentElements(ElementFilter filter) { throw new NotImplementedException(); }
-}
 
 public abstract partial class ElementBinding : Binding
 {
     public CategorySet Categories { get; internal set; }
 }
 
-public partial class ElementCategoryFilter : ElementFilter
-{
-    public ElementCategoryFilter(BuiltInCategory c) { }
-}
 
-public partial class ElementClassFilter : ElementFilter
-{
-    public ElementClassFilter(System.Type t) { }
-}
 
-public abstract partial class ElementFilter
-{
-}
 
-public partial class ElementId
-{
-    public static ElementId InvalidElementId { get; internal set; }
-    public int IntegerValue { get; internal set; }
-    public long Value { get; internal set; }
-    public ElementId(int id) { }
-    public ElementId(BuiltInCategory id) { }
-    public static bool operator ==(ElementId a, ElementId b) { throw new NotImplementedException(); }
-    public static bool operator !=(ElementId a, ElementId b) { throw new NotImplementedException(); }
-}
 
 public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE }
 
@@ -438,18 +228,7 @@ public partial class ElementSet : IEnumerable
     public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
 }
 
-public static partial class ElementTransformUtils
-{
-    public static void RotateElement(Document doc, ElementId id, Line axis, double angle) { throw new NotImplementedException(); }
-    public static void MoveElement(Document doc, ElementId id, XYZ translation) { throw new NotImplementedException(); }
-    public static ICollection<ElementId> CopyElements(Document source, ICollection<ElementId> ids, Document dest, Transform t, CopyPasteOptions o) { throw new NotImplementedException(); }
-}
 
-public partial class ElementType : Element
-{
-    public string FamilyName { get; internal set; }
-    public ElementType Duplicate(string name) { throw new NotImplementedException(); }
-}
 
 public enum ElementTypeGroup { TextNoteType }
 
@@ -467,29 +246,8 @@ public partial class ExternalDefinitionCreationOptions
     public ExternalDefinitionCreationOptions(string name, ForgeTypeId spec) { }
 }
 
-public abstract partial class Face : GeometryObject
-{
-    public double Area { get; internal set; }
-    public ElementId MaterialElementId { get; internal set; }
-    public Reference Reference { get; internal set; }
-    public EdgeArrayArray EdgeLoops { get; internal set; }
-    public Mesh Triangulate() { throw new NotImplementedException(); }
-    public Mesh Triangulate(double levelOfDetail) { throw new NotImplementedException(); }
-    public IntersectionResult Project(XYZ p) { throw new NotImplementedException(); }
-}
 
-public partial class FaceArray : IEnumerable
-{
-    public int Size { get; internal set; }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class FailureHandlingOptions
-{
-    public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { throw new NotImplementedException(); }
-    public FailureHandlingOptions SetForcedModalHandling(bool b) { throw new NotImplementedException(); }
-    public FailureHandlingOptions SetClearAfterRollback(bool b) { throw new NotImplementedException(); }
-}
 
 public partial class FailureMessage
 {
@@ -516,12 +274,6 @@ public partial class FailuresAccessor
     public void DeleteElements(IList<ElementId> ids) { throw new NotImplementedException(); }
 }
 
-public partial class Family : Element
-{
-    public bool IsEditable { get; internal set; }
-    public Category FamilyCategory { internal get; set; }
-    public ISet<ElementId> GetFamilySymbolIds() { throw new NotImplementedException(); }
-}
 
 public partial class FamilyInstance : Element
 {
@@ -559,17 +311,7 @@ public partial class FamilyParameter
     public StorageType StorageType { get; internal set; }
 }
 
-public partial class FamilySymbol : ElementType
-{
-    public Family Family { get; internal set; }
-    public bool IsActive { get; internal set; }
-    public void Activate() { throw new NotImplementedException(); }
-}
 
-public partial class FamilyType
-{
-    public string Name { get; internal set; }
-}
 
 public partial class FamilyTypeSet : IEnumerable
 {
@@ -586,21 +328,6 @@ public partial class FilledRegionType : ElementType
 {
 }
 
-public partial class FilteredElementCollector : IEnumerable<Element>, IEnumerable
-{
-    IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-    public FilteredElementCollector(Document doc) { }
-    public FilteredElementCollector(Document doc, ElementId viewId) { }
-    public FilteredElementCollector OfClass(System.Type t) { throw new NotImplementedException(); }
-    public FilteredElementCollector OfCategory(BuiltInCategory c) { throw new NotImplementedException(); }
-    public FilteredElementCollector WhereElementIsNotElementType() { throw new NotImplementedException(); }
-    public FilteredElementCollector WhereElementIsElementType() { throw new NotImplementedException(); }
-    public int GetElementCount() { throw new NotImplementedException(); }
-    public ElementId FirstElementId() { throw new NotImplementedException(); }
-    public ICollection<ElementId> ToElementIds() { throw new NotImplementedException(); }
-    public IList<Element> ToElements() { throw new NotImplementedException(); }
-    public IEnumerator<Element> GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public partial class FilteredWorksetCollector : IEnumerable<Workset>, IEnumerable
 {
@@ -610,29 +337,8 @@ public partial class FilteredWorksetCollector : IEnumerable<Workset>, IEnumerabl
     public IEnumerator<Workset> GetEnumerator() { throw new NotImplementedException(); }
 }
 
-public partial class Floor : HostObject
-{
-    public FloorType FloorType { get; internal set; }
-    public ElementId SketchId { get; internal set; }
-    public SlabShapeEditor SlabShapeEditor { get; internal set; }
-    public static Floor Create(Document doc, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool structural, Line slopeArrow, double slope) { throw new NotImplementedException(); }
-}
 
-public partial class FloorType : HostObjAttributes
-{
-    public bool IsFoundationSlab { get; internal set; }
-}
 
-public partial class FootPrintRoof : RoofBase
-{
-    public void set_DefinesSlope(ModelCurve c, bool v) { throw new NotImplementedException(); }
-    public void set_SlopeAngle(ModelCurve c, double v) { throw new NotImplementedException(); }
-    public void set_Overhang(ModelCurve c, double v) { throw new NotImplementedException(); }
-    public ModelCurveArrArray GetProfiles() { throw new NotImplementedException(); }
-    public bool get_DefinesSlope(ModelCurve c) { throw new NotImplementedException(); }
-    public double get_SlopeAngle(ModelCurve c) { throw new NotImplementedException(); }
-    public double get_Overhang(ModelCurve c) { throw new NotImplementedException(); }
-}
 
 public partial class ForgeTypeId
 {
@@ -650,35 +356,12 @@ public partial class GenericForm : Element
     public bool IsSolid { get; internal set; }
 }
 
-public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>, IEnumerable
-{
-    IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-    public IEnumerator<GeometryObject> GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class GeometryInstance : GeometryObject
-{
-    public Transform Transform { get; internal set; }
-    public GeometryElement GetSymbolGeometry() { throw new NotImplementedException(); }
-    public GeometryElement GetInstanceGeometry() { throw new NotImplementedException(); }
-}
 
-public partial class GeometryObject
-{
-}
 
-public partial class GraphicsStyle : Element
-{
-}
 
 public enum GraphicsStyleType { Projection }
 
-public partial class Grid : Element
-{
-    public Curve Curve { get; internal set; }
-    public static Grid Create(Document doc, Line line) { throw new NotImplementedException(); }
-    public static Grid Create(Document doc, Arc arc) { throw new NotImplementedException(); }
-}
 
 public static partial class GroupTypeId
 {
@@ -686,9 +369,6 @@ public static partial class GroupTypeId
     public static ForgeTypeId Data { get; internal set; }
 }
 
-public partial class HostObject : Element
-{
-}
 
 public interface IDuplicateTypeNamesHandler
 {
@@ -713,35 +393,11 @@ public partial class InstanceBinding : ElementBinding
 {
 }
 
-public partial class InternalDefinition : Definition
-{
-    public BuiltInParameter BuiltInParameter { get; internal set; }
-    public ForgeTypeId GetDataType() { throw new NotImplementedException(); }
-    public ForgeTypeId GetGroupTypeId() { throw new NotImplementedException(); }
-}
 
-public partial class IntersectionResult
-{
-    public double Parameter { get; internal set; }
-    public double Distance { get; internal set; }
-}
 
 public enum LanguageType {  }
 
-public partial class Level : Element
-{
-    public double ProjectElevation { get; internal set; }
-    public double Elevation { get; set; }
-    public Reference GetPlaneReference() { throw new NotImplementedException(); }
-    public static Level Create(Document doc, double elevation) { throw new NotImplementedException(); }
-}
 
-public partial class Line : Curve
-{
-    public XYZ Direction { get; internal set; }
-    public XYZ Origin { get; internal set; }
-    public static Line CreateBound(XYZ a, XYZ b) { throw new NotImplementedException(); }
-}
 
 public partial class LinePatternElement : Element
 {
@@ -753,58 +409,16 @@ public partial class LinkElementId
     public LinkElementId(ElementId id) { }
 }
 
-public partial class Location
-{
-}
 
-public partial class LocationCurve : Location
-{
-    public Curve Curve { get; internal set; }
-}
 
-public partial class LocationPoint : Location
-{
-    public XYZ Point { get; internal set; }
-    public double Rotation { get; internal set; }
-}
 
-public partial class Material : Element
-{
-    public Color Color { get; set; }
-    public int Transparency { get; set; }
-    public static ElementId Create(Document doc, string name) { throw new NotImplementedException(); }
-}
 
 public enum MaterialFunctionAssignment { Structure, Membrane }
 
-public partial class Mesh : GeometryObject
-{
-    public IList<XYZ> Vertices { get; internal set; }
-    public int NumTriangles { get; internal set; }
-    public MeshTriangle get_Triangle(int i) { throw new NotImplementedException(); }
-}
 
-public partial class MeshTriangle
-{
-    public uint get_Index(int i) { throw new NotImplementedException(); }
-}
 
-public partial class ModelCurve : CurveElement
-{
-}
 
-public partial class ModelCurveArrArray
-{
-    public ModelCurveArray this[int key] { get { throw new NotImplementedException(); } }
-    public int Size { get; internal set; }
-}
 
-public partial class ModelCurveArray : IEnumerable
-{
-    public ModelCurveArray() { }
-    public int Size { get; internal set; }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public partial class Mullion : FamilyInstance
 {
@@ -822,38 +436,12 @@ public partial class Opening : Element
 
 public enum OpeningWrappingCondition { None }
 
-public partial class Options
-{
-    public Options() { }
-    public bool ComputeReferences { internal get; set; }
-    public ViewDetailLevel DetailLevel { internal get; set; }
-    public bool IncludeNonVisibleObjects { internal get; set; }
-}
 
 public partial class Panel : FamilyInstance
 {
 }
 
-public partial class Parameter
-{
-    public StorageType StorageType { get; internal set; }
-    public bool IsReadOnly { get; internal set; }
-    public bool HasValue { get; internal set; }
-    public Definition Definition { get; internal set; }
-    public double AsDouble() { throw new NotImplementedException(); }
-    public int AsInteger() { throw new NotImplementedException(); }
-    public string AsString() { throw new NotImplementedException(); }
-    public ElementId AsElementId() { throw new NotImplementedException(); }
-    public bool Set(double v) { throw new NotImplementedException(); }
-    public bool Set(int v) { throw new NotImplementedException(); }
-    public bool Set(string v) { throw new NotImplementedException(); }
-    public bool Set(ElementId v) { throw new NotImplementedException(); }
-}
 
-public partial class ParameterSet : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public static partial class ParameterUtils
 {
@@ -921,52 +509,11 @@ public partial class PhaseArray : IEnumerable
     public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
 }
 
-public partial class PlanarFace : Face
-{
-    public XYZ FaceNormal { get; internal set; }
-    public XYZ Origin { get; internal set; }
-}
 
-public partial class Plane : GeometryObject
-{
-    public XYZ Origin { get; internal set; }
-    public XYZ XVec { get; internal set; }
-    public XYZ YVec { get; internal set; }
-    public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) { throw new NotImplementedException(); }
-}
 
-public partial class ProjectLocation : Element
-{
-    public ProjectPosition GetProjectPosition(XYZ point) { throw new NotImplementedException(); }
-    public void SetProjectPosition(XYZ point, ProjectPosition pos) { throw new NotImplementedException(); }
-}
 
-public partial class ProjectPosition
-{
-    public double EastWest { get; internal set; }
-    public double NorthSouth { get; internal set; }
-    public double Elevation { get; internal set; }
-    public double Angle { get; internal set; }
-    public ProjectPosition(double eastWest, double northSouth, double elevation, double angle) { }
-}
 
-public partial class Reference
-{
-    public ElementId ElementId { get; internal set; }
-    public ElementReferenceType ElementReferenceType { get; internal set; }
-    public Reference(Element e) { }
-    public string ConvertToStableRepresentation(Document doc) { throw new NotImplementedException(); }
-    public static Reference ParseFromStableRepresentation(Document doc, string s) { throw new NotImplementedException(); }
-}
 
-public partial class ReferenceArray : IEnumerable
-{
-    public ReferenceArray() { }
-    public Reference this[int key] { get { throw new NotImplementedException(); } }
-    public int Size { get; internal set; }
-    public void Append(Reference r) { throw new NotImplementedException(); }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public partial class ReferencePlane : Element
 {
@@ -976,23 +523,8 @@ public partial class ReferencePlane : Element
     public Reference GetReference() { throw new NotImplementedException(); }
 }
 
-public partial class RoofBase : HostObject
-{
-    public RoofType RoofType { get; internal set; }
-}
 
-public partial class RoofType : HostObjAttributes
-{
-}
 
-public partial class SaveAsOptions
-{
-    public SaveAsOptions() { }
-    public bool OverwriteExistingFile { internal get; set; }
-    public bool Compact { internal get; set; }
-    public int MaximumBackups { internal get; set; }
-    public void SetWorksharingOptions(WorksharingSaveAsOptions o) { throw new NotImplementedException(); }
-}
 
 public partial class SchedulableField
 {
@@ -1025,24 +557,8 @@ public partial class ScheduleSheetInstance : Element
     public static ScheduleSheetInstance Create(Document doc, ElementId sheetId, ElementId scheduleId, XYZ origin) { throw new NotImplementedException(); }
 }
 
-public partial class Settings
-{
-    public Categories Categories { get; internal set; }
-}
 
-public partial class Sketch : Element
-{
-    public SketchPlane SketchPlane { get; internal set; }
-    public CurveArrArray Profile { get; internal set; }
-    public IList<ElementId> GetAllElements() { throw new NotImplementedException(); }
-}
 
-public partial class SketchPlane : Element
-{
-    public static SketchPlane Create(Document doc, ElementId levelId) { throw new NotImplementedException(); }
-    public static SketchPlane Create(Document doc, Plane plane) { throw new NotImplementedException(); }
-    public Plane GetPlane() { throw new NotImplementedException(); }
-}
 
 public partial class SlabEdge : HostObject
 {
@@ -1060,31 +576,9 @@ public partial class SlabEdgeType : HostObjAttributes
 {
 }
 
-public partial class SlabShapeEditor
-{
-    public bool IsEnabled { get; internal set; }
-    public SlabShapeVertexArray SlabShapeVertices { get; internal set; }
-    public void Enable() { throw new NotImplementedException(); }
-    public SlabShapeVertex DrawPoint(XYZ p) { throw new NotImplementedException(); }
-    public void ModifySubElement(SlabShapeVertex v, double offset) { throw new NotImplementedException(); }
-}
 
-public partial class SlabShapeVertex
-{
-    public XYZ Position { get; internal set; }
-}
 
-public partial class SlabShapeVertexArray : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
-public partial class Solid : GeometryObject
-{
-    public double Volume { get; internal set; }
-    public FaceArray Faces { get; internal set; }
-    public EdgeArray Edges { get; internal set; }
-}
 
 public partial class SpatialElement : Element
 {
@@ -1121,11 +615,7 @@ public partial class SpotDimensionType : DimensionType
 {
 }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
 
-public partial class SymbolicCurve : CurveElement
-{
-}
 
 public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY }
 
@@ -1175,43 +665,13 @@ public partial class TextNoteType : ElementType
 {
 }
 
-public partial class Transaction : System.IDisposable
-{
-    public Transaction(Document doc, string name) { }
-    public TransactionStatus Start() { throw new NotImplementedException(); }
-    public TransactionStatus Commit() { throw new NotImplementedException(); }
-    public TransactionStatus RollBack() { throw new NotImplementedException(); }
-    public TransactionStatus GetStatus() { throw new NotImplementedException(); }
-    public string GetName() { throw new NotImplementedException(); }
-    public FailureHandlingOptions GetFailureHandlingOptions() { throw new NotImplementedException(); }
-    public void SetFailureHandlingOptions(FailureHandlingOptions o) { throw new NotImplementedException(); }
-    public void Dispose() { throw new NotImplementedException(); }
-}
 
-public enum TransactionStatus { Committed, RolledBack, Started }
 
-public partial class Transform
-{
-    public static Transform Identity { get; internal set; }
-    public Transform Inverse { get; internal set; }
-    public XYZ Origin { get; set; }
-    public XYZ BasisX { get; set; }
-    public XYZ BasisY { get; set; }
-    public XYZ BasisZ { get; set; }
-    public static Transform CreateTranslation(XYZ v) { throw new NotImplementedException(); }
-    public Transform Multiply(Transform t) { throw new NotImplementedException(); }
-    public XYZ OfPoint(XYZ p) { throw new NotImplementedException(); }
-    public XYZ OfVector(XYZ v) { throw new NotImplementedException(); }
-}
 
 public partial class TypeBinding : ElementBinding
 {
 }
 
-public partial class UV
-{
-    public UV(double u, double v) { }
-}
 
 public enum UnitSystem { Imperial, Metric }
 
@@ -1309,17 +769,6 @@ public partial class Viewport : Element
     public static Viewport Create(Document doc, ElementId sheetId, ElementId viewId, XYZ point) { throw new NotImplementedException(); }
 }
 
-public partial class Wall : HostObject
-{
-    public WallType WallType { get; set; }
-    public CurtainGrid CurtainGrid { get; internal set; }
-    public bool Flipped { get; internal set; }
-    public ElementId SketchId { get; internal set; }
-    public double Width { get; internal set; }
-    public bool Flip() { throw new NotImplementedException(); }
-    public static Wall Create(Document doc, IList<Curve> profile, ElementId wallTypeId, ElementId levelId, bool structural) { throw new NotImplementedException(); }
-    public static Wall Create(Document doc, Curve curve, ElementId wallTypeId, ElementId levelId, double height, double offset, bool flip, bool structural) { throw new NotImplementedException(); }
-}
 
 public enum WallKind { Basic, Curtain }
 
@@ -1351,16 +800,7 @@ public partial class WallSweepInfo
 
 public enum WallSweepType { Sweep, Reveal }
 
-public partial class WallType : HostObjAttributes
-{
-    public WallKind Kind { get; internal set; }
-}
 
-public static partial class WallUtils
-{
-    public static bool IsWallJoinAllowedAtEnd(Wall w, int end) { throw new NotImplementedException(); }
-    public static void DisallowWallJoinAtEnd(Wall w, int end) { throw new NotImplementedException(); }
-}
 
 public partial class Workset
 {
@@ -1391,27 +831,6 @@ public partial class WorksharingSaveAsOptions
     public bool SaveAsCentral { internal get; set; }
 }
 
-public partial class XYZ
-{
-    public double X { get; internal set; }
-    public double Y { get; internal set; }
-    public double Z { get; internal set; }
-    public static XYZ Zero { get; internal set; }
-    public static XYZ BasisX { get; internal set; }
-    public static XYZ BasisY { get; internal set; }
-    public static XYZ BasisZ { get; internal set; }
-    public XYZ(double x, double y, double z) { }
-    public double DistanceTo(XYZ o) { throw new NotImplementedException(); }
-    public double DotProduct(XYZ o) { throw new NotImplementedException(); }
-    public XYZ CrossProduct(XYZ o) { throw new NotImplementedException(); }
-    public XYZ Normalize() { throw new NotImplementedException(); }
-    public double GetLength() { throw new NotImplementedException(); }
-    public static XYZ operator +(XYZ a, XYZ b) { throw new NotImplementedException(); }
-    public static XYZ operator -(XYZ a, XYZ b) { throw new NotImplementedException(); }
-    public static XYZ operator -(XYZ a) { throw new NotImplementedException(); }
-    public static XYZ operator *(XYZ a, double d) { throw new NotImplementedException(); }
-    public static XYZ operator /(XYZ a, double d) { throw new NotImplementedException(); }
-}
 
 public static partial class SpecTypeId
 {
@@ -1424,7 +843,4 @@ public static partial class Boolean
 }
 namespace Autodesk.Revit.DB
 {
-public partial class HostObjAttributes : ElementType
-{
-}
 }

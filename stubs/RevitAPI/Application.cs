@@ -1,0 +1,102 @@
+// Stand-in for Revit's API (not Revit): the application, its empty project, new, open and family
+// documents, and the creation factories.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class Application
+    {
+        internal string version;
+        internal List<Document> open = new List<Document>();
+        public Application(string versionNumber = "2024") { version = versionNumber; }
+        public string VersionNumber { get { return version; } }
+        public string DefaultProjectTemplate { get { return Path.Combine(@"C:\ProgramData\Autodesk\RVT " + version + @"\Templates", @"English\Default-Multi-Discipline_Metric.rte"); } }
+        public Autodesk.Revit.Creation.Application Create { get { return new Autodesk.Revit.Creation.Application(); } }
+        public string SharedParametersFilename { get; set; }
+
+        internal Document Opened(Document d)
+        {
+            d.app = this; open.Add(d);
+            OnOpened(d);
+            return d;
+        }
+        internal void Closed(Document d) { open.Remove(d); OnClosed(d); }
+        partial void OnOpened(Document d);
+        partial void OnClosed(Document d);
+
+        public Document NewProjectDocument(string template)
+        {
+            if (!File.Exists(template)) throw new FileNotFoundException("The template does not exist.", template);
+            var d = Store.Read(template);
+            d.path = ""; d.title = "Project1"; d.family = false;
+            return Opened(d);
+        }
+        public Document NewProjectDocument(UnitSystem u) { return Opened(EmptyProject(u)); }
+        public Document NewFamilyDocument(string template)
+        {
+            if (!File.Exists(template)) throw new FileNotFoundException("The family template does not exist.", template);
+            var d = Store.Read(template);
+            d.path = ""; d.title = "Family1"; d.family = true;
+            return Opened(d);
+        }
+        public Document OpenDocumentFile(string path)
+        {
+            if (!File.Exists(path)) throw new FileNotFoundException("The file does not exist.", path);
+            return Opened(Store.Read(path));
+        }
+
+        // Revit's empty project: what the add-in looks up in a new project.
+        public static Document EmptyProject(UnitSystem u)
+        {
+            var d = new Document { title = "Project1" };
+            d.DisplayUnitSystem = u == UnitSystem.Imperial ? DisplayUnit.IMPERIAL : DisplayUnit.METRIC;
+            var l1 = Level.Create(d, 0); l1.name = "Level 1";
+            var l2 = Level.Create(d, 4000 / 304.8); l2.name = "Level 2";
+            var mat = d.GetElement(Material.Create(d, "Default")) as Material;
+            CompoundStructure Cs(double w) { return CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer> { new CompoundStructureLayer(w, MaterialFunctionAssignment.Structure, mat.Id) }); }
+            d.Add(new WallType { name = "Generic - 200mm", familyName = "Basic Wall", cs = Cs(200 / 304.8) }, BuiltInCategory.OST_Walls);
+            d.Add(new WallType { name = "Curtain Wall", familyName = "Curtain Wall", kind = WallKind.Curtain }, BuiltInCategory.OST_Walls);
+            d.Add(new FloorType { name = "Generic 150mm", familyName = "Floor", cs = Cs(150 / 304.8) }, BuiltInCategory.OST_Floors);
+            d.Add(new CeilingType { name = "Generic", familyName = "Compound Ceiling", cs = Cs(25 / 304.8) }, BuiltInCategory.OST_Ceilings);
+            d.Add(new RoofType { name = "Generic - 400mm", familyName = "Basic Roof", cs = Cs(400 / 304.8) }, BuiltInCategory.OST_Roofs);
+            foreach (ViewFamily f in Enum.GetValues(typeof(ViewFamily)))
+                d.Add(new ViewFamilyType { name = f.ToString(), ViewFamily = f });
+            foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });
+            BasePoint.GetProjectBasePoint(d); BasePoint.GetSurveyPoint(d);
+            d.ActiveProjectLocation.ToString();
+            Stock(d);
+            return d;
+        }
+        // What a part of the stand-in adds to the empty project.
+        static partial void Stock(Document d);
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    public partial class ItemFactoryBase
+    {
+        internal Autodesk.Revit.DB.Document doc;
+    }
+
+    public partial class Document : ItemFactoryBase
+    {
+        public FootPrintRoof NewFootPrintRoof(CurveArray footprint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
+        {
+            var r = doc.Add(new FootPrintRoof { typeId = roofType.id, levelId = level.id }, BuiltInCategory.OST_Roofs);
+            footPrintToModelCurvesMapping = new ModelCurveArray();
+            foreach (Curve c in footprint)
+            {
+                var mc = doc.Add(new ModelCurve { curve = c, hostId = r.id, levelId = level.id }, BuiltInCategory.OST_Roofs);
+                r.edges.Add(mc.id);
+                footPrintToModelCurvesMapping.Append(mc);
+            }
+            return r;
+        }
+    }
+}
