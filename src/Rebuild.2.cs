@@ -1291,11 +1291,11 @@ namespace Cam.Downgrade
                     version = app.VersionNumber,
                     tally = tally.ToDictionary(x => x.Key, x => new
                     {
-                        made = x.Value.Made,
-                        failed = x.Value.Failed,
-                        loss = x.Value.Loss,
-                        why = x.Value.Why,
-                        ids = TallyIds(x.Value, owners)
+                        Made = x.Value.Made,
+                        Failed = x.Value.Failed,
+                        Loss = x.Value.Loss,
+                        Why = x.Value.Why,
+                        Ids = TallyIds(x.Value, owners)
                     })
                 };
             }

@@ -122,19 +122,10 @@ namespace Cam.Downgrade.Ui {
             return counts;
         }
 
-        // The build's tally under the names the report reads: Made, Loss, Failed, Why and Ids.
+        // The build's tally, row by row, as the report reads it.
         private static JObject Made(object extra)
         {
-            var made = new JObject();
-            var tally = JObject.FromObject(extra)["tally"] as JObject;
-            if (tally == null) return made;
-            foreach (var p in tally.Properties())
-                made[p.Name] = new JObject
-                {
-                    ["Made"] = p.Value["made"], ["Loss"] = p.Value["loss"], ["Failed"] = p.Value["failed"],
-                    ["Why"] = p.Value["why"], ["Ids"] = p.Value["ids"]
-                };
-            return made;
+            return JObject.FromObject(extra)["tally"] as JObject ?? new JObject();
         }
 
         public void Show(string modelPath, long[] ids, string viewName)

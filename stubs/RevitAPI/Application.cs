@@ -22,12 +22,9 @@ namespace Autodesk.Revit.ApplicationServices
         internal Document Opened(Document d)
         {
             d.app = this; open.Add(d);
-            OnOpened(d);
             return d;
         }
-        internal void Closed(Document d) { open.Remove(d); OnClosed(d); }
-        partial void OnOpened(Document d);
-        partial void OnClosed(Document d);
+        internal void Closed(Document d) { open.Remove(d); RaiseDocumentClosed(d); }
 
         public Document NewProjectDocument(string template)
         {
@@ -47,7 +44,9 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenDocumentFile(string path)
         {
             if (!File.Exists(path)) throw new FileNotFoundException("The file does not exist.", path);
-            return Opened(Store.Read(path));
+            var d = Opened(Store.Read(path));
+            RaiseDocumentOpened(d);
+            return d;
         }
 
         // Revit's empty project: what the add-in looks up in a new project.
