@@ -227,6 +227,7 @@ namespace Cam.Downgrade
         }
 
         public static long get_Value(ElementId id) { return id.IntegerValue; }
+        public static long Value(ElementId id) { return get_Value(id); }
         public static SlabShapeEditor GetSlabShapeEditor(this Floor f) { return f.SlabShapeEditor; }
     }
 

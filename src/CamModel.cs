@@ -203,7 +203,7 @@ namespace Cam.Downgrade
     public class MullionDto
     {
         public long Id;
-        public P Mid;
+        public P Mid, Start, End;
         public string Type;
         public bool Border;
     }

@@ -201,7 +201,7 @@ namespace Cam.Downgrade {
               || (bb != null && (Math.Abs(at.Z - bb.Min.Z) < 0.15 || Math.Abs(at.Z - bb.Max.Z) < 0.15));
             var mt = mu.MullionType;
             if (mt != null) AddMullionType(m, mt);
-            wall.Mullions.Add(new MullionDto { Id = Id(mid), Mid = Pt(at), Type = mt?.Name, Border = border });
+            wall.Mullions.Add(new MullionDto { Id = Id(mid), Mid = Pt(at), Start = Pt(mc.GetEndPoint(0)), End = Pt(mc.GetEndPoint(1)), Type = mt?.Name, Border = border });
             // Mullions are not added to `carried`, so the shapes pass meshes them and uses this
             // map to give them the wall as owner.
             MullionOwner[Id(mid)] = wall.Id;

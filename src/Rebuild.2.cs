@@ -895,7 +895,7 @@ namespace Cam.Downgrade
                             // picks up the new boundary. The modulo closes each loop from the last
                             // point back to the first, and segments shorter than 0.01 ft are
                             // skipped.
-                            if (NeedsOutline(pair.Item1, pair.Item2) && pair.Item1.Loops != null && pair.Item1.Loops.Count != 0)
+                            if (AreaDiffers(pair.Item1, pair.Item2) && pair.Item1.Loops != null && pair.Item1.Loops.Count != 0)
                             {
                                 try
                                 {
@@ -1286,6 +1286,8 @@ namespace Cam.Downgrade
                 Log.Add("looks: " + T_Looks + string.Format("; door/window looks {0} solids / {1} other (totals)", OpeningFamilies.SolidLooks, OpeningFamilies.NestedLooks));
                 // Maps each owner id to its shape ids, which TallyIds uses.
                 var owners = m.Shapes.Where(x => x.Owner != 0).ToLookup(x => x.Owner, x => x.Id);
+                // The live element ids of each Why, in order.
+                List<long[]> TallyIds(Tally t, ILookup<long, long> own) => t.Why.Select(w => WhyIds(w, m, own)).ToList();
                 Log.Extra = new
                 {
                     version = app.VersionNumber,
@@ -1300,6 +1302,24 @@ namespace Cam.Downgrade
                 };
             }
             finally { doc.Close(false); }
+        }
+
+        // Moves the project base point or the survey point to its source position, counted under
+        // the Coordinates row.
+        private static void MovePoint(Document doc, BasePoint bp, P at, string what, Func<string, Tally> row)
+        {
+            try
+            {
+                ElementTransformUtils.MoveElement(doc, bp.Id, X(at) - bp.Position);
+                row("Coordinates").Made++;
+            }
+            catch (System.Exception ex) { row("Coordinates").Fail(what + ": " + ex.Message); }
+        }
+
+        // The report row of a piece's owner: Stairs for a stair's pieces, Railings for a railing's.
+        private static string OwnerRow(Document doc, CamModel m, ShapeDto s)
+        {
+            return ShapeRow(doc, m.Stairs.Any(x => x.Id == s.Owner) ? "OST_Stairs" : "OST_StairsRailing");
         }
     }
 }

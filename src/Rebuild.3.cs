@@ -123,6 +123,31 @@ namespace Cam.Downgrade
             var used = new System.Collections.Generic.HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Select((Family f) => f.Name), StringComparer.OrdinalIgnoreCase);
             var made = new System.Collections.Generic.Dictionary<string, ElementId>();
             int done = 0;
+            // A sweep that is not made keeps its look as a shape when it has one, and is not
+            // carried otherwise. Reason lists stop at 20 entries.
+            void Fail(string why, SweepDto d, string row)
+            {
+                if (has.Contains(d.Id)) { var t = T("Shape reasons: " + row); if (t.Why.Count < 20) t.Why.Add(why + ", kept as a shape"); }
+                else { var t = T("Not carried: " + row); t.Made++; if (t.Why.Count < 20) t.Why.Add(why + ", not carried (it has no look of its own to keep)"); }
+            }
+            // The template's first wall sweep or reveal type, looked up once per kind.
+            ElementType SweepBasis(Document doc, bool reveal)
+            {
+                if (!ids.TryGetValue(reveal, out var basis))
+                    ids[reveal] = basis = new FilteredElementCollector(doc).OfCategory(reveal ? BuiltInCategory.OST_Reveals : BuiltInCategory.OST_Cornices)
+                        .WhereElementIsElementType().Cast<ElementType>().FirstOrDefault();
+                return basis;
+            }
+            // One profile family per source profile family and type, made once; a profile that
+            // failed is remembered as null.
+            FamilySymbol Profile(Application app, Document doc, SweepDto d, CamModel m, Dictionary<long, Wall> walls, Dictionary<string, FamilySymbol> profiles, HashSet<string> used, string famDir)
+            {
+                var key = d.ProfileFamily + "|" + d.ProfileType;
+                if (!profiles.TryGetValue(key, out var prof))
+                    profiles[key] = prof = MakeProfile(app, doc, tplName, famDir, d.ProfileFamily, d.ProfileType, d.Profile, used);
+                return prof;
+            }
+            Tally Add(string row) => T(row);
             foreach (var d in m.Sweeps)
             {
                 Log.Tick(done++, m.Sweeps.Count);

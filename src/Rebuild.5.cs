@@ -105,7 +105,7 @@ namespace Cam.Downgrade
                 var panelTypes = new Dictionary<string, FamilySymbol>();
                 // The first panel of each look stands for the group, so each look's type is made
                 // once, inside the type transaction.
-                foreach (var p in m.CurtainWalls.SelectMany(c => c.Panels).GroupBy(panelTypeKey).Select(g => g.First()))
+                foreach (var p in m.CurtainWalls.SelectMany(c => c.Panels).GroupBy(Kind).Select(g => g.First()))
                     PanelTypeFor(p);
 
                 var mainPanel = m.CurtainWalls.GroupBy(c => c.Type).ToDictionary(g => g.Key, g => MainPanelFor(g));
@@ -116,6 +116,44 @@ namespace Cam.Downgrade
                 foreach (var c in m.CurtainWalls)
                     try { WallTypeFor(c); } catch (Exception ex) { Log.Add("diag curtain type " + c.Type + ": " + ex.Message); }
 
+                // The template's glazed, solid or empty type, duplicated under the source type's
+                // name with its material, once per look. Open and "other" cells take the empty
+                // type.
+                FamilySymbol PanelTypeFor(PanelDto p)
+                {
+                    if (panelTypes.TryGetValue(Kind(p), out var have)) return have;
+                    var sym = p.Kind == "glazed" ? glazed : p.Kind == "solid" ? solidPanel : empty;
+                    if (sym != null && (p.Kind == "glazed" || p.Kind == "solid") && !string.IsNullOrEmpty(p.Type))
+                    {
+                        var basis = sym;
+                        sym = panelSyms.Concat(panelTypes.Values).FirstOrDefault(x => x != null && x.Name == p.Type && x.FamilyName == basis.FamilyName)
+                            ?? (FamilySymbol)basis.Duplicate(p.Type);
+                        if (p.Material != null && mats.TryGetValue(p.Material, out var pm)) sym.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(pm);
+                    }
+                    return panelTypes[Kind(p)] = sym;
+                }
+                // The type of the look most panels of these walls have; glazed when they have none.
+                FamilySymbol MainPanelFor(IGrouping<string, CurtainWallDto> g)
+                {
+                    return g.SelectMany(c => c.Panels).GroupBy(Kind).OrderByDescending(x => x.Count()).Select(x => PanelTypeFor(x.First())).FirstOrDefault() ?? glazed;
+                }
+                // A curtain wall type by the source name, taken from the template or duplicated
+                // from the base type, with its main panel and border mullions.
+                WallType WallTypeFor(CurtainWallDto c)
+                {
+                    if (types.TryGetValue(c.Type, out var have)) return have;
+                    var t = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().FirstOrDefault(x => x.Kind == WallKind.Curtain && x.Name == c.Type)
+                        ?? (WallType)baseType.Duplicate(c.Type);
+                    if (mainPanel.TryGetValue(c.Type, out var mp) && mp != null) t.get_Parameter(BuiltInParameter.AUTO_PANEL_WALL)?.Set(mp.Id);
+                    // A border the source has no mullion on gets none.
+                    void Border(BuiltInParameter bip, string name) => t.get_Parameter(bip)?.Set(name != null && mtypes.TryGetValue(name, out var mt) ? mt.Id : ElementId.InvalidElementId);
+                    Border(BuiltInParameter.AUTO_MULLION_BORDER1_GRID2, c.Border1H);
+                    Border(BuiltInParameter.AUTO_MULLION_BORDER2_GRID2, c.Border2H);
+                    Border(BuiltInParameter.AUTO_MULLION_BORDER1_GRID1, c.Border1V);
+                    Border(BuiltInParameter.AUTO_MULLION_BORDER2_GRID1, c.Border2V);
+                    return types[c.Type] = t;
+                }
+
                 // Types are committed before any wall is placed, so a wall rolled back later
                 // cannot take shared types with it.
                 Preprocessor.Commit(tr);
@@ -125,6 +163,8 @@ namespace Cam.Downgrade
                 Dictionary<long, ShapeDto> shapeById = null;
                 var cwTime = new Dictionary<string, double>();
                 var cwClock = Stopwatch.StartNew();
+                // Adds the time since the last phase to this phase's total.
+                void Phase(string name) { cwTime.TryGetValue(name, out var sum); cwTime[name] = sum + cwClock.Elapsed.TotalSeconds; cwClock.Restart(); }
                 foreach (var c in m.CurtainWalls)
                 {
                     cwClock.Restart();
@@ -143,6 +183,16 @@ namespace Cam.Downgrade
                             var baseCurve = C(c.Curve);
                             bool arcWall = c.Curve.Mid != null;
                             var wd = (X(c.Curve.End) - X(c.Curve.Start)).Normalize();
+                            // On an arc wall the horizontal lines are arcs; on a straight one they
+                            // run along the wall.
+                            bool Horizontal(GridLineDto g) => arcWall ? g.Mid != null : Math.Abs((X(g.End) - X(g.Start)).Normalize().DotProduct(wd)) > 0.9;
+                            // A box's extent along the wall (its four plan corners on wd) and in
+                            // height.
+                            Tuple<double, double, double, double> BoundsOf(XYZ a, XYZ b)
+                            {
+                                var along = new[] { a.X * wd.X + a.Y * wd.Y, a.X * wd.X + b.Y * wd.Y, b.X * wd.X + a.Y * wd.Y, b.X * wd.X + b.Y * wd.Y };
+                                return Tuple.Create(along.Min(), along.Max(), Math.Min(a.Z, b.Z), Math.Max(a.Z, b.Z));
+                            }
 
                             // The height is kept at least Tolerance, so a zero or negative source
                             // height still gives a wall.
@@ -579,5 +629,26 @@ namespace Cam.Downgrade
 
             bool Near(XYZ a, P b, double tol) => a.DistanceTo(X(b)) < tol;
         }
+
+        // A panel type whose family or type name says glass or glazed.
+        static bool NamedGlazed(FamilySymbol s)
+        {
+            var n = s.FamilyName + " " + s.Name;
+            return n.IndexOf("Glaz", StringComparison.OrdinalIgnoreCase) >= 0 || n.IndexOf("Glass", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+        // System panels carry the system panel thickness.
+        static bool IsSystemPanel(FamilySymbol s) { return s.get_Parameter(BuiltInParameter.CURTAIN_WALL_SYSPANEL_THICKNESS) != null; }
+        // Glass is a material of transparency 30 or more, as the export judges it.
+        static bool PanelIsGlass(FamilySymbol s)
+        {
+            return s.Document.GetElement(s.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId) is Material pm && pm.Transparency >= 30;
+        }
+        // Opaque needs a material, of transparency under 30.
+        static bool IsOpaque(FamilySymbol s)
+        {
+            return s.Document.GetElement(s.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId) is Material pm && pm.Transparency < 30;
+        }
+        static bool NameStandardRect(MullionType t) { return (t.FamilyName + " " + t.Name).IndexOf("Rectangular", StringComparison.OrdinalIgnoreCase) >= 0; }
+        static bool NameStandardCircle(MullionType t) { return (t.FamilyName + " " + t.Name).IndexOf("Circular", StringComparison.OrdinalIgnoreCase) >= 0; }
     }
 }

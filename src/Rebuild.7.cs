@@ -341,7 +341,7 @@ namespace Cam.Downgrade
             // triangle aborts the whole shape on Revit.
             for (int i = 0; i + 2 < s.T.Count; i += 3)
             {
-                var a = XYZ(s.T[i]); var c = XYZ(s.T[i + 1]); var d = XYZ(s.T[i + 2]);
+                var a = Vertex(s.T[i], s); var c = Vertex(s.T[i + 1], s); var d = Vertex(s.T[i + 2], s);
                 // The cross product's length is twice the triangle's area, so triangles under
                 // 5e-10 in area are dropped.
                 if ((c - a).CrossProduct(d - a).GetLength() < 1e-9) continue;   // coincident, zero-size or nearly flat

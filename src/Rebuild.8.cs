@@ -49,11 +49,11 @@ namespace Cam.Downgrade
     /// True only when some, not all, segments have midpoints.
     /// </summary>
     internal static bool IsPartialGridLine(GridLineDto g) { return g.AllSegments > 0 && g.SegmentMids.Count > 0 && g.SegmentMids.Count < g.AllSegments; }
-    static string FirstExisting(string[] rel, ref ff a)
+    static string FirstExisting(string[] rel, string root)
     {
       foreach (var d in rel)
       {
-        var p = System.IO.Path.Combine(a.root, d);
+        var p = System.IO.Path.Combine(root, d);
         if (System.IO.File.Exists(p)) return p;
       }
       return null;
@@ -62,9 +62,9 @@ namespace Cam.Downgrade
     /// <summary>
     /// V is flat, three values per vertex: k = 2 reads V[6..8].
     /// </summary>
-    static XYZ Vertex(int k, ref fr a)
+    static XYZ Vertex(int k, ShapeDto s)
     {
-      return new XYZ(a.s.V[3 * k], a.s.V[3 * k + 1], a.s.V[3 * k + 2]);
+      return new XYZ(s.V[3 * k], s.V[3 * k + 1], s.V[3 * k + 2]);
     }
   }
 }

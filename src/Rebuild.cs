@@ -53,8 +53,8 @@ namespace Cam.Downgrade
                 if (mr.Success) {
                     var num = mr.Groups[2].Value; var name = mr.Groups[3].Value;
                     IEnumerable<long> srcIds = mr.Groups[1].Value == "room"
-                        ? m.Rooms.Where(r => (r.N ?? "") == num && (r.Name ?? "") == name).Select(r => r.Id)
-                        : (m.Docs?.Areas ?? new List<AreaDto>()).Where(a => (a.N ?? "") == num && (a.Name ?? "") == name).Select(a => a.Id);
+                        ? m.Rooms.Where(r => (r.Number ?? "") == num && (r.Name ?? "") == name).Select(r => r.Id)
+                        : (m.Docs?.Areas ?? new List<AreaDto>()).Where(a => (a.Number ?? "") == num && (a.Name ?? "") == name).Select(a => a.Id);
                     // Only the first room or area with a created target is returned, even if
                     // several share the number and name.
                     foreach (var sid in srcIds) if (NewIds.TryGetValue(sid, out var tid)) return new[] { RevitCompat.get_Value(tid) };
