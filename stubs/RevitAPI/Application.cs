@@ -71,6 +71,14 @@ namespace Autodesk.Revit.ApplicationServices
             Stock(d);
             return d;
         }
+        // An empty family document of a category: what a family template holds.
+        public static Document EmptyFamily(BuiltInCategory c)
+        {
+            var d = new Document { title = "Family1", family = true, famCat = c };
+            d.Add(new Family { name = "Family1" }, c);
+            Level.Create(d, 0).name = "Ref. Level";
+            return d;
+        }
         // What a part of the stand-in adds to the empty project.
         static partial void Stock(Document d);
     }

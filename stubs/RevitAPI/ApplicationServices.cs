@@ -8,3 +8,11 @@ namespace Autodesk.Revit.ApplicationServices
 {
 
 }
+
+namespace Autodesk.Revit.ApplicationServices
+{
+public partial class Application
+{
+    public DefinitionFile OpenSharedParameterFile() { throw new NotImplementedException(); }
+}
+}

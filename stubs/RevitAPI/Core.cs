@@ -274,7 +274,7 @@ namespace Autodesk.Revit.DB
             K(StorageType.ElementId, wall, BuiltInParameter.WALL_HEIGHT_TYPE);
             K(StorageType.Integer, wall, BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT, BuiltInParameter.WALL_KEY_REF_PARAM, BuiltInParameter.WALL_ATTR_ROOM_BOUNDING,
                 BuiltInParameter.WALL_TOP_IS_ATTACHED, BuiltInParameter.WALL_BOTTOM_IS_ATTACHED, BuiltInParameter.WALL_CROSS_SECTION);
-            K(StorageType.ElementId, new[] { typeof(WallType) }, BuiltInParameter.AUTO_MULLION_BORDER1_GRID1, BuiltInParameter.AUTO_MULLION_BORDER1_GRID2,
+            K(StorageType.ElementId, new[] { typeof(WallType) }, BuiltInParameter.AUTO_PANEL_WALL, BuiltInParameter.AUTO_MULLION_BORDER1_GRID1, BuiltInParameter.AUTO_MULLION_BORDER1_GRID2,
                 BuiltInParameter.AUTO_MULLION_BORDER2_GRID1, BuiltInParameter.AUTO_MULLION_BORDER2_GRID2);
             K(StorageType.Double, new[] { typeof(Floor) }, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
             K(StorageType.Integer, new[] { typeof(Floor) }, BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL);

@@ -90,3 +90,14 @@ public partial class StairsType : ElementType
 
 
 }
+
+namespace Autodesk.Revit.DB.Architecture
+{
+public partial class SiteSubRegion
+{
+}
+
+public partial class TopographySurface
+{
+}
+}

@@ -46,9 +46,9 @@ public partial class BoundarySegment
 }
 
 
-public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000007, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2000020, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038 }
+public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041 }
 
-public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH }
+public enum BuiltInParameter { INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS, AUTO_PANEL_WALL, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH }
 
 
 
@@ -843,4 +843,301 @@ public static partial class Boolean
 }
 namespace Autodesk.Revit.DB
 {
+}
+
+namespace Autodesk.Revit.DB
+{
+public partial class Arc
+{
+}
+
+public partial class BasePoint
+{
+}
+
+public partial class BoundingBoxXYZ
+{
+}
+
+
+
+
+public partial class Ceiling
+{
+    public ElementId SketchId { get; internal set; }
+}
+
+public partial class Color
+{
+}
+
+public partial class CompoundStructure
+{
+}
+
+public partial class CompoundStructureLayer
+{
+}
+
+public partial class CopyPasteOptions
+{
+}
+
+public abstract partial class Curve
+{
+}
+
+public partial class CurveArrArray
+{
+}
+
+public partial class CurveArray
+{
+}
+
+public partial class CurveElement
+{
+}
+
+public partial class CurveLoop
+{
+}
+
+public abstract partial class Definition
+{
+}
+
+public partial class Document
+{
+    public FamilyManager FamilyManager { get; internal set; }
+    public BindingMap ParameterBindings { get; internal set; }
+    public PhaseArray Phases { get; internal set; }
+    public bool IsWorkshared { get; internal set; }
+    public Family OwnerFamily { get; internal set; }
+    public WorksetTable GetWorksetTable() { throw new NotImplementedException(); }
+    public WorksetId GetWorksetId(ElementId id) { throw new NotImplementedException(); }
+    public void EnableWorksharing(string sharedLevelsAndGridsName, string userWorksetName) { throw new NotImplementedException(); }
+    public Document EditFamily(Family f) { throw new NotImplementedException(); }
+    public ElementId GetDefaultElementTypeId(ElementTypeGroup g) { throw new NotImplementedException(); }
+}
+
+public partial class Edge
+{
+}
+
+public partial class EdgeArray
+{
+}
+
+public partial class EdgeArrayArray
+{
+}
+
+public partial class Element
+{
+}
+
+public partial class ElementCategoryFilter
+{
+}
+
+public partial class ElementClassFilter
+{
+}
+
+
+public static partial class ElementTransformUtils
+{
+}
+
+public partial class ElementType
+{
+}
+
+public abstract partial class Face
+{
+}
+
+public partial class FaceArray
+{
+}
+
+public partial class FailureHandlingOptions
+{
+}
+
+public partial class Family
+{
+    public bool IsEditable { get; internal set; }
+    public Category FamilyCategory { internal get; set; }
+}
+
+public partial class FamilySymbol
+{
+}
+
+public partial class FamilyType
+{
+}
+
+
+public partial class Floor
+{
+    public ElementId SketchId { get; internal set; }
+}
+
+public partial class FloorType
+{
+}
+
+public partial class FootPrintRoof
+{
+}
+
+public partial class GeometryElement
+{
+}
+
+public partial class GeometryInstance
+{
+}
+
+public partial class Grid
+{
+}
+
+public partial class InternalDefinition
+{
+}
+
+public partial class IntersectionResult
+{
+}
+
+public partial class Level
+{
+}
+
+public partial class Line
+{
+}
+
+public partial class LocationCurve
+{
+}
+
+public partial class LocationPoint
+{
+}
+
+public partial class Material
+{
+}
+
+public partial class Mesh
+{
+}
+
+public partial class MeshTriangle
+{
+}
+
+public partial class ModelCurveArrArray
+{
+}
+
+public partial class ModelCurveArray
+{
+}
+
+public partial class Options
+{
+}
+
+public partial class Parameter
+{
+}
+
+
+
+public partial class Plane
+{
+}
+
+public partial class ProjectLocation
+{
+}
+
+public partial class ProjectPosition
+{
+}
+
+public partial class Reference
+{
+}
+
+public partial class ReferenceArray
+{
+}
+
+public partial class RoofBase
+{
+}
+
+public partial class SaveAsOptions
+{
+    public SaveAsOptions() { }
+}
+
+public partial class Settings
+{
+}
+
+public partial class Sketch
+{
+}
+
+public partial class SketchPlane
+{
+}
+
+public partial class SlabShapeEditor
+{
+}
+
+public partial class SlabShapeVertex
+{
+}
+
+public partial class SlabShapeVertexArray
+{
+}
+
+public partial class Solid
+{
+}
+
+public partial class Transaction
+{
+}
+
+
+public partial class UV
+{
+}
+
+public partial class Wall
+{
+    public CurtainGrid CurtainGrid { get; internal set; }
+    public ElementId SketchId { get; internal set; }
+}
+
+public partial class WallType
+{
+}
+
+public static partial class WallUtils
+{
+}
+
 }
