@@ -201,6 +201,11 @@ namespace Autodesk.Revit.DB
                 if (m.DeclaringType.Assembly == typeof(Store).Assembly) { p.Readable = true; p.Writable = true; p.PropertyName = m.DeclaringType.Name + "." + m.Name; }
                 return p;
             }
+            // The stand-in's own collections are kept by their fields, not as lists.
+            protected override JsonContract CreateContract(Type t)
+            {
+                return t.Assembly == typeof(Store).Assembly && !t.IsEnum ? CreateObjectContract(t) : base.CreateContract(t);
+            }
             protected override JsonObjectContract CreateObjectContract(Type t)
             {
                 var c = base.CreateObjectContract(t);

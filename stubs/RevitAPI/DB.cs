@@ -864,7 +864,6 @@ public partial class BoundingBoxXYZ
 
 public partial class Ceiling
 {
-    public ElementId SketchId { get; internal set; }
 }
 
 public partial class Color
@@ -983,7 +982,6 @@ public partial class FamilyType
 
 public partial class Floor
 {
-    public ElementId SketchId { get; internal set; }
 }
 
 public partial class FloorType
@@ -1129,7 +1127,6 @@ public partial class UV
 public partial class Wall
 {
     public CurtainGrid CurtainGrid { get; internal set; }
-    public ElementId SketchId { get; internal set; }
 }
 
 public partial class WallType
