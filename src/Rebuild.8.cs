@@ -49,7 +49,7 @@ namespace Cam.Downgrade
     /// True only when some, not all, segments have midpoints.
     /// </summary>
     internal static bool IsPartialGridLine(GridLineDto g) { return g.AllSegments > 0 && g.SegmentMids.Count > 0 && g.SegmentMids.Count < g.AllSegments; }
-    static string FirstExisting(string[] rel, string root)
+    static string ng(string[] rel, ref string root)
     {
       foreach (var d in rel)
       {

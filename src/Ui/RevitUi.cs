@@ -46,6 +46,7 @@ namespace Cam.Downgrade.Ui {
     }
 
     // The ribbon button: shows the pane and starts the panel, unless a job is running in it.
+    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
     public class DowngradeCommand : IExternalCommand {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
