@@ -1,3 +1,5 @@
+// Stand-in for Revit's API (not Revit): the types and members that the add-in calls, in Revit's namespaces;
+// what the stand-in fills lives in the other files of this folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
