@@ -6,6 +6,7 @@ using Autodesk.Revit.DB.Events;
 
 [assembly: InternalsVisibleTo("RevitAPIUI")]
 [assembly: InternalsVisibleTo("RevitProgram")]
+[assembly: InternalsVisibleTo("Downgrade.Tests")]
 
 namespace Autodesk.Revit.ApplicationServices
 {

@@ -7,6 +7,7 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 
 [assembly: InternalsVisibleTo("RevitProgram")]
+[assembly: InternalsVisibleTo("Downgrade.Tests")]
 
 namespace Autodesk.Revit.UI
 {

@@ -49,5 +49,21 @@ namespace Cam.Downgrade.Tests
             Assert.Equal(0, (long)walls["Failed"] + (long)walls["Loss"]);
             Assert.NotNull(walls["Why"]); Assert.NotNull(walls["Ids"]);
         }
+    
+
+        [Fact]
+        public void CancelStopsTheBuildBeforeTheNextStage()
+        {
+            RevitProgram.Program.Start("2024");
+            var dir = Path.Combine(Path.GetTempPath(), "cancel-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var json = Path.Combine(dir, "m.json"); File.WriteAllText(json, Revit.Example("model.json"));
+            var stages = new List<string>();
+            var r = RevitUi.Host.Build(json, Path.Combine(dir, "m.rvt"), s => { if (!s.Contains("|")) stages.Add(s); }, () => stages.Count >= 2).Result;
+            Assert.True(r.Cancelled);
+            Assert.False(r.Ok);
+            Assert.Equal(2, stages.Count);
+            Assert.False(File.Exists(Path.Combine(dir, "m.rvt")));
+        }
     }
 }

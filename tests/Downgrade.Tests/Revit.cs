@@ -13,12 +13,10 @@ namespace Cam.Downgrade.Tests
     // Runs the panel's jobs through the add-in's own host, started by the stand-in Revit program.
     public static class Revit
     {
-        static Autodesk.Revit.ApplicationServices.Application app;
-
         // Builds the model into an .rvt, exports that back, and returns the tally and the model read back.
         public static Tuple<JobResult, JobResult, CamModel> RoundTrip(string modelJson, Action<string> buildStage = null, Action<string> exportStage = null)
         {
-            if (app == null) app = RevitProgram.Program.Start("2024");
+            var app = RevitProgram.Program.Start("2024");
             var dir = Path.Combine(Path.GetTempPath(), "cam-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var json = Path.Combine(dir, "model.json");
