@@ -65,5 +65,25 @@ namespace Cam.Downgrade.Tests
             Assert.Equal(2, stages.Count);
             Assert.False(File.Exists(Path.Combine(dir, "m.rvt")));
         }
+    
+
+        [Fact]
+        public void ShowOpensTheBuiltModelAndSelectsTheItemsIds()
+        {
+            var app = RevitProgram.Program.Start("2024");
+            var dir = Path.Combine(Path.GetTempPath(), "show-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var json = Path.Combine(dir, "m.json"); File.WriteAllText(json, Revit.Example("model.json"));
+            var rvt = Path.Combine(dir, "m.rvt");
+            Assert.True(RevitUi.Host.Build(json, rvt, s => { }, () => false).Result.Ok);
+            var doc = app.OpenDocumentFile(rvt);
+            var wall = new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Wall)).FirstElementId().Value;
+            doc.Close(false);
+            RevitUi.Host.Show(rvt, new[] { wall, 999999999L }, null);
+            var ui = new Autodesk.Revit.UI.UIApplication(app).ActiveUIDocument;
+            Assert.Equal(rvt, ui.Document.PathName);
+            Assert.Equal(new[] { wall }, ui.Selection.Ids.Select(i => i.Value));
+            Assert.Equal(rvt, RevitUi.Host.Model.Path);
+        }
     }
 }
