@@ -112,7 +112,7 @@ namespace Cam.Downgrade {
           if (hosts.Count == 0 || hosts.Any(h => !carried.Contains(Id(h)))) continue;
           var info = ws.GetWallSweepInfo();
           var type = doc.GetElement(ws.GetTypeId()) as ElementType;
-          // The sweep's own profile is tried first, then a Mass-category symbol found among the
+          // The sweep's own profile is tried first, then a profile family symbol found among the
           // type's parameters.
           var sym = doc.GetElement(info.ProfileId) as FamilySymbol ?? ProfileOfType(doc, type);
           if (sym == null) continue;
@@ -142,7 +142,7 @@ namespace Cam.Downgrade {
     }
 
     /// <summary>
-    /// Returns the first ElementId parameter that points at a Mass-category family symbol, so
+    /// Returns the first ElementId parameter that points at a profile family symbol, so
     /// parameter order decides the result when there are several. A null type gives null.
     /// </summary>
     internal static FamilySymbol ProfileOfType(Document doc, ElementType t) {
@@ -150,7 +150,7 @@ namespace Cam.Downgrade {
       foreach (Parameter q in t.Parameters) {
         if (q.StorageType != StorageType.ElementId) continue;
         var s = doc.GetElement(q.AsElementId()) as FamilySymbol;
-        if (s != null && s.Category != null && RevitCompat.Value(s.Category.Id) == (long)BuiltInCategory.OST_Mass) return s;
+        if (s != null && s.Category != null && RevitCompat.Value(s.Category.Id) == (long)BuiltInCategory.OST_ProfileFamilies) return s;
       }
       return null;
     }

@@ -275,11 +275,11 @@ namespace Cam.Downgrade
                                         p.Set(z + drop);
                                         doc.Regenerate();
                                         var b2 = doc.GetElement(newIds[0])?.get_BoundingBox(null);
-                                        // Restored if the move left no box or a larger gap than
-                                        // before.
+                                        // Put back at z if the move left no box or a larger gap
+                                        // than before.
                                         if (b2 == null || Math.Abs(d.Min.Z - b2.Min.Z) > Math.Abs(drop))
                                         {
-                                            p.Set(z - drop);
+                                            p.Set(z);
                                             doc.Regenerate();
                                         }
                                     }

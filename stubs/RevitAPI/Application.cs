@@ -68,6 +68,7 @@ namespace Autodesk.Revit.ApplicationServices
             foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });
             BasePoint.GetProjectBasePoint(d); BasePoint.GetSurveyPoint(d);
             d.ActiveProjectLocation.ToString();
+            CurtainStock(d);
             Stock(d);
             return d;
         }
@@ -77,6 +78,7 @@ namespace Autodesk.Revit.ApplicationServices
             var d = new Document { title = "Family1", family = true, famCat = c };
             d.Add(new Family { name = "Family1" }, c);
             Level.Create(d, 0).name = "Ref. Level";
+            d.Add(new ViewPlan { name = "Ref. Level", levelId = d.All<Level>().First().id });
             return d;
         }
         // What a part of the stand-in adds to the empty project.

@@ -304,6 +304,8 @@ namespace Autodesk.Revit.DB
             K(StorageType.ElementId, sch, BuiltInParameter.SCHEDULE_BASE_LEVEL_PARAM);
             K(StorageType.Double, sch, BuiltInParameter.SCHEDULE_BASE_LEVEL_OFFSET_PARAM);
             K(StorageType.Double, new[] { typeof(View) }, BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
+            K(StorageType.ElementId, new[] { typeof(SweepType), typeof(SlabEdgeType) }, BuiltInParameter.PROFILE_PARAM);
+            K(StorageType.Double, new[] { typeof(WallSweep) }, WallSweep.Distance);
         }
         internal static IEnumerable<BuiltInParameter> Owned(Element e)
         {

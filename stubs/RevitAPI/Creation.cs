@@ -15,7 +15,6 @@ public partial class Application
 
 public partial class Document : ItemFactoryBase
 {
-    public SlabEdge NewSlabEdge(SlabEdgeType type, ReferenceArray refs) { throw new NotImplementedException(); }
     public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) { throw new NotImplementedException(); }
     public SpotDimension NewSpotCoordinate(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
     public SpotDimension NewSpotElevation(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
@@ -35,7 +34,6 @@ public partial class FamilyItemFactory : ItemFactoryBase
 
 public partial class ItemFactoryBase
 {
-    public DetailCurve NewDetailCurve(View view, Curve c) { throw new NotImplementedException(); }
     public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View view) { throw new NotImplementedException(); }
     public Dimension NewDimension(View view, Line line, ReferenceArray refs) { throw new NotImplementedException(); }
     public Dimension NewDimension(View view, Line line, ReferenceArray refs, DimensionType type) { throw new NotImplementedException(); }

@@ -48,7 +48,7 @@ public partial class BoundarySegment
 
 public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041 }
 
-public enum BuiltInParameter { INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS, AUTO_PANEL_WALL, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH }
+public enum BuiltInParameter { INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS, AUTO_PANEL_WALL, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH, PROFILE_PARAM }
 
 
 
@@ -68,23 +68,7 @@ public enum CategoryType { Model, Annotation }
 
 
 
-public partial class CurtainGrid
-{
-    public ICollection<ElementId> GetUGridLineIds() { throw new NotImplementedException(); }
-    public ICollection<ElementId> GetVGridLineIds() { throw new NotImplementedException(); }
-    public ICollection<ElementId> GetPanelIds() { throw new NotImplementedException(); }
-    public ICollection<ElementId> GetMullionIds() { throw new NotImplementedException(); }
-    public CurtainGridLine AddGridLine(bool isUGridLine, XYZ position, bool oneSegmentOnly) { throw new NotImplementedException(); }
-}
 
-public partial class CurtainGridLine : Element
-{
-    public Curve FullCurve { get; internal set; }
-    public CurveArray ExistingSegmentCurves { get; internal set; }
-    public CurveArray AllSegmentCurves { get; internal set; }
-    public void AddSegment(Curve c) { throw new NotImplementedException(); }
-    public ElementSet AddMullions(Curve c, MullionType t, bool oneSegmentOnly) { throw new NotImplementedException(); }
-}
 
 
 
@@ -222,11 +206,6 @@ public abstract partial class ElementBinding : Binding
 
 public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE }
 
-public partial class ElementSet : IEnumerable
-{
-    public int Size { get; internal set; }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 
 
@@ -277,7 +256,6 @@ public partial class FailuresAccessor
 
 public partial class FamilyInstance : Element
 {
-    public FamilySymbol Symbol { get; internal set; }
     public Element Host { get; internal set; }
     public bool FacingFlipped { get; internal set; }
     public bool HandFlipped { get; internal set; }
@@ -293,15 +271,11 @@ public enum FamilyInstanceReferenceType { NotAReference, StrongReference, WeakRe
 
 public partial class FamilyManager
 {
-    public FamilyType CurrentType { get; set; }
-    public FamilyTypeSet Types { get; internal set; }
     public FamilyParameter get_Parameter(string name) { throw new NotImplementedException(); }
     public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter) { throw new NotImplementedException(); }
     public void Set(FamilyParameter p, double v) { throw new NotImplementedException(); }
     public void Set(FamilyParameter p, int v) { throw new NotImplementedException(); }
     public void Set(FamilyParameter p, string v) { throw new NotImplementedException(); }
-    public void RenameCurrentType(string name) { throw new NotImplementedException(); }
-    public FamilyType NewType(string name) { throw new NotImplementedException(); }
     public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool isInstance) { throw new NotImplementedException(); }
 }
 
@@ -313,10 +287,6 @@ public partial class FamilyParameter
 
 
 
-public partial class FamilyTypeSet : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public partial class FilledRegion : Element
 {
@@ -420,11 +390,6 @@ public enum MaterialFunctionAssignment { Structure, Membrane }
 
 
 
-public partial class Mullion : FamilyInstance
-{
-    public MullionType MullionType { get; internal set; }
-    public Curve LocationCurve { get; internal set; }
-}
 
 public partial class MullionType : FamilySymbol
 {
@@ -565,11 +530,6 @@ public partial class SlabEdge : HostObject
     public double HorizontalOffset { get; set; }
     public double VerticalOffset { get; set; }
     public double Angle { get; set; }
-    public bool HorizontalFlipped { get; internal set; }
-    public bool VerticalFlipped { get; internal set; }
-    public double GetEndPointParameter(Reference r, int end) { throw new NotImplementedException(); }
-    public void HorizontalFlip() { throw new NotImplementedException(); }
-    public void VerticalFlip() { throw new NotImplementedException(); }
 }
 
 public partial class SlabEdgeType : HostObjAttributes
@@ -774,12 +734,6 @@ public enum WallKind { Basic, Curtain }
 
 public enum WallSide {  }
 
-public partial class WallSweep : Element
-{
-    public IList<ElementId> GetHostIds() { throw new NotImplementedException(); }
-    public WallSweepInfo GetWallSweepInfo() { throw new NotImplementedException(); }
-    public static WallSweep Create(Wall wall, ElementId typeId, WallSweepInfo info) { throw new NotImplementedException(); }
-}
 
 public partial class WallSweepInfo
 {
@@ -795,7 +749,6 @@ public partial class WallSweepInfo
     public WallSide WallSide { get; set; }
     public ElementId MaterialId { get; set; }
     public bool IsVertical { get; internal set; }
-    public WallSweepInfo(WallSweepType t, bool vertical) { }
 }
 
 public enum WallSweepType { Sweep, Reveal }
@@ -908,7 +861,6 @@ public abstract partial class Definition
 
 public partial class Document
 {
-    public FamilyManager FamilyManager { get; internal set; }
     public BindingMap ParameterBindings { get; internal set; }
     public PhaseArray Phases { get; internal set; }
     public bool IsWorkshared { get; internal set; }
@@ -916,7 +868,6 @@ public partial class Document
     public WorksetTable GetWorksetTable() { throw new NotImplementedException(); }
     public WorksetId GetWorksetId(ElementId id) { throw new NotImplementedException(); }
     public void EnableWorksharing(string sharedLevelsAndGridsName, string userWorksetName) { throw new NotImplementedException(); }
-    public Document EditFamily(Family f) { throw new NotImplementedException(); }
     public ElementId GetDefaultElementTypeId(ElementTypeGroup g) { throw new NotImplementedException(); }
 }
 
@@ -967,7 +918,6 @@ public partial class FailureHandlingOptions
 
 public partial class Family
 {
-    public bool IsEditable { get; internal set; }
     public Category FamilyCategory { internal get; set; }
 }
 
@@ -1126,7 +1076,6 @@ public partial class UV
 
 public partial class Wall
 {
-    public CurtainGrid CurtainGrid { get; internal set; }
 }
 
 public partial class WallType
