@@ -257,6 +257,8 @@ namespace Cam.Downgrade
                     var name = Rebuild.Safe(first.Family);
                     // Example: "Door A" clashing with a model family becomes "Door A (converted)".
                     if (existing.Contains(name)) name += " (converted)";
+                    // A door and a window family of one name would share one file.
+                    existing.Add(name);
                     var path = Path.Combine(outDir, name + ".rfa");
                     Rebuild.Purge(fdoc);
                     fdoc.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });

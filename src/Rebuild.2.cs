@@ -98,14 +98,14 @@ namespace Cam.Downgrade
                         {
                             lvl = Level.Create(doc, ld.Elevation);
                             try { lvl.Name = ld.Name; } catch { }
-                            if (planType != null)
-                            {
-                                // Each new level gets a floor plan, because room lines and room
-                                // outlines later need a plan on their level.
-                                try { ViewPlan.Create(doc, planType.Id, lvl.Id); } catch { }
-                            }
                         }
                         else lvl.Elevation = ld.Elevation;
+                        if (planType != null)
+                        {
+                            // Each level gets a floor plan (the template's were cleared above),
+                            // because room lines and room outlines later need a plan on their level.
+                            try { ViewPlan.Create(doc, planType.Id, lvl.Id); } catch { }
+                        }
                         levels[ld.Id] = lvl;
                         NewIds[ld.Id] = lvl.Id;
                         Row("Levels").Made++;
@@ -920,6 +920,7 @@ namespace Cam.Downgrade
                                     var room = doc.Create.NewRoom(lvl, new UV(pair.Item1.Point.X, pair.Item1.Point.Y));
                                     room.Name = pair.Item1.Name;
                                     try { room.Number = pair.Item1.Number; } catch { }
+                                    if (!string.IsNullOrEmpty(pair.Item1.Department)) room.get_Parameter(BuiltInParameter.ROOM_DEPARTMENT)?.Set(pair.Item1.Department);
                                     if (pair.Item1.UpperLevelId > 0 && levels.TryGetValue(pair.Item1.UpperLevelId, out var upper)) room.UpperLimit = upper;
                                     room.LimitOffset = pair.Item1.UpperOffset;
                                     room.BaseOffset = pair.Item1.BaseOffset;

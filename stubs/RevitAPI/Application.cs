@@ -66,6 +66,7 @@ namespace Autodesk.Revit.ApplicationServices
             foreach (ViewFamily f in Enum.GetValues(typeof(ViewFamily)))
                 d.Add(new ViewFamilyType { name = f.ToString(), ViewFamily = f });
             foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });
+            foreach (var s in new[] { "Gross Building", "Rentable" }) d.Add(new AreaScheme { name = s });
             BasePoint.GetProjectBasePoint(d); BasePoint.GetSurveyPoint(d);
             d.ActiveProjectLocation.ToString();
             Stock(d);
@@ -77,6 +78,7 @@ namespace Autodesk.Revit.ApplicationServices
             var d = new Document { title = "Family1", family = true, famCat = c };
             d.Add(new Family { name = "Family1" }, c);
             Level.Create(d, 0).name = "Ref. Level";
+            FamilyManager.Template(d);
             return d;
         }
         // What a part of the stand-in adds to the empty project.

@@ -19,14 +19,8 @@ public partial class Document : ItemFactoryBase
     public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) { throw new NotImplementedException(); }
     public SpotDimension NewSpotCoordinate(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
     public SpotDimension NewSpotElevation(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
-    public ModelCurve NewAreaBoundaryLine(SketchPlane sp, Curve c, ViewPlan plan) { throw new NotImplementedException(); }
-    public Area NewArea(ViewPlan plan, UV point) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
-    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType st) { throw new NotImplementedException(); }
-    public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd) { throw new NotImplementedException(); }
-    public ModelCurveArray NewRoomBoundaryLines(SketchPlane sp, CurveArray curves, View view) { throw new NotImplementedException(); }
-    public Room NewRoom(Level level, UV point) { throw new NotImplementedException(); }
 }
 
 public partial class FamilyItemFactory : ItemFactoryBase

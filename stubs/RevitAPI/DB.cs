@@ -9,19 +9,12 @@ namespace Autodesk.Revit.DB
 
 public partial class Area : SpatialElement
 {
-    public AreaScheme AreaScheme { get; internal set; }
 }
 
 public partial class AreaScheme : Element
 {
 }
 
-public partial class AreaVolumeSettings
-{
-    public static AreaVolumeSettings GetAreaVolumeSettings(Document doc) { throw new NotImplementedException(); }
-    public SpatialElementBoundaryLocation GetSpatialElementBoundaryLocation(SpatialElementType t) { throw new NotImplementedException(); }
-    public void SetSpatialElementBoundaryLocation(SpatialElementBoundaryLocation l, SpatialElementType t) { throw new NotImplementedException(); }
-}
 
 
 public partial class BasicFileInfo
@@ -42,7 +35,6 @@ public partial class BindingMap
 
 public partial class BoundarySegment
 {
-    public Curve GetCurve() { throw new NotImplementedException(); }
 }
 
 
@@ -277,46 +269,18 @@ public partial class FailuresAccessor
 
 public partial class FamilyInstance : Element
 {
-    public FamilySymbol Symbol { get; internal set; }
-    public Element Host { get; internal set; }
-    public bool FacingFlipped { get; internal set; }
-    public bool HandFlipped { get; internal set; }
     public Element SuperComponent { get; internal set; }
     public StructuralType StructuralType { get; internal set; }
-    public bool flipFacing() { throw new NotImplementedException(); }
-    public bool flipHand() { throw new NotImplementedException(); }
     public FamilyInstanceReferenceType GetReferenceType(Reference r) { throw new NotImplementedException(); }
     public IList<Reference> GetReferences(FamilyInstanceReferenceType t) { throw new NotImplementedException(); }
 }
 
 public enum FamilyInstanceReferenceType { NotAReference, StrongReference, WeakReference }
 
-public partial class FamilyManager
-{
-    public FamilyType CurrentType { get; set; }
-    public FamilyTypeSet Types { get; internal set; }
-    public FamilyParameter get_Parameter(string name) { throw new NotImplementedException(); }
-    public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter) { throw new NotImplementedException(); }
-    public void Set(FamilyParameter p, double v) { throw new NotImplementedException(); }
-    public void Set(FamilyParameter p, int v) { throw new NotImplementedException(); }
-    public void Set(FamilyParameter p, string v) { throw new NotImplementedException(); }
-    public void RenameCurrentType(string name) { throw new NotImplementedException(); }
-    public FamilyType NewType(string name) { throw new NotImplementedException(); }
-    public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool isInstance) { throw new NotImplementedException(); }
-}
-
-public partial class FamilyParameter
-{
-    public string Formula { get; internal set; }
-    public StorageType StorageType { get; internal set; }
-}
 
 
 
-public partial class FamilyTypeSet : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
+
 
 public partial class FilledRegion : Element
 {
@@ -582,9 +546,6 @@ public partial class SlabEdgeType : HostObjAttributes
 
 public partial class SpatialElement : Element
 {
-    public string Number { get; set; }
-    public double Area { get; internal set; }
-    public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions o) { throw new NotImplementedException(); }
 }
 
 public enum SpatialElementBoundaryLocation {  }
@@ -729,9 +690,6 @@ public partial class ViewOrientation3D
 public partial class ViewPlan : View
 {
     public Level GenLevel { get; internal set; }
-    public AreaScheme AreaScheme { get; internal set; }
-    public static ViewPlan Create(Document doc, ElementId viewFamilyTypeId, ElementId levelId) { throw new NotImplementedException(); }
-    public static ViewPlan CreateAreaPlan(Document doc, ElementId areaSchemeId, ElementId levelId) { throw new NotImplementedException(); }
 }
 
 public partial class ViewSchedule : View
@@ -908,7 +866,6 @@ public abstract partial class Definition
 
 public partial class Document
 {
-    public FamilyManager FamilyManager { get; internal set; }
     public BindingMap ParameterBindings { get; internal set; }
     public PhaseArray Phases { get; internal set; }
     public bool IsWorkshared { get; internal set; }

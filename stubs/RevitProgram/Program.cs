@@ -71,7 +71,7 @@ namespace RevitProgram
             {
                 var rel = u == UnitSystem.Metric ? @"English\Default-Multi-Discipline_Metric.rte" : @"English-Imperial\Default-Multi-discipline.rte";
                 var path = Path.Combine(root + @"\Templates", rel);
-                if (!File.Exists(path)) Application.EmptyProject(u).SaveAs(path);
+                Application.EmptyProject(u).SaveAs(path);
             }
             var fams = new[] {
                 Tuple.Create("Metric Generic Model.rft", BuiltInCategory.OST_GenericModel),
@@ -86,7 +86,7 @@ namespace RevitProgram
             foreach (var f in fams)
             {
                 var path = Path.Combine(root + @"\Family Templates\English", f.Item1);
-                if (!File.Exists(path)) Application.EmptyFamily(f.Item2).SaveAs(path);
+                Application.EmptyFamily(f.Item2).SaveAs(path);
             }
         }
     }

@@ -1,0 +1,74 @@
+// Stand-in for Revit's API (not Revit): family instances (their symbol, host, point, level, flips
+// and parameters, and their family's solids as geometry) and openings cut in walls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class FamilyInstance : Element
+    {
+        internal bool facing, hand;
+        public FamilySymbol Symbol { get { return doc.Get(typeId) as FamilySymbol; } }
+        public Element Host { get { return doc.Get(hostId); } }
+        public bool FacingFlipped { get { return facing; } }
+        public bool HandFlipped { get { return hand; } }
+        public bool flipFacing() { facing = !facing; return true; }
+        public bool flipHand() { hand = !hand; return true; }
+
+        // An instance of a symbol at a point: it takes its family's instance parameters with the
+        // symbol's type values.
+        internal static FamilyInstance Place(Document doc, XYZ point, FamilySymbol symbol, Element host, Level level)
+        {
+            var fi = doc.Add(new FamilyInstance { typeId = symbol.id, hostId = host?.id ?? -1, levelId = level?.id ?? -1, loc = new LocationPoint { point = point } }, symbol.cat);
+            var def = symbol.Family?.def;
+            if (def == null) return fi;
+            var type = def.types.FirstOrDefault(t => t.name == symbol.name);
+            foreach (var fp in def.fparams.Where(p => p.inst))
+            {
+                var q = fi.get_Parameter(fp.bip) ?? fi.Named(fp.name, fp.st);
+                if (type != null && type.values.TryGetValue(fp.name, out var v)) q.Copy(v);
+            }
+            return fi;
+        }
+
+        // The family's solids, placed at the point: across the host wall's direction (or turned by
+        // the rotation), each flip turning its axis round.
+        internal override IEnumerable<GeometryObject> Shape()
+        {
+            var def = Symbol?.Family?.def;
+            var lp = loc as LocationPoint;
+            if (def == null || lp == null) return null;
+            var g = new GeometryElement { items = def.elements.Values.SelectMany(e => e.Shape() ?? Enumerable.Empty<GeometryObject>()).ToList() };
+            if (g.items.Count == 0) return null;
+            var x = new XYZ(Math.Cos(lp.rotation), Math.Sin(lp.rotation), 0);
+            if (Host?.loc is LocationCurve lc) x = lc.curve.ComputeDerivatives(lc.curve.Project(lp.point).Parameter, false).BasisX.Normalize();
+            var y = XYZ.BasisZ.CrossProduct(x);
+            var tf = new Transform { o = lp.point, bx = hand ? -x : x, by = facing ? -y : y, bz = XYZ.BasisZ };
+            return new GeometryObject[] { new GeometryInstance { tf = tf, symbol = g } };
+        }
+    }
+
+    // A rectangular hole through a wall between two corners.
+    public partial class Opening : Element
+    {
+        internal XYZ lo, hi;
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    public partial class Document
+    {
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType st)
+        {
+            return FamilyInstance.Place(doc, location, symbol, host, level);
+        }
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            return doc.Add(new Opening { hostId = wall.id, levelId = wall.levelId, lo = pntStart, hi = pntEnd });
+        }
+    }
+}
