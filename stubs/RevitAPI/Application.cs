@@ -66,6 +66,7 @@ namespace Autodesk.Revit.ApplicationServices
             foreach (ViewFamily f in Enum.GetValues(typeof(ViewFamily)))
                 d.Add(new ViewFamilyType { name = f.ToString(), ViewFamily = f });
             foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });
+            foreach (var s in new[] { "Gross Building", "Rentable" }) d.Add(new AreaScheme { name = s });
             BasePoint.GetProjectBasePoint(d); BasePoint.GetSurveyPoint(d);
             d.ActiveProjectLocation.ToString();
             CurtainStock(d);
@@ -79,6 +80,7 @@ namespace Autodesk.Revit.ApplicationServices
             d.Add(new Family { name = "Family1" }, c);
             Level.Create(d, 0).name = "Ref. Level";
             d.Add(new ViewPlan { name = "Ref. Level", levelId = d.All<Level>().First().id });
+            FamilyManager.Template(d);
             return d;
         }
         // What a part of the stand-in adds to the empty project.

@@ -135,7 +135,6 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilyInstance
     {
-        public FamilySymbol Symbol { get { return doc.Get(typeId) as FamilySymbol; } }
     }
 
     // A cell of a curtain grid: from t0 to t1 along the wall, z0 to z1 up.

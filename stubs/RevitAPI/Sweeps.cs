@@ -77,8 +77,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        internal string currentType;
-        public FamilyManager FamilyManager { get { return family ? new FamilyManager { doc = this } : null; } }
         // The family's document, opened as a copy.
         public Document EditFamily(Family f)
         {
@@ -86,36 +84,6 @@ namespace Autodesk.Revit.DB
             var d = Store.Copy(f.def);
             return app != null ? app.Opened(d) : d;
         }
-    }
-
-    public partial class FamilyManager
-    {
-        internal Document doc;
-        public FamilyType CurrentType
-        {
-            get { return doc.types.FirstOrDefault(t => t.name == doc.currentType) ?? doc.types.FirstOrDefault(); }
-            set { doc.currentType = value?.name; }
-        }
-        public FamilyTypeSet Types { get { return new FamilyTypeSet { items = doc.types.ToList() }; } }
-        public void RenameCurrentType(string name)
-        {
-            var t = CurrentType;
-            if (t == null) throw new InvalidOperationException("The family has no current type.");
-            t.name = doc.currentType = name;
-        }
-        public FamilyType NewType(string name)
-        {
-            if (doc.types.Any(t => t.name == name)) throw new ArgumentException("The type name is already in use.");
-            var n = new FamilyType { name = name };
-            doc.types.Add(n); doc.currentType = name;
-            return n;
-        }
-    }
-
-    public partial class FamilyTypeSet : IEnumerable
-    {
-        internal List<FamilyType> items = new List<FamilyType>();
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 }
 
