@@ -46,7 +46,7 @@ public partial class BoundarySegment
 }
 
 
-public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041 }
+public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041, OST_Furniture = -2000420 }
 
 public enum BuiltInParameter { INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS, AUTO_PANEL_WALL, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH }
 
@@ -167,25 +167,6 @@ public partial class DirectShape : Element
 {
     public string ApplicationId { internal get; set; }
     public string ApplicationDataId { internal get; set; }
-    public static DirectShape CreateElement(Document doc, ElementId categoryId) { throw new NotImplementedException(); }
-    public static DirectShape CreateElementInstance(Document doc, ElementId typeId, ElementId categoryId, string definitionId, Transform trf) { throw new NotImplementedException(); }
-    public static bool IsValidCategoryId(ElementId categoryId, Document doc) { throw new NotImplementedException(); }
-    public void SetShape(IList<GeometryObject> shape) { throw new NotImplementedException(); }
-    public void SetTypeId(ElementId typeId) { throw new NotImplementedException(); }
-}
-
-public partial class DirectShapeLibrary
-{
-    public bool ContainsType(string key) { throw new NotImplementedException(); }
-    public ElementId FindDefinitionType(string key) { throw new NotImplementedException(); }
-    public void AddDefinitionType(string key, ElementId typeId) { throw new NotImplementedException(); }
-    public static DirectShapeLibrary GetDirectShapeLibrary(Document doc) { throw new NotImplementedException(); }
-}
-
-public partial class DirectShapeType : ElementType
-{
-    public void SetShape(IList<GeometryObject> shape) { throw new NotImplementedException(); }
-    public static DirectShapeType Create(Document doc, string name, ElementId categoryId) { throw new NotImplementedException(); }
 }
 
 public enum DisplayStyle {  }
@@ -248,11 +229,6 @@ public partial class ExternalDefinitionCreationOptions
 
 
 
-
-public partial class FailureMessage
-{
-    public ICollection<ElementId> GetFailingElements() { throw new NotImplementedException(); }
-}
 
 public partial class FailureMessageAccessor
 {
@@ -344,11 +320,6 @@ public partial class ForgeTypeId
 {
     public string TypeId { get; internal set; }
     public ForgeTypeId(string typeId) { }
-}
-
-public partial class FreeFormElement : GenericForm
-{
-    public static FreeFormElement Create(Document doc, Solid s) { throw new NotImplementedException(); }
 }
 
 public partial class GenericForm : Element
@@ -488,13 +459,6 @@ public static partial class PartUtils
 
 public enum PartsVisibility {  }
 
-public partial class PerformanceAdviser
-{
-    public IList<PerformanceAdviserRuleId> GetAllRuleIds() { throw new NotImplementedException(); }
-    public IList<FailureMessage> ExecuteRules(Document doc, IList<PerformanceAdviserRuleId> rules) { throw new NotImplementedException(); }
-    public static PerformanceAdviser GetPerformanceAdviser() { throw new NotImplementedException(); }
-}
-
 public partial class PerformanceAdviserRuleId
 {
     public System.Guid Guid { get; internal set; }
@@ -623,23 +587,6 @@ public enum TagOrientation { Horizontal, Vertical }
 
 public enum TemporaryViewMode { TemporaryHideIsolate }
 
-public partial class TessellatedFace
-{
-    public TessellatedFace(IList<XYZ> outerLoop, ElementId materialId) { }
-}
-
-public partial class TessellatedShapeBuilder
-{
-    public TessellatedShapeBuilder() { }
-    public TessellatedShapeBuilderTarget Target { internal get; set; }
-    public TessellatedShapeBuilderFallback Fallback { internal get; set; }
-    public void OpenConnectedFaceSet(bool isSolid) { throw new NotImplementedException(); }
-    public void AddFace(TessellatedFace f) { throw new NotImplementedException(); }
-    public void CloseConnectedFaceSet() { throw new NotImplementedException(); }
-    public void Build() { throw new NotImplementedException(); }
-    public TessellatedShapeBuilderResult GetBuildResult() { throw new NotImplementedException(); }
-}
-
 public enum TessellatedShapeBuilderFallback { Abort }
 
 public enum TessellatedShapeBuilderOutcome { Solid }
@@ -647,7 +594,6 @@ public enum TessellatedShapeBuilderOutcome { Solid }
 public partial class TessellatedShapeBuilderResult
 {
     public TessellatedShapeBuilderOutcome Outcome { get; internal set; }
-    public IList<GeometryObject> GetGeometricalObjects() { throw new NotImplementedException(); }
 }
 
 public enum TessellatedShapeBuilderTarget { Solid }
