@@ -20,7 +20,6 @@ public partial class Document : ItemFactoryBase
     public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) { throw new NotImplementedException(); }
     public SpotDimension NewSpotCoordinate(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
     public SpotDimension NewSpotElevation(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
-    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
 }
 
@@ -33,7 +32,6 @@ public partial class ItemFactoryBase
     public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View view) { throw new NotImplementedException(); }
     public Dimension NewDimension(View view, Line line, ReferenceArray refs) { throw new NotImplementedException(); }
     public Dimension NewDimension(View view, Line line, ReferenceArray refs, DimensionType type) { throw new NotImplementedException(); }
-    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType st) { throw new NotImplementedException(); }
 }
 
 }

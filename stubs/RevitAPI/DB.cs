@@ -779,7 +779,6 @@ public partial class Document
     public BindingMap ParameterBindings { get; internal set; }
     public PhaseArray Phases { get; internal set; }
     public bool IsWorkshared { get; internal set; }
-    public Family OwnerFamily { get; internal set; }
     public WorksetTable GetWorksetTable() { throw new NotImplementedException(); }
     public WorksetId GetWorksetId(ElementId id) { throw new NotImplementedException(); }
     public void EnableWorksharing(string sharedLevelsAndGridsName, string userWorksetName) { throw new NotImplementedException(); }
@@ -833,7 +832,6 @@ public partial class FailureHandlingOptions
 
 public partial class Family
 {
-    public Category FamilyCategory { internal get; set; }
 }
 
 public partial class FamilySymbol

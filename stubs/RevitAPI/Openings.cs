@@ -41,14 +41,25 @@ namespace Autodesk.Revit.DB
             var def = Symbol?.Family?.def;
             var lp = loc as LocationPoint;
             if (def == null || lp == null) return null;
-            var g = new GeometryElement { items = def.elements.Values.SelectMany(e => e.Shape() ?? Enumerable.Empty<GeometryObject>()).ToList() };
-            if (g.items.Count == 0) return null;
+            var g = Looks.Of(Symbol);
+            if (g == null || g.items.Count == 0) return null;
             var x = new XYZ(Math.Cos(lp.rotation), Math.Sin(lp.rotation), 0);
             if (Host?.loc is LocationCurve lc) x = lc.curve.ComputeDerivatives(lc.curve.Project(lp.point).Parameter, false).BasisX.Normalize();
             var y = XYZ.BasisZ.CrossProduct(x);
             var tf = new Transform { o = lp.point, bx = hand ? -x : x, by = facing ? -y : y, bz = XYZ.BasisZ };
             return new GeometryObject[] { new GeometryInstance { tf = tf, symbol = g } };
         }
+    }
+
+    public partial class Family
+    {
+        // A family document's own family: its category is the document's.
+        public Category FamilyCategory { internal get { return doc.Cat(cat); } set { cat = value.bic; doc.famCat = value.bic; } }
+    }
+
+    public partial class Document
+    {
+        public Family OwnerFamily { get { return family ? All<Family>().FirstOrDefault(f => f.def == null) : null; } }
     }
 
     // A rectangular hole through a wall between two corners.
@@ -66,9 +77,22 @@ namespace Autodesk.Revit.Creation
         {
             return FamilyInstance.Place(doc, location, symbol, host, level);
         }
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType st)
+        {
+            return FamilyInstance.Place(doc, location, symbol, null, level);
+        }
         public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
         {
             return doc.Add(new Opening { hostId = wall.id, levelId = wall.levelId, lo = pntStart, hi = pntEnd });
+        }
+    }
+
+    public partial class ItemFactoryBase
+    {
+        // A nested instance in a family document.
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType st)
+        {
+            return FamilyInstance.Place(doc, location, symbol, null, null);
         }
     }
 }

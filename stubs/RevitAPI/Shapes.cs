@@ -116,11 +116,6 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<GeometryObject> Shape() { return new GeometryObject[] { solid }; }
     }
 
-    // The family parameter that drives a parameter (FamilyManager's association).
-    public partial class Parameter
-    {
-        internal string assoc;
-    }
 
     // What a family type shows: the elements of its family's document that are visible in that
     // type (nested instances showing their own type), their faces on the materials of the same name
