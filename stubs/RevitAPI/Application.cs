@@ -63,6 +63,8 @@ namespace Autodesk.Revit.ApplicationServices
             d.Add(new FloorType { name = "Generic 150mm", familyName = "Floor", cs = Cs(150 / 304.8) }, BuiltInCategory.OST_Floors);
             d.Add(new CeilingType { name = "Generic", familyName = "Compound Ceiling", cs = Cs(25 / 304.8) }, BuiltInCategory.OST_Ceilings);
             d.Add(new RoofType { name = "Generic - 400mm", familyName = "Basic Roof", cs = Cs(400 / 304.8) }, BuiltInCategory.OST_Roofs);
+            d.Add(new StairsType { name = "190mm max riser 250mm going", familyName = "Cast-In-Place Stair", ConstructionMethod = StairsConstructionMethod.CastInPlace, MaxRiserHeight = 190 / 304.8, MinTreadDepth = 250 / 304.8 }, BuiltInCategory.OST_Stairs);
+            d.Add(new RailingType { name = "900mm", familyName = "Railing", TopRailHeight = 900 / 304.8 }, BuiltInCategory.OST_StairsRailing);
             foreach (ViewFamily f in Enum.GetValues(typeof(ViewFamily)))
                 d.Add(new ViewFamilyType { name = f.ToString(), ViewFamily = f });
             foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });

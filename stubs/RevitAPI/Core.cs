@@ -304,6 +304,8 @@ namespace Autodesk.Revit.DB
             K(StorageType.ElementId, sch, BuiltInParameter.SCHEDULE_BASE_LEVEL_PARAM);
             K(StorageType.Double, sch, BuiltInParameter.SCHEDULE_BASE_LEVEL_OFFSET_PARAM);
             K(StorageType.Double, new[] { typeof(View) }, BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
+            K(StorageType.Integer, new[] { typeof(Part) }, Part.ByOriginal);
+            K(StorageType.ElementId, new[] { typeof(Part) }, Part.MaterialOf);
         }
         internal static IEnumerable<BuiltInParameter> Owned(Element e)
         {

@@ -206,8 +206,6 @@ public partial class DuplicateTypeNamesHandlerArgs
 
 public abstract partial class EditScope : System.IDisposable
 {
-    public TransactionStatus Commit(IFailuresPreprocessor p) { throw new NotImplementedException(); }
-    public void Dispose() { throw new NotImplementedException(); }
 }
 
 
@@ -451,8 +449,6 @@ public static partial class ParameterUtils
 public partial class Part : Element
 {
     public bool Excluded { get; set; }
-    public PartMaker PartMaker { get; internal set; }
-    public ICollection<LinkElementId> GetSourceElementIds() { throw new NotImplementedException(); }
 }
 
 public partial class PartMaker : Element
@@ -464,26 +460,6 @@ public partial class PartMakerMethodToDivideVolumes
     public double DivisionGap { get; set; }
     public ElementId DivisionRuleId { get; internal set; }
     public ElementId ProfileType { get; internal set; }
-    public Plane GetPlaneOfSketch() { throw new NotImplementedException(); }
-    public IDictionary<ElementId, double> GetSplitRefsOffsets() { throw new NotImplementedException(); }
-    public void SetOffsetForIntersectingReference(ElementId id, double offset) { throw new NotImplementedException(); }
-    public void GetSketchCurves(ref IList<Curve> curves) { throw new NotImplementedException(); }
-}
-
-public static partial class PartUtils
-{
-    public static bool AreElementsValidForCreateParts(Document doc, ICollection<ElementId> ids) { throw new NotImplementedException(); }
-    public static bool ArePartsValidForMerge(Document doc, ICollection<ElementId> ids) { throw new NotImplementedException(); }
-    public static PartMaker CreateMergedPart(Document doc, ICollection<ElementId> ids) { throw new NotImplementedException(); }
-    public static void CreateParts(Document doc, ICollection<ElementId> ids) { throw new NotImplementedException(); }
-    public static PartMaker DivideParts(Document doc, ICollection<ElementId> ids, ICollection<ElementId> intersectingRefs, IList<Curve> curves, ElementId sketchPlaneId) { throw new NotImplementedException(); }
-    public static ICollection<ElementId> GetAssociatedParts(Document doc, ElementId id, bool includePartsWithAssociatedParts, bool includeAllChildren) { throw new NotImplementedException(); }
-    public static int GetChainLengthToOriginal(Part p) { throw new NotImplementedException(); }
-    public static PartMakerMethodToDivideVolumes GetPartMakerMethodToDivideVolumeFW(PartMaker m) { throw new NotImplementedException(); }
-    public static IList<Curve> GetSplittingCurves(Document doc, ElementId id, ref Plane plane) { throw new NotImplementedException(); }
-    public static bool HasAssociatedParts(Document doc, ElementId id) { throw new NotImplementedException(); }
-    public static bool IsMergedPart(Part p) { throw new NotImplementedException(); }
-    public static bool IsPartDerivedFromLink(Part p) { throw new NotImplementedException(); }
 }
 
 public enum PartsVisibility {  }

@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Cam.Downgrade.Tests
+{
+    public class StairsPartsTests
+    {
+        const string File = "stairs-structure-parts.json";
+
+        [Fact]
+        public void BuildMakesStairsRailingsAndParts()
+        {
+            var r = Revit.RoundTrip(Revit.Data(File));
+            Assert.True(r.Item1.Ok, r.Item1.Error);
+            // Real, or real and changed (their look is not checked here): made either way.
+            Assert.Equal(1, Revit.Made(r.Item1, "Stairs (real)") + Revit.Made(r.Item1, "Changed: Stairs"));
+            Assert.Equal(2, Revit.Made(r.Item1, "Railings (real)") + Revit.Made(r.Item1, "Changed: Railings"));
+            // Three divided or merged parents and three visible parts where their looks were.
+            Assert.Equal(6, Revit.Made(r.Item1, "Real: Parts"));
+            Assert.Equal(3, Revit.Made(r.Item1, "Part shapes replaced by real parts"));
+        }
+
+        [Fact]
+        public void ExportGivesBackStairsRailingsAndParts()
+        {
+            var src = JsonConvert.DeserializeObject<CamModel>(Revit.Data(File));
+            var r = Revit.RoundTrip(Revit.Data(File));
+            Assert.True(r.Item2.Ok, r.Item2.Error);
+            var m = r.Item3;
+            string Level(CamModel x, long id) => x.Levels.SingleOrDefault(l => l.Id == id)?.Name;
+            bool Same(List<CurveDto> a, List<CurveDto> b) => a.Count == b.Count && a.Zip(b, (x, y) => ModelTests.Near(x.Start, y.Start)
+                && ModelTests.Near(x.End, y.End) && (x.Mid == null ? y.Mid == null : y.Mid != null && ModelTests.Near(x.Mid, y.Mid))).All(x => x);
+
+            var s0 = src.Stairs.Single(); var s1 = m.Stairs.Single();
+            Assert.Equal(s0.Type, s1.Type);
+            Assert.Equal(Level(src, s0.BaseLevelId) + Level(src, s0.TopLevelId), Level(m, s1.BaseLevelId) + Level(m, s1.TopLevelId));
+            Assert.Equal(new[] { s0.BaseOffset, s0.TopOffset, s0.BaseZ, s0.TopZ }, new[] { s1.BaseOffset, s1.TopOffset, s1.BaseZ, s1.TopZ });
+            Assert.Equal(s0.Risers, s1.Risers);
+            Assert.Equal(s0.RiserHeight, s1.RiserHeight, 6);
+            Assert.Equal(s0.TreadDepth, s1.TreadDepth, 6);
+            Assert.Equal(JsonConvert.SerializeObject(s0.Runs), JsonConvert.SerializeObject(s1.Runs));
+            Assert.Equal(JsonConvert.SerializeObject(s0.Landings), JsonConvert.SerializeObject(s1.Landings));
+
+            Assert.Equal(2, m.Railings.Count);
+            foreach (var a in src.Railings)
+            {
+                var b = m.Railings.Single(x => Same(x.Path, a.Path));
+                Assert.Equal(a.Type + Level(src, a.LevelId) + a.Flipped, b.Type + Level(m, b.LevelId) + b.Flipped);
+                Assert.Equal(a.Offset, b.Offset, 6);
+                Assert.Equal(a.TopRailHeight, b.TopRailHeight, 6);
+                Assert.Equal(a.HostId > 0 ? s1.Id : -1, b.HostId);
+            }
+
+            // Each part by its box, then its sources, maker and state the same.
+            Assert.Equal(src.Parts.Parts.Count, m.Parts.Parts.Count);
+            var to = new Dictionary<long, long> { { src.Walls.Single().Id, m.Walls.Single().Id }, { src.Floors.Single().Id, m.Floors.Single().Id } };
+            foreach (var a in src.Parts.Parts)
+                to[a.Id] = m.Parts.Parts.Single(x => ModelTests.Near(x.Min, a.Min) && ModelTests.Near(x.Max, a.Max)).Id;
+            foreach (var a in src.Parts.Parts)
+            {
+                var b = m.Parts.Parts.Single(x => x.Id == to[a.Id]);
+                Assert.Equal(a.Sources.Select(x => to[x]), b.Sources);
+                Assert.Equal(to[a.Root], b.Root);
+                Assert.Equal(new[] { a.Depth + "", a.Excluded + "", a.Merged + "", a.Divided + "", a.Material, a.OwnMaterial + "" },
+                             new[] { b.Depth + "", b.Excluded + "", b.Merged + "", b.Divided + "", b.Material, b.OwnMaterial + "" });
+            }
+            var d0 = src.Parts.Divides.Single(); var d1 = m.Parts.Divides.Single();
+            Assert.Equal(d0.Parents.Select(x => to[x]), d1.Parents);
+            Assert.Equal(d0.Gap, d1.Gap, 6);
+            Assert.True(Same(d0.Curves, d1.Curves));
+            Assert.True(ModelTests.Near(d0.Origin, d1.Origin) && ModelTests.Near(d0.XVec, d1.XVec) && ModelTests.Near(d0.YVec, d1.YVec));
+            // The division's parts are the ones of its maker.
+            Assert.Equal(src.Parts.Parts.Where(x => x.Maker == d0.Maker).Select(x => to[x.Id]).OrderBy(x => x),
+                         m.Parts.Parts.Where(x => x.Maker == d1.Maker).Select(x => x.Id).OrderBy(x => x));
+        }
+    }
+}
