@@ -75,5 +75,30 @@ namespace Cam.Downgrade.Tests
             Assert.Equal(src.Parts.Parts.Where(x => x.Maker == d0.Maker).Select(x => to[x.Id]).OrderBy(x => x),
                          m.Parts.Parts.Where(x => x.Maker == d1.Maker).Select(x => x.Id).OrderBy(x => x));
         }
+
+        // Needs issue 5's FamilyInstance placement and FamilyManager types (and issue 8's SpecTypeId.Length).
+        [Fact(Skip = "needs the family machinery of issue 5")]
+        public void StructuralColumnsAndBeamsAreBuiltAndComeBack()
+        {
+            var src = JsonConvert.DeserializeObject<CamModel>(Revit.Data(File));
+            var r = Revit.RoundTrip(Revit.Data(File));
+            Assert.True(r.Item1.Ok && r.Item2.Ok);
+            // Their families are made here from the structural templates, so they count as changed.
+            Assert.Equal(2, Revit.Made(r.Item1, "Structural families made (look kept as shape)"));
+            Assert.Equal(2, Revit.Made(r.Item1, "Changed: Structural Columns"));
+            Assert.Equal(1, Revit.Made(r.Item1, "Changed: Structural Framing"));
+            var m = r.Item3;
+            string Level(CamModel x, long id) => x.Levels.SingleOrDefault(l => l.Id == id)?.Name;
+            Assert.Equal(src.Members.Count, m.Members.Count);
+            foreach (var a in src.Members)
+            {
+                var b = m.Members.Single(x => x.Type == a.Type);
+                Assert.Equal(a.Family + a.Column + Level(src, a.LevelId) + Level(src, a.TopLevelId), b.Family + b.Column + Level(m, b.LevelId) + Level(m, b.TopLevelId));
+                Assert.True(a.Column ? ModelTests.Near(a.Point, b.Point) : ModelTests.Near(a.Line.Start, b.Line.Start) && ModelTests.Near(a.Line.End, b.Line.End));
+                Assert.Equal(new[] { a.BaseOffset, a.TopOffset, a.Rotation }, new[] { b.BaseOffset, b.TopOffset, b.Rotation });
+                System.Func<FamParamDto, string> size = x => x.Name + double.Parse(x.Value.Substring(2), System.Globalization.CultureInfo.InvariantCulture).ToString("R");
+                Assert.Equal(a.Sizes.Select(size), b.Sizes.Select(size));
+            }
+        }
     }
 }
