@@ -306,6 +306,8 @@ namespace Autodesk.Revit.DB
             K(StorageType.Double, new[] { typeof(View) }, BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
             K(StorageType.ElementId, new[] { typeof(SweepType), typeof(SlabEdgeType) }, BuiltInParameter.PROFILE_PARAM);
             K(StorageType.Double, new[] { typeof(WallSweep) }, WallSweep.Distance);
+            K(StorageType.Integer, new[] { typeof(Part) }, Part.ByOriginal);
+            K(StorageType.ElementId, new[] { typeof(Part) }, Part.MaterialOf);
         }
         internal static IEnumerable<BuiltInParameter> Owned(Element e)
         {
