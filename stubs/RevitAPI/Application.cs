@@ -65,6 +65,7 @@ namespace Autodesk.Revit.ApplicationServices
             d.Add(new RoofType { name = "Generic - 400mm", familyName = "Basic Roof", cs = Cs(400 / 304.8) }, BuiltInCategory.OST_Roofs);
             foreach (ViewFamily f in Enum.GetValues(typeof(ViewFamily)))
                 d.Add(new ViewFamilyType { name = f.ToString(), ViewFamily = f });
+            View.Empty(d);
             foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });
             BasePoint.GetProjectBasePoint(d); BasePoint.GetSurveyPoint(d);
             d.ActiveProjectLocation.ToString();

@@ -13,6 +13,5 @@ namespace Autodesk.Revit.ApplicationServices
 {
 public partial class Application
 {
-    public DefinitionFile OpenSharedParameterFile() { throw new NotImplementedException(); }
 }
 }

@@ -92,7 +92,7 @@ namespace Autodesk.Revit.DB
             return doc.elements.Values.Where(x => x.hostId == id || x.ownerViewId == id && x != this)
                 .Where(x => filter == null || filter.Passes(x)).Select(x => x.Id).ToList();
         }
-        public GeometryObject GetGeometryObjectFromReference(Reference r) { return r?.geom; }
+        public GeometryObject GetGeometryObjectFromReference(Reference r) { return r?.geom ?? Reference.Find(this, r); }
     }
 
     public partial class Document
@@ -209,7 +209,7 @@ namespace Autodesk.Revit.DB
             protected override JsonObjectContract CreateObjectContract(Type t)
             {
                 var c = base.CreateObjectContract(t);
-                if (t.Assembly == typeof(Store).Assembly) c.DefaultCreator = () => FormatterServices.GetUninitializedObject(t);
+                if (t.Assembly == typeof(Store).Assembly) { c.DefaultCreator = () => FormatterServices.GetUninitializedObject(t); c.DefaultCreatorNonPublic = false; }
                 return c;
             }
         }
@@ -327,9 +327,10 @@ namespace Autodesk.Revit.DB
     public partial class InternalDefinition : Definition
     {
         internal BuiltInParameter bip = BuiltInParameter.INVALID;
+        internal ForgeTypeId spec, group;
         public BuiltInParameter BuiltInParameter { get { return bip; } }
-        public ForgeTypeId GetDataType() { return SpecTypeId.Length; }
-        public ForgeTypeId GetGroupTypeId() { return GroupTypeId.Data; }
+        public ForgeTypeId GetDataType() { return spec ?? SpecTypeId.Length; }
+        public ForgeTypeId GetGroupTypeId() { return group ?? GroupTypeId.Data; }
     }
 
     public class Category

@@ -8,17 +8,11 @@ namespace Autodesk.Revit.Creation
 {
 public partial class Application
 {
-    public CategorySet NewCategorySet() { throw new NotImplementedException(); }
-    public InstanceBinding NewInstanceBinding(CategorySet cats) { throw new NotImplementedException(); }
-    public TypeBinding NewTypeBinding(CategorySet cats) { throw new NotImplementedException(); }
 }
 
 public partial class Document : ItemFactoryBase
 {
     public SlabEdge NewSlabEdge(SlabEdgeType type, ReferenceArray refs) { throw new NotImplementedException(); }
-    public RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId) { throw new NotImplementedException(); }
-    public SpotDimension NewSpotCoordinate(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
-    public SpotDimension NewSpotElevation(View view, Reference r, XYZ origin, XYZ bend, XYZ end, XYZ refPt, bool hasLeader) { throw new NotImplementedException(); }
     public ModelCurve NewAreaBoundaryLine(SketchPlane sp, Curve c, ViewPlan plan) { throw new NotImplementedException(); }
     public Area NewArea(ViewPlan plan, UV point) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
@@ -35,10 +29,6 @@ public partial class FamilyItemFactory : ItemFactoryBase
 
 public partial class ItemFactoryBase
 {
-    public DetailCurve NewDetailCurve(View view, Curve c) { throw new NotImplementedException(); }
-    public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View view) { throw new NotImplementedException(); }
-    public Dimension NewDimension(View view, Line line, ReferenceArray refs) { throw new NotImplementedException(); }
-    public Dimension NewDimension(View view, Line line, ReferenceArray refs, DimensionType type) { throw new NotImplementedException(); }
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType st) { throw new NotImplementedException(); }
 }
 

@@ -6,15 +6,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 namespace Autodesk.Revit.DB.Analysis
 {
-public partial class PathOfTravel : Element
-{
-    public XYZ PathStart { get; internal set; }
-    public XYZ PathEnd { get; internal set; }
-    public void InsertWaypoint(XYZ point, int index) { throw new NotImplementedException(); }
-    public void Update() { throw new NotImplementedException(); }
-    public IList<XYZ> GetWaypoints() { throw new NotImplementedException(); }
-    public static PathOfTravel Create(View view, XYZ start, XYZ end, out PathOfTravelCalculationStatus status) { throw new NotImplementedException(); }
-}
 
 public enum PathOfTravelCalculationStatus {  }
 

@@ -29,12 +29,6 @@ public partial class Room : SpatialElement
     public double BaseOffset { get; set; }
 }
 
-public partial class RoomTag : Element
-{
-    public Room Room { get; internal set; }
-    public XYZ TagHeadPosition { get; internal set; }
-    public bool HasLeader { get; internal set; }
-}
 
 
 public partial class Stairs : Element

@@ -30,15 +30,7 @@ public partial class BasicFileInfo
     public static BasicFileInfo Extract(string path) { throw new NotImplementedException(); }
 }
 
-public abstract partial class Binding
-{
-}
 
-public partial class BindingMap
-{
-    public bool Insert(Definition d, Binding b) { throw new NotImplementedException(); }
-    public bool Insert(Definition d, Binding b, ForgeTypeId groupTypeId) { throw new NotImplementedException(); }
-}
 
 public partial class BoundarySegment
 {
@@ -46,19 +38,13 @@ public partial class BoundarySegment
 }
 
 
-public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041 }
+public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2000002, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041, OST_Sheets = -2003100, OST_Views = -2000279 }
 
 public enum BuiltInParameter { INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS, AUTO_PANEL_WALL, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH }
 
 
 
 
-public partial class CategorySet : IEnumerable
-{
-    public bool IsEmpty { get; internal set; }
-    public bool Insert(Category c) { throw new NotImplementedException(); }
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 public enum CategoryType { Model, Annotation }
 
@@ -94,74 +80,20 @@ public enum CurveElementType { ModelCurve, DetailCurve }
 
 
 
-public partial class DefinitionBindingMap : BindingMap
-{
-    public DefinitionBindingMapIterator ForwardIterator() { throw new NotImplementedException(); }
-}
-
-public partial class DefinitionBindingMapIterator
-{
-    public object Current { get; internal set; }
-    public Definition Key { get; internal set; }
-    public bool MoveNext() { throw new NotImplementedException(); }
-}
-
-public partial class DefinitionFile
-{
-    public DefinitionGroups Groups { get; internal set; }
-}
-
-public partial class DefinitionGroup
-{
-    public Definitions Definitions { get; internal set; }
-}
-
-public partial class DefinitionGroups
-{
-    public DefinitionGroup Create(string name) { throw new NotImplementedException(); }
-}
-
-public partial class Definitions
-{
-    public Definition Create(ExternalDefinitionCreationOptions o) { throw new NotImplementedException(); }
-}
 
 
-public partial class Dimension : Element
-{
-    public ReferenceArray References { get; internal set; }
-    public XYZ Origin { get; internal set; }
-    public bool HasLeader { get; internal set; }
-    public XYZ LeaderEndPosition { get; internal set; }
-    public XYZ TextPosition { get; internal set; }
-    public Curve Curve { get; internal set; }
-    public DimensionShape DimensionShape { get; internal set; }
-    public int NumberOfSegments { get; internal set; }
-    public DimensionSegmentArray Segments { get; internal set; }
-    public double? Value { get; internal set; }
-    public string ValueString { get; internal set; }
-    public DimensionType DimensionType { get; internal set; }
-}
 
-public partial class DimensionSegment
-{
-    public XYZ Origin { get; internal set; }
-    public double? Value { get; internal set; }
-}
 
-public partial class DimensionSegmentArray : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
+
+
+
+
+
 
 public enum DimensionShape {  }
 
 public enum DimensionStyleType { Linear, SpotCoordinate, SpotElevation }
 
-public partial class DimensionType : ElementType
-{
-    public DimensionStyleType StyleType { get; internal set; }
-}
 
 public partial class DirectShape : Element
 {
@@ -211,10 +143,6 @@ public abstract partial class EditScope : System.IDisposable
 }
 
 
-public abstract partial class ElementBinding : Binding
-{
-    public CategorySet Categories { get; internal set; }
-}
 
 
 
@@ -232,19 +160,9 @@ public partial class ElementSet : IEnumerable
 
 public enum ElementTypeGroup { TextNoteType }
 
-public partial class ElevationMarker : Element
-{
-    public static ElevationMarker CreateElevationMarker(Document doc, ElementId viewFamilyTypeId, XYZ origin, int scale) { throw new NotImplementedException(); }
-    public bool IsAvailableIndex(int i) { throw new NotImplementedException(); }
-    public ViewSection CreateElevation(Document doc, ElementId planViewId, int index) { throw new NotImplementedException(); }
-}
 
 public enum EndCapCondition { NoEndCap }
 
-public partial class ExternalDefinitionCreationOptions
-{
-    public ExternalDefinitionCreationOptions(string name, ForgeTypeId spec) { }
-}
 
 
 
@@ -318,33 +236,16 @@ public partial class FamilyTypeSet : IEnumerable
     public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
 }
 
-public partial class FilledRegion : Element
-{
-    public IList<CurveLoop> GetBoundaries() { throw new NotImplementedException(); }
-    public static FilledRegion Create(Document doc, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries) { throw new NotImplementedException(); }
-}
 
 public partial class FilledRegionType : ElementType
 {
 }
 
 
-public partial class FilteredWorksetCollector : IEnumerable<Workset>, IEnumerable
-{
-    IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
-    public FilteredWorksetCollector(Document doc) { }
-    public FilteredWorksetCollector OfKind(WorksetKind k) { throw new NotImplementedException(); }
-    public IEnumerator<Workset> GetEnumerator() { throw new NotImplementedException(); }
-}
 
 
 
 
-public partial class ForgeTypeId
-{
-    public string TypeId { get; internal set; }
-    public ForgeTypeId(string typeId) { }
-}
 
 public partial class FreeFormElement : GenericForm
 {
@@ -363,11 +264,6 @@ public partial class GenericForm : Element
 public enum GraphicsStyleType { Projection }
 
 
-public static partial class GroupTypeId
-{
-    public static ForgeTypeId Graphics { get; internal set; }
-    public static ForgeTypeId Data { get; internal set; }
-}
 
 
 public interface IDuplicateTypeNamesHandler
@@ -380,18 +276,7 @@ public interface IFailuresPreprocessor
     FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
 }
 
-public partial class IndependentTag : Element
-{
-    public XYZ TagHeadPosition { get; set; }
-    public bool HasLeader { get; internal set; }
-    public TagOrientation TagOrientation { get; internal set; }
-    public ICollection<ElementId> GetTaggedLocalElementIds() { throw new NotImplementedException(); }
-    public static IndependentTag Create(Document doc, ElementId ownerViewId, Reference r, bool addLeader, TagMode mode, TagOrientation orientation, XYZ point) { throw new NotImplementedException(); }
-}
 
-public partial class InstanceBinding : ElementBinding
-{
-}
 
 
 
@@ -403,11 +288,6 @@ public partial class LinePatternElement : Element
 {
 }
 
-public partial class LinkElementId
-{
-    public ElementId HostElementId { get; internal set; }
-    public LinkElementId(ElementId id) { }
-}
 
 
 
@@ -443,10 +323,6 @@ public partial class Panel : FamilyInstance
 
 
 
-public static partial class ParameterUtils
-{
-    public static IList<ForgeTypeId> GetAllBuiltInGroups() { throw new NotImplementedException(); }
-}
 
 public partial class Part : Element
 {
@@ -500,14 +376,6 @@ public partial class PerformanceAdviserRuleId
     public System.Guid Guid { get; internal set; }
 }
 
-public partial class Phase : Element
-{
-}
-
-public partial class PhaseArray : IEnumerable
-{
-    public IEnumerator GetEnumerator() { throw new NotImplementedException(); }
-}
 
 
 
@@ -515,47 +383,14 @@ public partial class PhaseArray : IEnumerable
 
 
 
-public partial class ReferencePlane : Element
-{
-    public XYZ BubbleEnd { get; internal set; }
-    public XYZ FreeEnd { get; internal set; }
-    public XYZ Normal { get; internal set; }
-    public Reference GetReference() { throw new NotImplementedException(); }
-}
 
 
 
 
-public partial class SchedulableField
-{
-    public ElementId ParameterId { get; internal set; }
-    public string GetName(Document doc) { throw new NotImplementedException(); }
-}
 
-public partial class ScheduleDefinition
-{
-    public bool IsMaterialTakeoff { get; internal set; }
-    public bool IsKeySchedule { get; internal set; }
-    public ElementId CategoryId { get; internal set; }
-    public IList<SchedulableField> GetSchedulableFields() { throw new NotImplementedException(); }
-    public ScheduleField AddField(SchedulableField f) { throw new NotImplementedException(); }
-    public int GetFieldCount() { throw new NotImplementedException(); }
-    public ScheduleField GetField(int index) { throw new NotImplementedException(); }
-}
 
-public partial class ScheduleField
-{
-    public ElementId ParameterId { get; internal set; }
-    public string GetName() { throw new NotImplementedException(); }
-}
 
-public partial class ScheduleSheetInstance : Element
-{
-    public bool IsTitleblockRevisionSchedule { get; internal set; }
-    public XYZ Point { get; internal set; }
-    public ElementId ScheduleId { get; internal set; }
-    public static ScheduleSheetInstance Create(Document doc, ElementId sheetId, ElementId scheduleId, XYZ origin) { throw new NotImplementedException(); }
-}
+
 
 
 
@@ -596,20 +431,8 @@ public partial class SpatialElementBoundaryOptions
 
 public enum SpatialElementType { Room }
 
-public static partial class SpecTypeId
-{
-    public static ForgeTypeId Length { get; internal set; }
-}
 
-public static partial class SpecUtils
-{
-    public static IList<ForgeTypeId> GetAllSpecs() { throw new NotImplementedException(); }
-}
 
-public partial class SpotDimension : Dimension
-{
-    public XYZ LeaderShoulderPosition { get; internal set; }
-}
 
 public partial class SpotDimensionType : DimensionType
 {
@@ -652,14 +475,6 @@ public partial class TessellatedShapeBuilderResult
 
 public enum TessellatedShapeBuilderTarget { Solid }
 
-public partial class TextNote : Element
-{
-    public string Text { get; internal set; }
-    public XYZ Coord { get; internal set; }
-    public double Width { get; internal set; }
-    public static TextNote Create(Document doc, ElementId viewId, XYZ position, double width, string text, ElementId typeId) { throw new NotImplementedException(); }
-    public static TextNote Create(Document doc, ElementId viewId, XYZ position, string text, ElementId typeId) { throw new NotImplementedException(); }
-}
 
 public partial class TextNoteType : ElementType
 {
@@ -668,46 +483,11 @@ public partial class TextNoteType : ElementType
 
 
 
-public partial class TypeBinding : ElementBinding
-{
-}
 
 
 public enum UnitSystem { Imperial, Metric }
 
-public partial class View : Element
-{
-    public XYZ ViewDirection { get; internal set; }
-    public ViewType ViewType { get; internal set; }
-    public int Scale { get; set; }
-    public ViewDetailLevel DetailLevel { get; set; }
-    public DisplayStyle DisplayStyle { get; set; }
-    public PartsVisibility PartsVisibility { get; set; }
-    public BoundingBoxXYZ CropBox { get; set; }
-    public bool CropBoxActive { get; set; }
-    public ElementId ViewTemplateId { get; set; }
-    public bool IsTemplate { get; internal set; }
-    public bool CanCategoryBeHidden(ElementId id) { throw new NotImplementedException(); }
-    public bool GetCategoryHidden(ElementId id) { throw new NotImplementedException(); }
-    public void SetCategoryHidden(ElementId id, bool hide) { throw new NotImplementedException(); }
-    public View CreateViewTemplate() { throw new NotImplementedException(); }
-    public void IsolateCategoriesTemporary(ICollection<ElementId> ids) { throw new NotImplementedException(); }
-    public void DisableTemporaryViewMode(TemporaryViewMode m) { throw new NotImplementedException(); }
-}
 
-public partial class View3D : View
-{
-    public bool IsLocked { get; internal set; }
-    public bool IsPerspective { get; internal set; }
-    public bool IsSectionBoxActive { get; set; }
-    public void SetSectionBox(BoundingBoxXYZ box) { throw new NotImplementedException(); }
-    public void SaveOrientationAndLock() { throw new NotImplementedException(); }
-    public ViewOrientation3D GetOrientation() { throw new NotImplementedException(); }
-    public void SetOrientation(ViewOrientation3D o) { throw new NotImplementedException(); }
-    public BoundingBoxXYZ GetSectionBox() { throw new NotImplementedException(); }
-    public static View3D CreateIsometric(Document doc, ElementId viewFamilyTypeId) { throw new NotImplementedException(); }
-    public static View3D CreatePerspective(Document doc, ElementId viewFamilyTypeId) { throw new NotImplementedException(); }
-}
 
 public enum ViewDetailLevel { Fine }
 
@@ -718,56 +498,18 @@ public partial class ViewFamilyType : ElementType
     public ViewFamily ViewFamily { get; internal set; }
 }
 
-public partial class ViewOrientation3D
-{
-    public XYZ EyePosition { get; internal set; }
-    public XYZ UpDirection { get; internal set; }
-    public XYZ ForwardDirection { get; internal set; }
-    public ViewOrientation3D(XYZ eye, XYZ up, XYZ forward) { }
-}
 
 public partial class ViewPlan : View
 {
-    public Level GenLevel { get; internal set; }
     public AreaScheme AreaScheme { get; internal set; }
-    public static ViewPlan Create(Document doc, ElementId viewFamilyTypeId, ElementId levelId) { throw new NotImplementedException(); }
     public static ViewPlan CreateAreaPlan(Document doc, ElementId areaSchemeId, ElementId levelId) { throw new NotImplementedException(); }
 }
 
-public partial class ViewSchedule : View
-{
-    public ScheduleDefinition Definition { get; internal set; }
-    public bool IsTitleblockRevisionSchedule { get; internal set; }
-    public bool IsInternalKeynoteSchedule { get; internal set; }
-    public static ViewSchedule CreateSchedule(Document doc, ElementId categoryId) { throw new NotImplementedException(); }
-    public static ViewSchedule CreateSchedule(Document doc, ElementId categoryId, ElementId areaSchemeId) { throw new NotImplementedException(); }
-    public static ViewSchedule CreateSheetList(Document doc) { throw new NotImplementedException(); }
-    public static ViewSchedule CreateViewList(Document doc) { throw new NotImplementedException(); }
-    public static ViewSchedule CreateMaterialTakeoff(Document doc, ElementId categoryId) { throw new NotImplementedException(); }
-}
 
-public partial class ViewSection : View
-{
-    public static ViewSection CreateSection(Document doc, ElementId viewFamilyTypeId, BoundingBoxXYZ box) { throw new NotImplementedException(); }
-}
 
-public partial class ViewSheet : View
-{
-    public string SheetNumber { get; set; }
-    public bool IsPlaceholder { get; internal set; }
-    public ISet<ElementId> GetAllViewports() { throw new NotImplementedException(); }
-    public static ViewSheet Create(Document doc, ElementId titleBlockTypeId) { throw new NotImplementedException(); }
-}
 
-public enum ViewType { AreaPlan, CeilingPlan, Elevation, FloorPlan, Schedule, Section, ThreeD }
+public enum ViewType { AreaPlan, CeilingPlan, Elevation, FloorPlan, Schedule, Section, ThreeD, DrawingSheet }
 
-public partial class Viewport : Element
-{
-    public ElementId ViewId { get; internal set; }
-    public XYZ GetBoxCenter() { throw new NotImplementedException(); }
-    public static bool CanAddViewToSheet(Document doc, ElementId sheetId, ElementId viewId) { throw new NotImplementedException(); }
-    public static Viewport Create(Document doc, ElementId sheetId, ElementId viewId, XYZ point) { throw new NotImplementedException(); }
-}
 
 
 public enum WallKind { Basic, Curtain }
@@ -802,28 +544,10 @@ public enum WallSweepType { Sweep, Reveal }
 
 
 
-public partial class Workset
-{
-    public WorksetKind Kind { get; internal set; }
-    public WorksetId Id { get; internal set; }
-    public string Name { get; internal set; }
-    public static Workset Create(Document doc, string name) { throw new NotImplementedException(); }
-}
 
-public partial class WorksetId
-{
-    public int IntegerValue { get; internal set; }
-    public static WorksetId InvalidWorksetId { get; internal set; }
-    public static bool operator ==(WorksetId a, WorksetId b) { throw new NotImplementedException(); }
-    public static bool operator !=(WorksetId a, WorksetId b) { throw new NotImplementedException(); }
-}
 
 public enum WorksetKind { UserWorkset }
 
-public partial class WorksetTable
-{
-    public Workset GetWorkset(WorksetId id) { throw new NotImplementedException(); }
-}
 
 public partial class WorksharingSaveAsOptions
 {
@@ -831,14 +555,6 @@ public partial class WorksharingSaveAsOptions
     public bool SaveAsCentral { internal get; set; }
 }
 
-
-public static partial class SpecTypeId
-{
-public static partial class Boolean
-{
-    public static ForgeTypeId YesNo { get; internal set; }
-}
-}
 
 }
 namespace Autodesk.Revit.DB
@@ -909,15 +625,8 @@ public abstract partial class Definition
 public partial class Document
 {
     public FamilyManager FamilyManager { get; internal set; }
-    public BindingMap ParameterBindings { get; internal set; }
-    public PhaseArray Phases { get; internal set; }
-    public bool IsWorkshared { get; internal set; }
     public Family OwnerFamily { get; internal set; }
-    public WorksetTable GetWorksetTable() { throw new NotImplementedException(); }
-    public WorksetId GetWorksetId(ElementId id) { throw new NotImplementedException(); }
-    public void EnableWorksharing(string sharedLevelsAndGridsName, string userWorksetName) { throw new NotImplementedException(); }
     public Document EditFamily(Family f) { throw new NotImplementedException(); }
-    public ElementId GetDefaultElementTypeId(ElementTypeGroup g) { throw new NotImplementedException(); }
 }
 
 public partial class Edge

@@ -275,7 +275,7 @@ namespace Autodesk.Revit.DB
             var c = Curve; if (c == null || !(c is Line)) return null;
             // A straight wall is a box along its curve, its width across.
             var a = c.GetEndPoint(0); var b = c.GetEndPoint(1);
-            var d = (b - a).Normalize(); var n = new XYZ(-d.y, d.x, 0) * (Width / 2);
+            var d = (b - a).Normalize(); var n = new XYZ(d.y, -d.x, 0) * (Width / 2);
             var s = new Solid();
             var z0 = Bottom; var z1 = Top;
             XYZ P(XYZ p, double z) { return new XYZ(p.x, p.y, z); }
