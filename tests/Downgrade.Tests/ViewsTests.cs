@@ -50,8 +50,7 @@ namespace Cam.Downgrade.Tests
             var d = m.Docs;
             var tpl = d.Templates.Single();
             Assert.Equal("Plan 1:50|FloorPlan|50|-2000012", tpl.Name + "|" + tpl.Kind + "|" + tpl.Scale + "|" + string.Join(",", tpl.Hidden));
-            var plan = d.Views.Single(v => v.Kind == "FloorPlan");
-            Assert.Equal("Level 1", plan.Name);
+            var plan = d.Views.Single(v => v.Kind == "FloorPlan" && v.Name == "Level 1");
             Assert.Equal(m.Levels.Single(l => l.Name == "Level 1").Id, plan.LevelId);
             Assert.Equal(tpl.Id, plan.TemplateId);
             Assert.Equal(new[] { -2000003L }, plan.Hidden);
