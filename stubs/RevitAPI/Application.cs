@@ -67,6 +67,7 @@ namespace Autodesk.Revit.ApplicationServices
             d.Add(new RailingType { name = "900mm", familyName = "Railing", TopRailHeight = 900 / 304.8 }, BuiltInCategory.OST_StairsRailing);
             foreach (ViewFamily f in Enum.GetValues(typeof(ViewFamily)))
                 d.Add(new ViewFamilyType { name = f.ToString(), ViewFamily = f });
+            View.Empty(d);
             foreach (var p in new[] { "Existing", "New Construction" }) d.Add(new Phase { name = p });
             foreach (var s in new[] { "Gross Building", "Rentable" }) d.Add(new AreaScheme { name = s });
             BasePoint.GetProjectBasePoint(d); BasePoint.GetSurveyPoint(d);

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         public PartMaker PartMaker { get { return doc.Get(maker) as PartMaker; } }
         public ICollection<LinkElementId> GetSourceElementIds()
         {
-            return sources.Select(s => new LinkElementId(new ElementId(s)) { HostElementId = new ElementId(s) }).ToList();
+            return sources.Select(s => new LinkElementId(new ElementId(s))).ToList();
         }
         internal bool HasParts { get { return PartUtils.HasAssociatedParts(doc, Id); } }
         internal List<Solid> Solids()

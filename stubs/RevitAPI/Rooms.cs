@@ -56,16 +56,7 @@ namespace Autodesk.Revit.DB
             var s = doc.Get(areaSchemeId.v) as AreaScheme;
             var l = doc.Get(levelId.v) as Level;
             if (s == null || l == null) throw new ArgumentException("The area scheme or the level does not exist.");
-            return doc.Add(new ViewPlan { name = l.name, scheme = s.id, levelId = l.id, GenLevel = l, ViewType = ViewType.AreaPlan });
-        }
-        // A floor or ceiling plan of a level, which room separation lines need (the views part of
-        // the stand-in may replace it).
-        public static ViewPlan Create(Document doc, ElementId viewFamilyTypeId, ElementId levelId)
-        {
-            var t = doc.Get(viewFamilyTypeId.v) as ViewFamilyType;
-            var l = doc.Get(levelId.v) as Level;
-            if (t == null || l == null) throw new ArgumentException("The view family type or the level does not exist.");
-            return doc.Add(new ViewPlan { name = l.name, levelId = l.id, GenLevel = l, ViewType = t.ViewFamily == ViewFamily.CeilingPlan ? ViewType.CeilingPlan : ViewType.FloorPlan });
+            return doc.Add(new ViewPlan { name = l.name, scheme = s.id, levelId = l.id, type = ViewType.AreaPlan });
         }
     }
 

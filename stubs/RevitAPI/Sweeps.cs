@@ -86,16 +86,3 @@ namespace Autodesk.Revit.DB
         }
     }
 }
-
-namespace Autodesk.Revit.Creation
-{
-    using Autodesk.Revit.DB;
-
-    public partial class ItemFactoryBase
-    {
-        public DetailCurve NewDetailCurve(View view, Curve c)
-        {
-            return doc.Add(new DetailCurve { curve = c, ownerViewId = view.id, kind = CurveElementType.DetailCurve }, BuiltInCategory.OST_Lines);
-        }
-    }
-}
