@@ -15,7 +15,6 @@ public partial class Application
 public partial class Document : ItemFactoryBase
 {
 
-    public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType st) { throw new NotImplementedException(); }
 }
 
 public partial class FamilyItemFactory : ItemFactoryBase

@@ -77,9 +77,27 @@ namespace Autodesk.Revit.Creation
         {
             return FamilyInstance.Place(doc, location, symbol, host, level);
         }
+        // A column stands from its level to the next level up (or its own where none is above).
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType st)
         {
-            return FamilyInstance.Place(doc, location, symbol, null, level);
+            var fi = FamilyInstance.Place(doc, location, symbol, null, level);
+            fi.StructuralType = st;
+            if (st == StructuralType.Column)
+            {
+                var top = doc.All<Level>().Where(l => l.elevation > level.elevation).OrderBy(l => l.elevation).FirstOrDefault() ?? level;
+                fi.Put(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, level.Id); fi.Put(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, top.Id);
+                fi.Put(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, 0.0); fi.Put(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, 0.0);
+            }
+            return fi;
+        }
+        // A beam along its curve, on its reference level.
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType st)
+        {
+            var fi = FamilyInstance.Place(doc, curve.GetEndPoint(0), symbol, null, level);
+            fi.loc = new LocationCurve { curve = curve };
+            fi.StructuralType = st;
+            fi.Put(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, level.Id);
+            return fi;
         }
         public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
         {

@@ -77,7 +77,7 @@ namespace Cam.Downgrade.Tests
         }
 
         // Needs issue 5's FamilyInstance placement and FamilyManager types (and issue 8's SpecTypeId.Length).
-        [Fact(Skip = "needs the family machinery of issue 5")]
+        [Fact]
         public void StructuralColumnsAndBeamsAreBuiltAndComeBack()
         {
             var src = JsonConvert.DeserializeObject<CamModel>(Revit.Data(File));
