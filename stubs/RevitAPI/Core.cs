@@ -12,7 +12,7 @@ using Newtonsoft.Json.Serialization;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementId : IComparable<ElementId>
+    public class ElementId
     {
         internal long v;
         public ElementId(int id) { v = id; }
@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object o) { return o is ElementId e && e.v == v; }
         public override int GetHashCode() { return v.GetHashCode(); }
         public override string ToString() { return v.ToString(); }
-        public int CompareTo(ElementId o) { return v.CompareTo(o?.v ?? long.MinValue); }
         public static bool operator ==(ElementId a, ElementId b) { return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b); }
         public static bool operator !=(ElementId a, ElementId b) { return !(a == b); }
     }
@@ -258,7 +257,6 @@ namespace Autodesk.Revit.DB
         public int AsInteger() { return i; }
         public string AsString() { return st == StorageType.String ? s : null; }
         public ElementId AsElementId() { return new ElementId(e); }
-        public string AsValueString() { return st == StorageType.Double ? d.ToString(System.Globalization.CultureInfo.InvariantCulture) : st == StorageType.Integer ? i.ToString() : st == StorageType.ElementId ? e.ToString() : s; }
         public bool Set(double v) { if (st != StorageType.Double) return false; d = v; return has = true; }
         public bool Set(int v) { if (st != StorageType.Integer) return false; i = v; return has = true; }
         public bool Set(string v) { if (st != StorageType.String) return false; s = v; return has = true; }
@@ -442,13 +440,10 @@ namespace Autodesk.Revit.DB
         }
         public FilteredElementCollector OfClass(Type t) { q = q.Where(t.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory c) { q = q.Where(e => e.cat == c); return this; }
-        public FilteredElementCollector OfCategoryId(ElementId c) { q = q.Where(e => (long)e.cat == c.v); return this; }
-        public FilteredElementCollector WherePasses(ElementFilter f) { q = q.Where(f.Passes); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { q = q.Where(e => !(e is ElementType)); return this; }
         public FilteredElementCollector WhereElementIsElementType() { q = q.Where(e => e is ElementType); return this; }
         public int GetElementCount() { return q.Count(); }
         public ElementId FirstElementId() { return q.FirstOrDefault()?.Id ?? ElementId.InvalidElementId; }
-        public Element FirstElement() { return q.FirstOrDefault(); }
         public ICollection<ElementId> ToElementIds() { return q.Select(e => e.Id).ToList(); }
         public IList<Element> ToElements() { return q.ToList(); }
         public IEnumerator<Element> GetEnumerator() { return q.OrderBy(e => e.id).GetEnumerator(); }

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         public XYZ CrossProduct(XYZ o) { return new XYZ(y * o.z - z * o.y, z * o.x - x * o.z, x * o.y - y * o.x); }
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : this / l; }
         public double GetLength() { return Math.Sqrt(DotProduct(this)); }
-        public bool IsAlmostEqualTo(XYZ o) { return DistanceTo(o) < 1e-9; }
+        internal bool IsAlmostEqualTo(XYZ o) { return DistanceTo(o) < 1e-9; }
         public static XYZ operator +(XYZ a, XYZ b) { return new XYZ(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static XYZ operator -(XYZ a, XYZ b) { return new XYZ(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static XYZ operator -(XYZ a) { return new XYZ(-a.x, -a.y, -a.z); }
@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
         internal XYZ o = XYZ.Zero, bx = XYZ.BasisX, by = XYZ.BasisY, bz = XYZ.BasisZ;
         public static Transform Identity { get { return new Transform(); } }
         public static Transform CreateTranslation(XYZ v) { return new Transform { o = v }; }
-        public static Transform CreateRotationAtPoint(XYZ axis, double a, XYZ p)
+        internal static Transform CreateRotationAtPoint(XYZ axis, double a, XYZ p)
         {
             var t = new Transform();
             t.bx = Rot(XYZ.BasisX, axis, a); t.by = Rot(XYZ.BasisY, axis, a); t.bz = Rot(XYZ.BasisZ, axis, a);
@@ -63,7 +63,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get { return bx; } set { bx = value; } }
         public XYZ BasisY { get { return by; } set { by = value; } }
         public XYZ BasisZ { get { return bz; } set { bz = value; } }
-        public bool IsIdentity { get { return o.GetLength() < 1e-9 && bx.IsAlmostEqualTo(XYZ.BasisX) && by.IsAlmostEqualTo(XYZ.BasisY) && bz.IsAlmostEqualTo(XYZ.BasisZ); } }
         public XYZ OfPoint(XYZ p) { return o + OfVector(p); }
         public XYZ OfVector(XYZ v) { return bx * v.x + by * v.y + bz * v.z; }
         public Transform Multiply(Transform t)
@@ -91,12 +90,11 @@ namespace Autodesk.Revit.DB
 
     public partial class BoundingBoxXYZ
     {
-        internal XYZ min, max; internal Transform tf = Transform.Identity; internal bool enabled = true;
+        internal XYZ min, max; internal Transform tf = Transform.Identity;
         public BoundingBoxXYZ() { }
         public XYZ Min { get { return min; } set { min = value; } }
         public XYZ Max { get { return max; } set { max = value; } }
         public Transform Transform { get { return tf; } set { tf = value; } }
-        public bool Enabled { get { return enabled; } set { enabled = value; } }
         internal static BoundingBoxXYZ Of(IEnumerable<XYZ> pts)
         {
             var l = pts.ToList();
@@ -109,18 +107,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class GeometryObject
-    {
-        internal long graphicsStyle = -1;
-        public ElementId GraphicsStyleId { get { return new ElementId(graphicsStyle); } }
-    }
+    public partial class GeometryObject { }
 
     public partial class IntersectionResult
     {
         internal double p, d; internal XYZ pt;
         public double Parameter { get { return p; } }
         public double Distance { get { return d; } }
-        public XYZ XYZPoint { get { return pt; } }
     }
 
     public abstract partial class Curve : GeometryObject
@@ -135,11 +128,9 @@ namespace Autodesk.Revit.DB
         public bool IsBound { get { return bound; } }
         public virtual double Length { get { return At(p0).DistanceTo(At(p1)); } }
         public XYZ GetEndPoint(int i) { return At(i == 0 ? p0 : p1); }
-        public double GetEndParameter(int i) { return i == 0 ? p0 : p1; }
         public Reference GetEndPointReference(int index) { return reference == null ? null : new Reference { elem = reference.elem, kind = ElementReferenceType.REFERENCE_TYPE_NONE, stable = reference.stable + ":end" + index }; }
         public XYZ Evaluate(double p, bool normalized) { return At(normalized ? p0 + p * (p1 - p0) : p); }
         public double ComputeNormalizedParameter(double raw) { return (raw - p0) / (p1 - p0); }
-        public double ComputeRawParameter(double n) { return p0 + n * (p1 - p0); }
         public Transform ComputeDerivatives(double p, bool normalized)
         {
             var raw = normalized ? p0 + p * (p1 - p0) : p;
@@ -149,7 +140,6 @@ namespace Autodesk.Revit.DB
         public Curve CreateTransformed(Transform t) { return With(t.OfPoint); }
         public Curve Clone() { return With(p => p); }
         public void MakeBound(double a, double b) { p0 = a; p1 = b; bound = true; }
-        public void MakeUnbound() { bound = false; }
         public IntersectionResult Project(XYZ p)
         {
             // A fine search along the curve, then a golden-section refinement.
@@ -189,7 +179,7 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1e-6) throw new ArgumentException("Curve length is too small for Revit's tolerance.");
             return new Line { origin = a, dir = (b - a).Normalize(), p0 = 0, p1 = a.DistanceTo(b) };
         }
-        public static Line CreateUnbound(XYZ origin, XYZ dir) { return new Line { origin = origin, dir = dir.Normalize(), bound = false, p0 = 0, p1 = 1 }; }
+        internal static Line CreateUnbound(XYZ origin, XYZ dir) { return new Line { origin = origin, dir = dir.Normalize(), bound = false, p0 = 0, p1 = 1 }; }
     }
 
     public partial class Arc : Curve
@@ -198,8 +188,6 @@ namespace Autodesk.Revit.DB
         public XYZ Center { get { return center; } }
         public double Radius { get { return radius; } }
         public XYZ Normal { get { return xAxis.CrossProduct(yAxis); } }
-        public XYZ XDirection { get { return xAxis; } }
-        public XYZ YDirection { get { return yAxis; } }
         public override double Length { get { return radius * Math.Abs(p1 - p0); } }
         internal override XYZ At(double a) { return center + xAxis * (radius * Math.Cos(a)) + yAxis * (radius * Math.Sin(a)); }
         internal override XYZ Tangent(double a) { return (yAxis * Math.Cos(a) - xAxis * Math.Sin(a)) * radius; }
@@ -230,7 +218,7 @@ namespace Autodesk.Revit.DB
         public CurveLoop() { }
         public static CurveLoop Create(IList<Curve> curves) { return new CurveLoop { curves = curves.ToList() }; }
         public void Append(Curve c) { curves.Add(c); }
-        public int NumberOfCurves() { return curves.Count; }
+        internal int NumberOfCurves() { return curves.Count; }
         public bool IsOpen() { return curves.Count == 0 || curves[0].GetEndPoint(0).DistanceTo(curves[curves.Count - 1].GetEndPoint(1)) > 1e-6; }
         public IEnumerator<Curve> GetEnumerator() { return curves.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -243,7 +231,6 @@ namespace Autodesk.Revit.DB
         public CurveArray() { }
         public int Size { get { return items.Count; } }
         public bool IsEmpty { get { return items.Count == 0; } }
-        public Curve get_Item(int i) { return items[i]; }
         public void Append(Curve c) { items.Add(c); }
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
@@ -264,12 +251,6 @@ namespace Autodesk.Revit.DB
         public XYZ YVec { get { return yv; } }
         public XYZ Normal { get { return xv.CrossProduct(yv).Normalize(); } }
         public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) { return new Plane { origin = origin, xv = basisX.Normalize(), yv = basisY.Normalize() }; }
-        public static Plane CreateByNormalAndOrigin(XYZ n, XYZ origin)
-        {
-            n = n.Normalize();
-            var x = Math.Abs(n.z) > 0.9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(n).Normalize();
-            return new Plane { origin = origin, xv = x, yv = n.CrossProduct(x) };
-        }
     }
 
     public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>, IEnumerable
@@ -319,7 +300,7 @@ namespace Autodesk.Revit.DB
         }
         public FaceArray Faces { get { return new FaceArray { items = faces.ToList() }; } }
         public EdgeArray Edges { get { return new EdgeArray { items = faces.SelectMany(f => f.Loop()).ToList() }; } }
-        internal Solid Transformed(Transform t) { return new Solid { faces = faces.Select(f => f.Transformed(t)).ToList(), graphicsStyle = graphicsStyle }; }
+        internal Solid Transformed(Transform t) { return new Solid { faces = faces.Select(f => f.Transformed(t)).ToList() }; }
         internal IEnumerable<XYZ> Points() { return faces.OfType<PlanarFace>().SelectMany(f => f.pts); }
     }
 

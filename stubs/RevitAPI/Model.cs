@@ -105,7 +105,7 @@ namespace Autodesk.Revit.DB
     {
         internal byte r, g, b; internal bool valid = true;
         public Color(byte r, byte g, byte b) { this.r = r; this.g = g; this.b = b; }
-        public static Color InvalidColorValue { get { return new Color(0, 0, 0) { valid = false }; } }
+        internal static Color InvalidColorValue { get { return new Color(0, 0, 0) { valid = false }; } }
         public bool IsValid { get { return valid; } }
         public byte Red { get { return r; } }
         public byte Green { get { return g; } }
@@ -174,7 +174,7 @@ namespace Autodesk.Revit.DB
         public int GetFirstCoreLayerIndex() { var i = layers.FindIndex(l => l.function == MaterialFunctionAssignment.Structure); return i < 0 ? 0 : i; }
         public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) { return new CompoundStructure { layers = layers.ToList() }; }
         public IList<CompoundStructureLayer> GetLayers() { return layers.ToList(); }
-        public double GetWidth() { return layers.Sum(l => l.width); }
+        internal double GetWidth() { return layers.Sum(l => l.width); }
     }
 
     public partial class CompoundStructureLayer
@@ -299,7 +299,6 @@ namespace Autodesk.Revit.DB
     {
         public static bool IsWallJoinAllowedAtEnd(Wall w, int end) { return w.ends[end]; }
         public static void DisallowWallJoinAtEnd(Wall w, int end) { w.ends[end] = false; }
-        public static void AllowWallJoinAtEnd(Wall w, int end) { w.ends[end] = true; }
     }
 
     public partial class Floor : HostObject

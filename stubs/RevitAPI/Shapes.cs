@@ -147,7 +147,7 @@ namespace Autodesk.Revit.DB
         {
             if (!(g is Solid s)) return g;
             long M(long m) { var n = (from.Get(m) as Material)?.name; return n == null ? -1 : into.All<Material>().FirstOrDefault(x => x.name == n)?.id ?? -1; }
-            return new Solid { graphicsStyle = s.graphicsStyle, faces = s.faces.OfType<PlanarFace>().Select(f => (Face)new PlanarFace { pts = f.pts, material = M(f.material) }).ToList() };
+            return new Solid { faces = s.faces.OfType<PlanarFace>().Select(f => (Face)new PlanarFace { pts = f.pts, material = M(f.material) }).ToList() };
         }
     }
 

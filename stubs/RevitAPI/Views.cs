@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
         {
             if (b == null) return null;
             var t = b.tf;
-            return new BoundingBoxXYZ { min = b.min, max = b.max, enabled = b.enabled, tf = new Transform { o = t.o, bx = t.bx, by = t.by, bz = t.bz } };
+            return new BoundingBoxXYZ { min = b.min, max = b.max, tf = new Transform { o = t.o, bx = t.bx, by = t.by, bz = t.bz } };
         }
         // The name Revit gives a new view: the first of name, "name (2)", ... not taken.
         internal static string Free(Document doc, ViewType t, string name)
