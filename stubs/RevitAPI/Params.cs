@@ -17,24 +17,24 @@ namespace Autodesk.Revit.DB
         internal StorageType Storage()
         {
             var s = id ?? "";
-            return s.Contains("spec.string") ? StorageType.String
-                : s.Contains("spec.bool") || s.Contains("spec.int") ? StorageType.Integer : StorageType.Double;
+            return s.StartsWith("spec:string") ? StorageType.String
+                : s.StartsWith("spec:bool") || s.StartsWith("spec:int") ? StorageType.Integer : StorageType.Double;
         }
     }
 
     public static partial class SpecTypeId
     {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
+        public static ForgeTypeId Length { get; } = new ForgeTypeId("spec:length-1.0.0");
         public static partial class Boolean
         {
-            public static ForgeTypeId YesNo { get; } = new ForgeTypeId("autodesk.spec:spec.bool-1.0.0");
+            public static ForgeTypeId YesNo { get; } = new ForgeTypeId("spec:bool-1.0.0");
         }
     }
 
     public static partial class GroupTypeId
     {
-        public static ForgeTypeId Graphics { get; } = new ForgeTypeId("autodesk.parameter.group:graphics-1.0.0");
-        public static ForgeTypeId Data { get; } = new ForgeTypeId("autodesk.parameter.group:data-1.0.0");
+        public static ForgeTypeId Graphics { get; } = new ForgeTypeId("group:graphics-1.0.0");
+        public static ForgeTypeId Data { get; } = new ForgeTypeId("group:data-1.0.0");
     }
 
     public static partial class SpecUtils

@@ -38,7 +38,7 @@ namespace Cam.Downgrade.Tests
             var w1 = m.Walls.Single(w => w.Curve.Start.Y == 20).Id;
 
             var def = m.Params.Defs.Single();
-            Assert.Equal("Fire Rating|autodesk.spec:spec.string-2.0.0|True|-2000037", def.Name + "|" + def.DataType + "|" + def.Instance + "|" + string.Join(",", def.Categories));
+            Assert.Equal("Fire Rating|spec:string-1.0.0|True|-2000037", def.Name + "|" + def.DataType + "|" + def.Instance + "|" + string.Join(",", def.Categories));
             Assert.Equal(new[] { "Existing", "Phase 2" }, m.Params.Phases);
             Assert.Equal("s:EI 60", m.Params.Values[w0]["Fire Rating"]);
             Assert.Equal("s:EI 90", m.Params.Values[w1]["Fire Rating"]);
