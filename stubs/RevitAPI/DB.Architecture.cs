@@ -26,8 +26,6 @@ public partial class Room : SpatialElement
     public double BaseOffset { get; set; }
 }
 
-
-
 public partial class Stairs : Element
 {
     public int DesiredRisersNumber { internal get; set; }
@@ -63,7 +61,6 @@ public partial class StairsType : ElementType
     public double MaxRiserHeight { get; set; }
     public double MinTreadDepth { get; set; }
 }
-
 
 }
 

@@ -17,61 +17,27 @@ public partial class AreaScheme : Element
 {
 }
 
-
-
 public partial class BasicFileInfo
 {
     public LanguageType LanguageWhenSaved { get; internal set; }
     public static BasicFileInfo Extract(string path) { throw new NotImplementedException(); }
 }
 
-
-
 public partial class BoundarySegment
 {
 }
-
 
 public enum BuiltInCategory { INVALID = -1, OST_AreaSchemeLines = -2000001, OST_Areas = -2003200, OST_Ceilings = -2000003, OST_Cornices = -2000004, OST_CurtaSystem = -2000005, OST_CurtainWallMullions = -2000006, OST_CurtainWallPanels = -2000170, OST_Dimensions = -2000008, OST_Doors = -2000009, OST_EdgeSlab = -2000010, OST_Fascia = -2000011, OST_Floors = -2000012, OST_GenericModel = -2000013, OST_Grids = -2000014, OST_Gutter = -2000015, OST_Levels = -2000016, OST_Lines = -2000017, OST_Mass = -2000018, OST_Parts = -2000019, OST_ProfileFamilies = -2003000, OST_RailingHandRail = -2000021, OST_RailingSupport = -2000022, OST_RailingTermination = -2000023, OST_RailingTopRail = -2000024, OST_RoofSoffit = -2000025, OST_Roofs = -2000026, OST_RoomSeparationLines = -2000027, OST_RoomTags = -2000028, OST_Rooms = -2000029, OST_Stairs = -2000030, OST_StairsLandings = -2000031, OST_StairsRailing = -2000032, OST_StairsRailingBaluster = -2000033, OST_StairsRuns = -2000034, OST_StairsSupports = -2000035, OST_TitleBlocks = -2000036, OST_Walls = -2000037, OST_Windows = -2000038, OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Reveals = -2000041, OST_Furniture = -2000420, OST_Sheets = -2003100, OST_Views = -2000279 }
 
 public enum BuiltInParameter { INVALID = -1, ALL_MODEL_INSTANCE_COMMENTS, AUTO_PANEL_WALL, ALL_MODEL_MARK, AREA_TYPE, AUTO_MULLION_BORDER1_GRID1, AUTO_MULLION_BORDER1_GRID2, AUTO_MULLION_BORDER2_GRID1, AUTO_MULLION_BORDER2_GRID2, CEILING_HEIGHTABOVELEVEL_PARAM, CIRC_MULLION_RADIUS, CURTAIN_WALL_SYSPANEL_THICKNESS, DOOR_HEIGHT, DOOR_WIDTH, ELEM_PARTITION_PARAM, FAMILY_BASE_LEVEL_OFFSET_PARAM, FAMILY_BASE_LEVEL_PARAM, FAMILY_ROUGH_HEIGHT_PARAM, FAMILY_ROUGH_WIDTH_PARAM, FAMILY_TOP_LEVEL_OFFSET_PARAM, FAMILY_TOP_LEVEL_PARAM, FLOOR_HEIGHTABOVELEVEL_PARAM, FLOOR_PARAM_IS_STRUCTURAL, INSTANCE_ELEVATION_PARAM, INSTANCE_FREE_HOST_OFFSET_PARAM, INSTANCE_REFERENCE_LEVEL_PARAM, INSTANCE_SILL_HEIGHT_PARAM, IS_VISIBLE_PARAM, MATERIAL_ID_PARAM, PHASE_CREATED, PHASE_DEMOLISHED, RECT_MULLION_THICK, RECT_MULLION_WIDTH1, RECT_MULLION_WIDTH2, ROOF_LEVEL_OFFSET_PARAM, ROOM_DEPARTMENT, ROOM_NAME, SCHEDULE_BASE_LEVEL_OFFSET_PARAM, SCHEDULE_BASE_LEVEL_PARAM, SLANTED_COLUMN_TYPE_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_BASE_OFFSET, STAIRS_TOP_LEVEL_PARAM, STAIRS_TOP_OFFSET, VIEWER_BOUND_OFFSET_FAR, WALL_ATTR_ROOM_BOUNDING, WALL_BASE_OFFSET, WALL_BOTTOM_IS_ATTACHED, WALL_CROSS_SECTION, WALL_HEIGHT_TYPE, WALL_KEY_REF_PARAM, WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL, WALL_STRUCTURAL_SIGNIFICANT, WALL_TOP_IS_ATTACHED, WALL_TOP_OFFSET, WALL_USER_HEIGHT_PARAM, WINDOW_HEIGHT, WINDOW_WIDTH, PROFILE_PARAM }
 
-
-
-
-
 public enum CategoryType { Model, Annotation }
 
-
-
-
-
-
-
-
-
-
-
-
-
 public enum CurveElementType { ModelCurve, DetailCurve }
-
-
-
-
-
-
-
-
-
-
-
-
 
 public enum DimensionShape {  }
 
 public enum DimensionStyleType { Linear, SpotCoordinate, SpotElevation }
-
 
 public partial class DirectShape : Element
 {
@@ -85,39 +51,21 @@ public enum DisplayUnit { METRIC, IMPERIAL }
 
 public enum DistanceMeasuredFrom {  }
 
-
 public enum DuplicateTypeAction { UseDestinationTypes }
 
 public partial class DuplicateTypeNamesHandlerArgs
 {
 }
 
-
-
-
 public abstract partial class EditScope : System.IDisposable
 {
 }
 
-
-
-
-
-
-
 public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE }
-
-
-
 
 public enum ElementTypeGroup { TextNoteType }
 
-
 public enum EndCapCondition { NoEndCap }
-
-
-
-
 
 public partial class FailureMessageAccessor
 {
@@ -139,7 +87,6 @@ public partial class FailuresAccessor
     public void DeleteElements(IList<ElementId> ids) { throw new NotImplementedException(); }
 }
 
-
 public partial class FamilyInstance : Element
 {
     public Element SuperComponent { get; internal set; }
@@ -150,35 +97,16 @@ public partial class FamilyInstance : Element
 
 public enum FamilyInstanceReferenceType { NotAReference, StrongReference, WeakReference }
 
-
-
-
-
-
-
 public partial class FilledRegionType : ElementType
 {
 }
-
-
-
-
-
-
 
 public partial class GenericForm : Element
 {
     public bool IsSolid { get; internal set; }
 }
 
-
-
-
-
 public enum GraphicsStyleType { Projection }
-
-
-
 
 public interface IDuplicateTypeNamesHandler
 {
@@ -190,30 +118,13 @@ public interface IFailuresPreprocessor
     FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
 }
 
-
-
-
-
 public enum LanguageType {  }
-
-
 
 public partial class LinePatternElement : Element
 {
 }
 
-
-
-
-
-
 public enum MaterialFunctionAssignment { Structure, Membrane }
-
-
-
-
-
-
 
 public partial class MullionType : FamilySymbol
 {
@@ -225,13 +136,9 @@ public partial class Opening : Element
 
 public enum OpeningWrappingCondition { None }
 
-
 public partial class Panel : FamilyInstance
 {
 }
-
-
-
 
 public partial class Part : Element
 {
@@ -256,25 +163,6 @@ public partial class PerformanceAdviserRuleId
     public System.Guid Guid { get; internal set; }
 }
 
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
 public partial class SlabEdge : HostObject
 {
     public double HorizontalOffset { get; set; }
@@ -285,10 +173,6 @@ public partial class SlabEdge : HostObject
 public partial class SlabEdgeType : HostObjAttributes
 {
 }
-
-
-
-
 
 public partial class SpatialElement : Element
 {
@@ -303,14 +187,9 @@ public partial class SpatialElementBoundaryOptions
 
 public enum SpatialElementType { Room }
 
-
-
-
 public partial class SpotDimensionType : DimensionType
 {
 }
-
-
 
 public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY }
 
@@ -329,19 +208,11 @@ public partial class TessellatedShapeBuilderResult
 
 public enum TessellatedShapeBuilderTarget { Solid }
 
-
 public partial class TextNoteType : ElementType
 {
 }
 
-
-
-
-
-
 public enum UnitSystem { Imperial, Metric }
-
-
 
 public enum ViewDetailLevel { Fine }
 
@@ -352,23 +223,16 @@ public partial class ViewFamilyType : ElementType
     public ViewFamily ViewFamily { get; internal set; }
 }
 
-
 public partial class ViewPlan : View
 {
 
 }
 
-
-
-
 public enum ViewType { AreaPlan, CeilingPlan, Elevation, FloorPlan, Schedule, Section, ThreeD, DrawingSheet }
-
-
 
 public enum WallKind { Basic, Curtain }
 
 public enum WallSide {  }
-
 
 public partial class WallSweepInfo
 {
@@ -388,19 +252,13 @@ public partial class WallSweepInfo
 
 public enum WallSweepType { Sweep, Reveal }
 
-
-
-
-
 public enum WorksetKind { UserWorkset }
-
 
 public partial class WorksharingSaveAsOptions
 {
     public WorksharingSaveAsOptions() { }
     public bool SaveAsCentral { internal get; set; }
 }
-
 
 }
 namespace Autodesk.Revit.DB
@@ -420,9 +278,6 @@ public partial class BasePoint
 public partial class BoundingBoxXYZ
 {
 }
-
-
-
 
 public partial class Ceiling
 {
@@ -497,7 +352,6 @@ public partial class ElementClassFilter
 {
 }
 
-
 public static partial class ElementTransformUtils
 {
 }
@@ -529,7 +383,6 @@ public partial class FamilySymbol
 public partial class FamilyType
 {
 }
-
 
 public partial class Floor
 {
@@ -607,8 +460,6 @@ public partial class Parameter
 {
 }
 
-
-
 public partial class Plane
 {
 }
@@ -669,7 +520,6 @@ public partial class Solid
 public partial class Transaction
 {
 }
-
 
 public partial class UV
 {
