@@ -123,8 +123,6 @@ namespace Autodesk.Revit.DB
             if (e.pars == null) e.pars = new Dictionary<string, Parameter>();
             if (e.name == null) e.name = "";
             if (c != BuiltInCategory.INVALID) e.cat = c;
-            e.typeId = e.typeId == 0 ? -1 : e.typeId; e.levelId = e.levelId == 0 ? -1 : e.levelId;
-            e.ownerViewId = e.ownerViewId == 0 ? -1 : e.ownerViewId; e.hostId = e.hostId == 0 ? -1 : e.hostId;
             elements[e.id] = e;
             return e;
         }
@@ -360,7 +358,6 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document doc, BuiltInCategory id) { return doc.Cat(id); }
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType t)
         {
-            var g = parent?.bic == null ? null : (bic == BuiltInCategory.INVALID ? null : (GraphicsStyle)null);
             var doc = Owner; if (doc == null) return null;
             return doc.All<GraphicsStyle>().FirstOrDefault(x => x.catId == id) ?? doc.Add(new GraphicsStyle { catId = id, name = name });
         }

@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         public XYZ CrossProduct(XYZ o) { return new XYZ(y * o.z - z * o.y, z * o.x - x * o.z, x * o.y - y * o.x); }
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : this / l; }
         public double GetLength() { return Math.Sqrt(DotProduct(this)); }
-        internal bool IsAlmostEqualTo(XYZ o) { return DistanceTo(o) < 1e-9; }
         public static XYZ operator +(XYZ a, XYZ b) { return new XYZ(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static XYZ operator -(XYZ a, XYZ b) { return new XYZ(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static XYZ operator -(XYZ a) { return new XYZ(-a.x, -a.y, -a.z); }
@@ -423,22 +422,6 @@ namespace Autodesk.Revit.DB
             if (g is Curve c) return c.Tessellate().Select(t.OfPoint);
             if (g is GeometryInstance gi) return gi.symbol.SelectMany(x => Points(x, t.Multiply(gi.tf)));
             return Enumerable.Empty<XYZ>();
-        }
-        // A box solid between two corners.
-        internal static Solid BoxSolid(XYZ a, XYZ b, Element owner)
-        {
-            XYZ P(double x, double y, double z) { return new XYZ(x, y, z); }
-            var f = new List<List<XYZ>> {
-                new List<XYZ>{ P(a.x,a.y,a.z), P(a.x,b.y,a.z), P(b.x,b.y,a.z), P(b.x,a.y,a.z) },
-                new List<XYZ>{ P(a.x,a.y,b.z), P(b.x,a.y,b.z), P(b.x,b.y,b.z), P(a.x,b.y,b.z) },
-                new List<XYZ>{ P(a.x,a.y,a.z), P(b.x,a.y,a.z), P(b.x,a.y,b.z), P(a.x,a.y,b.z) },
-                new List<XYZ>{ P(a.x,b.y,a.z), P(a.x,b.y,b.z), P(b.x,b.y,b.z), P(b.x,b.y,a.z) },
-                new List<XYZ>{ P(a.x,a.y,a.z), P(a.x,a.y,b.z), P(a.x,b.y,b.z), P(a.x,b.y,a.z) },
-                new List<XYZ>{ P(b.x,a.y,a.z), P(b.x,b.y,a.z), P(b.x,b.y,b.z), P(b.x,a.y,b.z) } };
-            var s = new Solid();
-            int k = 0;
-            foreach (var pts in f) s.faces.Add(new PlanarFace { pts = pts, reference = owner == null ? null : Reference.Face(owner, k++) });
-            return s;
         }
     }
 }

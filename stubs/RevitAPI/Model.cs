@@ -190,7 +190,6 @@ namespace Autodesk.Revit.DB
     {
         internal long sketch = -1;
         public ElementId SketchId { get { return new ElementId(sketch); } }
-        internal override bool Depends(long other) { return false; }
         // A sketch of closed loops owned by this element.
         internal void Sketch(IEnumerable<IEnumerable<Curve>> loops)
         {
