@@ -149,16 +149,8 @@ namespace Autodesk.Revit.DB
             var w = sym?.D(BuiltInParameter.CURTAIN_WALL_SYSPANEL_THICKNESS) ?? 0;
             var mat = sym?.E(BuiltInParameter.MATERIAL_ID_PARAM).v ?? -1;
             XYZ a = g.At(t0, 0), b = g.At(t1, 0);
-            var d = (b - a).Normalize(); var n = new XYZ(-d.y, d.x, 0) * (w / 2);
-            var q = new[] { a + n, b + n, b - n, a - n };
-            XYZ P(int i, double z) { return new XYZ(q[i].x, q[i].y, z); }
-            var faces = new List<List<XYZ>> {
-                new List<XYZ>{ P(0,z0), P(3,z0), P(2,z0), P(1,z0) }, new List<XYZ>{ P(0,z1), P(1,z1), P(2,z1), P(3,z1) },
-                new List<XYZ>{ P(0,z0), P(1,z0), P(1,z1), P(0,z1) }, new List<XYZ>{ P(2,z0), P(3,z0), P(3,z1), P(2,z1) },
-                new List<XYZ>{ P(3,z0), P(0,z0), P(0,z1), P(3,z1) }, new List<XYZ>{ P(1,z0), P(2,z0), P(2,z1), P(1,z1) } };
-            var s = new Solid();
-            for (int k = 0; k < faces.Count; k++) s.faces.Add(new PlanarFace { pts = faces[k], material = mat, reference = Reference.Face(this, k) });
-            return new GeometryObject[] { s };
+            var d = (b - a).Normalize();
+            return new GeometryObject[] { Geometry.Slab(this, a, b, new XYZ(-d.y, d.x, 0) * (w / 2), z0, z1, mat) };
         }
     }
 

@@ -415,6 +415,19 @@ namespace Autodesk.Revit.DB
             if (pts.Count == 0) pts.AddRange(e.Outline());
             return BoundingBoxXYZ.Of(pts);
         }
+        // A slab along a to b, n across to either side, from z0 up to z1; each face referenced by its place.
+        internal static Solid Slab(Element owner, XYZ a, XYZ b, XYZ n, double z0, double z1, long material)
+        {
+            var q = new[] { a + n, b + n, b - n, a - n };
+            XYZ P(int i, double z) { return new XYZ(q[i].x, q[i].y, z); }
+            var faces = new List<List<XYZ>> {
+                new List<XYZ>{ P(0,z0), P(3,z0), P(2,z0), P(1,z0) }, new List<XYZ>{ P(0,z1), P(1,z1), P(2,z1), P(3,z1) },
+                new List<XYZ>{ P(0,z0), P(1,z0), P(1,z1), P(0,z1) }, new List<XYZ>{ P(2,z0), P(3,z0), P(3,z1), P(2,z1) },
+                new List<XYZ>{ P(3,z0), P(0,z0), P(0,z1), P(3,z1) }, new List<XYZ>{ P(1,z0), P(2,z0), P(2,z1), P(1,z1) } };
+            var s = new Solid();
+            for (int k = 0; k < faces.Count; k++) s.faces.Add(new PlanarFace { pts = faces[k], material = material, reference = Reference.Face(owner, k) });
+            return s;
+        }
         static IEnumerable<XYZ> Points(GeometryObject g, Transform t)
         {
             if (g is Solid s) return s.Points().Select(t.OfPoint);

@@ -274,17 +274,8 @@ namespace Autodesk.Revit.DB
             var c = Curve; if (c == null || !(c is Line)) return null;
             // A straight wall is a box along its curve, its width across.
             var a = c.GetEndPoint(0); var b = c.GetEndPoint(1);
-            var d = (b - a).Normalize(); var n = new XYZ(d.y, -d.x, 0) * (Width / 2);
-            var s = new Solid();
-            var z0 = Bottom; var z1 = Top;
-            XYZ P(XYZ p, double z) { return new XYZ(p.x, p.y, z); }
-            var q = new[] { a + n, b + n, b - n, a - n };
-            var faces = new List<List<XYZ>> {
-                new List<XYZ>{ P(q[0],z0), P(q[3],z0), P(q[2],z0), P(q[1],z0) }, new List<XYZ>{ P(q[0],z1), P(q[1],z1), P(q[2],z1), P(q[3],z1) },
-                new List<XYZ>{ P(q[0],z0), P(q[1],z0), P(q[1],z1), P(q[0],z1) }, new List<XYZ>{ P(q[2],z0), P(q[3],z0), P(q[3],z1), P(q[2],z1) },
-                new List<XYZ>{ P(q[3],z0), P(q[0],z0), P(q[0],z1), P(q[3],z1) }, new List<XYZ>{ P(q[1],z0), P(q[2],z0), P(q[2],z1), P(q[1],z1) } };
-            for (int k = 0; k < faces.Count; k++) s.faces.Add(new PlanarFace { pts = faces[k], reference = Reference.Face(this, k) });
-            return new GeometryObject[] { s };
+            var d = (b - a).Normalize();
+            return new GeometryObject[] { Geometry.Slab(this, a, b, new XYZ(d.y, -d.x, 0) * (Width / 2), z0: Bottom, z1: Top, material: -1) };
         }
         internal override IEnumerable<XYZ> Outline()
         {
