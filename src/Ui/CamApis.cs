@@ -5,7 +5,6 @@ using System.Text;
 
 namespace Cam.Downgrade.Ui
 {
-    // No WPF in this file: tests load it under Mono.
     public static class CamApis
     {
         /// <summary>The message the panel shows for a reason the service gave.</summary>

@@ -5,8 +5,6 @@ using Newtonsoft.Json.Linq;
 
 namespace Cam.Downgrade.Ui
 {
-    // No WPF in this file: tests and the stand-in Revit program load these types under Mono.
-
     /// <summary>
     /// One answer of the account service: {"ok": true, ...} or {"ok": false, "reason": "..."}.
     /// </summary>

@@ -31,7 +31,18 @@ namespace Cam.Downgrade.Ui {
             panel.AddItem(new PushButtonData("CamDowngrade", "Downgrade",
                 typeof(RevitUi).Assembly.Location, typeof(DowngradeCommand).FullName));
             ui.RegisterDockablePane(PaneId, "Downgrade", new PaneProvider());
+            UpdateCheck.Changed += TellUpdate;
             UpdateCheck.Start();
+        }
+
+        // The start-up check's answer: a newer version not told before is shown once, on the
+        // panel's thread. Called again when the panel is made, in case the answer came first.
+        internal static void TellUpdate()
+        {
+            var p = Panel as PanelView;
+            var info = UpdateCheck.Known;
+            if (p != null && UpdateCheck.ShouldTell(info))
+                p.Dispatcher.BeginInvoke(new Action(() => UpdateWindow.ShowOne(info, Host.OpenUrl)));
         }
     }
 
@@ -42,17 +53,22 @@ namespace Cam.Downgrade.Ui {
             var p = new PanelView(RevitUi.Host, RevitUi.Api);
             RevitUi.Panel = p;
             data.FrameworkElement = p;
+            // Revit may show the pane by itself (restored from the last session, or from its menu).
+            p.IsVisibleChanged += (s, e) => { if (p.IsVisible && !p.Busy) _ = p.Start(); };
+            RevitUi.TellUpdate();
         }
     }
 
-    // The ribbon button: shows the pane and starts the panel, unless a job is running in it.
+    // The ribbon button: shows the pane and starts the panel, unless a job is running in it. A
+    // pane that was hidden starts as it shows.
     [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
     public class DowngradeCommand : IExternalCommand {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            commandData.Application.GetDockablePane(RevitUi.PaneId).Show();
             var p = RevitUi.Panel as PanelView;
-            if (p != null && !p.Busy) _ = p.Start();
+            var shown = p != null && p.IsVisible;
+            commandData.Application.GetDockablePane(RevitUi.PaneId).Show();
+            if (shown && !p.Busy) _ = p.Start();
             return Result.Succeeded;
         }
     }

@@ -3,8 +3,6 @@ using System.Linq;
 
 namespace Cam.Downgrade.Ui
 {
-    // No WPF in this file: tests load it under Mono.
-
     /// <summary>
     /// The stages of a run, in the order the worker reports them through Log.Stage, grouped into
     /// the few steps the panel lists. Each stage owns a share of the bar: its weight over the

@@ -1,7 +1,6 @@
 // Stands in for the account service (sign-in, credits, jobs), which can't be had here.
 // It keeps its state in memory and answers unpaid: an account with no credits and no plan, a
-// price that is not covered, and ExportDone refused with the reason "credits". Only a test's own
-// call to GiveCredits gives it credits; nothing in the add-in calls that.
+// price that is not covered, and ExportDone refused with the reason "credits".
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -26,9 +25,6 @@ namespace Cam.Downgrade.Ui
 
         public bool IsReal { get { return false; } }
         public bool HasToken { get { lock (gate) return token != null; } }
-
-        /// <summary>For tests only: adds n credits to the account.</summary>
-        public void GiveCredits(int n) { lock (gate) credits += n; }
 
         private static Task<Reply> Ok(JObject o)
         {
