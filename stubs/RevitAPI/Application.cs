@@ -106,7 +106,7 @@ namespace Autodesk.Revit.Creation
             footPrintToModelCurvesMapping = new ModelCurveArray();
             foreach (Curve c in footprint)
             {
-                var mc = doc.Add(new ModelCurve { curve = c, hostId = r.id, levelId = level.id }, BuiltInCategory.OST_Roofs);
+                var mc = doc.Add(new ModelCurve { curve = c, hostId = r.id, levelId = level.id });
                 r.edges.Add(mc.id);
                 footPrintToModelCurvesMapping.Append(mc);
             }

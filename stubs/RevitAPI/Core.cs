@@ -271,10 +271,11 @@ namespace Autodesk.Revit.DB
             K(StorageType.Integer, any, BuiltInParameter.ELEM_PARTITION_PARAM, BuiltInParameter.IS_VISIBLE_PARAM);
             K(StorageType.ElementId, any, BuiltInParameter.MATERIAL_ID_PARAM);
             var wall = new[] { typeof(Wall) };
-            K(StorageType.Double, wall, BuiltInParameter.WALL_BASE_OFFSET, BuiltInParameter.WALL_USER_HEIGHT_PARAM, BuiltInParameter.WALL_TOP_OFFSET, BuiltInParameter.WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL);
+            K(StorageType.Double, wall, BuiltInParameter.WALL_BASE_OFFSET, BuiltInParameter.WALL_USER_HEIGHT_PARAM, BuiltInParameter.WALL_TOP_OFFSET, BuiltInParameter.WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL,
+                (BuiltInParameter)(-1019102), (BuiltInParameter)(-1019103));
             K(StorageType.ElementId, wall, BuiltInParameter.WALL_HEIGHT_TYPE);
             K(StorageType.Integer, wall, BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT, BuiltInParameter.WALL_KEY_REF_PARAM, BuiltInParameter.WALL_ATTR_ROOM_BOUNDING,
-                BuiltInParameter.WALL_TOP_IS_ATTACHED, BuiltInParameter.WALL_BOTTOM_IS_ATTACHED, BuiltInParameter.WALL_CROSS_SECTION);
+                BuiltInParameter.WALL_TOP_IS_ATTACHED, BuiltInParameter.WALL_BOTTOM_IS_ATTACHED, BuiltInParameter.WALL_CROSS_SECTION, (BuiltInParameter)(-1019110));
             K(StorageType.ElementId, new[] { typeof(WallType) }, BuiltInParameter.AUTO_PANEL_WALL, BuiltInParameter.AUTO_MULLION_BORDER1_GRID1, BuiltInParameter.AUTO_MULLION_BORDER1_GRID2,
                 BuiltInParameter.AUTO_MULLION_BORDER2_GRID1, BuiltInParameter.AUTO_MULLION_BORDER2_GRID2);
             K(StorageType.Double, new[] { typeof(Floor) }, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
@@ -452,10 +453,12 @@ namespace Autodesk.Revit.DB
         readonly Document doc; readonly string name;
         TransactionStatus status = TransactionStatus.Uninitialized;
         FailureHandlingOptions opts = new FailureHandlingOptions();
+        // The element table at Start, put back by RollBack; ids handed out since stay used.
+        Dictionary<long, Element> kept;
         public Transaction(Document doc, string name) { this.doc = doc; this.name = name; }
-        public TransactionStatus Start() { return status = TransactionStatus.Started; }
+        public TransactionStatus Start() { kept = new Dictionary<long, Element>(doc.elements); return status = TransactionStatus.Started; }
         public TransactionStatus Commit() { return status = TransactionStatus.Committed; }
-        public TransactionStatus RollBack() { return status = TransactionStatus.RolledBack; }
+        public TransactionStatus RollBack() { doc.elements = kept; return status = TransactionStatus.RolledBack; }
         public TransactionStatus GetStatus() { return status; }
         public string GetName() { return name; }
         public FailureHandlingOptions GetFailureHandlingOptions() { return opts; }

@@ -415,11 +415,11 @@ namespace Autodesk.Revit.DB
             if (pts.Count == 0) pts.AddRange(e.Outline());
             return BoundingBoxXYZ.Of(pts);
         }
-        // A slab along a to b, n across to either side, from z0 up to z1; each face referenced by its place.
-        internal static Solid Slab(Element owner, XYZ a, XYZ b, XYZ n, double z0, double z1, long material)
+        // A slab along a to b, n across to either side, from z0 up to z1 (its top moved by lean); each face referenced by its place.
+        internal static Solid Slab(Element owner, XYZ a, XYZ b, XYZ n, double z0, double z1, long material, XYZ lean = null)
         {
             var q = new[] { a + n, b + n, b - n, a - n };
-            XYZ P(int i, double z) { return new XYZ(q[i].x, q[i].y, z); }
+            XYZ P(int i, double z) { return new XYZ(q[i].x, q[i].y, z) + (z == z1 && lean != null ? lean : XYZ.Zero); }
             var faces = new List<List<XYZ>> {
                 new List<XYZ>{ P(0,z0), P(3,z0), P(2,z0), P(1,z0) }, new List<XYZ>{ P(0,z1), P(1,z1), P(2,z1), P(3,z1) },
                 new List<XYZ>{ P(0,z0), P(1,z0), P(1,z1), P(0,z1) }, new List<XYZ>{ P(2,z0), P(3,z0), P(3,z1), P(2,z1) },

@@ -275,12 +275,17 @@ namespace Autodesk.Revit.DB
             // A straight wall is a box along its curve, its width across.
             var a = c.GetEndPoint(0); var b = c.GetEndPoint(1);
             var d = (b - a).Normalize();
-            return new GeometryObject[] { Geometry.Slab(this, a, b, new XYZ(d.y, -d.x, 0) * (Width / 2), z0: Bottom, z1: Top, material: -1) };
+            // A slanted wall (cross section 0) leans by its angle from vertical to its exterior side, left of its curve unless flipped.
+            var lean = I(BuiltInParameter.WALL_CROSS_SECTION) == 0 ? new XYZ(-d.y, d.x, 0) * ((flipped ? -1 : 1) * Math.Tan(D(BuiltInParameter.WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL)) * (Top - Bottom)) : null;
+            return new GeometryObject[] { Geometry.Slab(this, a, b, new XYZ(d.y, -d.x, 0) * (Width / 2), z0: Bottom, z1: Top, material: -1, lean: lean) };
         }
+        // The curve and half the width to either side of it, at the bottom and the top.
         internal override IEnumerable<XYZ> Outline()
         {
             var c = Curve; if (c == null) return Enumerable.Empty<XYZ>();
-            var pts = c.Tessellate();
+            var pts = c.Tessellate().ToList();
+            var n = pts.Select((p, i) => { var d = c.ComputeDerivatives((double)i / (pts.Count - 1), true).BasisX.Normalize(); return new XYZ(-d.y, d.x, 0) * (Width / 2); }).ToList();
+            pts = pts.Concat(pts.Select((p, i) => p + n[i])).Concat(pts.Select((p, i) => p - n[i])).ToList();
             return pts.Select(p => new XYZ(p.x, p.y, Bottom)).Concat(pts.Select(p => new XYZ(p.x, p.y, Top)));
         }
     }
@@ -295,7 +300,7 @@ namespace Autodesk.Revit.DB
     {
         internal SlabShapeEditor editor;
         public FloorType FloorType { get { return doc.Get(typeId) as FloorType; } }
-        public SlabShapeEditor SlabShapeEditor { get { return editor ?? (editor = new SlabShapeEditor()); } }
+        public SlabShapeEditor SlabShapeEditor { get { (editor ?? (editor = new SlabShapeEditor())).on = this; return editor; } }
         public static Floor Create(Document doc, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool structural, Line slopeArrow, double slope)
         {
             var f = doc.Add(new Floor { typeId = floorTypeId.v, levelId = levelId.v }, BuiltInCategory.OST_Floors);
@@ -303,24 +308,29 @@ namespace Autodesk.Revit.DB
             f.Sketch(profile.Select(l => l.curves));
             return f;
         }
+        internal double Top { get { return (Lvl?.elevation ?? 0) + D(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM); } }
+        // Its top (the sketch at its height and its shape points) and that top less its thickness;
+        // its box is these, as its solid leaves the shape points out.
         internal override IEnumerable<XYZ> Outline()
         {
-            var z = (Lvl?.elevation ?? 0) + D(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
             var t = FloorType?.cs?.GetWidth() ?? 0;
-            var pts = SketchPoints().ToList();
-            return pts.Select(p => new XYZ(p.x, p.y, z)).Concat(pts.Select(p => new XYZ(p.x, p.y, z - t)));
+            var pts = SketchPoints().Select(p => new XYZ(p.x, p.y, Top)).Concat(editor?.vertices.Select(v => v.position) ?? Enumerable.Empty<XYZ>()).ToList();
+            return pts.Concat(pts.Select(p => new XYZ(p.x, p.y, p.z - t)));
         }
+        public override BoundingBoxXYZ get_BoundingBox(View v) { return BoundingBoxXYZ.Of(Outline()); }
     }
 
     public partial class SlabShapeEditor
     {
         internal bool enabled;
         internal List<SlabShapeVertex> vertices = new List<SlabShapeVertex>();
+        [Newtonsoft.Json.JsonIgnore] internal Floor on;
         public bool IsEnabled { get { return enabled; } }
         public SlabShapeVertexArray SlabShapeVertices { get { return new SlabShapeVertexArray { items = vertices.ToList() }; } }
         public void Enable() { enabled = true; }
         public SlabShapeVertex DrawPoint(XYZ p) { enabled = true; var v = new SlabShapeVertex { position = p }; vertices.Add(v); return v; }
-        public void ModifySubElement(SlabShapeVertex v, double offset) { v.position = new XYZ(v.position.x, v.position.y, v.position.z + offset); }
+        // The offset is the height above the slab's top.
+        public void ModifySubElement(SlabShapeVertex v, double offset) { v.position = new XYZ(v.position.x, v.position.y, on.Top + offset); }
     }
     public partial class SlabShapeVertex
     {
@@ -341,10 +351,12 @@ namespace Autodesk.Revit.DB
             c.Sketch(profile.Select(l => l.curves));
             return c;
         }
+        // From its height up by its type's thickness.
         internal override IEnumerable<XYZ> Outline()
         {
             var z = (Lvl?.elevation ?? 0) + D(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM);
-            return SketchPoints().Select(p => new XYZ(p.x, p.y, z));
+            var t = (doc.Get(typeId) as HostObjAttributes)?.cs?.GetWidth() ?? 0;
+            return SketchPoints().SelectMany(p => new[] { new XYZ(p.x, p.y, z), new XYZ(p.x, p.y, z + t) });
         }
     }
 
@@ -369,10 +381,21 @@ namespace Autodesk.Revit.DB
             var a = new ModelCurveArray { items = edges.Select(doc.Get).OfType<ModelCurve>().ToList() };
             return new ModelCurveArrArray { items = new List<ModelCurveArray> { a } };
         }
+        // Its underside meets the footprint at its height and rises from each sloped edge (slope as
+        // rise over run) to where the slopes meet, runs down past an edge by its overhang, and its
+        // type's thickness lies on top.
         internal override IEnumerable<XYZ> Outline()
         {
             var z = (Lvl?.elevation ?? 0) + D(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM);
-            return edges.Select(doc.Get).OfType<ModelCurve>().SelectMany(m => m.curve.Tessellate()).Select(p => new XYZ(p.x, p.y, z));
+            var t = RoofType?.cs?.GetWidth() ?? 0;
+            var es = edges.Select(doc.Get).OfType<ModelCurve>().ToList();
+            var ends = es.Select(m => m.curve.GetEndPoint(0)).ToList();
+            var turn = Math.Sign(es.Sum(m => { var a = m.curve.GetEndPoint(0); var b = m.curve.GetEndPoint(1); return a.x * b.y - b.x * a.y; }));
+            XYZ In(ModelCurve m) { var d = (m.curve.GetEndPoint(1) - m.curve.GetEndPoint(0)).Normalize(); return new XYZ(-d.y, d.x, 0) * turn; }
+            double Rise(XYZ p) { return es.Where(get_DefinesSlope).Select(m => (p - m.curve.GetEndPoint(0)).DotProduct(In(m)) * get_SlopeAngle(m)).DefaultIfEmpty(0).Min(); }
+            var plan = es.SelectMany(m => m.curve.Tessellate().Select(p => p - In(m) * get_Overhang(m)));
+            var inside = ends.Concat(es.Select(m => m.curve.Evaluate(0.5, true))).Concat(new[] { ends.Aggregate(XYZ.Zero, (s, p) => s + p) / ends.Count });
+            return plan.Select(p => new XYZ(p.x, p.y, z + Rise(p))).Concat(inside.Select(p => new XYZ(p.x, p.y, z + Rise(p) + t)));
         }
     }
 
@@ -501,7 +524,7 @@ namespace Autodesk.Revit.DB.Architecture
         public static TopographySurface Create(Document doc, IList<XYZ> points)
         {
             if (points.Count < 3) throw new ArgumentException("At least three points are needed.");
-            return doc.Add(new TopographySurface { points = points.ToList(), name = "Surface" });
+            return doc.Add(new TopographySurface { points = points.ToList(), name = "Surface" }, BuiltInCategory.OST_Topography);
         }
         internal override IEnumerable<XYZ> Outline() { return sub ? boundary.SelectMany(l => l.Points()) : points; }
         internal override bool Depends(long other) { return sub && other == host; }
@@ -516,7 +539,7 @@ namespace Autodesk.Revit.DB.Architecture
         public static SiteSubRegion Create(Document doc, IList<CurveLoop> loops, ElementId hostId)
         {
             if (!(doc.Get(hostId.v) is TopographySurface)) throw new ArgumentException("The host is not a topography surface.");
-            var t = doc.Add(new TopographySurface { sub = true, host = hostId.v, boundary = loops.ToList(), name = "Subregion" });
+            var t = doc.Add(new TopographySurface { sub = true, host = hostId.v, boundary = loops.ToList(), name = "Subregion" }, BuiltInCategory.OST_Topography);
             return new SiteSubRegion { surface = t };
         }
     }

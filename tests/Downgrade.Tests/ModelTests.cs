@@ -55,6 +55,30 @@ namespace Cam.Downgrade.Tests
             Assert.True(Near(m.BasePoint, src.BasePoint) && Near(m.SurveyPoint, src.SurveyPoint));
         }
 
+        [Fact]
+        public void SlantedWallsLayerFunctionsShapePointsSiteAndRollBackComeBack()
+        {
+            var src = Newtonsoft.Json.JsonConvert.DeserializeObject<CamModel>(Revit.Data("walls-layers-site.json"));
+            var r = Revit.RoundTrip(Revit.Data("walls-layers-site.json"));
+            Assert.True(r.Item1.Ok && r.Item2.Ok, r.Item1.Error ?? r.Item2.Error);
+            // Built as given: no loss and no wall ends joined differently; the sweep is not carried.
+            Assert.Empty(r.Item1.Made.Properties().Where(p => (long)p.Value["Loss"] > 0 || p.Name == "Wall ends joined differently").Select(p => p.Name + ": " + p.Value["Why"]));
+            Assert.Equal(1, Revit.Made(r.Item1, "Slanted walls"));
+            Assert.Equal(1, Revit.Made(r.Item1, "Tapered walls"));
+            var m = r.Item3;
+            string Shape(WallDto w) => w.Shape == null ? "" : string.Join(",", w.Shape.OrderBy(k => k.Key).Select(k => k.Key + "=" + k.Value));
+            Assert.Equal(src.Walls.Select(Shape), src.Walls.Select(w => Shape(m.Walls.Single(x => Near(x.Curve.Start, w.Curve.Start)))));
+            string Functions(LayeredTypeDto t) => string.Join(",", t.Layers.Select(l => l.Function));
+            Assert.Equal(Functions(src.WallTypes[0]), Functions(m.WallTypes.Single(t => t.Name == src.WallTypes[0].Name)));
+            Assert.Equal(Functions(src.FloorTypes[0]), Functions(m.FloorTypes.Single()));
+            // The third point lies within 0.01 ft of the second in plan and takes its height.
+            Assert.Equal(new[] { 0.5, 0.25, 0.25 }, m.Floors.Single().ShapePoints.Select(p => p.Z));
+            Assert.Equal(2, m.Found["Topography"].Native);
+            Assert.Equal(0, m.Found["Roofs"].Skipped);
+            Assert.Empty(m.Sweeps);
+            Assert.False(m.Found.ContainsKey("Cornices"));
+        }
+
         internal static bool Near(P a, P b) { return System.Math.Abs(a.X - b.X) < Tol && System.Math.Abs(a.Y - b.Y) < Tol && System.Math.Abs(a.Z - b.Z) < Tol; }
     }
 }
