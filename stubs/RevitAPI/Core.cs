@@ -50,7 +50,7 @@ namespace Autodesk.Revit.DB
         public bool Pinned { get { return pinned; } set { pinned = value; } }
         public ElementId OwnerViewId { get { return new ElementId(ownerViewId); } }
         public ElementId GetTypeId() { return new ElementId(typeId); }
-        public virtual ElementId ChangeTypeId(ElementId t) { typeId = t.v; return t; }
+        public virtual ElementId ChangeTypeId(ElementId t) { typeId = t.v; return ElementId.InvalidElementId; }
         public ParameterSet Parameters
         {
             get

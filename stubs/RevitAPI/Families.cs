@@ -91,7 +91,7 @@ namespace Autodesk.Revit.DB
         public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool isInstance)
         {
             if (doc.Param(name) != null) throw new ArgumentException("A parameter named " + name + " exists.");
-            var p = new FamilyParameter { name = name, inst = isInstance, st = spec == SpecTypeId.Boolean.YesNo ? StorageType.Integer : StorageType.Double };
+            var p = new FamilyParameter { name = name, inst = isInstance, st = spec.Storage() };
             doc.fparams.Add(p);
             return p;
         }

@@ -91,7 +91,9 @@ namespace Autodesk.Revit.DB
                 return i;
             }
             var half = new List<Half>();
-            foreach (var c in lines.Where(c => c != null && c.IsBound))
+            var all = lines.Where(c => c != null && c.IsBound).ToList();
+            var tips = all.SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).ToList();
+            foreach (var c in all.SelectMany(c => Split(c, tips)))
             {
                 int a = End(c.GetEndPoint(0)), b = End(c.GetEndPoint(1));
                 var mid = c.Evaluate(0.5, true);
@@ -114,6 +116,21 @@ namespace Autodesk.Revit.DB
                 if (a > 1e-9 && a < area && Inside(pts, at)) { best = face.Select(h => h.c).ToList(); area = a; }
             }
             return best == null ? null : Tuple.Create(best, area);
+        }
+
+        // A line split at each end of another line that lies partway along it.
+        static IEnumerable<Curve> Split(Curve c, List<XYZ> tips)
+        {
+            // Only a point whose distances to the two ends add up to the line's length lies on it.
+            var ts = tips.Where(p => p.DistanceTo(c.GetEndPoint(0)) + p.DistanceTo(c.GetEndPoint(1)) < c.Length + 1e-4)
+                .Select(c.Project).Where(r => r.d < 1e-4).Select(r => c.ComputeNormalizedParameter(r.p))
+                .Where(t => t > 1e-6 && t < 1 - 1e-6).Concat(new[] { 0.0, 1.0 }).OrderBy(t => t).ToList();
+            for (int i = 1; i < ts.Count; i++)
+            {
+                XYZ a = c.Evaluate(ts[i - 1], true), b = c.Evaluate(ts[i], true);
+                if (a.DistanceTo(b) < 1e-4) continue;
+                yield return c is Arc ? (Curve)Arc.Create(a, b, c.Evaluate((ts[i - 1] + ts[i]) / 2, true)) : Line.CreateBound(a, b);
+            }
         }
 
         static Half Edge(int a, int b, Curve c)

@@ -71,6 +71,8 @@ namespace Autodesk.Revit.DB.Architecture
         public ICollection<ElementId> GetStairsSupports() { return new List<ElementId>(); }
         public ICollection<ElementId> GetStairsRuns() { return doc.All<StairsRun>().Where(r => r.hostId == id).Select(r => r.Id).ToList(); }
         public ICollection<ElementId> GetStairsLandings() { return doc.All<StairsLanding>().Where(r => r.hostId == id).Select(r => r.Id).ToList(); }
+        // Its box is its runs' and landings'.
+        internal override IEnumerable<XYZ> Outline() { return GetStairsRuns().Concat(GetStairsLandings()).SelectMany(r => doc.Get(r.v).Shape()).OfType<Solid>().SelectMany(x => x.Points()); }
     }
 
     public partial class StairsRun : Element
@@ -85,6 +87,13 @@ namespace Autodesk.Revit.DB.Architecture
             }
         }
         public CurveLoop GetStairsPath() { return CurveLoop.Create(new List<Curve> { path }); }
+        // A box along its path, its width across, from its base up to its top.
+        internal override IEnumerable<GeometryObject> Shape()
+        {
+            var z = (doc.Get(hostId) as Stairs)?.BaseElevation ?? 0;
+            var a = path.GetEndPoint(0); var b = path.GetEndPoint(1); var d = (b - a).Normalize();
+            return new GeometryObject[] { Geometry.Slab(this, a, b, new XYZ(d.y, -d.x, 0) * (ActualRunWidth / 2), z + BaseElevation, z + TopElevation, -1) };
+        }
         // A run from the stairs' base to its top until its heights are set.
         public static StairsRun CreateStraightRun(Document doc, ElementId stairsId, Line path, StairsRunJustification j)
         {
@@ -98,6 +107,13 @@ namespace Autodesk.Revit.DB.Architecture
     {
         internal CurveLoop boundary;
         public CurveLoop GetFootprintBoundary() { return CurveLoop.Create(boundary.curves); }
+        // Its loop, flat at its base.
+        internal override IEnumerable<GeometryObject> Shape()
+        {
+            var z = ((doc.Get(hostId) as Stairs)?.BaseElevation ?? 0) + BaseElevation;
+            var pts = boundary.curves.SelectMany(c => c.Tessellate().Skip(1)).Select(p => new XYZ(p.x, p.y, z)).ToList();
+            return new GeometryObject[] { new Solid { faces = { new PlanarFace { pts = pts, reference = Reference.Face(this, 0) } } } };
+        }
         public static StairsLanding CreateSketchedLanding(Document doc, ElementId stairsId, CurveLoop boundary, double baseElevation)
         {
             if (!(doc.Get(stairsId.v) is Stairs s)) throw new ArgumentException("The stairs do not exist.");
@@ -113,6 +129,17 @@ namespace Autodesk.Revit.DB.Architecture
         public void Flip() { Flipped = !Flipped; }
         public CurveLoop GetPath() { return CurveLoop.Create(path.curves); }
         public IList<ElementId> GetHandRails() { return new List<ElementId>(); }
+        // Upright faces along its path, from its base up to its top rail.
+        internal override IEnumerable<GeometryObject> Shape()
+        {
+            var z0 = (Lvl?.elevation ?? 0) + D(BuiltInParameter.SCHEDULE_BASE_LEVEL_OFFSET_PARAM);
+            var z1 = z0 + ((doc.Get(typeId) as RailingType)?.TopRailHeight ?? 0);
+            var s = new Solid();
+            foreach (var t in path.curves.Select(c => c.Tessellate()))
+                for (int i = 1; i < t.Count; i++)
+                    s.faces.Add(new PlanarFace { pts = new List<XYZ> { new XYZ(t[i - 1].x, t[i - 1].y, z0), new XYZ(t[i].x, t[i].y, z0), new XYZ(t[i].x, t[i].y, z1), new XYZ(t[i - 1].x, t[i - 1].y, z1) }, reference = Reference.Face(this, s.faces.Count) });
+            return new GeometryObject[] { s };
+        }
         public static Railing Create(Document doc, CurveLoop path, ElementId railingTypeId, ElementId baseLevelId)
         {
             if (!(doc.Get(railingTypeId.v) is RailingType)) throw new ArgumentException("The type is not a railing type.");

@@ -225,10 +225,11 @@ namespace Autodesk.Revit.DB
         public bool IsKeySchedule { get { return false; } }
         public ElementId CategoryId { get { return new ElementId(cat); } }
         // The built-in parameters that the category's elements carry, and the parameters bound to it.
+        // Sheets and views, made after their lists, carry a view's.
         public IList<SchedulableField> GetSchedulableFields()
         {
             var els = doc.elements.Values.Where(e => (long)e.cat == cat && !(e is ElementType)).ToList();
-            if (els.Count == 0) els.Add(new Element());
+            if (els.Count == 0) els.Add(cat == (long)BuiltInCategory.OST_Sheets || cat == (long)BuiltInCategory.OST_Views ? new View() : new Element());
             var r = els.SelectMany(Parameter.Owned).Distinct().Select(b => new SchedulableField { pid = (long)b, name = b.ToString() }).ToList();
             r.AddRange(doc.bound.Where(b => b.binding.cats.items.Any(c => c.id == cat)).Select(b => new SchedulableField { pid = b.id, name = b.def.name }));
             return r;

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Cam.Downgrade.Tests
 {
-    // A curtain wall (two U and two V grid lines, one with a segment removed; glazed and solid panels;
-    // rectangular border and circular mullions), a wall sweep and a reveal, and a slab edge.
+    // A curtain wall (two U and two V grid lines, one with a segment removed; glazed and solid panels,
+    // a door and a window look in two cells; rectangular border and circular mullions), a wall sweep and a reveal, and a slab edge.
     public class CurtainTests
     {
         static readonly Lazy<Tuple<JobResult, JobResult, CamModel>> Trip = new Lazy<Tuple<JobResult, JobResult, CamModel>>(() => Revit.RoundTrip(Revit.Data("curtain.json")));
@@ -19,6 +19,8 @@ namespace Cam.Downgrade.Tests
             Assert.True(r.Ok, r.Error);
             Assert.Equal(1, Revit.Made(r, "Curtain walls"));
             Assert.Equal(8, Revit.Made(r, "Curtain panels"));
+            // The door and the window look stand once, as their cells' panels.
+            Assert.Equal(new long[] { 2, 2, 0 }, new[] { "Curtain panel families (frozen shape)", "Panel shapes replaced by real panels", "Kept as shapes" }.Select(x => Revit.Made(r, x)));
             // Four border mullions and five on the V lines' segments.
             Assert.Equal(9, Revit.Made(r, "Curtain mullions (real)"));
             // The basic wall and its sweep.
@@ -39,7 +41,10 @@ namespace Cam.Downgrade.Tests
             Assert.Equal(new[] { 2, 3, 3, 3 }, c.Lines.Select(l => l.SegmentMids.Count).OrderBy(n => n));
             Assert.Equal(8, c.Panels.Count);
             Assert.Contains(c.Panels, p => Math.Abs(p.Min.X - 5) + Math.Abs(p.Max.X - 12) + Math.Abs(p.Min.Z - 4) + Math.Abs(p.Max.Z - 12) < 1e-6);
-            Assert.All(c.Panels, p => Assert.Equal(p.Max.Z <= 4 ? "solid Spandrel Panel Spandrel" : "glazed Vision Glass Glazing", p.Kind + " " + p.Type + " " + p.Material));
+            Assert.Equal(new[] { "CW Door 5 0", "CW Window 12 4" }, c.Panels.Where(p => p.Kind == "other")
+                .Select(p => $"{m.Shapes.Single(s => s.Id == p.Id).Family} {p.Min.X:0} {p.Min.Z:0}").OrderBy(x => x));
+            Assert.Equal(2, m.Shapes.Count);
+            Assert.All(c.Panels.Where(p => p.Kind != "other"), p => Assert.Equal(p.Max.Z <= 4 ? "solid Spandrel Panel Spandrel" : "glazed Vision Glass Glazing", p.Kind + " " + p.Type + " " + p.Material));
             Assert.Equal(new[] { "Rect 50x150 False", "Round 50 True" }, m.MullionTypes.Select(t => t.Name + " " + t.Circular).OrderBy(x => x));
             Assert.Equal(new[] { "Rect 50x150" }, new[] { c.Border1H, c.Border2H, c.Border1V, c.Border2V }.Distinct());
             Assert.Equal(4, c.Mullions.Count(x => x.Border && x.Type == "Rect 50x150"));

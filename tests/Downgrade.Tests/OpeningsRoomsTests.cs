@@ -19,7 +19,7 @@ namespace Cam.Downgrade.Tests
             Assert.True(r.Ok, r.Error);
             var want = new System.Collections.Generic.Dictionary<string, long> {
                 { "Door/window families", 2 }, { "Doors", 1 }, { "Doors as real families", 1 }, { "Windows", 2 }, { "Windows as real families", 2 },
-                { "Room lines", 4 }, { "Rooms", 2 }, { "Room outlines added (separation lines)", 1 },
+                { "Room lines", 9 }, { "Rooms", 4 }, { "Room outlines added (separation lines)", 1 },
                 { "Area lines", 2 }, { "Area lines added from area outlines", 2 }, { "Areas", 1 } };
             foreach (var w in want) Assert.True(Revit.Made(r, w.Key) == w.Value, w.Key + " made " + Revit.Made(r, w.Key));
         }
@@ -44,7 +44,8 @@ namespace Cam.Downgrade.Tests
                 Assert.Equal(new[] { o.FacingFlipped, o.HandFlipped }, new[] { b.FacingFlipped, b.HandFlipped });
             }
 
-            Assert.Equal(2, m.Rooms.Count);
+            // Lab A and Lab B share a separation line that meets the outline in a T.
+            Assert.Equal(4, m.Rooms.Count);
             foreach (var rd in src.Rooms)
             {
                 // Office is bounded by walls in the source: it comes back through the outline drawn for it.
@@ -56,7 +57,7 @@ namespace Cam.Downgrade.Tests
                 Assert.Equal(rd.UpperLevelId < 0 ? null : Level(src, rd.UpperLevelId), b.UpperLevelId < 0 ? null : Level(m, b.UpperLevelId));
                 Assert.Equal(new[] { rd.UpperOffset, rd.BaseOffset }, new[] { b.UpperOffset, b.BaseOffset });
             }
-            Assert.Equal(8, m.RoomLines.Count);
+            Assert.Equal(13, m.RoomLines.Count);
 
             var a = src.Docs.Areas.Single();
             var ab = m.Docs.Areas.Single();

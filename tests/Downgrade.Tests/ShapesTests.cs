@@ -16,9 +16,11 @@ namespace Cam.Downgrade.Tests
             // its own, is a family of its own look.
             Assert.Equal(3, Revit.Made(r.Item1, "Kept as shapes"));
             Assert.Equal(3, Revit.Made(r.Item1, "Kept as shapes: Generic Model"));
-            Assert.Equal(3, Revit.Made(r.Item1, "Real families (frozen shape)"));
-            Assert.Equal(2, Revit.Made(r.Item1, "Placed as families"));
+            Assert.Equal(5, Revit.Made(r.Item1, "Real families (frozen shape)"));
+            Assert.Equal(4, Revit.Made(r.Item1, "Placed as families"));
             Assert.Equal(2, Revit.Made(r.Item1, "Placed as families: Furniture"));
+            Assert.Equal(1, Revit.Made(r.Item1, "Placed as families: Planting"));
+            Assert.Equal(1, Revit.Made(r.Item1, "Placed as families: Lighting Fixtures"));
             Assert.Equal(1, Revit.Made(r.Item1, "Changed: Furniture"));
         }
 
@@ -29,7 +31,7 @@ namespace Cam.Downgrade.Tests
             var r = Revit.RoundTrip(Revit.Data("shapes.json"));
             Assert.True(r.Item2.Ok, r.Item2.Error);
             var m = r.Item3;
-            Assert.Equal(6, m.Shapes.Count);
+            Assert.Equal(8, m.Shapes.Count);
             var back = new Dictionary<long, ShapeDto>();
             foreach (var s in src.Shapes)
             {
@@ -50,6 +52,9 @@ namespace Cam.Downgrade.Tests
             Assert.NotNull(back[20].Def);
             Assert.Null(back[10].Def);
             Assert.Equal(4, new[] { back[20].Def, back[30].Def, back[31].Def, back[40].Def }.Distinct().Count());
+            var species = m.Defs[back[50].Def].FamParams.Single(x => x.Name == "Species");
+            Assert.Equal("s:Ficus benjamina False", species.Value + " " + species.Instance);
+            Assert.Equal(new[] { 1, 1 }, new[] { m.Found["Planting"].Shape, m.Found["Lighting Fixtures"].Shape });
             Assert.Equal(3, m.Found["Generic Model"].Shape);
             Assert.Equal(3, m.Found["Furniture"].Shape);
         }

@@ -14,9 +14,9 @@ namespace Cam.Downgrade.Tests
         {
             var r = Revit.RoundTrip(Revit.Data(File));
             Assert.True(r.Item1.Ok, r.Item1.Error);
-            // Real, or real and changed (their look is not checked here): made either way.
-            Assert.Equal(1, Revit.Made(r.Item1, "Stairs (real)") + Revit.Made(r.Item1, "Changed: Stairs"));
-            Assert.Equal(2, Revit.Made(r.Item1, "Railings (real)") + Revit.Made(r.Item1, "Changed: Railings"));
+            // Both stairs and the railings of the template's type stand where their looks were; the
+            // other railing type is this Revit's, so that railing is changed.
+            Assert.Equal(new long[] { 2, 0, 2, 1 }, new[] { "Stairs (real)", "Changed: Stairs", "Railings (real)", "Changed: Railings" }.Select(x => Revit.Made(r.Item1, x)));
             // Three divided or merged parents and three visible parts where their looks were.
             Assert.Equal(6, Revit.Made(r.Item1, "Real: Parts"));
             Assert.Equal(3, Revit.Made(r.Item1, "Part shapes replaced by real parts"));
@@ -33,24 +33,29 @@ namespace Cam.Downgrade.Tests
             bool Same(List<CurveDto> a, List<CurveDto> b) => a.Count == b.Count && a.Zip(b, (x, y) => ModelTests.Near(x.Start, y.Start)
                 && ModelTests.Near(x.End, y.End) && (x.Mid == null ? y.Mid == null : y.Mid != null && ModelTests.Near(x.Mid, y.Mid))).All(x => x);
 
-            var s0 = src.Stairs.Single(); var s1 = m.Stairs.Single();
-            Assert.Equal(s0.Type, s1.Type);
-            Assert.Equal(Level(src, s0.BaseLevelId) + Level(src, s0.TopLevelId), Level(m, s1.BaseLevelId) + Level(m, s1.TopLevelId));
-            Assert.Equal(new[] { s0.BaseOffset, s0.TopOffset, s0.BaseZ, s0.TopZ }, new[] { s1.BaseOffset, s1.TopOffset, s1.BaseZ, s1.TopZ });
-            Assert.Equal(s0.Risers, s1.Risers);
-            Assert.Equal(s0.RiserHeight, s1.RiserHeight, 6);
-            Assert.Equal(s0.TreadDepth, s1.TreadDepth, 6);
-            Assert.Equal(JsonConvert.SerializeObject(s0.Runs), JsonConvert.SerializeObject(s1.Runs));
-            Assert.Equal(JsonConvert.SerializeObject(s0.Landings), JsonConvert.SerializeObject(s1.Landings));
+            Assert.Equal(2, m.Stairs.Count);
+            var stairs = new Dictionary<long, long>();
+            foreach (var s0 in src.Stairs)
+            {
+                var s1 = m.Stairs.Single(x => JsonConvert.SerializeObject(x.Runs) == JsonConvert.SerializeObject(s0.Runs));
+                stairs[s0.Id] = s1.Id;
+                Assert.Equal(s0.Type, s1.Type);
+                Assert.Equal(Level(src, s0.BaseLevelId) + Level(src, s0.TopLevelId), Level(m, s1.BaseLevelId) + Level(m, s1.TopLevelId));
+                Assert.Equal(new[] { s0.BaseOffset, s0.TopOffset, s0.BaseZ, s0.TopZ }, new[] { s1.BaseOffset, s1.TopOffset, s1.BaseZ, s1.TopZ });
+                Assert.Equal(s0.Risers, s1.Risers);
+                Assert.Equal(s0.RiserHeight, s1.RiserHeight, 6);
+                Assert.Equal(s0.TreadDepth, s1.TreadDepth, 6);
+                Assert.Equal(JsonConvert.SerializeObject(s0.Landings), JsonConvert.SerializeObject(s1.Landings));
+            }
 
-            Assert.Equal(2, m.Railings.Count);
+            Assert.Equal(3, m.Railings.Count);
             foreach (var a in src.Railings)
             {
                 var b = m.Railings.Single(x => Same(x.Path, a.Path));
                 Assert.Equal(a.Type + Level(src, a.LevelId) + a.Flipped, b.Type + Level(m, b.LevelId) + b.Flipped);
                 Assert.Equal(a.Offset, b.Offset, 6);
                 Assert.Equal(a.TopRailHeight, b.TopRailHeight, 6);
-                Assert.Equal(a.HostId > 0 ? s1.Id : -1, b.HostId);
+                Assert.Equal(a.HostId > 0 ? stairs[a.HostId] : -1, b.HostId);
             }
 
             // Each part by its box, then its sources, maker and state the same.

@@ -23,7 +23,7 @@ namespace Cam.Downgrade.Tests
             {
                 { "Project parameters", 1 }, { "Parameter values", 3 }, { "Phases", 2 }, { "Worksets", 3 }, { "Elements put on their workset", 2 },
                 { "View templates", 1 }, { "Views with their template", 1 }, { "Views: FloorPlan", 1 }, { "Views: Section", 1 },
-                { "Views: ThreeD", 1 }, { "Views: Schedule", 1 }, { "Text notes", 1 }, { "Tags", 1 }, { "Room tags", 1 },
+                { "Views: ThreeD", 1 }, { "Views: Schedule", 2 }, { "Text notes", 1 }, { "Tags", 1 }, { "Room tags", 1 },
                 { "Dimensions", 1 }, { "Sheets", 1 }, { "Views placed on sheets", 3 },
             };
             foreach (var kv in want) Assert.True(kv.Value == Revit.Made(r, kv.Key), kv.Key + ": " + Revit.Made(r, kv.Key));
@@ -66,9 +66,10 @@ namespace Cam.Downgrade.Tests
             Assert.True(ModelTests.Near(sec.Crop.Min, new P(-20, -1, 0)) && ModelTests.Near(sec.Crop.Max, new P(20, 14, 30)) && sec.Crop.Tf[0] == 15);
             var v3 = d.Views.Single(v => v.Kind == "ThreeD");
             Assert.True(ModelTests.Near(v3.Eye, new P(-30, -30, 30)) && ModelTests.Near(v3.SectionBox.Max, new P(30, 20, 6)));
-            var sch = d.Views.Single(v => v.Kind == "Schedule");
+            var sch = d.Views.Single(v => v.Kind == "Schedule" && v.ScheduleKind == "regular");
             Assert.Equal(-2000037, sch.CategoryId);
             Assert.Equal(new[] { "Fire Rating", "ALL_MODEL_MARK" }, sch.Fields);
+            Assert.Equal(new[] { "ALL_MODEL_MARK", "VIEWER_BOUND_OFFSET_FAR" }, d.Views.Single(v => v.ScheduleKind == "sheetlist").Fields);
 
             var sheet = d.Sheets.Single();
             Assert.Equal("A101|Plans", sheet.Number + "|" + sheet.Name);
