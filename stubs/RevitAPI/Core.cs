@@ -70,9 +70,9 @@ namespace Autodesk.Revit.DB
             return pars.Values.FirstOrDefault(x => x.Definition.Name == name);
         }
         // A named parameter that a binding or a family gives this element.
-        internal Parameter Named(string name, StorageType st)
+        internal Parameter Named(string name, StorageType st, ForgeTypeId spec = null)
         {
-            if (!pars.TryGetValue("#" + name, out var q)) pars["#" + name] = q = new Parameter(this, name, st);
+            if (!pars.TryGetValue("#" + name, out var q)) pars["#" + name] = q = new Parameter(this, name, st) { spec = spec };
             return q;
         }
         internal double D(BuiltInParameter p) { return get_Parameter(p)?.AsDouble() ?? 0; }
@@ -244,13 +244,14 @@ namespace Autodesk.Revit.DB
         internal StorageType st;
         internal double d; internal int i; internal string s; internal long e = -1;
         internal bool has;
+        internal ForgeTypeId spec;
         internal Parameter(Element o, BuiltInParameter p) { owner = o; bip = p; st = Kinds[p].Item1; name = p.ToString(); }
         internal Parameter(Element o, string n, StorageType t) { owner = o; name = n; st = t; }
 
         public StorageType StorageType { get { return st; } }
         public bool IsReadOnly { get { return false; } }
         public bool HasValue { get { return has; } }
-        public Definition Definition { get { return bip != BuiltInParameter.INVALID ? (Definition)new InternalDefinition { name = name, bip = bip } : new InternalDefinition { name = name }; } }
+        public Definition Definition { get { return bip != BuiltInParameter.INVALID ? (Definition)new InternalDefinition { name = name, bip = bip } : new InternalDefinition { name = name, spec = spec }; } }
         public double AsDouble() { return st == StorageType.Integer ? i : d; }
         public int AsInteger() { return i; }
         public string AsString() { return st == StorageType.String ? s : null; }

@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
                 {
                     var fp = src.Param(p.Key);
                     if (fp != null && fp.inst) continue;
-                    (s.get_Parameter(fp?.bip ?? BuiltInParameter.INVALID) ?? s.Named(p.Key, p.Value.st)).Copy(p.Value);
+                    (s.get_Parameter(fp?.bip ?? BuiltInParameter.INVALID) ?? s.Named(p.Key, p.Value.st, fp?.spec)).Copy(p.Value);
                 }
             }
             return f;
@@ -69,6 +69,7 @@ namespace Autodesk.Revit.DB
     {
         internal string name, formula;
         internal StorageType st = StorageType.Double;
+        internal ForgeTypeId spec;
         internal bool inst;
         internal BuiltInParameter bip = BuiltInParameter.INVALID;
         public string Formula { get { return formula; } }
@@ -91,7 +92,7 @@ namespace Autodesk.Revit.DB
         public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool isInstance)
         {
             if (doc.Param(name) != null) throw new ArgumentException("A parameter named " + name + " exists.");
-            var p = new FamilyParameter { name = name, inst = isInstance, st = spec.Storage() };
+            var p = new FamilyParameter { name = name, inst = isInstance, st = spec.Storage(), spec = spec };
             doc.fparams.Add(p);
             return p;
         }

@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
             var type = def.types.FirstOrDefault(t => t.name == symbol.name);
             foreach (var fp in def.fparams.Where(p => p.inst))
             {
-                var q = fi.get_Parameter(fp.bip) ?? fi.Named(fp.name, fp.st);
+                var q = fi.get_Parameter(fp.bip) ?? fi.Named(fp.name, fp.st, fp.spec);
                 if (type != null && type.values.TryGetValue(fp.name, out var v)) q.Copy(v);
             }
             return fi;

@@ -13,6 +13,11 @@ namespace Autodesk.Revit.DB
         internal string id;
         public ForgeTypeId(string typeId) { id = typeId; }
         public string TypeId { get { return id; } }
+        // Two ids of one spec or group are equal.
+        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) { return ReferenceEquals(a, b) || a is object && b is object && a.id == b.id; }
+        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) { return !(a == b); }
+        public override bool Equals(object o) { return this == o as ForgeTypeId; }
+        public override int GetHashCode() { return (id ?? "").GetHashCode(); }
         // How a value of this spec is stored.
         internal StorageType Storage()
         {

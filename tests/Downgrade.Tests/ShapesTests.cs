@@ -53,7 +53,7 @@ namespace Cam.Downgrade.Tests
             Assert.Null(back[10].Def);
             Assert.Equal(4, new[] { back[20].Def, back[30].Def, back[31].Def, back[40].Def }.Distinct().Count());
             var species = m.Defs[back[50].Def].FamParams.Single(x => x.Name == "Species");
-            Assert.Equal("s:Ficus benjamina False", species.Value + " " + species.Instance);
+            Assert.Equal("s:Ficus benjamina spec:string-1.0.0 False", species.Value + " " + species.Spec + " " + species.Instance);
             Assert.Equal(new[] { 1, 1 }, new[] { m.Found["Planting"].Shape, m.Found["Lighting Fixtures"].Shape });
             Assert.Equal(3, m.Found["Generic Model"].Shape);
             Assert.Equal(3, m.Found["Furniture"].Shape);
