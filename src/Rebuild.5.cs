@@ -638,16 +638,14 @@ namespace Cam.Downgrade
         }
         // System panels carry the system panel thickness.
         static bool IsSystemPanel(FamilySymbol s) { return s.get_Parameter(BuiltInParameter.CURTAIN_WALL_SYSPANEL_THICKNESS) != null; }
+        static Material PanelMaterial(FamilySymbol s)
+        {
+            return s.Document.GetElement(s.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId) as Material;
+        }
         // Glass is a material of transparency 30 or more, as the export judges it.
-        static bool PanelIsGlass(FamilySymbol s)
-        {
-            return s.Document.GetElement(s.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId) is Material pm && pm.Transparency >= 30;
-        }
+        static bool PanelIsGlass(FamilySymbol s) { return PanelMaterial(s) is Material pm && pm.Transparency >= 30; }
         // Opaque needs a material, of transparency under 30.
-        static bool IsOpaque(FamilySymbol s)
-        {
-            return s.Document.GetElement(s.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.AsElementId() ?? ElementId.InvalidElementId) is Material pm && pm.Transparency < 30;
-        }
+        static bool IsOpaque(FamilySymbol s) { return PanelMaterial(s) is Material pm && pm.Transparency < 30; }
         static bool NameStandardRect(MullionType t) { return (t.FamilyName + " " + t.Name).IndexOf("Rectangular", StringComparison.OrdinalIgnoreCase) >= 0; }
         static bool NameStandardCircle(MullionType t) { return (t.FamilyName + " " + t.Name).IndexOf("Circular", StringComparison.OrdinalIgnoreCase) >= 0; }
     }

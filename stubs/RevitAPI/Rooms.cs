@@ -121,7 +121,8 @@ namespace Autodesk.Revit.DB
         // A line split at each end of another line that lies partway along it.
         static IEnumerable<Curve> Split(Curve c, List<XYZ> tips)
         {
-            // Only a point whose distances to the two ends add up to the line's length lies on it.
+            // A point on the line lies no farther from its two ends, together, than its length: others
+            // are passed by before the slow projection.
             var ts = tips.Where(p => p.DistanceTo(c.GetEndPoint(0)) + p.DistanceTo(c.GetEndPoint(1)) < c.Length + 1e-4)
                 .Select(c.Project).Where(r => r.d < 1e-4).Select(r => c.ComputeNormalizedParameter(r.p))
                 .Where(t => t > 1e-6 && t < 1 - 1e-6).Concat(new[] { 0.0, 1.0 }).OrderBy(t => t).ToList();

@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<GeometryObject> Shape()
         {
             var sk = doc.Get(sketch) as Sketch; if (sk == null) return null;
-            var z = (Lvl?.elevation ?? 0) + D(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM);
+            var z = Top;
             var b = z - (FloorType?.cs?.GetWidth() ?? 0);
             var s = new Solid();
             void F(List<XYZ> pts) { s.faces.Add(new EdgedFace { pts = pts, reference = Reference.Face(this, s.faces.Count) }); }
