@@ -1834,6 +1834,10 @@ namespace Cam.Downgrade
                                     var ar = doc.Create.NewArea(plan, new UV(ad.Point.X, ad.Point.Y));
                                     try { ar.Name = ad.Name; } catch { }
                                     try { ar.Number = ad.Number; } catch { }
+                                    if (ad.AreaType >= 0)
+                                    {
+                                        try { ar.get_Parameter(BuiltInParameter.AREA_TYPE)?.Set(ad.AreaType); } catch { }
+                                    }
                                     Rebuild.NewIds[ad.Id] = ar.Id;
                                     built[i] = Tuple.Create(ad, ar);
                                 }
@@ -1847,6 +1851,8 @@ namespace Cam.Downgrade
 
                     foreach (var pa in built)
                     {
+                        // An area deleted for its redrawn plan and not placed again is gone.
+                        if (!pa.Item2.IsValidObject) { T("Areas").Made--; T("Areas").Fail("area " + pa.Item1.Number + " not placed again"); continue; }
                         if (!BadArea(pa.Item1, pa.Item2)) continue;
                         // An area still off by BadArea is taken back from Made and reported as
                         // lossy, in m2 at 0.0929 per sq ft. For example, 500 sq ft shows as 46.5

@@ -99,8 +99,9 @@ namespace Cam.Downgrade
                     if (p != null) mk("@" + (int)b, Val(p));
                 }
 
-                // Phases are stored by name
-                foreach (var b in new[] { BuiltInParameter.PHASE_DEMOLISHED, BuiltInParameter.PHASE_CREATED })
+                // Phases are stored by name, the created one first, so it is written first and a
+                // demolished phase is not refused as coming before it
+                foreach (var b in new[] { BuiltInParameter.PHASE_CREATED, BuiltInParameter.PHASE_DEMOLISHED })
                 {
                     // InvalidElementId means the phase parameter is unset and nothing is recorded.
                     var l = e.get_Parameter(b)?.AsElementId();
@@ -207,7 +208,7 @@ namespace Cam.Downgrade
                             : i == n - 1 ? pn - 1
                             : i < n / 2.0 ? Math.Max(0, Math.Min(i, pn - 2))
                             : pn - 1;
-                        bool kept = n <= pn || i == 0 || i == n - 1 || (pi > 0 && pi < pn - 1);
+                        bool kept = n <= pn || i == 0 || i == n - 1 || (pi > 0 && pi < pn - 1 && !map.ContainsValue(phs[pi].Id));
                         if (kept && phs[pi].Name != d.Phases[i])
                         {
                             // A failed rename is ignored, and the mapping still points at that
@@ -219,7 +220,7 @@ namespace Cam.Downgrade
                         map[d.Phases[i]] = phs[pi].Id;
                         if (kept) tp.Made++;
                         else tp.Lossy("phase '" + d.Phases[i] +
-                            "' joined '" + d.Phases.ElementAtOrDefault(i < n / 2.0 ? 0 : n - 1) + "' (Revit's API cannot add phases)");
+                            "' joined '" + (pi > 0 && pi < pn - 1 ? phs[pi].Name : d.Phases.ElementAtOrDefault(i < n / 2.0 ? 0 : n - 1)) + "' (Revit's API cannot add phases)");
                     }
                     Preprocessor.Commit(t);
                 }

@@ -237,6 +237,7 @@ namespace Cam.Downgrade
                                 }
                                 catch (System.Exception ex)
                                 {
+                                    if (wall != null) try { doc.Delete(wall.Id); } catch { }
                                     wall = null;
                                     if (Row("Walls").Why.Count < 20)
                                         Row("Walls").Why.Add(string.Format("wall {0}: edited profile not rebuilt ({1}), plain wall used", wd.Id, ex.Message));
@@ -795,7 +796,7 @@ namespace Cam.Downgrade
                 {
                     OpeningDto od = bo.Item1;
                     FamilyInstance fi = bo.Item2;
-                    if (fi.IsValidObject && m.Defs.TryGetValue(od.Look.Def, out var def))
+                    if (fi.IsValidObject && od.Look != null && m.Defs.TryGetValue(od.Look.Def, out var def))
                     {
                         var want = OpeningFamilies.WorldBox(def, od.Look.Tf);
                         var got = OpeningFamilies.DrawnBox(fi);
@@ -937,6 +938,9 @@ namespace Cam.Downgrade
                         // using 0.0929 m² per ft².
                         foreach (var pair in rooms)
                         {
+                            // A room deleted for its outline and not placed again is counted
+                            // failed under the outline row.
+                            if (!pair.Item2.IsValidObject) { Row("Rooms").Made--; continue; }
                             double area = pair.Item2.Area;
                             if (area <= 0d)
                             {

@@ -19,7 +19,7 @@ namespace Cam.Downgrade
             // Fewer than three numbers hold no vertex, so callers get null instead of an inverted
             // box.
             if (d.V.Count < 3) return null;
-            var tf = s.Def != null ? s.Tf : null;
+            var tf = d != s ? s.Tf : null;
             double mnx = double.MaxValue, mny = double.MaxValue, mnz = double.MaxValue;
             double mxx = double.MinValue, mxy = double.MinValue, mxz = double.MinValue;
             // A trailing partial triple is skipped.

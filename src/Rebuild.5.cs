@@ -38,8 +38,7 @@ namespace Cam.Downgrade
                 FamilySymbol glazed = panelSyms.FirstOrDefault(s => s.FamilyName == "System Panel" && s.Name.IndexOf("Glaz", StringComparison.OrdinalIgnoreCase) >= 0)
                     ?? panelSyms.FirstOrDefault(NamedGlazed)
                     ?? panelSyms.FirstOrDefault(s => IsSystemPanel(s) && PanelIsGlass(s));
-                FamilySymbol empty = panelSyms.FirstOrDefault(s => s.FamilyName.IndexOf("Empty", StringComparison.OrdinalIgnoreCase) >= 0 || s.Name.IndexOf("Empty", StringComparison.OrdinalIgnoreCase) >= 0)
-                    ?? panelSyms.FirstOrDefault(s => IsSystemPanel(s) && !PanelIsGlass(s));
+                FamilySymbol empty = panelSyms.FirstOrDefault(s => s.FamilyName.IndexOf("Empty", StringComparison.OrdinalIgnoreCase) >= 0 || s.Name.IndexOf("Empty", StringComparison.OrdinalIgnoreCase) >= 0);
 
                 // Falls back to glazed, so it is null only when no opaque or glazed type exists.
                 FamilySymbol solidPanel = panelSyms.FirstOrDefault(s => s.FamilyName == "System Panel" && s.Name.IndexOf("Solid", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -98,7 +97,7 @@ namespace Cam.Downgrade
                             try { existingM.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(mm); } catch { }
                         mtypes[md.Name] = existingM;
                     }
-                    catch { }
+                    catch (Exception ex) { T_Mullions.Fail("mullion type '" + md.Name + "' not made: " + ex.Message); }
                 }
 
                 // One FamilySymbol per distinct panel look.
@@ -175,6 +174,7 @@ namespace Cam.Downgrade
                         Preprocessor.Attach(me);
                         // Snapshot of the tallies, restored if the commit below is refused.
                         int made0 = walls.Made, loss0 = walls.Loss, panelsMade0 = panels.Made, panelsLoss0 = panels.Loss, mulMade0 = T_Mullions.Made;
+                        bool broke = false;
                         try
                         {
                             // continue skips the commit; disposing a started transaction rolls it
@@ -598,21 +598,22 @@ namespace Cam.Downgrade
                             // entries.
                             if (seenLines < c.Lines.Count && walls.Why.Count < 20) walls.Why.Add($"curtain wall {c.Id}: {seenLines} of {c.Lines.Count} grid lines");
                         }
-                        catch (Exception ex) { walls.Fail(ex.Message); }
+                        catch (Exception ex) { walls.Fail(ex.Message); broke = true; }
                         Phase("panels");
-                        // Commit runs only while the transaction is still started. If Revit
-                        // refuses the commit, this wall, its panels and its mullions are gone, so
+                        // Commit runs only while the transaction is still started, and a wall
+                        // whose build threw is rolled back instead. If Revit refuses the commit,
+                        // or the wall broke, this wall, its panels and its mullions are gone, so
                         // the tallies go back to the snapshot taken when the transaction started,
                         // one failure is counted, and every id this wall recorded is dropped so
                         // its source shapes carry on as shapes.
-                        if (me.GetStatus() == TransactionStatus.Started && me.Commit() != TransactionStatus.Committed)
+                        if (me.GetStatus() == TransactionStatus.Started && (broke ? me.RollBack() : me.Commit()) != TransactionStatus.Committed)
                         {
-                            // Revit refused this wall, its panels and their
-                            // mullions; their source shapes move on as
+                            // Revit refused this wall, or it broke, with its panels
+                            // and their mullions; their source shapes move on as
                             // shapes instead.
                             walls.Made = made0; walls.Loss = loss0; panels.Made = panelsMade0; panels.Loss = panelsLoss0;
                             T_Mullions.Made = mulMade0;
-                            walls.Fail($"curtain wall {c.Id}: Revit refused it, so it is not carried (its mullions stay as shapes)");
+                            if (!broke) walls.Fail($"curtain wall {c.Id}: Revit refused it, so it is not carried (its mullions stay as shapes)");
                             // All ids this wall recorded are removed, so nothing downstream points
                             // at elements that were never kept.
                             NewIds.Remove(c.Id); mullionWalls.Remove(c.Id);

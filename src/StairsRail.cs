@@ -285,7 +285,7 @@ namespace Cam.Downgrade
                         // widened so the stairs fit; with no style at all the default type stays.
                         if (style != null)
                         {
-                            var ty = types.FirstOrDefault(x => x.Name == sd.Type);
+                            var ty = types.FirstOrDefault(x => x.IsValidObject && x.Name == sd.Type);
                             // The new type is added to the list so later stairs with the same type
                             // name reuse it.
                             if (ty == null && sd.Type != null) { ty = (StairsType)style.Duplicate(sd.Type); types.Add(ty); }
@@ -410,6 +410,9 @@ namespace Cam.Downgrade
                                            .OrderByDescending(l => l.ProjectElevation).FirstOrDefault()
                                      ?? levels.Values.OrderBy(l => l.ProjectElevation).FirstOrDefault();
                             }
+                            // Its path lay at its own level's height, so the offset is raised by
+                            // that height over the level used, and the railing stays where it was.
+                            if (lv != null) rd.Offset += rd.Path.Min(c => Math.Min(c.Start.Z, c.End.Z)) - lv.ProjectElevation;
                         }
                         if (lv == null) { NotMade(t, rd.Id, $"railing {rd.Id}: no level"); continue; }
                         if (rtype0 == null) { NotMade(t, rd.Id, $"railing {rd.Id}: no railing type in the template"); continue; }

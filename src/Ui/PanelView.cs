@@ -247,7 +247,7 @@ namespace Cam.Downgrade.Ui
                 }
                 else QuoteError = CamApis.Say(r.Reason);
             }
-            catch (Exception ex) { QuoteError = ex.Message; }
+            catch (Exception ex) { if (asked != Target) return; QuoteError = ex.Message; }
             if (State == PanelState.Export) RenderExport();
         }
 
@@ -415,13 +415,13 @@ namespace Cam.Downgrade.Ui
                     RenderRetry(CamApis.Say(done.Reason), target, model);
                 else if (done.Reason == "signin")
                 {
-                    // This path and the one below delete the interchange file, so the user has to
-                    // export again.
-                    Cleanup(); RenderSignedOut(new Banner { Kind = "error", Text = "Please sign in again, then export again. No credits were used." });
+                    // This path and the one below close the server job and delete the interchange
+                    // file, so the user has to export again.
+                    await Fail(); Cleanup(); RenderSignedOut(new Banner { Kind = "error", Text = "Please sign in again, then export again. No credits were used." });
                 }
                 else
                 {
-                    Cleanup(); BackToExport(new Banner { Kind = "error", Text = CamApis.Say(done.Reason) });
+                    await Fail(); Cleanup(); BackToExport(new Banner { Kind = "error", Text = CamApis.Say(done.Reason) });
                 }
                 return;
             }

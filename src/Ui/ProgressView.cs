@@ -168,7 +168,7 @@ namespace Cam.Downgrade.Ui
                 plannedDone = 0;
                 // Recomputed from the new plan for the stages already finished. Before the first
                 // stage this stays 0.
-                for (int k = 0; k < stage; k++) plannedDone += map.PlannedSeconds(k);
+                for (int k = 0; k < Math.Min(stage, map.Count); k++) plannedDone += map.PlannedSeconds(k);
                 // the time left is forgotten, because plan replaces the thing the smoothing was plotting
                 leftSmooth = -1;
                 Draw();

@@ -286,7 +286,7 @@ namespace Cam.Downgrade.Ui
             var sh2 = get("Sheets"); var vs = get("Views placed on sheets");
             // Made is the sheets; Not is failed view placements plus failed sheets. The noun is
             // singular only for exactly one failure.
-            Counted("Sheets", vs.Failed == 1 ? "view on a sheet" : "views on sheets", sh2.Made, 0, vs.Failed + sh2.Failed, vs.Why.Concat(sh2.Why),
+            Counted("Sheets", vs.Failed + sh2.Failed == 1 ? "view on a sheet" : "views on sheets", sh2.Made, 0, vs.Failed + sh2.Failed, vs.Why.Concat(sh2.Why),
                 sh2.Made > 0 ? U.N(sh2.Made) + " sheets, " + U.N(vs.Made) + " of " + U.N(vs.Made + vs.Failed) + " views placed" : null,
                 null, null, 0);
             Group("Schedules", get("Views: Schedule"));

@@ -228,7 +228,7 @@ namespace Cam.Downgrade.Ui {
                 savedHtml = f;
                 // The cast below expects the button content to be a StackPanel whose second child
                 // is the label text.
-                note.Text = "Saved: " + f;
+                note.Text = "Saved: " + f; note.Foreground = C.Muted;
                 ((TextBlock)((StackPanel)saveBtn.Content).Children[1]).Text = "Open report";
             } catch (Exception e) { note.Text = "The report could not be saved: " + e.Message; note.Foreground = C.Red; }
         }

@@ -81,5 +81,17 @@ namespace Cam.Downgrade.Tests
             Assert.Equal(1, (long)r.Item1.Made["Walls"]["Loss"]);
             Assert.Equal(3.0, Assert.Single(r.Item3.Sweeps, x => !x.Reveal).Distance, 6);
         }
+
+        // An open cell takes an empty panel made for it, not the template's solid one.
+        [Fact]
+        public void AnOpenCellGetsAnEmptyPanel()
+        {
+            var j = JObject.Parse(Revit.Data("curtain.json"));
+            var p = (JObject)j["CurtainWalls"][0]["Panels"].Single(x => (long)x["Id"] == 304);
+            p["Kind"] = "empty"; p["Type"] = null; p["Material"] = null;
+            var r = Revit.RoundTrip(j.ToString());
+            var b = r.Item3.CurtainWalls.Single().Panels.Single(x => Math.Abs(x.Center.X - 2.5) + Math.Abs(x.Center.Z - 10) < 1e-6);
+            Assert.Equal("Empty (converted) CAM Empty Panel", b.Type + " " + b.Material);
+        }
     }
 }

@@ -79,5 +79,19 @@ namespace Cam.Downgrade.Tests
             Assert.Equal(2, Revit.Made(r.Item1, "Door/window families"));
             Assert.Equal(2, Revit.Made(r.Item1, "Windows as real families"));
         }
+
+        // A line through the area makes it too small, so its plan is redrawn from the outline and
+        // the area placed again keeps its type.
+        [Fact]
+        public void AnAreaPlacedAgainOnItsOutlineKeepsItsType()
+        {
+            var j = JObject.Parse(Revit.Data("openings.json"));
+            ((JArray)j["Docs"]["AreaLines"]).Add(JObject.Parse("{'Scheme':'Gross Building','LevelId':1,'Curve':{'Start':{'X':10,'Y':0,'Z':0},'End':{'X':10,'Y':20,'Z':0}}}"));
+            var r = Revit.RoundTrip(j.ToString());
+            Assert.Equal(1, Revit.Made(r.Item1, "Area plans redrawn from area outlines"));
+            var a = r.Item3.Docs.Areas.Single();
+            Assert.Equal(600.0, a.Area, 6);
+            Assert.Equal(1, a.AreaType);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Cam.Downgrade.Tests
@@ -104,6 +105,21 @@ namespace Cam.Downgrade.Tests
                 System.Func<FamParamDto, string> size = x => x.Name + double.Parse(x.Value.Substring(2), System.Globalization.CultureInfo.InvariantCulture).ToString("R");
                 Assert.Equal(a.Sizes.Select(size), b.Sizes.Select(size));
             }
+        }
+
+        // A railing whose level was not built stands on the level below its path, raised by the
+        // difference, so it keeps its height.
+        [Fact]
+        public void ARailingOnALevelNotBuiltKeepsItsHeight()
+        {
+            var j = JObject.Parse(Revit.Data(File));
+            var g = j["Railings"].Single(x => (long)x["Id"] == 41);
+            g["LevelId"] = 9;
+            foreach (var c in g["Path"]) foreach (var k in new[] { "Start", "End", "Mid" }) if (c[k] is JObject p) p["Z"] = 12;
+            var r = Revit.RoundTrip(j.ToString());
+            var b = r.Item3.Railings.Single(x => x.Type == "Guard 1100");
+            Assert.Equal("First", r.Item3.Levels.Single(x => x.Id == b.LevelId).Name);
+            Assert.Equal(2.5, b.Offset, 6);
         }
     }
 }
