@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 
 namespace Cam.Downgrade {
-  public static partial class Rebuild {
-  }
-
   public class SlabEdgeDto {
     public long Id;
     public long Floor;
