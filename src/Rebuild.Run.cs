@@ -20,7 +20,7 @@ namespace Cam.Downgrade
         public static void Run(Autodesk.Revit.ApplicationServices.Application app, JobFile job)
         {
             var m = JsonConvert.DeserializeObject<CamModel>(File.ReadAllText(job.Input));
-            try { PlanProgress(m); } catch (System.Exception ex) { Log.Add("progress plan: " + ex.Message); }
+            try { PlanProgress(m); } catch (Exception ex) { Log.Add("progress plan: " + ex.Message); }
             // Template order: the picked template, then Revit's default project template. If
             // neither exists, an empty project is made in the model's unit system.
             string tpl = PickTemplate(app.VersionNumber, m, job.Template);
@@ -58,7 +58,7 @@ namespace Cam.Downgrade
                 Log.Add("template views, sheets and schedules cleared: " + del);
                 tp.Commit();
             }
-            try { TopUpTags(app, doc, tpl); } catch (System.Exception ex) { Log.Add("tag families not topped up: " + ex.Message); }
+            try { TopUpTags(app, doc, tpl); } catch (Exception ex) { Log.Add("tag families not topped up: " + ex.Message); }
             var tally = new Dictionary<string, Tally>();
             // A tally row is created on first use, so any row name can be counted without setup.
             Tally Row(string name)
@@ -191,7 +191,7 @@ namespace Cam.Downgrade
                             doc.ActiveProjectLocation.SetProjectPosition(XYZ.Zero, new ProjectPosition(m.EastWest, m.NorthSouth, m.SharedElevation, m.Angle));
                             Row("Coordinates").Made++;
                         }
-                        catch (System.Exception ex) { Row("Coordinates").Fail("shared position: " + ex.Message); }
+                        catch (Exception ex) { Row("Coordinates").Fail("shared position: " + ex.Message); }
                         MovePoint(doc, BasePoint.GetProjectBasePoint(doc), m.BasePoint, "base point", Row);
                         MovePoint(doc, BasePoint.GetSurveyPoint(doc), m.SurveyPoint, "survey point", Row);
                         Preprocessor.Commit(tc);
@@ -214,7 +214,7 @@ namespace Cam.Downgrade
                             if (gd.Id != 0) NewIds[gd.Id] = grid.Id;
                             Row("Grids").Made++;
                         }
-                        catch (System.Exception ex) { Row("Grids").Fail(ex.Message); }
+                        catch (Exception ex) { Row("Grids").Fail(ex.Message); }
                     }
                     int tick = 0;
                     foreach (var wd in m.Walls)
@@ -235,7 +235,7 @@ namespace Cam.Downgrade
                                     wall = Wall.Create(doc, wd.Profile.Select(cv => C(cv)).ToList(), wallTypes[wd.Type].Id, lvl.Id, wd.Structural);
                                     if (wall.Flipped != wd.Flipped) wall.Flip();
                                 }
-                                catch (System.Exception ex)
+                                catch (Exception ex)
                                 {
                                     if (wall != null) try { doc.Delete(wall.Id); } catch { }
                                     wall = null;
@@ -272,7 +272,7 @@ namespace Cam.Downgrade
                             NewIds[wd.Id] = wall.Id;
                             Row("Walls").Made++;
                         }
-                        catch (System.Exception ex) { Row("Walls").Fail(ex.Message); }
+                        catch (Exception ex) { Row("Walls").Fail(ex.Message); }
                     }
                     foreach (var fd in m.Floors)
                     {
@@ -313,7 +313,7 @@ namespace Cam.Downgrade
                                             var inward = new XYZ(mid.X - pt.X, mid.Y - pt.Y, 0d);
                                             var nudged = inward.GetLength() > 1e-06 ? pt + inward.Normalize() * 0.0033 : pt;
                                             try { ed.DrawPoint(nudged); }
-                                            catch (System.Exception ex)
+                                            catch (Exception ex)
                                             {
                                                 refused++;
                                                 Log.Add(string.Format("diag floor {0}: point {1:0.00},{2:0.00},{3:0.00} refused: {4}", fd.Id, pt.X, pt.Y, pt.Z, ex.Message));
@@ -336,7 +336,7 @@ namespace Cam.Downgrade
                                             ed.ModifySubElement(sv, want.Z - baseZ);
                                     }
                                 }
-                                catch (System.Exception ex)
+                                catch (Exception ex)
                                 {
                                     if (Row("Floors").Why.Count < 20)
                                         Row("Floors").Why.Add(string.Format("floor {0}: shape points not set ({1})", fd.Id, ex.Message));
@@ -346,7 +346,7 @@ namespace Cam.Downgrade
                             NewIds[fd.Id] = floor.Id;
                             Row("Floors").Made++;
                         }
-                        catch (System.Exception ex) { Row("Floors").Fail(ex.Message); }
+                        catch (Exception ex) { Row("Floors").Fail(ex.Message); }
                     }
                     foreach (var cl in m.Ceilings)
                     {
@@ -366,7 +366,7 @@ namespace Cam.Downgrade
                             NewIds[cl.Id] = ceiling.Id;
                             Row("Ceilings").Made++;
                         }
-                        catch (System.Exception ex) { Row("Ceilings").Fail(ex.Message); }
+                        catch (Exception ex) { Row("Ceilings").Fail(ex.Message); }
                     }
                     // Host toposolids (HostId 0) sort before subdivisions, so a host's NewIds
                     // entry exists when its subdivision is built. Subdivisions become subregions
@@ -411,7 +411,7 @@ namespace Cam.Downgrade
                             NewIds[ts.Id] = surface.Id;
                             Row("Toposolids").Lossy(string.Format("toposolid {0}: rebuilt as a topography surface (Revit {1} has no toposolids): same top surface, no thickness or layers", ts.Id, app.VersionNumber));
                         }
-                        catch (System.Exception ex) { Row("Toposolids").Fail(string.Format("toposolid {0}: {1}", ts.Id, ex.Message)); }
+                        catch (Exception ex) { Row("Toposolids").Fail(string.Format("toposolid {0}: {1}", ts.Id, ex.Message)); }
                     }
                     foreach (var topo in (m.Topographies ?? new List<ToposolidDto>()).OrderBy(x => x.HostId > 0 ? 1 : 0))
                     {
@@ -434,7 +434,7 @@ namespace Cam.Downgrade
                             checks.Add(Tuple.Create<Element, P, P, string, long>(surface, topo.Min, topo.Max, "Topography", topo.Id));
                             Row("Topography").Made++;
                         }
-                        catch (System.Exception ex) { Row("Topography").Fail(string.Format("topography {0}: {1}", topo.Id, ex.Message)); }
+                        catch (Exception ex) { Row("Topography").Fail(string.Format("topography {0}: {1}", topo.Id, ex.Message)); }
                     }
                     foreach (var rd in m.Roofs)
                     {
@@ -480,7 +480,7 @@ namespace Cam.Downgrade
                             NewIds[rd.Id] = roof.Id;
                             Row("Roofs").Made++;
                         }
-                        catch (System.Exception ex)
+                        catch (Exception ex)
                         {
                             Row("Roofs").Fail(ex.Message);
                             // Only the first roof failure logs the full exception; later ones keep
@@ -529,7 +529,7 @@ namespace Cam.Downgrade
                                         box = wall.get_BoundingBox(null) ?? box;
                                         dz = Math.Max(Math.Abs(box.Min.Z - wd.Min.Z), Math.Abs(box.Max.Z - wd.Max.Z));
                                     }
-                                    catch (System.Exception ex) { Log.Add(string.Format("diag wall {0}: could not move to its height ({1})", wd.Id, ex.Message)); }
+                                    catch (Exception ex) { Log.Add(string.Format("diag wall {0}: could not move to its height ({1})", wd.Id, ex.Message)); }
                                 }
                                 double dxy = new[] { box.Min.X - wd.Min.X, box.Min.Y - wd.Min.Y, box.Max.X - wd.Max.X, box.Max.Y - wd.Max.Y }.Select(dd => Math.Abs(dd)).Max();
                                 // The plan allowance is the wall width plus 0.05 ft, because
@@ -615,7 +615,7 @@ namespace Cam.Downgrade
                                             cs.VariableLayerIndex = core >= 0 ? core : 0;
                                             ttype.SetCompoundStructure(cs);
                                         }
-                                        catch (System.Exception ex) { Log.Add("diag tapered type " + tname + ": " + ex.Message); }
+                                        catch (Exception ex) { Log.Add("diag tapered type " + tname + ": " + ex.Message); }
                                     }
                                 }
                                 try { wall.WallType = ttype; } catch { }
@@ -653,7 +653,7 @@ namespace Cam.Downgrade
                 if (m.CurtainWalls.Count > 0)
                 {
                     try { panelLooks = BuildPanelLooks(app, doc, m, mats, Row("Curtain panel families (frozen shape)"), Path.GetDirectoryName(job.Output)); }
-                    catch (System.Exception ex) { Row("Curtain panel families (frozen shape)").Fail(ex.Message); }
+                    catch (Exception ex) { Row("Curtain panel families (frozen shape)").Fail(ex.Message); }
                 }
                 // Reasons gathered while the panel families were built go into "Shape reasons"
                 // rows, up to 20 each. The list is then cleared so the later pass does not repeat
@@ -670,18 +670,18 @@ namespace Cam.Downgrade
                 if (m.Sweeps.Count > 0)
                 {
                     try { Sweeps(app, doc, m, walls, mats, Row, Path.GetDirectoryName(job.Output)); }
-                    catch (System.Exception ex) { Log.Add("wall sweeps: " + ex.Message + " (their looks are kept as shapes)"); }
+                    catch (Exception ex) { Log.Add("wall sweeps: " + ex.Message + " (their looks are kept as shapes)"); }
                 }
                 var slabEdgeIds = new HashSet<long>();
                 if (m.SlabEdges != null && m.SlabEdges.Count > 0)
                 {
                     try { slabEdgeIds = SlabEdges.Build(app, doc, m, mats, Row, Path.GetDirectoryName(job.Output)); }
-                    catch (System.Exception ex) { Log.Add("slab edges: " + ex.Message + " (their looks are kept as shapes)"); }
+                    catch (Exception ex) { Log.Add("slab edges: " + ex.Message + " (their looks are kept as shapes)"); }
                 }
                 Log.Stage("door/window families");
                 var openingTypes = new Dictionary<string, FamilySymbol>();
                 try { openingTypes = OpeningFamilies.Build(app, doc, m, mats, Row("Door/window families"), Path.GetDirectoryName(job.Output)); }
-                catch (System.Exception ex) { Row("Door/window families").Fail(ex.Message); }
+                catch (Exception ex) { Row("Door/window families").Fail(ex.Message); }
                 Log.Stage("doors and windows");
                 var builtOpenings = new List<Tuple<OpeningDto, FamilyInstance>>();
                 using (var to = new Transaction(doc, "CAM doors and windows"))
@@ -770,7 +770,7 @@ namespace Cam.Downgrade
                                         cut = true;
                                         if (hole != null) NewIds[od.Id] = hole.Id;
                                     }
-                                    catch (System.Exception ex) { Row(row).Why.Add("hole not cut: " + ex.Message); }
+                                    catch (Exception ex) { Row(row).Why.Add("hole not cut: " + ex.Message); }
                                 }
                             }
                             if (od.Look != null)
@@ -786,7 +786,7 @@ namespace Cam.Downgrade
                             }
                             else Row(row).Fail("no geometry and no hole");
                         }
-                        catch (System.Exception ex) { Row(row).Fail(ex.Message); }
+                        catch (Exception ex) { Row(row).Fail(ex.Message); }
                     }
                     Preprocessor.Commit(to);
                 }
@@ -837,7 +837,7 @@ namespace Cam.Downgrade
                             {
                                 AreaVolumeSettings.GetAreaVolumeSettings(doc).SetSpatialElementBoundaryLocation((SpatialElementBoundaryLocation)m.RoomBoundary, SpatialElementType.Room);
                             }
-                            catch (System.Exception ex) { Row("Rooms").Why.Add("room area setting not copied: " + ex.Message); }
+                            catch (Exception ex) { Row("Rooms").Why.Add("room area setting not copied: " + ex.Message); }
                         }
                         var plans = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                             .Where(x => !x.IsTemplate && x.ViewType == ViewType.FloorPlan).ToList();
@@ -861,7 +861,7 @@ namespace Cam.Downgrade
                                 var made = doc.Create.NewRoomBoundaryLines(sketch, lines, plan);
                                 Row("Room lines").Made += made.Size;
                             }
-                            catch (System.Exception ex) { Row("Room lines").Fail(ex.Message); }
+                            catch (Exception ex) { Row("Room lines").Fail(ex.Message); }
                         }
                         // Regenerating here lets the new separation lines bound the rooms placed
                         // next.
@@ -883,7 +883,7 @@ namespace Cam.Downgrade
                                 NewIds[rd.Id] = room.Id;
                                 Row("Rooms").Made++;
                             }
-                            catch (System.Exception ex) { Row("Rooms").Fail(ex.Message); }
+                            catch (Exception ex) { Row("Rooms").Fail(ex.Message); }
                         }
                         doc.Regenerate();
                         var roomPlans = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
@@ -929,7 +929,7 @@ namespace Cam.Downgrade
                                     NewIds[pair.Item1.Id] = room.Id;
                                     Row("Room outlines added (separation lines)").Made++;
                                 }
-                                catch (System.Exception ex) { Row("Room outlines added (separation lines)").Fail(ex.Message); }
+                                catch (Exception ex) { Row("Room outlines added (separation lines)").Fail(ex.Message); }
                             }
                         }
                         doc.Regenerate();
@@ -961,14 +961,14 @@ namespace Cam.Downgrade
                 // railing elements, and are skipped below.
                 var replacedOwners = new HashSet<long>(mullionWalls);
                 try { replacedOwners.UnionWith(StairsRail.Build(doc, m, levels, Row)); }
-                catch (System.Exception ex) { Row("Stairs (real)").Fail(ex.Message); }
+                catch (Exception ex) { Row("Stairs (real)").Fail(ex.Message); }
                 var beamIds = new HashSet<long>();
                 try { beamIds = Structure.Build(app, doc, m, levels, Row, Path.GetDirectoryName(job.Output)); }
-                catch (System.Exception ex) { Row("Structural beams (real)").Fail(ex.Message); }
+                catch (Exception ex) { Row("Structural beams (real)").Fail(ex.Message); }
                 Log.Stage("parts");
                 var partIds = new HashSet<long>();
                 try { partIds = Parts.Build(doc, m, mats, Row); }
-                catch (System.Exception ex) { Log.Add("parts: " + ex.Message + " (their looks are kept as shapes)"); }
+                catch (Exception ex) { Log.Add("parts: " + ex.Message + " (their looks are kept as shapes)"); }
                 Log.Stage("real families");
                 PlanFamilyPlacements(m);
                 var placed = new List<ShapeDto>();
@@ -1229,10 +1229,10 @@ namespace Cam.Downgrade
                 if (m.CurtainWallsAsShapes > 0) Row("Curtain walls kept as shapes").Made += m.CurtainWallsAsShapes;
                 Log.Stage("parameters");
                 try { Params.Build(app, doc, m.Params, Row); }
-                catch (System.Exception ex) { Row("Project parameters").Fail("parameters: " + ex.Message); }
+                catch (Exception ex) { Row("Project parameters").Fail("parameters: " + ex.Message); }
                 Log.Stage("views, sheets, notes");
                 try { Docs.Build(doc, m.Docs, levels, Row); }
-                catch (System.Exception ex) { Row("Sheets").Fail("views and sheets: " + ex.Message); }
+                catch (Exception ex) { Row("Sheets").Fail("views and sheets: " + ex.Message); }
                 Log.Stage("purge");
                 Row("Purged (unused template items)").Made += Purge(doc);
                 var save = new SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 };
@@ -1256,7 +1256,7 @@ namespace Cam.Downgrade
                                 if (!wsIds.ContainsKey(wsName))
                                 {
                                     try { wsIds[wsName] = Workset.Create(doc, wsName).Id; }
-                                    catch (System.Exception ex) { wsRow.Fail(wsName + ": " + ex.Message); }
+                                    catch (Exception ex) { wsRow.Fail(wsName + ": " + ex.Message); }
                                 }
                             }
                             wsRow.Made = wsIds.Count;
@@ -1279,7 +1279,7 @@ namespace Cam.Downgrade
                         // succeeds.
                         save.SetWorksharingOptions(new WorksharingSaveAsOptions { SaveAsCentral = true });
                     }
-                    catch (System.Exception ex) { Row("Worksets").Fail(ex.Message); }
+                    catch (Exception ex) { Row("Worksets").Fail(ex.Message); }
                 }
                 Log.Stage("save");
                 // The finally block closes the document without saving, so this SaveAs is the only
@@ -1318,7 +1318,7 @@ namespace Cam.Downgrade
                 ElementTransformUtils.MoveElement(doc, bp.Id, X(at) - bp.Position);
                 row("Coordinates").Made++;
             }
-            catch (System.Exception ex) { row("Coordinates").Fail(what + ": " + ex.Message); }
+            catch (Exception ex) { row("Coordinates").Fail(what + ": " + ex.Message); }
         }
 
         // The report row of a piece's owner: Stairs for a stair's pieces, Railings for a railing's.
