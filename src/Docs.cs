@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 
 namespace Cam.Downgrade
 {
@@ -18,10 +16,10 @@ namespace Cam.Downgrade
         static P Pt(XYZ p) { return new P(p.X, p.Y, p.Z); }
         // Why items were skipped while reading and why they failed while
         // building, counted by reason, so a report can say which it was.
-        public static readonly System.Collections.Generic.Dictionary<string, int> SkipWhy
-            = new System.Collections.Generic.Dictionary<string, int>();
-        public static readonly System.Collections.Generic.Dictionary<string, int> Why
-            = new System.Collections.Generic.Dictionary<string, int>();
+        public static readonly Dictionary<string, int> SkipWhy
+            = new Dictionary<string, int>();
+        public static readonly Dictionary<string, int> Why
+            = new Dictionary<string, int>();
         /// <summary>
         /// Count and Skip each add one for a reason; TryGetValue leaves n at 0 for a reason not yet
         /// seen. Count writes to Why, Skip to SkipWhy.
@@ -60,7 +58,7 @@ namespace Cam.Downgrade
         /// </summary>
         static Curve C(CurveDto d) => d.Mid != null
             ? Arc.Create(X(d.Start), X(d.End), X(d.Mid))
-            : (Curve)Line.CreateBound(X(d.Start), X(d.End));
+            : Line.CreateBound(X(d.Start), X(d.End));
         static XYZ X(P p) => new XYZ(p.X, p.Y, p.Z);
 
         static BoxDto Box(BoundingBoxXYZ b)
