@@ -290,11 +290,11 @@ namespace Cam.Downgrade
                     };
                     foreach (var loop in a.GetBoundarySegments(new SpatialElementBoundaryOptions()))
                     {
-                        var pts = new List<CurveDto>();
+                        var curves = new List<CurveDto>();
                         // Unlike filled regions, an area loses only its segments that are neither
                         // lines nor arcs. A loop left empty is dropped.
-                        foreach (var s in loop) { var c = Cv(s.GetCurve()); if (c != null) pts.Add(c); }
-                        if (pts.Count > 0) dto.Loops.Add(pts);
+                        foreach (var s in loop) { var c = Cv(s.GetCurve()); if (c != null) curves.Add(c); }
+                        if (curves.Count > 0) dto.Loops.Add(curves);
                     }
                     // The location point stays wherever Spatial.InsidePoint gives null.
                     var inside = Spatial.InsidePoint(dto.Loops, dto.Point);
@@ -357,12 +357,12 @@ namespace Cam.Downgrade
                     // Cut is the plane's normal crossed with the line from free end to bubble end,
                     // so it lies in the plane, square to that line. Bubble, Free and Cut go back
                     // to NewReferencePlane in that order.
-                    var cut = (rp.BubbleEnd - rp.FreeEnd).Normalize();
+                    var dir = (rp.BubbleEnd - rp.FreeEnd).Normalize();
                     d.RefPlanes.Add(new RefPlaneDto
                     {
                         Id = rp.Id.Value, Name = rp.Name,
                         Bubble = Pt(rp.BubbleEnd), Free = Pt(rp.FreeEnd),
-                        Cut = Pt(rp.Normal.CrossProduct(cut)),
+                        Cut = Pt(rp.Normal.CrossProduct(dir)),
                     });
                 }
                 catch { }
@@ -411,17 +411,17 @@ namespace Cam.Downgrade
                     var dto = new RegionDto { Type = doc.GetElement(fr.GetTypeId())?.Name };
                     foreach (var loop in fr.GetBoundaries())
                     {
-                        var pts = new List<CurveDto>();
+                        var curves = new List<CurveDto>();
                         foreach (var crv in loop)
                         {
                             var c = Cv(crv);
                             // One curve that is neither line nor arc drops the whole region, as
                             // its loop would no longer close.
-                            if (c == null) { pts = null; break; }
-                            pts.Add(c);
+                            if (c == null) { curves = null; break; }
+                            curves.Add(c);
                         }
-                        if (pts == null) { dto = null; break; }
-                        dto.Loops.Add(pts);
+                        if (curves == null) { dto = null; break; }
+                        dto.Loops.Add(curves);
                     }
                     if (dto != null && dto.Loops.Count > 0) vd.Regions.Add(dto);
                 }
@@ -442,16 +442,16 @@ namespace Cam.Downgrade
                         // A spot elevation or coordinate: the element it stands
                         // on, the point, and the face's normal where there is one.
                         // Other spot styles are skipped.
-                        var rd = (doc.GetElement(el.GetTypeId()) as DimensionType)?.StyleType;
-                        bool coord = rd == DimensionStyleType.SpotCoordinate;
+                        var style = (doc.GetElement(el.GetTypeId()) as DimensionType)?.StyleType;
+                        bool coord = style == DimensionStyleType.SpotCoordinate;
                         // A spot needs exactly one reference and an origin. Anything else is
                         // counted as skipped under its style.
-                        if ((rd != DimensionStyleType.SpotElevation && !coord)
+                        if ((style != DimensionStyleType.SpotElevation && !coord)
                             || el.References == null || el.References.Size != 1 || el.Origin == null)
                         {
                             vd.DimsSkipped++;
                             Skip("spot "
-                                + (rd.HasValue ? rd.Value.ToString() : "?"));
+                                + (style.HasValue ? style.Value.ToString() : "?"));
                             continue;
                         }
                         var rf = el.References[0];
@@ -518,7 +518,7 @@ namespace Cam.Downgrade
                     // origins and values; null where a value is missing or the
                     // count does not match the references.
                     List<XYZ> wit = null;
-                    var refsA = el.References.Cast<Reference>().ToList();
+                    var refs = el.References.Cast<Reference>().ToList();
                     try
                     {
                         var ax = line.Direction;
@@ -546,7 +546,7 @@ namespace Cam.Downgrade
                         }
                         // A point list whose length differs from the references is dropped, so no
                         // reference is paired with another reference's point.
-                        if (wit != null && wit.Count == refsA.Count)
+                        if (wit != null && wit.Count == refs.Count)
                         {
                             // The points may run opposite to the references; they
                             // are reversed where more faces are found that way.
@@ -555,13 +555,13 @@ namespace Cam.Downgrade
                             // counts those whose face lies at the point from the other end. Only
                             // surface references on an existing element count, and a tie keeps the
                             // order.
-                            for (int i = 0; i < refsA.Count; i++)
+                            for (int i = 0; i < refs.Count; i++)
                             {
-                                var e = doc.GetElement(refsA[i].ElementId);
-                                if (e != null && refsA[i].ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE)
+                                var e = doc.GetElement(refs[i].ElementId);
+                                if (e != null && refs[i].ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE)
                                 {
                                     if (FaceRef(e, ax, wit[i], true) != null) lo++;
-                                    if (FaceRef(e, ax, wit[refsA.Count - 1 - i], true) != null) hi++;
+                                    if (FaceRef(e, ax, wit[refs.Count - 1 - i], true) != null) hi++;
                                 }
                             }
                             if (hi > lo) wit.Reverse();
@@ -571,7 +571,7 @@ namespace Cam.Downgrade
                     catch { wit = null; }
                     bool ok = true;
                     string why = null;
-                    foreach (var rf in refsA)
+                    foreach (var rf in refs)
                     {
                         var host = doc.GetElement(rf.ElementId);
                         // slot is read before Refs grows, so it is this reference's index in every
@@ -696,12 +696,12 @@ namespace Cam.Downgrade
 
             // The sheets and what lies on them
             Log.Stage("read sheets");
-            var sheetsH = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
+            var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
                 .Cast<ViewSheet>().ToList();
             int si = 0;
-            foreach (var s in sheetsH)
+            foreach (var s in sheets)
             {
-                Log.Tick(si++, sheetsH.Count);
+                Log.Tick(si++, sheets.Count);
                 // Placeholder sheets are left out.
                 if (s.IsPlaceholder) continue;
                 var sd = new SheetDto { Number = s.SheetNumber, Name = s.Name };
@@ -713,10 +713,9 @@ namespace Cam.Downgrade
                     sd.Views.Add(new PlacedDto { ViewId = vp.ViewId.Value, Point = Pt(vp.GetBoxCenter()) });
                 }
                 // Schedules on a sheet are found among the elements the sheet owns.
-                foreach (var svid in new FilteredElementCollector(doc, s.Id)
+                foreach (ScheduleSheetInstance ssi in new FilteredElementCollector(doc, s.Id)
                     .OfClass(typeof(ScheduleSheetInstance)))
                 {
-                    var ssi = (ScheduleSheetInstance)svid;
                     // Title block revision schedules come with the title block.
                     if (ssi.IsTitleblockRevisionSchedule) continue;
                     sd.Schedules.Add(new PlacedDto { ViewId = ssi.ScheduleId.Value, Point = Pt(ssi.Point) });
