@@ -736,27 +736,27 @@ namespace Cam.Downgrade
             if (fam == null) { why = "no elevation type"; return false; }
             // The lowest non-template floor plan with a level hosts the marker and its elevations.
             // The source's own plan is not looked for.
-            var anyPlan = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+            var lowestPlan = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(p => !p.IsTemplate && p.ViewType == ViewType.FloorPlan && p.GenLevel != null)
                 .OrderBy(p => p.GenLevel.ProjectElevation).FirstOrDefault();
-            if (anyPlan == null) { why = "no plan view"; return false; }
+            if (lowestPlan == null) { why = "no plan view"; return false; }
             var box = Box(vd.Crop);
             // This is the middle of the crop box's top in the box's own coordinates, moved into
             // model coordinates by its transform. The marker then sits at that x and y, at the
             // lowest floor plan's elevation.
             var mid = box.Transform.OfPoint(new XYZ((box.Min.X + box.Max.X) / 2,
                 (box.Min.Y + box.Max.Y) / 2, box.Max.Z));
-            var marker = new XYZ(mid.X, mid.Y, anyPlan.GenLevel.ProjectElevation);
+            var markerAt = new XYZ(mid.X, mid.Y, lowestPlan.GenLevel.ProjectElevation);
             var dir = X(vd.ViewDir).Normalize();
-            ElevationMarker marker2 = null;
+            ElevationMarker marker = null;
             try
             {
                 // The marker's scale is at least 1.
-                marker2 = ElevationMarker.CreateElevationMarker(doc, fam.Id, marker, Math.Max(1, vd.Scale));
+                marker = ElevationMarker.CreateElevationMarker(doc, fam.Id, markerAt, Math.Max(1, vd.Scale));
                 for (int i = 0; i < 4; i++)
                 {
-                    if (!marker2.IsAvailableIndex(i)) continue;
-                    var cand = marker2.CreateElevation(doc, anyPlan.Id, i);
+                    if (!marker.IsAvailableIndex(i)) continue;
+                    var cand = marker.CreateElevation(doc, lowestPlan.Id, i);
                     // 0.999 allows about 2.6 degrees between the elevation's direction and the
                     // source's. A candidate that misses is deleted, so the marker keeps only the
                     // one that faces it.
@@ -767,19 +767,19 @@ namespace Cam.Downgrade
                 {
                     // The marker turned about its point until the first
                     // elevation faces the source's direction.
-                    var cand = marker2.CreateElevation(doc, anyPlan.Id, 0);
+                    var cand = marker.CreateElevation(doc, lowestPlan.Id, 0);
                     var a = cand.ViewDirection; var b = dir;
                     // This is the signed angle in plan from the elevation's direction a to the
                     // wanted direction b. It comes from the z of their cross product and their dot
                     // product. With a = (1, 0, 0) and b = (0, 1, 0) it is atan2(1, 0) = π/2, a
                     // quarter turn counterclockwise about the vertical line through the marker.
                     double ang = Math.Atan2(a.X * b.Y - a.Y * b.X, a.X * b.X + a.Y * b.Y);
-                    ElementTransformUtils.RotateElement(doc, marker2.Id,
-                        Line.CreateBound(marker, marker + XYZ.BasisZ), ang);
+                    ElementTransformUtils.RotateElement(doc, marker.Id,
+                        Line.CreateBound(markerAt, markerAt + XYZ.BasisZ), ang);
                     // Where even the turned elevation misses the direction, the marker is deleted
                     // and nothing is made.
                     if (cand.ViewDirection.DotProduct(dir) > 0.999) made = cand;
-                    else { why = "direction"; doc.Delete(marker2.Id); return false; }
+                    else { why = "direction"; doc.Delete(marker.Id); return false; }
                 }
                 // A crop that fails is reported in why, but the elevation is still returned as
                 // made.
@@ -795,7 +795,7 @@ namespace Cam.Downgrade
             catch (Exception e)
             {
                 why = e.Message;
-                if (marker2 != null && marker2.IsValidObject) try { doc.Delete(marker2.Id); } catch { }
+                if (marker != null && marker.IsValidObject) try { doc.Delete(marker.Id); } catch { }
                 return false;
             }
         }
