@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 
 namespace Cam.Downgrade
 {
@@ -18,10 +16,10 @@ namespace Cam.Downgrade
         static P Pt(XYZ p) { return new P(p.X, p.Y, p.Z); }
         // Why items were skipped while reading and why they failed while
         // building, counted by reason, so a report can say which it was.
-        public static readonly System.Collections.Generic.Dictionary<string, int> SkipWhy
-            = new System.Collections.Generic.Dictionary<string, int>();
-        public static readonly System.Collections.Generic.Dictionary<string, int> Why
-            = new System.Collections.Generic.Dictionary<string, int>();
+        public static readonly Dictionary<string, int> SkipWhy
+            = new Dictionary<string, int>();
+        public static readonly Dictionary<string, int> Why
+            = new Dictionary<string, int>();
         /// <summary>
         /// Count and Skip each add one for a reason; TryGetValue leaves n at 0 for a reason not yet
         /// seen. Count writes to Why, Skip to SkipWhy.
@@ -60,7 +58,7 @@ namespace Cam.Downgrade
         /// </summary>
         static Curve C(CurveDto d) => d.Mid != null
             ? Arc.Create(X(d.Start), X(d.End), X(d.Mid))
-            : (Curve)Line.CreateBound(X(d.Start), X(d.End));
+            : Line.CreateBound(X(d.Start), X(d.End));
         static XYZ X(P p) => new XYZ(p.X, p.Y, p.Z);
 
         static BoxDto Box(BoundingBoxXYZ b)
@@ -292,11 +290,11 @@ namespace Cam.Downgrade
                     };
                     foreach (var loop in a.GetBoundarySegments(new SpatialElementBoundaryOptions()))
                     {
-                        var pts = new List<CurveDto>();
+                        var curves = new List<CurveDto>();
                         // Unlike filled regions, an area loses only its segments that are neither
                         // lines nor arcs. A loop left empty is dropped.
-                        foreach (var s in loop) { var c = Cv(s.GetCurve()); if (c != null) pts.Add(c); }
-                        if (pts.Count > 0) dto.Loops.Add(pts);
+                        foreach (var s in loop) { var c = Cv(s.GetCurve()); if (c != null) curves.Add(c); }
+                        if (curves.Count > 0) dto.Loops.Add(curves);
                     }
                     // The location point stays wherever Spatial.InsidePoint gives null.
                     var inside = Spatial.InsidePoint(dto.Loops, dto.Point);
@@ -359,12 +357,12 @@ namespace Cam.Downgrade
                     // Cut is the plane's normal crossed with the line from free end to bubble end,
                     // so it lies in the plane, square to that line. Bubble, Free and Cut go back
                     // to NewReferencePlane in that order.
-                    var cut = (rp.BubbleEnd - rp.FreeEnd).Normalize();
+                    var dir = (rp.BubbleEnd - rp.FreeEnd).Normalize();
                     d.RefPlanes.Add(new RefPlaneDto
                     {
                         Id = rp.Id.Value, Name = rp.Name,
                         Bubble = Pt(rp.BubbleEnd), Free = Pt(rp.FreeEnd),
-                        Cut = Pt(rp.Normal.CrossProduct(cut)),
+                        Cut = Pt(rp.Normal.CrossProduct(dir)),
                     });
                 }
                 catch { }
@@ -413,17 +411,17 @@ namespace Cam.Downgrade
                     var dto = new RegionDto { Type = doc.GetElement(fr.GetTypeId())?.Name };
                     foreach (var loop in fr.GetBoundaries())
                     {
-                        var pts = new List<CurveDto>();
+                        var curves = new List<CurveDto>();
                         foreach (var crv in loop)
                         {
                             var c = Cv(crv);
                             // One curve that is neither line nor arc drops the whole region, as
                             // its loop would no longer close.
-                            if (c == null) { pts = null; break; }
-                            pts.Add(c);
+                            if (c == null) { curves = null; break; }
+                            curves.Add(c);
                         }
-                        if (pts == null) { dto = null; break; }
-                        dto.Loops.Add(pts);
+                        if (curves == null) { dto = null; break; }
+                        dto.Loops.Add(curves);
                     }
                     if (dto != null && dto.Loops.Count > 0) vd.Regions.Add(dto);
                 }
@@ -444,16 +442,16 @@ namespace Cam.Downgrade
                         // A spot elevation or coordinate: the element it stands
                         // on, the point, and the face's normal where there is one.
                         // Other spot styles are skipped.
-                        var rd = (doc.GetElement(el.GetTypeId()) as DimensionType)?.StyleType;
-                        bool coord = rd == DimensionStyleType.SpotCoordinate;
+                        var style = (doc.GetElement(el.GetTypeId()) as DimensionType)?.StyleType;
+                        bool coord = style == DimensionStyleType.SpotCoordinate;
                         // A spot needs exactly one reference and an origin. Anything else is
                         // counted as skipped under its style.
-                        if ((rd != DimensionStyleType.SpotElevation && !coord)
+                        if ((style != DimensionStyleType.SpotElevation && !coord)
                             || el.References == null || el.References.Size != 1 || el.Origin == null)
                         {
                             vd.DimsSkipped++;
                             Skip("spot "
-                                + (rd.HasValue ? rd.Value.ToString() : "?"));
+                                + (style.HasValue ? style.Value.ToString() : "?"));
                             continue;
                         }
                         var rf = el.References[0];
@@ -520,7 +518,7 @@ namespace Cam.Downgrade
                     // origins and values; null where a value is missing or the
                     // count does not match the references.
                     List<XYZ> wit = null;
-                    var refsA = el.References.Cast<Reference>().ToList();
+                    var refs = el.References.Cast<Reference>().ToList();
                     try
                     {
                         var ax = line.Direction;
@@ -548,7 +546,7 @@ namespace Cam.Downgrade
                         }
                         // A point list whose length differs from the references is dropped, so no
                         // reference is paired with another reference's point.
-                        if (wit != null && wit.Count == refsA.Count)
+                        if (wit != null && wit.Count == refs.Count)
                         {
                             // The points may run opposite to the references; they
                             // are reversed where more faces are found that way.
@@ -557,13 +555,13 @@ namespace Cam.Downgrade
                             // counts those whose face lies at the point from the other end. Only
                             // surface references on an existing element count, and a tie keeps the
                             // order.
-                            for (int i = 0; i < refsA.Count; i++)
+                            for (int i = 0; i < refs.Count; i++)
                             {
-                                var e = doc.GetElement(refsA[i].ElementId);
-                                if (e != null && refsA[i].ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE)
+                                var e = doc.GetElement(refs[i].ElementId);
+                                if (e != null && refs[i].ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_SURFACE)
                                 {
                                     if (FaceRef(e, ax, wit[i], true) != null) lo++;
-                                    if (FaceRef(e, ax, wit[refsA.Count - 1 - i], true) != null) hi++;
+                                    if (FaceRef(e, ax, wit[refs.Count - 1 - i], true) != null) hi++;
                                 }
                             }
                             if (hi > lo) wit.Reverse();
@@ -573,7 +571,7 @@ namespace Cam.Downgrade
                     catch { wit = null; }
                     bool ok = true;
                     string why = null;
-                    foreach (var rf in refsA)
+                    foreach (var rf in refs)
                     {
                         var host = doc.GetElement(rf.ElementId);
                         // slot is read before Refs grows, so it is this reference's index in every
@@ -698,12 +696,12 @@ namespace Cam.Downgrade
 
             // The sheets and what lies on them
             Log.Stage("read sheets");
-            var sheetsH = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
+            var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet))
                 .Cast<ViewSheet>().ToList();
             int si = 0;
-            foreach (var s in sheetsH)
+            foreach (var s in sheets)
             {
-                Log.Tick(si++, sheetsH.Count);
+                Log.Tick(si++, sheets.Count);
                 // Placeholder sheets are left out.
                 if (s.IsPlaceholder) continue;
                 var sd = new SheetDto { Number = s.SheetNumber, Name = s.Name };
@@ -715,10 +713,9 @@ namespace Cam.Downgrade
                     sd.Views.Add(new PlacedDto { ViewId = vp.ViewId.Value, Point = Pt(vp.GetBoxCenter()) });
                 }
                 // Schedules on a sheet are found among the elements the sheet owns.
-                foreach (var svid in new FilteredElementCollector(doc, s.Id)
+                foreach (ScheduleSheetInstance ssi in new FilteredElementCollector(doc, s.Id)
                     .OfClass(typeof(ScheduleSheetInstance)))
                 {
-                    var ssi = (ScheduleSheetInstance)svid;
                     // Title block revision schedules come with the title block.
                     if (ssi.IsTitleblockRevisionSchedule) continue;
                     sd.Schedules.Add(new PlacedDto { ViewId = ssi.ScheduleId.Value, Point = Pt(ssi.Point) });
@@ -739,27 +736,27 @@ namespace Cam.Downgrade
             if (fam == null) { why = "no elevation type"; return false; }
             // The lowest non-template floor plan with a level hosts the marker and its elevations.
             // The source's own plan is not looked for.
-            var anyPlan = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+            var lowestPlan = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(p => !p.IsTemplate && p.ViewType == ViewType.FloorPlan && p.GenLevel != null)
                 .OrderBy(p => p.GenLevel.ProjectElevation).FirstOrDefault();
-            if (anyPlan == null) { why = "no plan view"; return false; }
+            if (lowestPlan == null) { why = "no plan view"; return false; }
             var box = Box(vd.Crop);
             // This is the middle of the crop box's top in the box's own coordinates, moved into
             // model coordinates by its transform. The marker then sits at that x and y, at the
             // lowest floor plan's elevation.
             var mid = box.Transform.OfPoint(new XYZ((box.Min.X + box.Max.X) / 2,
                 (box.Min.Y + box.Max.Y) / 2, box.Max.Z));
-            var marker = new XYZ(mid.X, mid.Y, anyPlan.GenLevel.ProjectElevation);
+            var markerAt = new XYZ(mid.X, mid.Y, lowestPlan.GenLevel.ProjectElevation);
             var dir = X(vd.ViewDir).Normalize();
-            ElevationMarker marker2 = null;
+            ElevationMarker marker = null;
             try
             {
                 // The marker's scale is at least 1.
-                marker2 = ElevationMarker.CreateElevationMarker(doc, fam.Id, marker, Math.Max(1, vd.Scale));
+                marker = ElevationMarker.CreateElevationMarker(doc, fam.Id, markerAt, Math.Max(1, vd.Scale));
                 for (int i = 0; i < 4; i++)
                 {
-                    if (!marker2.IsAvailableIndex(i)) continue;
-                    var cand = marker2.CreateElevation(doc, anyPlan.Id, i);
+                    if (!marker.IsAvailableIndex(i)) continue;
+                    var cand = marker.CreateElevation(doc, lowestPlan.Id, i);
                     // 0.999 allows about 2.6 degrees between the elevation's direction and the
                     // source's. A candidate that misses is deleted, so the marker keeps only the
                     // one that faces it.
@@ -770,19 +767,19 @@ namespace Cam.Downgrade
                 {
                     // The marker turned about its point until the first
                     // elevation faces the source's direction.
-                    var cand = marker2.CreateElevation(doc, anyPlan.Id, 0);
+                    var cand = marker.CreateElevation(doc, lowestPlan.Id, 0);
                     var a = cand.ViewDirection; var b = dir;
                     // This is the signed angle in plan from the elevation's direction a to the
                     // wanted direction b. It comes from the z of their cross product and their dot
                     // product. With a = (1, 0, 0) and b = (0, 1, 0) it is atan2(1, 0) = π/2, a
                     // quarter turn counterclockwise about the vertical line through the marker.
                     double ang = Math.Atan2(a.X * b.Y - a.Y * b.X, a.X * b.X + a.Y * b.Y);
-                    ElementTransformUtils.RotateElement(doc, marker2.Id,
-                        Line.CreateBound(marker, marker + XYZ.BasisZ), ang);
+                    ElementTransformUtils.RotateElement(doc, marker.Id,
+                        Line.CreateBound(markerAt, markerAt + XYZ.BasisZ), ang);
                     // Where even the turned elevation misses the direction, the marker is deleted
                     // and nothing is made.
                     if (cand.ViewDirection.DotProduct(dir) > 0.999) made = cand;
-                    else { why = "direction"; doc.Delete(marker2.Id); return false; }
+                    else { why = "direction"; doc.Delete(marker.Id); return false; }
                 }
                 // A crop that fails is reported in why, but the elevation is still returned as
                 // made.
@@ -798,7 +795,7 @@ namespace Cam.Downgrade
             catch (Exception e)
             {
                 why = e.Message;
-                if (marker2 != null && marker2.IsValidObject) try { doc.Delete(marker2.Id); } catch { }
+                if (marker != null && marker.IsValidObject) try { doc.Delete(marker.Id); } catch { }
                 return false;
             }
         }
