@@ -50,23 +50,23 @@ namespace Cam.Downgrade
             // A null language, or one not listed, falls through to the English templates.
             switch (m.Language ?? "")
             {
-                case "German": res = ng(new[] { @"German\BIM_Architektur_und_Ingenieurbau.rte", "Default_M_DEU.rte" }, ref root); break;
-                case "Japanese": res = ng(new[] { @"Japanese\DefaultJPNJPN.rte", "Default_M_JPN.rte" }, ref root); break;
-                case "French": res = ng(new[] { @"French\DefaultFRAFRA.rte", "Default_M_FRA.rte" }, ref root); break;
-                case "Italian": res = ng(new[] { @"Italian\DefaultITAITA.rte", "Default_M_ITA.rte" }, ref root); break;
-                case "Spanish": res = ng(new[] { @"Spanish\DefaultESPESP.rte", "Default_M_ESP.rte" }, ref root); break;
-                case "Korean": res = ng(new[] { @"Korean\DefaultKORKOR.rte", "Default_M_KOR.rte" }, ref root); break;
-                case "Chinese_Simplified": res = ng(new[] { @"Chinese\DefaultCHSCHS.rte", "Default_M_CHS.rte" }, ref root); break;
-                case "Chinese_Traditional": res = ng(new[] { @"Traditional Chinese\DefaultTWNCHT.rte", "Default_M_CHT.rte" }, ref root); break;
-                case "Russian": res = ng(new[] { @"Russian\DefaultRUSRUS.rte", "Default_M_RUS.rte" }, ref root); break;
-                case "Polish": res = ng(new[] { @"Polish\DefaultPOLPLK.rte", "Default_M_PLK.rte" }, ref root); break;
-                case "Czech": res = ng(new[] { @"Czech\DefaultCSYCSY.rte", "Default_M_CSY.rte" }, ref root); break;
-                case "Brazilian_Portuguese": res = ng(new[] { @"Portuguese\DefaultBRAPTB.rte", "Default_M_PTB.rte" }, ref root); break;
+                case "German": res = FirstExisting(new[] { @"German\BIM_Architektur_und_Ingenieurbau.rte", "Default_M_DEU.rte" }, root); break;
+                case "Japanese": res = FirstExisting(new[] { @"Japanese\DefaultJPNJPN.rte", "Default_M_JPN.rte" }, root); break;
+                case "French": res = FirstExisting(new[] { @"French\DefaultFRAFRA.rte", "Default_M_FRA.rte" }, root); break;
+                case "Italian": res = FirstExisting(new[] { @"Italian\DefaultITAITA.rte", "Default_M_ITA.rte" }, root); break;
+                case "Spanish": res = FirstExisting(new[] { @"Spanish\DefaultESPESP.rte", "Default_M_ESP.rte" }, root); break;
+                case "Korean": res = FirstExisting(new[] { @"Korean\DefaultKORKOR.rte", "Default_M_KOR.rte" }, root); break;
+                case "Chinese_Simplified": res = FirstExisting(new[] { @"Chinese\DefaultCHSCHS.rte", "Default_M_CHS.rte" }, root); break;
+                case "Chinese_Traditional": res = FirstExisting(new[] { @"Traditional Chinese\DefaultTWNCHT.rte", "Default_M_CHT.rte" }, root); break;
+                case "Russian": res = FirstExisting(new[] { @"Russian\DefaultRUSRUS.rte", "Default_M_RUS.rte" }, root); break;
+                case "Polish": res = FirstExisting(new[] { @"Polish\DefaultPOLPLK.rte", "Default_M_PLK.rte" }, root); break;
+                case "Czech": res = FirstExisting(new[] { @"Czech\DefaultCSYCSY.rte", "Default_M_CSY.rte" }, root); break;
+                case "Brazilian_Portuguese": res = FirstExisting(new[] { @"Portuguese\DefaultBRAPTB.rte", "Default_M_PTB.rte" }, root); break;
             }
             if (res == null)
                 res = m.Imperial
-                    ? ng(new[] { @"English-Imperial\Default-Multi-discipline.rte", "Default_I_ENU.rte", @"English-Imperial\default.rte" }, ref root)
-                    : ng(new[] { @"English\Default-Multi-Discipline_Metric.rte", "Default_M_ENU.rte", @"English\DefaultMetric.rte", @"English\DefaultGBRENU.rte" }, ref root);
+                    ? FirstExisting(new[] { @"English-Imperial\Default-Multi-discipline.rte", "Default_I_ENU.rte", @"English-Imperial\default.rte" }, root)
+                    : FirstExisting(new[] { @"English\Default-Multi-Discipline_Metric.rte", "Default_M_ENU.rte", @"English\DefaultMetric.rte", @"English\DefaultGBRENU.rte" }, root);
             // The given template is used when no candidate was chosen.
             return res ?? given;
         }

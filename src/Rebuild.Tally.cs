@@ -1,10 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
+using System.IO;
 
 using Autodesk.Revit.DB;
-using Newtonsoft.Json;
 
 namespace Cam.Downgrade
 {
@@ -49,12 +46,12 @@ namespace Cam.Downgrade
     /// True only when some, not all, segments have midpoints.
     /// </summary>
     internal static bool IsPartialGridLine(GridLineDto g) { return g.AllSegments > 0 && g.SegmentMids.Count > 0 && g.SegmentMids.Count < g.AllSegments; }
-    static string ng(string[] rel, ref string root)
+    static string FirstExisting(string[] rel, string root)
     {
       foreach (var d in rel)
       {
-        var p = System.IO.Path.Combine(root, d);
-        if (System.IO.File.Exists(p)) return p;
+        var p = Path.Combine(root, d);
+        if (File.Exists(p)) return p;
       }
       return null;
     }
