@@ -1,11 +1,5 @@
 using System;
-using System.IO;
-using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.UI;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace Cam.Downgrade
 {

@@ -1,16 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.UI;
-using Newtonsoft.Json;
 
 namespace Cam.Downgrade
 {
@@ -37,7 +28,7 @@ namespace Cam.Downgrade
         }
 
         // the live element ids a skip reason names
-        private static long[] WhyIds(string why, CamModel m, System.Linq.ILookup<long, long> owners)
+        private static long[] WhyIds(string why, CamModel m, ILookup<long, long> owners)
         {
             // Any failure while matching or looking up falls through to the empty result.
             try {
@@ -74,7 +65,7 @@ namespace Cam.Downgrade
             if (b == null) return double.MaxValue;
             // Each face is compared separately. For example, Min.X 1.00 against 1.30 and Max.Z
             // 9.95 against 10.00 give 0.30 and 0.05, so the result is 0.30.
-            return System.Linq.Enumerable.Max(new[] { b.Min.X - min.X, b.Min.Y - min.Y, b.Min.Z - min.Z,
+            return Enumerable.Max(new[] { b.Min.X - min.X, b.Min.Y - min.Y, b.Min.Z - min.Z,
                 b.Max.X - max.X, b.Max.Y - max.Y, b.Max.Z - max.Z }, Math.Abs);
         }
     }
