@@ -114,12 +114,12 @@ namespace Cam.Downgrade
             if (renamed != null) return renamed;
             // Failing that, any type of the same family, then any type in the category. An empty
             // category gives null.
-            var gap = same.FirstOrDefault(s => s.FamilyName == o.Family) ?? same.FirstOrDefault();
-            if (gap == null) return null;
-            var made = (FamilySymbol)gap.Duplicate(named);
+            var basis = same.FirstOrDefault(s => s.FamilyName == o.Family) ?? same.FirstOrDefault();
+            if (basis == null) return null;
+            var made = (FamilySymbol)basis.Duplicate(named);
             // Every category other than doors uses the window size parameters.
-            var wp = (BuiltInParameter)(bic == BuiltInCategory.OST_Doors ? (int)BuiltInParameter.DOOR_WIDTH : (int)BuiltInParameter.WINDOW_WIDTH);
-            var hp = (BuiltInParameter)(bic == BuiltInCategory.OST_Doors ? (int)BuiltInParameter.DOOR_HEIGHT : (int)BuiltInParameter.WINDOW_HEIGHT);
+            var wp = bic == BuiltInCategory.OST_Doors ? BuiltInParameter.DOOR_WIDTH : BuiltInParameter.WINDOW_WIDTH;
+            var hp = bic == BuiltInCategory.OST_Doors ? BuiltInParameter.DOOR_HEIGHT : BuiltInParameter.WINDOW_HEIGHT;
             try
             {
                 // Only positive sizes are set. A failure leaves the duplicate at the sizes it was
@@ -130,7 +130,7 @@ namespace Cam.Downgrade
             catch { }
             // Adding it to the list lets later openings find it by name.
             all.Add(made);
-            if (gap.FamilyName != o.Family) tally.Why.Add("'" + o.Family + "' replaced by '" + gap.FamilyName + "' (sized to match)");
+            if (basis.FamilyName != o.Family) tally.Why.Add("'" + o.Family + "' replaced by '" + basis.FamilyName + "' (sized to match)");
             return made;
         }
 
