@@ -14,25 +14,25 @@ namespace Cam.Downgrade
         /// It saves the family under a name not yet in usedNames, loads it into doc and returns its
         /// first type. Any exception is logged and gives null.
         /// </summary>
-        internal static Autodesk.Revit.DB.FamilySymbol MakeProfile(Autodesk.Revit.ApplicationServices.Application app, Autodesk.Revit.DB.Document doc, string tpl, string famDir, string family, string type, System.Collections.Generic.List<System.Collections.Generic.List<CurveDto>> loops, System.Collections.Generic.HashSet<string> usedNames)
+        internal static FamilySymbol MakeProfile(Application app, Document doc, string tpl, string famDir, string family, string type, List<List<CurveDto>> loops, HashSet<string> usedNames)
         {
-            Autodesk.Revit.DB.FamilySymbol result = null;
+            FamilySymbol result = null;
             string diag = family + "|" + type;
-            Autodesk.Revit.DB.Document document = app.NewFamilyDocument(tpl);
+            Document document = app.NewFamilyDocument(tpl);
             try
             {
-                var draft = new FilteredElementCollector(document).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().FirstOrDefault((ViewPlan v) => !v.IsTemplate);
+                var draft = new FilteredElementCollector(document).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().FirstOrDefault(v => !v.IsTemplate);
                 using (var transaction = new Transaction(document, "CAM profile"))
                 {
                     transaction.Start();
                     Preprocessor.Attach(transaction);
                     // Without a non-template plan view the curves are converted but not drawn, and
                     // the family is saved with no outline.
-                    foreach (Autodesk.Revit.DB.Curve line in from c in loops.SelectMany((List<CurveDto> x) => x) select C(c))
+                    foreach (Curve curve in from c in loops.SelectMany(x => x) select C(c))
                     {
                         if (draft != null)
                         {
-                            document.FamilyCreate.NewDetailCurve(draft, line);
+                            document.FamilyCreate.NewDetailCurve(draft, curve);
                         }
                     }
                     var familyManager = document.FamilyManager;
@@ -72,10 +72,10 @@ namespace Cam.Downgrade
                 {
                     transaction.Start();
                     Preprocessor.Attach(transaction);
-                    if (doc.LoadFamily(path, out var family2) && family2 != null)
+                    if (doc.LoadFamily(path, out var loaded) && loaded != null)
                     {
                         // Only the first type of the loaded family is used.
-                        result = doc.GetElement(family2.GetFamilySymbolIds().First()) as FamilySymbol;
+                        result = doc.GetElement(loaded.GetFamilySymbolIds().First()) as FamilySymbol;
                     }
                     Preprocessor.Commit(transaction);
                 }
@@ -98,11 +98,11 @@ namespace Cam.Downgrade
         /// the source box. Each is then committed, or rolled back and reported as failed.
         /// </summary>
         private static void Sweeps(
-            Autodesk.Revit.ApplicationServices.Application app,
-            Autodesk.Revit.DB.Document doc,
+            Application app,
+            Document doc,
             CamModel m,
-            System.Collections.Generic.Dictionary<long, Autodesk.Revit.DB.Wall> walls,
-            System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.ElementId> mats,
+            Dictionary<long, Wall> walls,
+            Dictionary<string, ElementId> mats,
             Func<string, Tally> T,
             string dir)
         {
@@ -115,26 +115,26 @@ namespace Cam.Downgrade
             }
             var famDir = Path.Combine(dir, "families_" + app.VersionNumber);
             Directory.CreateDirectory(famDir);
-            var ids = new Dictionary<bool, ElementType>();
-            var has = new HashSet<long>(m.Shapes.Select(x => x.Id));
-            var profs = new System.Collections.Generic.Dictionary<string, FamilySymbol>();
+            var bases = new Dictionary<bool, ElementType>();
+            var shapeIds = new HashSet<long>(m.Shapes.Select(x => x.Id));
+            var profs = new Dictionary<string, FamilySymbol>();
             // Case-insensitive and seeded with families already in doc, so a new profile family
             // never takes the name of a loaded one.
-            var used = new System.Collections.Generic.HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Select((Family f) => f.Name), StringComparer.OrdinalIgnoreCase);
-            var made = new System.Collections.Generic.Dictionary<string, ElementId>();
+            var used = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
+            var made = new Dictionary<string, ElementId>();
             int done = 0;
             // A sweep that is not made keeps its look as a shape when it has one, and is not
             // carried otherwise. Reason lists stop at 20 entries.
             void Fail(string why, SweepDto d, string row)
             {
-                if (has.Contains(d.Id)) { var t = T("Shape reasons: " + row); if (t.Why.Count < 20) t.Why.Add(why + ", kept as a shape"); }
+                if (shapeIds.Contains(d.Id)) { var t = T("Shape reasons: " + row); if (t.Why.Count < 20) t.Why.Add(why + ", kept as a shape"); }
                 else { var t = T("Not carried: " + row); t.Made++; if (t.Why.Count < 20) t.Why.Add(why + ", not carried (it has no look of its own to keep)"); }
             }
             // The template's first wall sweep or reveal type, looked up once per kind.
             ElementType SweepBasis(Document doc, bool reveal)
             {
-                if (!ids.TryGetValue(reveal, out var basis))
-                    ids[reveal] = basis = new FilteredElementCollector(doc).OfCategory(reveal ? BuiltInCategory.OST_Reveals : BuiltInCategory.OST_Cornices)
+                if (!bases.TryGetValue(reveal, out var basis))
+                    bases[reveal] = basis = new FilteredElementCollector(doc).OfCategory(reveal ? BuiltInCategory.OST_Reveals : BuiltInCategory.OST_Cornices)
                         .WhereElementIsElementType().Cast<ElementType>().FirstOrDefault();
                 return basis;
             }
@@ -156,8 +156,8 @@ namespace Cam.Downgrade
                 try
                 {
                     // A sweep is made only when every one of its host walls was rebuilt.
-                    var hs = d.Hosts.Select((long id) => walls.TryGetValue(id, out var r) ? r : null).ToList();
-                    if (hs.Any((Autodesk.Revit.DB.Wall h) => h == null))
+                    var hosts = d.Hosts.Select(id => walls.TryGetValue(id, out var r) ? r : null).ToList();
+                    if (hosts.Any(h => h == null))
                     {
                         Fail(kind + " " + d.Id + ": its wall was not rebuilt", d, row);
                         continue;
@@ -184,7 +184,7 @@ namespace Cam.Downgrade
                             transaction.Start();
                             Preprocessor.Attach(transaction);
                             var name = string.IsNullOrWhiteSpace(d.Type) ? (d.Reveal ? "Reveal" : "Sweep") : d.Type;
-                            var taken = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(ElementType)).Cast<ElementType>().Where((ElementType x) => x.Category?.Id == basis.Category.Id).Select((ElementType x) => x.Name));
+                            var taken = new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(ElementType)).Cast<ElementType>().Where(x => x.Category?.Id == basis.Category.Id).Select(x => x.Name));
                             var name2 = name;
                             // "Crown" taken becomes "Crown (2)", then "Crown (3)", among types of
                             // the basis category.
@@ -193,21 +193,21 @@ namespace Cam.Downgrade
                                 name2 = string.Format("{0} ({1})", name, n);
                             }
                             var elementType = basis.Duplicate(name2);
-                            foreach (Parameter item in ((Autodesk.Revit.DB.Element)elementType).Parameters)
+                            foreach (Parameter param in elementType.Parameters)
                             {
-                                var bip = (item.Definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
-                                if (item.IsReadOnly || item.StorageType != StorageType.ElementId)
+                                var bip = (param.Definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
+                                if (param.IsReadOnly || param.StorageType != StorageType.ElementId)
                                 {
                                     continue;
                                 }
                                 // Only writable element-id parameters whose built-in name contains
-                                // PROFILE, or which already point at a family type of category
-                                // -2003000, get the new profile.
-                                if (!bip.ToString().Contains("PROFILE") && !(doc.GetElement(item.AsElementId()) is FamilySymbol familySymbol && familySymbol.Category != null && familySymbol.Category.Id.Value == -2003000L))
+                                // PROFILE, or which already point at a family type of the profile
+                                // category, get the new profile.
+                                if (!bip.ToString().Contains("PROFILE") && !(doc.GetElement(param.AsElementId()) is FamilySymbol familySymbol && familySymbol.Category != null && familySymbol.Category.Id.Value == (long)BuiltInCategory.OST_ProfileFamilies))
                                 {
                                     continue;
                                 }
-                                try { item.Set(prof.Id); } catch { }
+                                try { param.Set(prof.Id); } catch { }
                             }
                             if (d.Material != null && mats.TryGetValue(d.Material, out var mat))
                             {
@@ -223,10 +223,10 @@ namespace Cam.Downgrade
                             made[key] = typ = elementType.Id;
                         }
                     }
-                    var newIds = new System.Collections.Generic.List<ElementId>();
+                    var newIds = new List<ElementId>();
                     string fail = null;
                     double spill = 0.0;
-                    TransactionStatus kept0;
+                    TransactionStatus kept;
                     using (var transaction = new Transaction(doc, "CAM wall sweep"))
                     {
                         transaction.Start();
@@ -243,14 +243,14 @@ namespace Cam.Downgrade
                             DistanceMeasuredFrom = (DistanceMeasuredFrom)d.MeasuredFrom,
                             WallSide = (WallSide)d.Side
                         };
-                        if (d.Material != null && mats.TryGetValue(d.Material, out var profileFromId))
+                        if (d.Material != null && mats.TryGetValue(d.Material, out var matId))
                         {
-                            info.MaterialId = profileFromId;
+                            info.MaterialId = matId;
                         }
                         // A wall listed twice gets only one sweep.
-                        foreach (Autodesk.Revit.DB.Wall item2 in hs.Distinct())
+                        foreach (Wall host in hosts.Distinct())
                         {
-                            newIds.Add(WallSweep.Create(item2, typ, info).Id);
+                            newIds.Add(WallSweep.Create(host, typ, info).Id);
                         }
                         // Regenerated so the bounding boxes below reflect the new sweeps.
                         doc.Regenerate();
@@ -309,8 +309,8 @@ namespace Cam.Downgrade
                             }
                             doc.Regenerate();
                         }
-                        // MaxValue left in nwx means no sweep had a box.
-                        var nwx = double.MaxValue; var nwy = double.MaxValue; var nwz = double.MaxValue; var nxx = double.MinValue; var nxy = double.MinValue; var nxz = double.MinValue;
+                        // MaxValue left in minX means no sweep had a box.
+                        var minX = double.MaxValue; var minY = double.MaxValue; var minZ = double.MaxValue; var maxX = double.MinValue; var maxY = double.MinValue; var maxZ = double.MinValue;
                         foreach (var x in newIds)
                         {
                             var box = doc.GetElement(x)?.get_BoundingBox(null);
@@ -318,10 +318,10 @@ namespace Cam.Downgrade
                             {
                                 continue;
                             }
-                            nwx = Math.Min(nwx, box.Min.X); nwy = Math.Min(nwy, box.Min.Y); nwz = Math.Min(nwz, box.Min.Z);
-                            nxx = Math.Max(nxx, box.Max.X); nxy = Math.Max(nxy, box.Max.Y); nxz = Math.Max(nxz, box.Max.Z);
+                            minX = Math.Min(minX, box.Min.X); minY = Math.Min(minY, box.Min.Y); minZ = Math.Min(minZ, box.Min.Z);
+                            maxX = Math.Max(maxX, box.Max.X); maxY = Math.Max(maxY, box.Max.Y); maxZ = Math.Max(maxZ, box.Max.Z);
                         }
-                        if (nwx == double.MaxValue)
+                        if (minX == double.MaxValue)
                         {
                             fail = "made without a shape";
                         }
@@ -332,28 +332,28 @@ namespace Cam.Downgrade
                         else
                         {
                             // Checked against the source's box: in height, across the wall and along it.
-                            var overH = Math.Max(Math.Abs(nwz - d.Min.Z), Math.Abs(nxz - d.Max.Z));
-                            var mid = (Rebuild.X(d.Min) + Rebuild.X(d.Max)) / 2;
-                            var nML = new Autodesk.Revit.DB.XYZ((nwx + nxx) / 2, (nwy + nxy) / 2, (nwz + nxz) / 2);
-                            var crv = (hs[0].Location as LocationCurve)?.Curve;
+                            var overH = Math.Max(Math.Abs(minZ - d.Min.Z), Math.Abs(maxZ - d.Max.Z));
+                            var mid = (X(d.Min) + X(d.Max)) / 2;
+                            var madeMid = new XYZ((minX + maxX) / 2, (minY + maxY) / 2, (minZ + maxZ) / 2);
+                            var crv = (hosts[0].Location as LocationCurve)?.Curve;
                             // Wall direction is taken at the point of the host curve nearest the
                             // source centre, at the curve's start height. Parameter 0 is used when
                             // the projection fails.
-                            var wallDir = crv == null ? Autodesk.Revit.DB.XYZ.BasisX : crv.ComputeDerivatives(crv.Project(new Autodesk.Revit.DB.XYZ(mid.X, mid.Y, crv.GetEndPoint(0).Z))?.Parameter ?? 0, false).BasisX;
-                            Autodesk.Revit.DB.XYZ a = new Autodesk.Revit.DB.XYZ(wallDir.X, wallDir.Y, 0);
+                            var wallDir = crv == null ? XYZ.BasisX : crv.ComputeDerivatives(crv.Project(new XYZ(mid.X, mid.Y, crv.GetEndPoint(0).Z))?.Parameter ?? 0, false).BasisX;
+                            XYZ a = new XYZ(wallDir.X, wallDir.Y, 0);
                             // Flattened to plan, with the X axis used when the wall direction has
                             // no horizontal part.
-                            a = a.GetLength() < 1e-9 ? Autodesk.Revit.DB.XYZ.BasisX : a.Normalize();
+                            a = a.GetLength() < 1e-9 ? XYZ.BasisX : a.Normalize();
                             // The wall direction turned 90 degrees in plan.
-                            var across = new Autodesk.Revit.DB.XYZ(-a.Y, a.X, 0);
-                            var rel = new Autodesk.Revit.DB.XYZ(nML.X - mid.X, nML.Y - mid.Y, 0);
+                            var across = new XYZ(-a.Y, a.X, 0);
+                            var rel = new XYZ(madeMid.X - mid.X, madeMid.Y - mid.Y, 0);
                             var off = Math.Abs(rel.DotProduct(across));
                             var alongWall = Math.Abs(rel.DotProduct(a));
                             // Largest plan gap between matching corners of the two boxes.
-                            var along = Math.Max(Math.Abs(nwx - d.Min.X), Math.Max(Math.Abs(nwy - d.Min.Y), Math.Max(Math.Abs(nxx - d.Max.X), Math.Abs(nxy - d.Max.Y))));
+                            var along = Math.Max(Math.Abs(minX - d.Min.X), Math.Max(Math.Abs(minY - d.Min.Y), Math.Max(Math.Abs(maxX - d.Max.X), Math.Abs(maxY - d.Max.Y))));
                             // 0.15 ft (about 4.6 cm) across one wall, and twice that when the
                             // sweep spans several walls.
-                            var tolerance = hs.Distinct().Count() == 1 ? 0.15 : 0.3;
+                            var tolerance = hosts.Distinct().Count() == 1 ? 0.15 : 0.3;
                             // Limits are 0.5 ft (15 cm) in height and 2 ft (61 cm) along the wall.
                             // Lengths are in feet, so 0.6 ft prints as "18 cm".
                             if (overH > 0.5 || off > tolerance || alongWall > 2 || along > 2)
@@ -369,11 +369,11 @@ namespace Cam.Downgrade
                             // Rolling back also removes every sweep and any height move made in
                             // this transaction.
                             transaction.RollBack();
-                            kept0 = TransactionStatus.RolledBack;
+                            kept = TransactionStatus.RolledBack;
                         }
                         else
                         {
-                            kept0 = Preprocessor.Commit(transaction);
+                            kept = Preprocessor.Commit(transaction);
                         }
                     }
                     if (fail != null)
@@ -381,14 +381,14 @@ namespace Cam.Downgrade
                         Fail(string.Format("{0} {1}: {2}", kind, d.Id, fail), d, row);
                         continue;
                     }
-                    else if (kept0 != TransactionStatus.Committed)
+                    else if (kept != TransactionStatus.Committed)
                     {
                         Fail(string.Format("{0} {1}: Revit did not keep it", kind, d.Id), d, row);
                         continue;
                     }
                     // A sweep counts only if all its parts still exist after the commit. Otherwise
                     // the remaining parts are deleted too.
-                    if (newIds.Any((Autodesk.Revit.DB.ElementId x) => doc.GetElement(x) == null))
+                    if (newIds.Any(x => doc.GetElement(x) == null))
                     {
                         using (var t = new Transaction(doc, "CAM wall sweep removed"))
                         {
@@ -434,35 +434,35 @@ namespace Cam.Downgrade
         /// <summary>
         /// The panel family type for each curtain wall panel that has a look of its own, by panel id.
         /// </summary>
-        private static Dictionary<long, FamilySymbol> BuildPanelLooks(Autodesk.Revit.ApplicationServices.Application app, Autodesk.Revit.DB.Document doc, CamModel m, System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.ElementId> mats, Rebuild.Tally tally, string dir)
+        private static Dictionary<long, FamilySymbol> BuildPanelLooks(Application app, Document doc, CamModel m, Dictionary<string, ElementId> mats, Tally tally, string dir)
         {
             var byId = new Dictionary<long, FamilySymbol>();
             var shapes = new Dictionary<long, ShapeDto>();
-            foreach (ShapeDto item in m.Shapes)
+            foreach (ShapeDto shape in m.Shapes)
             {
                 // Shapes whose definition is not in the model are left out, so their panels get no
                 // look.
-                if (item.Def != null && m.Defs.ContainsKey(item.Def))
+                if (shape.Def != null && m.Defs.ContainsKey(shape.Def))
                 {
-                    shapes[item.Id] = item;
+                    shapes[shape.Id] = shape;
                 }
             }
             // Only panels of kind "other" with a nonzero id and a known shape, each once.
-            var idsUsed = m.CurtainWalls.SelectMany((CurtainWallDto c) => c.Panels).Where((PanelDto p) => p.Kind == "other" && p.Id != 0L && shapes.ContainsKey(p.Id)).Select((PanelDto p) => p.Id).Distinct().ToList();
+            var idsUsed = m.CurtainWalls.SelectMany(c => c.Panels).Where(p => p.Kind == "other" && p.Id != 0L && shapes.ContainsKey(p.Id)).Select(p => p.Id).Distinct().ToList();
             if (idsUsed.Count == 0)
             {
                 return byId;
             }
-            var defsUsed = idsUsed.Select((long id) => shapes[id].Def!).Distinct().ToList();
+            var defsUsed = idsUsed.Select(id => shapes[id].Def).Distinct().ToList();
             // Number of panels per definition, passed on to the family builder.
-            var countOf = idsUsed.GroupBy((long id) => shapes[id].Def!).ToDictionary((IGrouping<string, long> g) => g.Key, (IGrouping<string, long> g) => g.Count());
-            var fams = BuildFamilies(app, doc, m, mats, tally, dir, defsUsed, (BuiltInCategory bic) => bic == BuiltInCategory.OST_Windows ? "Metric Window - Curtain Wall.rft" : bic == BuiltInCategory.OST_Doors ? "Metric Door - Curtain Wall.rft" : "Metric Curtain Wall Panel.rft", countOf);
-            foreach (long item2 in idsUsed)
+            var countOf = idsUsed.GroupBy(id => shapes[id].Def).ToDictionary(g => g.Key, g => g.Count());
+            var fams = BuildFamilies(app, doc, m, mats, tally, dir, defsUsed, bic => bic == BuiltInCategory.OST_Windows ? "Metric Window - Curtain Wall.rft" : bic == BuiltInCategory.OST_Doors ? "Metric Door - Curtain Wall.rft" : "Metric Curtain Wall Panel.rft", countOf);
+            foreach (long pid in idsUsed)
             {
                 // Panels whose definition produced no family are left out of the result.
-                if (fams.TryGetValue(shapes[item2].Def!, out var value))
+                if (fams.TryGetValue(shapes[pid].Def, out var sym))
                 {
-                    byId[item2] = value;
+                    byId[pid] = sym;
                 }
             }
             return byId;
@@ -472,25 +472,25 @@ namespace Cam.Downgrade
         /// instances, or null when none of these has points. Edges are tessellated so curved edges
         /// widen the box, not only their ends.
         /// </summary>
-        internal static Autodesk.Revit.DB.BoundingBoxXYZ SolidBox(GeometryElement ge, Autodesk.Revit.DB.Transform tf)
+        internal static BoundingBoxXYZ SolidBox(GeometryElement ge, Transform tf)
         {
             if (ge == null)
             {
                 return null;
             }
-            Autodesk.Revit.DB.BoundingBoxXYZ box = null;
-            void Add(Autodesk.Revit.DB.XYZ q)
+            BoundingBoxXYZ box = null;
+            void Add(XYZ q)
             {
                 q = tf.OfPoint(q);
                 if (box == null)
                 {
-                    box = new Autodesk.Revit.DB.BoundingBoxXYZ { Min = q, Max = q };
+                    box = new BoundingBoxXYZ { Min = q, Max = q };
                     return;
                 }
-                box.Min = new Autodesk.Revit.DB.XYZ(Math.Min(box.Min.X, q.X), Math.Min(box.Min.Y, q.Y), Math.Min(box.Min.Z, q.Z));
-                box.Max = new Autodesk.Revit.DB.XYZ(Math.Max(box.Max.X, q.X), Math.Max(box.Max.Y, q.Y), Math.Max(box.Max.Z, q.Z));
+                box.Min = new XYZ(Math.Min(box.Min.X, q.X), Math.Min(box.Min.Y, q.Y), Math.Min(box.Min.Z, q.Z));
+                box.Max = new XYZ(Math.Max(box.Max.X, q.X), Math.Max(box.Max.Y, q.Y), Math.Max(box.Max.Z, q.Z));
             }
-            void Merge(Autodesk.Revit.DB.BoundingBoxXYZ g)
+            void Merge(BoundingBoxXYZ g)
             {
                 if (g == null)
                 {
@@ -498,38 +498,38 @@ namespace Cam.Downgrade
                 }
                 // A nested box is axis-aligned in the same frame, so its two corners are enough to
                 // widen this one.
-                foreach (Autodesk.Revit.DB.XYZ p in new[] { g.Min, g.Max })
+                foreach (XYZ p in new[] { g.Min, g.Max })
                 {
                     // The nested box is already in the outer frame, so tf is set to identity for
                     // the two corners and then restored, to keep them from being transformed
                     // twice.
                     var t = tf;
-                    tf = Autodesk.Revit.DB.Transform.Identity;
+                    tf = Transform.Identity;
                     Add(p);
                     tf = t;
                 }
             }
-            foreach (GeometryObject item in ge)
+            foreach (GeometryObject obj in ge)
             {
                 // Solids with no faces carry no shape and are skipped.
-                if (item is Solid s && s.Faces.Size > 0)
+                if (obj is Solid s && s.Faces.Size > 0)
                 {
                     foreach (Edge edge in s.Edges)
                     {
-                        foreach (Autodesk.Revit.DB.XYZ p in edge.Tessellate())
+                        foreach (XYZ p in edge.Tessellate())
                         {
                             Add(p);
                         }
                     }
                 }
-                else if (item is Mesh m)
+                else if (obj is Mesh m)
                 {
-                    foreach (Autodesk.Revit.DB.XYZ p in m.Vertices)
+                    foreach (XYZ p in m.Vertices)
                     {
                         Add(p);
                     }
                 }
-                else if (item is GeometryInstance g)
+                else if (obj is GeometryInstance g)
                 {
                     // The child geometry is in symbol coordinates, so its points pass through tf
                     // composed with the instance's own transform.
