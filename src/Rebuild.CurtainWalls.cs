@@ -32,7 +32,7 @@ namespace Cam.Downgrade
                     return;
                 }
 
-                var panelSyms = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Where(s => s.Category != null && s.Category.Id.Value == -2000170L).ToList();
+                var panelSyms = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Where(s => s.Category != null && s.Category.Id.Value == (long)BuiltInCategory.OST_CurtainWallPanels).ToList();
                 // Glazed type by preference: a System Panel named with "Glaz", then NamedGlazed,
                 // then any system panel judged glass.
                 FamilySymbol glazed = panelSyms.FirstOrDefault(s => s.FamilyName == "System Panel" && s.Name.IndexOf("Glaz", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -104,7 +104,7 @@ namespace Cam.Downgrade
                 var panelTypes = new Dictionary<string, FamilySymbol>();
                 // The first panel of each look stands for the group, so each look's type is made
                 // once, inside the type transaction.
-                foreach (var p in m.CurtainWalls.SelectMany(c => c.Panels).GroupBy(Kind).Select(g => g.First()))
+                foreach (var p in m.CurtainWalls.SelectMany(c => c.Panels).GroupBy(LookKey).Select(g => g.First()))
                     PanelTypeFor(p);
 
                 var mainPanel = m.CurtainWalls.GroupBy(c => c.Type).ToDictionary(g => g.Key, g => MainPanelFor(g));
@@ -120,7 +120,7 @@ namespace Cam.Downgrade
                 // type.
                 FamilySymbol PanelTypeFor(PanelDto p)
                 {
-                    if (panelTypes.TryGetValue(Kind(p), out var have)) return have;
+                    if (panelTypes.TryGetValue(LookKey(p), out var have)) return have;
                     var sym = p.Kind == "glazed" ? glazed : p.Kind == "solid" ? solidPanel : empty;
                     if (sym != null && (p.Kind == "glazed" || p.Kind == "solid") && !string.IsNullOrEmpty(p.Type))
                     {
@@ -129,12 +129,12 @@ namespace Cam.Downgrade
                             ?? (FamilySymbol)basis.Duplicate(p.Type);
                         if (p.Material != null && mats.TryGetValue(p.Material, out var pm)) sym.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(pm);
                     }
-                    return panelTypes[Kind(p)] = sym;
+                    return panelTypes[LookKey(p)] = sym;
                 }
                 // The type of the look most panels of these walls have; glazed when they have none.
                 FamilySymbol MainPanelFor(IGrouping<string, CurtainWallDto> g)
                 {
-                    return g.SelectMany(c => c.Panels).GroupBy(Kind).OrderByDescending(x => x.Count()).Select(x => PanelTypeFor(x.First())).FirstOrDefault() ?? glazed;
+                    return g.SelectMany(c => c.Panels).GroupBy(LookKey).OrderByDescending(x => x.Count()).Select(x => PanelTypeFor(x.First())).FirstOrDefault() ?? glazed;
                 }
                 // A curtain wall type by the source name, taken from the template or duplicated
                 // from the base type, with its main panel and border mullions.
@@ -168,10 +168,10 @@ namespace Cam.Downgrade
                 {
                     cwClock.Restart();
                     Log.Tick(count++, m.CurtainWalls.Count);
-                    using (var me = new Transaction(doc, "CAM curtain wall"))
+                    using (var wallTr = new Transaction(doc, "CAM curtain wall"))
                     {
-                        me.Start();
-                        Preprocessor.Attach(me);
+                        wallTr.Start();
+                        Preprocessor.Attach(wallTr);
                         // Snapshot of the tallies, restored if the commit below is refused.
                         int made0 = walls.Made, loss0 = walls.Loss, panelsMade0 = panels.Made, panelsLoss0 = panels.Loss, mulMade0 = T_Mullions.Made;
                         bool broke = false;
@@ -362,7 +362,7 @@ namespace Cam.Downgrade
                             Phase("mullions");
 
                             // Panels and their types.
-                            var typeOfPanel = new Dictionary<ElementId, PanelDto>();
+                            var byRank = new Dictionary<ElementId, PanelDto>();
                             var typeToPanel = new List<Tuple<ElementId, PanelDto>>();
                             var existing = grid.GetPanelIds();
                             // Fallback pairing by rank: built panels and source panels are each
@@ -373,7 +373,7 @@ namespace Cam.Downgrade
                             {
                                 var byZ = onWall.OrderBy(x => x.z).ThenBy(x => Math.Round(x.z, 1)).ToList();
                                 var byCZ = c.Panels.OrderBy(p => p.Center.Z).ThenBy(p => Math.Round(p.Center.Z, 1)).ToList();
-                                for (int i = 0; i < byZ.Count; i++) typeOfPanel[byZ[i].id] = byCZ[i];
+                                for (int i = 0; i < byZ.Count; i++) byRank[byZ[i].id] = byCZ[i];
                             }
                             // The built wall's panels are paired with the
                             // source panels by the share of face that lies
@@ -466,7 +466,7 @@ namespace Cam.Downgrade
                                 // rank pairing; with no rank pair, the panel counts as lost.
                                 if (byBox == null && (pd == null || center.DistanceTo(X(pd.Center)) > 0.5))
                                 {
-                                    if (typeOfPanel.TryGetValue(pid, out var byStation)) pd = byStation;
+                                    if (byRank.TryGetValue(pid, out var ranked)) pd = ranked;
                                     else
                                     {
                                         if (panels.Loss < 30) Log.Add($"diag curtain {c.Id}: panel at {center.X:0.00},{center.Y:0.00},{center.Z:0.00} size {(pb.Max - pb.Min).GetLength():0.00}, nearest source {(pd == null ? -1 : center.DistanceTo(X(pd.Center))):0.00} ft away; source panels {c.Panels.Count}, made {grid.GetPanelIds().Count}");
@@ -606,7 +606,7 @@ namespace Cam.Downgrade
                         // the tallies go back to the snapshot taken when the transaction started,
                         // one failure is counted, and every id this wall recorded is dropped so
                         // its source shapes carry on as shapes.
-                        if (me.GetStatus() == TransactionStatus.Started && (broke ? me.RollBack() : me.Commit()) != TransactionStatus.Committed)
+                        if (wallTr.GetStatus() == TransactionStatus.Started && (broke ? wallTr.RollBack() : wallTr.Commit()) != TransactionStatus.Committed)
                         {
                             // Revit refused this wall, or it broke, with its panels
                             // and their mullions; their source shapes move on as

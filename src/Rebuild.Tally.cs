@@ -24,7 +24,7 @@ namespace Cam.Downgrade
       }
     }
 
-    internal static string Kind(PanelDto p) { return p.Kind + "|" + p.Type + "|" + p.Material; }
+    internal static string LookKey(PanelDto p) { return p.Kind + "|" + p.Type + "|" + p.Material; }
     internal static bool Near(XYZ a, P b, double tol) { return a.DistanceTo(X(b)) < tol; }
 
     class UseDestinationTypes : IDuplicateTypeNamesHandler
