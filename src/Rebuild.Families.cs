@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Cam.Downgrade
 {
@@ -26,14 +28,14 @@ namespace Cam.Downgrade
             // The template folder follows the running version. Without the Generic Model template
             // nothing is built and the result is empty.
             var tplDir = @"C:\ProgramData\Autodesk\RVT " + app.VersionNumber + @"\Family Templates\English";
-            var generic = System.IO.Path.Combine(tplDir, "Metric Generic Model.rft");
-            if (!System.IO.File.Exists(generic))
+            var generic = Path.Combine(tplDir, "Metric Generic Model.rft");
+            if (!File.Exists(generic))
             {
                 tally.Fail("no Generic Model family template");
                 return symbols;
             }
-            var fdir = System.IO.Path.Combine(dir, "families_" + app.VersionNumber);
-            System.IO.Directory.CreateDirectory(fdir);
+            var fdir = Path.Combine(dir, "families_" + app.VersionNumber);
+            Directory.CreateDirectory(fdir);
 
             // By default, every distinct definition that has a placement.
             var keys = keys0 ?? famPlace.Values.Select(x => x.Def).Distinct().ToList();
@@ -83,30 +85,30 @@ namespace Cam.Downgrade
                 {
                     // An unknown category name throws, which fails only this group.
                     var cat = (Autodesk.Revit.DB.BuiltInCategory)Enum.Parse(typeof(Autodesk.Revit.DB.BuiltInCategory), eg.Category);
-                    var r = rftFor == null ? null : System.IO.Path.Combine(tplDir, rftFor(cat));
+                    var r = rftFor == null ? null : Path.Combine(tplDir, rftFor(cat));
                     // The category template is used only when rftFor gives a file that exists.
                     // Otherwise, and with no rftFor, the Generic Model template is used.
-                    fdoc = app.NewFamilyDocument(r != null && System.IO.File.Exists(r) ? r : generic);
+                    fdoc = app.NewFamilyDocument(r != null && File.Exists(r) ? r : generic);
                     var fm = fdoc.FamilyManager;
 
                     // When a family holds more than one look, each gets a hidden yes/no graphics
                     // parameter, so it shows only in its own type.
-                    var band = new Dictionary<string, Autodesk.Revit.DB.FamilyParameter>();
+                    var lookParams = new Dictionary<string, Autodesk.Revit.DB.FamilyParameter>();
                     var typeName = new Dictionary<string, string>();
                     using (var t = new Autodesk.Revit.DB.Transaction(fdoc, "CAM family"))
                     {
                         t.Start(); Preprocessor.Attach(t);
                         // If the category cannot be set, the family keeps its template category.
                         try { fdoc.OwnerFamily.FamilyCategory = Autodesk.Revit.DB.Category.GetCategory(fdoc, cat); } catch { }
-                        int find = 0;
+                        int lookNo = 0;
                         foreach (var k in ks)
                         {
                             var q = m.Defs[k];
                             Autodesk.Revit.DB.FamilyParameter bp = ks.Count > 1
-                                ? fm.AddParameter("CAM look " + (++find), Autodesk.Revit.DB.GroupTypeId.Graphics,
+                                ? fm.AddParameter("CAM look " + (++lookNo), Autodesk.Revit.DB.GroupTypeId.Graphics,
                                     Autodesk.Revit.DB.SpecTypeId.Boolean.YesNo, false) : null;
 
-                            if (bp != null) band[k] = bp;
+                            if (bp != null) lookParams[k] = bp;
                             // A look that AddLook can put straight into the family is counted as a
                             // solid and needs no nested family.
                             if (OpeningFamilies.AddLook(fdoc, q, mats, bp)) { OpeningFamilies.SolidLooks++; continue; }
@@ -125,8 +127,8 @@ namespace Cam.Downgrade
 
                             // The nested look file is named from ShortKey(k). An existing file of
                             // that name is loaded as it is, not rebuilt.
-                            var lookPath = System.IO.Path.Combine(fdir, "look_" + ShortKey(k) + ".rfa");
-                            if (!System.IO.File.Exists(lookPath))
+                            var lookPath = Path.Combine(fdir, "look_" + ShortKey(k) + ".rfa");
+                            if (!File.Exists(lookPath))
                             {
                                 var lf = app.NewFamilyDocument(generic);
                                 try
@@ -140,7 +142,7 @@ namespace Cam.Downgrade
                                         Autodesk.Revit.DB.DirectShape.CreateElement(lf, new Autodesk.Revit.DB.ElementId(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel)).SetShape(Build(q, rmapL));
                                         Preprocessor.Commit(lt);
                                     }
-                                    Rebuild.Purge(lf);
+                                    Purge(lf);
                                     lf.SaveAs(lookPath, new Autodesk.Revit.DB.SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
                                 }
                                 finally { lf.Close(false); }
@@ -155,9 +157,9 @@ namespace Cam.Downgrade
                             // The nested look sits at the family origin, and its visibility is
                             // bound to this key's yes/no parameter, so each type shows only its
                             // own look.
-                            var ph = fdoc.FamilyCreate.NewFamilyInstance(Autodesk.Revit.DB.XYZ.Zero, lSym, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
+                            var visParam = fdoc.FamilyCreate.NewFamilyInstance(Autodesk.Revit.DB.XYZ.Zero, lSym, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
                                 .get_Parameter(Autodesk.Revit.DB.BuiltInParameter.IS_VISIBLE_PARAM);
-                            if (ph != null) fm.AssociateElementParameterToFamilyParameter(ph, bp);
+                            if (visParam != null) fm.AssociateElementParameterToFamilyParameter(visParam, bp);
                         }
 
                         // Type names must be different within one family, or the save fails for
@@ -185,7 +187,7 @@ namespace Cam.Downgrade
                             // current type, so the parameters added on the next line and the
                             // yes/no values set here land on that type alone. Only this key's look
                             // parameter is 1; every other look is 0 in it.
-                            foreach (var kv in band) fm.Set(kv.Value, kv.Key == ks[i] ? 1 : 0);
+                            foreach (var kv in lookParams) fm.Set(kv.Value, kv.Key == ks[i] ? 1 : 0);
                         }
                         Preprocessor.Commit(t);
                     }
@@ -199,8 +201,8 @@ namespace Cam.Downgrade
                     // If no "Desk" exists yet, the first group keeps the plain name.
                     if (doneNames.Contains(fam)) fam = fam0 + " (converted)";
                     while (!doneNames.Add(fam)) fam = fam0 + " (converted " + fn++ + ")";
-                    var path = System.IO.Path.Combine(fdir, fam + ".rfa");
-                    Rebuild.Purge(fdoc);
+                    var path = Path.Combine(fdir, fam + ".rfa");
+                    Purge(fdoc);
                     fdoc.SaveAs(path, new Autodesk.Revit.DB.SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
                     // Nulled so the finally block does not close the document a second time.
                     fdoc.Close(false); fdoc = null;
@@ -294,7 +296,7 @@ namespace Cam.Downgrade
         /// so "A/B [1]" becomes "A_B _1_".
         /// </summary>
         internal static string Safe(string s)
-            => new string(s.Select(ch => System.Linq.Enumerable.Contains(System.IO.Path.GetInvalidFileNameChars(), ch) || ch == '[' || ch == ']' ? '_' : ch).ToArray()).Trim();
+            => new string(s.Select(ch => Enumerable.Contains(Path.GetInvalidFileNameChars(), ch) || ch == '[' || ch == ']' ? '_' : ch).ToArray()).Trim();
 
         // Placed on the highest level at or below the origin, or on the first level when
         // the origin is below all of them.
@@ -426,9 +428,9 @@ namespace Cam.Downgrade
         private static readonly HashSet<long> realMullionIds = new HashSet<long>();
         private static readonly HashSet<long> realPanelIds = new HashSet<long>();
         private static readonly HashSet<long> realSweepIds = new HashSet<long>();
-        private static readonly System.Text.RegularExpressions.Regex WhyElem = new System.Text.RegularExpressions.Regex(
-            @"^(?:slanted wall|curtain wall|wall sweep|reveal|wall|floor|ceiling|roof|toposolid|topography|stairs|railing|doors?|windows?|column|beam)\s+(-?\d+)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static readonly System.Text.RegularExpressions.Regex WhyRoom = new System.Text.RegularExpressions.Regex(@"^(room|area) (.+?) '(.*?)' ");
+        private static readonly Regex WhyElem = new Regex(
+            @"^(?:slanted wall|curtain wall|wall sweep|reveal|wall|floor|ceiling|roof|toposolid|topography|stairs|railing|doors?|windows?|column|beam)\s+(-?\d+)\b", RegexOptions.IgnoreCase);
+        private static readonly Regex WhyRoom = new Regex(@"^(room|area) (.+?) '(.*?)' ");
 
         // The categories that become families, gathered from the enum by name so the list
         // holds up across versions.
