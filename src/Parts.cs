@@ -398,7 +398,7 @@ namespace Cam.Downgrade
         var roomy = new List<ElementId>();
         foreach (var grp in roots) {
           ElementId host;
-          if (!Rebuild.NewIds.TryGetValue(grp.Key, out host) || doc.GetElement(host) == null) { Why("Parts: the element they were made from was not rebuilt, so they are kept as shapes", ref row, ref T); continue; }
+          if (!Rebuild.NewIds.TryGetValue(grp.Key, out host) || doc.GetElement(host) == null) { Why("Parts: the element they were made from was not rebuilt, so they are kept as shapes", row, T); continue; }
           roomy.Add(host);
         }
         // Which rebuilt elements Revit can make parts from, asked one by one.
@@ -407,7 +407,7 @@ namespace Cam.Downgrade
         foreach (var id in roomy)
           try { if (PartUtils.AreElementsValidForCreateParts(doc, new List<ElementId> { id })) can.Add(id); }
           catch { }
-        if (can.Count < roomy.Count) Why("Parts: Revit cannot make parts from some rebuilt elements, so their parts are kept as shapes", ref row, ref T);
+        if (can.Count < roomy.Count) Why("Parts: Revit cannot make parts from some rebuilt elements, so their parts are kept as shapes", row, T);
         if (can.Count > 0) {
           // The regenerate lets Children see the new parts. If creation fails, can is emptied so
           // no host counts as partable, including when extra parts are hidden further down.
@@ -425,8 +425,8 @@ namespace Cam.Downgrade
             Match(grp.ToList(), kids, made, 0.5);
             if (made.Count - before < grp.Count() && mk++ < 8)
               Log.Add(string.Format("diag parts of {0}: source {1} [{2}] made {3} [{4}]", grp.Key,
-                grp.Count(), string.Join(" | ", grp.Select(x => Bx(x.Min, x.Max))),
-                kids.Count, string.Join(" | ", kids.Select(Bx))));
+                grp.Count(), string.Join(" | ", grp.Select(x => BoxText(x.Min, x.Max))),
+                kids.Count, string.Join(" | ", kids.Select(BoxText))));
           }
           catch (Exception ex) { Log.Add(string.Format("parts of {0}: {1}", grp.Key, ex.Message)); }
         }
@@ -457,13 +457,13 @@ namespace Cam.Downgrade
               if (Rebuild.NewIds.TryGetValue(rid, out ro) && doc.GetElement(ro) != null) refs.Add(ro);
               else { skip = "Parts: a level, grid or reference plane their division used was not rebuilt, so they are kept as shapes"; break; }
             }
-            if (skip != null) { Why(skip, ref row, ref T); notDivided++; continue; }
+            if (skip != null) { Why(skip, row, T); notDivided++; continue; }
             try {
               var plane = Plane.CreateByOriginAndBasis(X(v.Origin), X(v.XVec).Normalize(), X(v.YVec).Normalize());
               var sp = SketchPlane.Create(doc, plane);
               var maker = PartUtils.DivideParts(doc, src, refs,
                 v.Curves.Select(C).ToList(), sp.Id);
-              if (maker == null) { Why("Parts: Revit did not divide them the same way, so they are kept as shapes", ref row, ref T); notDivided++; continue; }
+              if (maker == null) { Why("Parts: Revit did not divide them the same way, so they are kept as shapes", row, T); notDivided++; continue; }
               var vd = PartUtils.GetPartMakerMethodToDivideVolumeFW(maker);
               if (vd != null) {
                 // The gap and reference offsets are applied after the division is made. If Revit
@@ -478,7 +478,7 @@ namespace Cam.Downgrade
               ready.Add(v); done++;
             }
             catch (Exception ex) {
-              Why("Parts: Revit refused to divide them the same way, so they are kept as shapes", ref row, ref T); notDivided++;
+              Why("Parts: Revit refused to divide them the same way, so they are kept as shapes", row, T); notDivided++;
               if (notDivided <= 5) Log.Add(string.Format("diag part division {0}: {1}", v.Maker, ex.Message));
             }
           }
@@ -501,8 +501,8 @@ namespace Cam.Downgrade
             if (made.Count - before < kids.Count && cut++ < 6)
               Log.Add(string.Format("diag part division {0}: {1} lines, source {2} parts, made {3}, matched {4}; source e.g. [{5}] made e.g. [{6}]",
                 v.Maker, v.Curves.Count, kids.Count, pool.Count, made.Count - before,
-                string.Join(" | ", kids.Take(4).Select(x => Bpt(x.Min, x.Max))),
-                string.Join(" | ", pool.Take(4).Select(Bb))));
+                string.Join(" | ", kids.Take(4).Select(x => BoxTextShort(x.Min, x.Max))),
+                string.Join(" | ", pool.Take(4).Select(BoxTextShort))));
           }
         }
         int merged = 0;
@@ -513,15 +513,15 @@ namespace Cam.Downgrade
           var srcs = new List<ElementId>();
           // One missing source drops the merge.
           foreach (var s in m2.Sources) { ElementId po; if (made.TryGetValue(s, out po)) srcs.Add(po); else { srcs = null; break; } }
-          if (srcs == null || srcs.Count < 2) { Why("Parts: a merged part whose parts were not all made again is kept as a shape", ref row, ref T); continue; }
+          if (srcs == null || srcs.Count < 2) { Why("Parts: a merged part whose parts were not all made again is kept as a shape", row, T); continue; }
           try {
             if (!PartUtils.ArePartsValidForMerge(doc, srcs)) {
-              Why("Parts: Revit would not merge some parts the same way, so they are kept as shapes", ref row, ref T); continue; }
+              Why("Parts: Revit would not merge some parts the same way, so they are kept as shapes", row, T); continue; }
             PartUtils.CreateMergedPart(doc, srcs);
             merged++;
             doneMerges.Add(m2);
           }
-          catch (Exception ex) { Why("Parts: Revit refused to merge some parts the same way, so they are kept as shapes", ref row, ref T); if (merged == 0) Log.Add(string.Format("diag part merge {0}: {1}", m2.Id, ex.Message)); }
+          catch (Exception ex) { Why("Parts: Revit refused to merge some parts the same way, so they are kept as shapes", row, T); if (merged == 0) Log.Add(string.Format("diag part merge {0}: {1}", m2.Id, ex.Message)); }
         }
         if (doneMerges.Count > 0)
         {
@@ -577,7 +577,7 @@ namespace Cam.Downgrade
         status = Preprocessor.Commit(t);
       }
       // If the commit fails, nothing counts as real, so every part stays a shape.
-      if (status != TransactionStatus.Committed) { Why("Parts: Revit refused the parts, so they are kept as shapes", ref row, ref T); return walked; }
+      if (status != TransactionStatus.Committed) { Why("Parts: Revit refused the parts, so they are kept as shapes", row, T); return walked; }
 
       // A host Revit removed while making its parts is taken off its tally.
       foreach (var kv in roots)
@@ -637,7 +637,7 @@ namespace Cam.Downgrade
           if (Preprocessor.Commit(t2) != TransactionStatus.Committed) Log.Add("parts: some parts off their look could not be hidden again");
         }
       }
-      if (offPlace.Count > 0) Why("Parts: some did not come out where their look was, so their look is kept as a shape", ref row, ref T);
+      if (offPlace.Count > 0) Why("Parts: some did not come out where their look was, so their look is kept as a shape", row, T);
       int tot = shapes.Count;
       Log.Add(string.Format("parts: {0} of {1} visible parts real, {2} off their look, {3:0} s", okParts, tot, offPlace.Count, (DateTime.Now - t0).TotalSeconds));
       Log.Tick(4, 4);
@@ -656,28 +656,28 @@ namespace Cam.Downgrade
     }
     internal static string ReverseKey(CurveDto q) { return Key(new CurveDto { Start = q.End, End = q.Start }); }
 
-    static void Why(string w, ref string row, ref Func<string, Rebuild.Tally> T)
+    static void Why(string reason, string row, Func<string, Rebuild.Tally> T)
     {
       var s = T("Shape reasons: " + row);
       // Each reason is kept once, and no more than 20 per row.
-      if (s.Why.Count < 20 && !s.Why.Contains(w)) s.Why.Add(w);
+      if (s.Why.Count < 20 && !s.Why.Contains(reason)) s.Why.Add(reason);
     }
 
     /// <summary>
-    /// Boxes with two decimals; Bpt below gives one.
+    /// Boxes with two decimals; BoxTextShort below gives one.
     /// </summary>
-    internal static string Bx(P a, P b)
+    internal static string BoxText(P a, P b)
     { return a == null ? "none" : $"{a.X:0.00},{a.Y:0.00},{a.Z:0.00}..{b.X:0.00},{b.Y:0.00},{b.Z:0.00}"; }
-    internal static string Bx(Part q)
+    internal static string BoxText(Part q)
     {
-      var b = q.get_BoundingBox(null); return b != null ? Bx(new P(b.Min.X, b.Min.Y, b.Min.Z), new P(b.Max.X, b.Max.Y, b.Max.Z)) : "none";
+      var b = q.get_BoundingBox(null); return b != null ? BoxText(new P(b.Min.X, b.Min.Y, b.Min.Z), new P(b.Max.X, b.Max.Y, b.Max.Z)) : "none";
     }
 
-    internal static string Bpt(P a, P b)
+    internal static string BoxTextShort(P a, P b)
     { return a == null ? "none" : $"{a.X:0.0},{a.Y:0.0},{a.Z:0.0}..{b.X:0.0},{b.Y:0.0},{b.Z:0.0}"; }
-    internal static string Bb(Part q)
+    internal static string BoxTextShort(Part q)
     {
-      var b = q.get_BoundingBox(null); return b != null ? Bpt(new P(b.Min.X, b.Min.Y, b.Min.Z), new P(b.Max.X, b.Max.Y, b.Max.Z)) : "none";
+      var b = q.get_BoundingBox(null); return b != null ? BoxTextShort(new P(b.Min.X, b.Min.Y, b.Min.Z), new P(b.Max.X, b.Max.Y, b.Max.Z)) : "none";
     }
   }
 }
