@@ -107,7 +107,7 @@ namespace Cam.Downgrade
               if (dv.Curves != null && dv.Curves.Count == 0)
               try
               {
-                var sk = ((Element)p.PartMaker).GetDependentElements(new ElementClassFilter(typeof(Sketch)))
+                var sk = p.PartMaker.GetDependentElements(new ElementClassFilter(typeof(Sketch)))
                   .Select(doc.GetElement).OfType<Sketch>().FirstOrDefault();
                 if (sk != null)
                 {
@@ -116,8 +116,8 @@ namespace Cam.Downgrade
                   dv.FromSketch = true;
                   var ids = sk.GetAllElements().ToList();
                   if (ids.Count == 0)
-                    ids = ((Element)p.PartMaker).GetDependentElements(
-                      (ElementFilter)new ElementClassFilter(typeof(CurveElement))).ToList();
+                    ids = p.PartMaker.GetDependentElements(
+                      new ElementClassFilter(typeof(CurveElement))).ToList();
                   foreach (var id in ids)
                   {
                     var ce = doc.GetElement(id) as CurveElement;
@@ -137,7 +137,7 @@ namespace Cam.Downgrade
                         .Select(x => x.GetType().Name + (x is CurveElement ce ? "/" + ce.GeometryCurve?.GetType().Name + (ce.GeometryCurve != null && !ce.GeometryCurve.IsBound ? " unbound" : "") : ""))
                         .GroupBy(x => x).Select(g => g.Key + " x" + g.Count())),
                       dv.Curves == null ? "none" : dv.Curves.Count.ToString(),
-                      string.Join(", ", ((Element)p.PartMaker).GetDependentElements(null).Select(doc.GetElement).Where(x => x != null)
+                      string.Join(", ", p.PartMaker.GetDependentElements(null).Select(doc.GetElement).Where(x => x != null)
                         .Select(x => x.GetType().Name)
                         .GroupBy(x => x).Select(g => g.Key + " x" + g.Count()))));
                   }
@@ -145,7 +145,7 @@ namespace Cam.Downgrade
                   if (sp != null) { dv.Origin = Pt(sp.Origin); dv.XVec = Pt(sp.XVec); dv.YVec = Pt(sp.YVec); }
                 }
                 else if (divides.Count < 2) Log.Add(string.Format("diag part division {0}: no sketch; it holds ", kid.Maker)
-                  + string.Join(", ", ((Element)p.PartMaker).GetDependentElements(null).Select(doc.GetElement).Where(x => x != null)
+                  + string.Join(", ", p.PartMaker.GetDependentElements(null).Select(doc.GetElement).Where(x => x != null)
                     .Select(x => x.GetType().Name)
                     .GroupBy(x => x).Select(g => g.Key + " x" + g.Count())));
               }
@@ -373,9 +373,9 @@ namespace Cam.Downgrade
     // Rebuilds the parts; returns the ids of the shapes that came out as real parts.
     internal static HashSet<long> Build(Document doc, CamModel m, Dictionary<string, ElementId> mats, Func<string, Rebuild.Tally> T)
     {
-      var walked = new HashSet<long>();
+      var real = new HashSet<long>();
       var parts = m.Parts;
-      if (parts == null || parts.Parts.Count == 0) return walked;
+      if (parts == null || parts.Parts.Count == 0) return real;
       string row = Rebuild.ShapeRow(doc, BuiltInCategory.OST_Parts.ToString());
       // Shapes of the parts category, by id. A part that comes out real stands in for its shape.
       var shapes = m.Shapes.Where(s => s.Category == BuiltInCategory.OST_Parts.ToString()).ToDictionary(s => s.Id);
@@ -388,26 +388,26 @@ namespace Cam.Downgrade
       var roots = parts.Parts.Where(x => x.Depth == 1 && !x.Merged)
         .GroupBy(x => x.Root).ToList();
 
-      var unmade = new Dictionary<long, double>();
-      int mk = 0, notDivided = 0;
+      var parentDev = new Dictionary<long, double>();
+      int hostDiags = 0, notDivided = 0;
       TransactionStatus status;
       using (var t = new Transaction(doc, "CAM parts")) {
         t.Start(); Preprocessor.Attach(t);
         // Create them host by host and match by shape: the ids Revit hands back
         // cannot be trusted on their own.
-        var roomy = new List<ElementId>();
+        var hosts = new List<ElementId>();
         foreach (var grp in roots) {
           ElementId host;
           if (!Rebuild.NewIds.TryGetValue(grp.Key, out host) || doc.GetElement(host) == null) { Why("Parts: the element they were made from was not rebuilt, so they are kept as shapes", row, T); continue; }
-          roomy.Add(host);
+          hosts.Add(host);
         }
         // Which rebuilt elements Revit can make parts from, asked one by one.
         var can = new List<ElementId>();
         // Each host is tested alone, so one element Revit rejects does not hold back the others.
-        foreach (var id in roomy)
+        foreach (var id in hosts)
           try { if (PartUtils.AreElementsValidForCreateParts(doc, new List<ElementId> { id })) can.Add(id); }
           catch { }
-        if (can.Count < roomy.Count) Why("Parts: Revit cannot make parts from some rebuilt elements, so their parts are kept as shapes", row, T);
+        if (can.Count < hosts.Count) Why("Parts: Revit cannot make parts from some rebuilt elements, so their parts are kept as shapes", row, T);
         if (can.Count > 0) {
           // The regenerate lets Children see the new parts. If creation fails, can is emptied so
           // no host counts as partable, including when extra parts are hidden further down.
@@ -423,7 +423,7 @@ namespace Cam.Downgrade
             int before = made.Count;
             // 0.5 ft is about 15 cm.
             Match(grp.ToList(), kids, made, 0.5);
-            if (made.Count - before < grp.Count() && mk++ < 8)
+            if (made.Count - before < grp.Count() && hostDiags++ < 8)
               Log.Add(string.Format("diag parts of {0}: source {1} [{2}] made {3} [{4}]", grp.Key,
                 grp.Count(), string.Join(" | ", grp.Select(x => BoxText(x.Min, x.Max))),
                 kids.Count, string.Join(" | ", kids.Select(BoxText))));
@@ -431,7 +431,7 @@ namespace Cam.Downgrade
           catch (Exception ex) { Log.Add(string.Format("parts of {0}: {1}", grp.Key, ex.Message)); }
         }
         Log.Tick(1, 4);
-        int done = 0, cut = 0;
+        int done = 0, divisionDiags = 0;
         // Divisions are made depth by depth, so each one finds the parts an earlier
         // division made already in place.
         foreach (var tier in parts.Divides.GroupBy(x => x.Depth).OrderBy(g => g.Key)) {
@@ -498,7 +498,7 @@ namespace Cam.Downgrade
             var pool = par.GroupBy(x => x.Id).Select(g => g.First()).ToList();
             int before = made.Count;
             try { Match(kids, pool, made, 0.5); } catch { }
-            if (made.Count - before < kids.Count && cut++ < 6)
+            if (made.Count - before < kids.Count && divisionDiags++ < 6)
               Log.Add(string.Format("diag part division {0}: {1} lines, source {2} parts, made {3}, matched {4}; source e.g. [{5}] made e.g. [{6}]",
                 v.Maker, v.Curves.Count, kids.Count, pool.Count, made.Count - before,
                 string.Join(" | ", kids.Take(4).Select(x => BoxTextShort(x.Min, x.Max))),
@@ -564,7 +564,7 @@ namespace Cam.Downgrade
           var pt = doc.GetElement(kvs.Value) as Part;
           if (pt == null) continue;
           // Divided parents are scored by how far their box moved, not against a shape.
-          unmade[kvs.Key] = BoxDev(dto.Min, dto.Max, pt.get_BoundingBox(null));
+          parentDev[kvs.Key] = BoxDev(dto.Min, dto.Max, pt.get_BoundingBox(null));
           try {
             // A parent that was divided in the source but has no parts under it here is hidden,
             // since its division did not come out.
@@ -577,7 +577,7 @@ namespace Cam.Downgrade
         status = Preprocessor.Commit(t);
       }
       // If the commit fails, nothing counts as real, so every part stays a shape.
-      if (status != TransactionStatus.Committed) { Why("Parts: Revit refused the parts, so they are kept as shapes", row, T); return walked; }
+      if (status != TransactionStatus.Committed) { Why("Parts: Revit refused the parts, so they are kept as shapes", row, T); return real; }
 
       // A host Revit removed while making its parts is taken off its tally.
       foreach (var kv in roots)
@@ -601,18 +601,18 @@ namespace Cam.Downgrade
       Log.Tick(3, 4);
       // A shape is given up only where a Revit part came out where its outline was;
       // parts well off it are hidden again and the shape is kept.
-      var opt3 = new Options();
+      var opt = new Options();
       var offPlace = new List<ElementId>();
       int okParts = 0;
       foreach (var kvs in made)
       {
         var pt = doc.GetElement(kvs.Value) as Part;
-        double to;
-        if (unmade.TryGetValue(kvs.Key, out to))
+        double dev;
+        if (parentDev.TryGetValue(kvs.Key, out dev))
         {
           // 0.15 ft (about 4.6 cm) counts as made, and anything farther is lossy. Offsets are
           // logged in cm, at 30.48 per foot.
-          if (pt != null) { walked.Add(kvs.Key); Rebuild.NewIds[kvs.Key] = kvs.Value; if (to <= .15) T("Real: " + row).Made++; else T("Real: " + row).Lossy(string.Format("{0}: part {1} (divided) sits {2:0} cm off its source", row, kvs.Key, to * 30.48)); }
+          if (pt != null) { real.Add(kvs.Key); Rebuild.NewIds[kvs.Key] = kvs.Value; if (dev <= .15) T("Real: " + row).Made++; else T("Real: " + row).Lossy(string.Format("{0}: part {1} (divided) sits {2:0} cm off its source", row, kvs.Key, dev * 30.48)); }
           continue;
         }
         ShapeDto sh;
@@ -620,11 +620,11 @@ namespace Cam.Downgrade
         double off = double.MaxValue;
         // A part that is excluded or missing, or a box that cannot be read, gives the largest
         // value, so the shape is kept.
-        try { var ext = Rebuild.ShapeBox(m, sh); var pb = pt == null || pt.Excluded ? null : Rebuild.SolidBox(pt.get_Geometry(opt3), Transform.Identity); if (ext != null && pb != null) off = new[] { pb.Min.X - ext.Item1.X, pb.Min.Y - ext.Item1.Y, pb.Min.Z - ext.Item1.Z, pb.Max.X - ext.Item2.X, pb.Max.Y - ext.Item2.Y, pb.Max.Z - ext.Item2.Z }.Max(Math.Abs); } catch { off = double.MaxValue; }
+        try { var ext = Rebuild.ShapeBox(m, sh); var pb = pt == null || pt.Excluded ? null : Rebuild.SolidBox(pt.get_Geometry(opt), Transform.Identity); if (ext != null && pb != null) off = new[] { pb.Min.X - ext.Item1.X, pb.Min.Y - ext.Item1.Y, pb.Min.Z - ext.Item1.Z, pb.Max.X - ext.Item2.X, pb.Max.Y - ext.Item2.Y, pb.Max.Z - ext.Item2.Z }.Max(Math.Abs); } catch { off = double.MaxValue; }
         // Within 0.15 ft the part is real. Up to 0.5 ft it is real but lossy. Beyond that it is
         // hidden again and its shape stays.
-        if (off <= .15) { T("Real: " + row).Made++; walked.Add(kvs.Key); Rebuild.NewIds[kvs.Key] = kvs.Value; okParts++; }
-        else if (off <= .5) { T("Real: " + row).Lossy(string.Format("{0}: part {1} sits {2:0} cm off its source look", row, kvs.Key, off * 30.48)); walked.Add(kvs.Key); Rebuild.NewIds[kvs.Key] = kvs.Value; okParts++; }
+        if (off <= .15) { T("Real: " + row).Made++; real.Add(kvs.Key); Rebuild.NewIds[kvs.Key] = kvs.Value; okParts++; }
+        else if (off <= .5) { T("Real: " + row).Lossy(string.Format("{0}: part {1} sits {2:0} cm off its source look", row, kvs.Key, off * 30.48)); real.Add(kvs.Key); Rebuild.NewIds[kvs.Key] = kvs.Value; okParts++; }
         else { if (pt != null) offPlace.Add(pt.Id); if (offPlace.Count <= 10) Log.Add(string.Format("diag part {0}: {1}; kept as a shape", kvs.Key, off == double.MaxValue ? "not checked" : string.Format("{0:0} cm off its look", off * 30.48))); }
       }
       if (offPlace.Count > 0)
@@ -638,10 +638,9 @@ namespace Cam.Downgrade
         }
       }
       if (offPlace.Count > 0) Why("Parts: some did not come out where their look was, so their look is kept as a shape", row, T);
-      int tot = shapes.Count;
-      Log.Add(string.Format("parts: {0} of {1} visible parts real, {2} off their look, {3:0} s", okParts, tot, offPlace.Count, (DateTime.Now - t0).TotalSeconds));
+      Log.Add(string.Format("parts: {0} of {1} visible parts real, {2} off their look, {3:0} s", okParts, shapes.Count, offPlace.Count, (DateTime.Now - t0).TotalSeconds));
       Log.Tick(4, 4);
-      return walked;
+      return real;
     }
 
     // ---- verification helpers --------------------------------------------
