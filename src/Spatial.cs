@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -37,10 +38,10 @@ namespace Cam.Downgrade
             var comps = loops.Select(Poly).Where(p => p.Count >= 3).ToList();
             if (comps.Count == 0) return false;
             // Shoelace area, made positive so winding direction does not matter.
-            double AreaOf(List<double[]> p) { double a = 0; for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) a += (p[j][0] + p[i][0]) * (p[j][1] - p[i][1]); return System.Math.Abs(a / 2); }
+            double AreaOf(List<double[]> p) { double a = 0; for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) a += (p[j][0] + p[i][0]) * (p[j][1] - p[i][1]); return Math.Abs(a / 2); }
             // The largest loop is the boundary; every other loop counts as a hole, so a point in
             // any of them is outside.
-            var outer = comps.OrderByDescending(new System.Func<List<double[]>, double>(AreaOf)).First();
+            var outer = comps.OrderByDescending(AreaOf).First();
             if (!In(outer, x, y)) return false;
             foreach (var h in comps.Where(p => !ReferenceEquals(p, outer))) if (In(h, x, y)) return false;
             return true;
@@ -61,18 +62,18 @@ namespace Cam.Downgrade
                 var a = segs[i]; var b = segs[(i + 1) % segs.Count];
                 var p = a[1]; var q = b[0];
                 // Ends within 1e-4 already meet.
-                if (System.Math.Abs(p.X - q.X) < 1e-4 && System.Math.Abs(p.Y - q.Y) < 1e-4) { pts.Add(p); continue; }
+                if (Math.Abs(p.X - q.X) < 1e-4 && Math.Abs(p.Y - q.Y) < 1e-4) { pts.Add(p); continue; }
                 // intersect the two edges if they cross; otherwise a short closing run
                 double x1 = a[0].X, y1 = a[0].Y, x2 = a[1].X, y2 = a[1].Y, x3 = b[0].X, y3 = b[0].Y, x4 = b[1].X, y4 = b[1].Y;
                 double den = (x1 - x2) * (y3 - y4) - (y1 - y2) * (x3 - x4);
-                if (System.Math.Abs(den) > 1e-9)
+                if (Math.Abs(den) > 1e-9)
                 {
                     double t = ((x1 - x3) * (y3 - y4) - (y1 - y3) * (x3 - x4)) / den;
                     double ix = x1 + t * (x2 - x1), iy = y1 + t * (y2 - y1);
                     // Else extend both pieces to where their lines cross, if that is within 3.0 of
                     // the first piece's end: end (10,0) on the x axis and next piece (12,1)-(12,5)
                     // meet at (12,0), 2 away.
-                    if (System.Math.Abs(ix - p.X) + System.Math.Abs(iy - p.Y) < 3.0) { pts.Add(new P(ix, iy, p.Z)); continue; }
+                    if (Math.Abs(ix - p.X) + Math.Abs(iy - p.Y) < 3.0) { pts.Add(new P(ix, iy, p.Z)); continue; }
                 }
                 // Parallel lines or a far crossing: keep both ends so a short straight run bridges
                 // the gap.
@@ -81,9 +82,9 @@ namespace Cam.Downgrade
             var clean = new List<P>();
             // Points within 1e-3 of the previous one are merged.
             foreach (var p in pts)
-                if (clean.Count == 0 || System.Math.Abs(clean[clean.Count - 1].X - p.X) + System.Math.Abs(clean[clean.Count - 1].Y - p.Y) > 1e-3) clean.Add(p);
+                if (clean.Count == 0 || Math.Abs(clean[clean.Count - 1].X - p.X) + Math.Abs(clean[clean.Count - 1].Y - p.Y) > 1e-3) clean.Add(p);
             // A last point repeating the first is dropped, as closing is implied.
-            if (clean.Count > 1 && System.Math.Abs(clean[0].X - clean[clean.Count - 1].X) + System.Math.Abs(clean[0].Y - clean[clean.Count - 1].Y) < 1e-3) clean.RemoveAt(clean.Count - 1);
+            if (clean.Count > 1 && Math.Abs(clean[0].X - clean[clean.Count - 1].X) + Math.Abs(clean[0].Y - clean[clean.Count - 1].Y) < 1e-3) clean.RemoveAt(clean.Count - 1);
             return clean;
         }
         /// <summary>
