@@ -41,10 +41,10 @@ namespace Cam.Downgrade
             List<SlabEdgeDto> res = new List<SlabEdgeDto>();
             HashSet<long> carried = new HashSet<long>(m.Floors.Select(f => f.Id));
 
-            List<SlabEdge> taken = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_EdgeSlab)
+            List<SlabEdge> trims = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_EdgeSlab)
                 .WhereElementIsNotElementType().OfType<SlabEdge>().ToList();
             // With no trims, the per-floor dependency scan is skipped.
-            if (taken.Count == 0) { return res; }
+            if (trims.Count == 0) { return res; }
 
             Dictionary<long, long> ownerOf = new Dictionary<long, long>();
             ElementCategoryFilter slabCat = new ElementCategoryFilter(BuiltInCategory.OST_EdgeSlab);
@@ -62,7 +62,7 @@ namespace Cam.Downgrade
 
             Dictionary<long, List<List<CurveDto>>> loopsOf = new Dictionary<long, List<List<CurveDto>>>();
             int onNoCarried = 0, noProfile = 0, noEdges = 0;
-            foreach (SlabEdge se in taken)
+            foreach (SlabEdge se in trims)
             {
                 try
                 {
@@ -130,7 +130,7 @@ namespace Cam.Downgrade
                 }
                 catch (Exception ex) { Log.Add("slab edge " + se.Id + ": " + ex.Message); }
             }
-            Log.Add("slab edges: " + taken.Count + ", " + res.Count + " carried for a real rebuild (" + onNoCarried
+            Log.Add("slab edges: " + trims.Count + ", " + res.Count + " carried for a real rebuild (" + onNoCarried
                 + " not on a carried floor, " + noProfile + " with no readable profile, " + noEdges + " with no edges found)");
             return res;
         }
