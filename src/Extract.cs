@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.IO;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
-using Newtonsoft.Json;
 
 namespace Cam.Downgrade {
   public static partial class Extract {
