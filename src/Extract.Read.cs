@@ -146,7 +146,7 @@ namespace Cam.Downgrade {
             if (panel != null && panel.Symbol?.Family != null && !panel.Symbol.Family.IsEditable) {
               var solids = new List<Solid>();
               try {
-                foreach (GeometryObject go in (IEnumerable<GeometryObject>)pe.get_Geometry(new Options()) ?? Enumerable.Empty<GeometryObject>()) {
+                foreach (GeometryObject go in pe.get_Geometry(new Options()) ?? Enumerable.Empty<GeometryObject>()) {
                   // The volume threshold drops empty solids.
                   if (go is Solid so && so.Volume > 1e-9) solids.Add(so);
                   else if (go is GeometryInstance gi) solids.AddRange(gi.GetInstanceGeometry().OfType<Solid>().Where(s1 => s1.Volume > 1e-9));
@@ -171,16 +171,16 @@ namespace Cam.Downgrade {
           }
           var bb = w.get_BoundingBox(null);
           if (bb != null) { wall.Min = Pt(bb.Min); wall.Max = Pt(bb.Max); }
-          // Mb is a local function declared below. C# allows it to be called before its
+          // BorderType is a local function declared below. C# allows it to be called before its
           // declaration.
-          wall.Border1H = Mb(BuiltInParameter.AUTO_MULLION_BORDER1_GRID2);
-          wall.Border2H = Mb(BuiltInParameter.AUTO_MULLION_BORDER2_GRID2);
-          wall.Border1V = Mb(BuiltInParameter.AUTO_MULLION_BORDER1_GRID1);
-          wall.Border2V = Mb(BuiltInParameter.AUTO_MULLION_BORDER2_GRID1);
+          wall.Border1H = BorderType(BuiltInParameter.AUTO_MULLION_BORDER1_GRID2);
+          wall.Border2H = BorderType(BuiltInParameter.AUTO_MULLION_BORDER2_GRID2);
+          wall.Border1V = BorderType(BuiltInParameter.AUTO_MULLION_BORDER1_GRID1);
+          wall.Border2V = BorderType(BuiltInParameter.AUTO_MULLION_BORDER2_GRID1);
           // This is the wall's location curve and may be an arc. `length` is then the arc length.
-          var line = lc.Curve;
-          double length = line.Length;
-          string Mb(BuiltInParameter bp) {
+          var wallCurve = lc.Curve;
+          double length = wallCurve.Length;
+          string BorderType(BuiltInParameter bp) {
             var id = w.WallType.get_Parameter(bp)?.AsElementId();
             var mt = id != null ? doc.GetElement(id) as MullionType : null;
             if (mt == null) return null;
@@ -193,7 +193,7 @@ namespace Cam.Downgrade {
             var mc = mu.LocationCurve;
             if (mc == null) continue;
             var at = mc.Evaluate(0.5, true);
-            double along = Along(line, at);
+            double along = Along(wallCurve, at);
             // A mullion is a border when its midpoint lies within 0.1 of either wall end, or
             // within 0.15 of the box's bottom or top. On a wall of length 20, along = 19.95 is a
             // border.
