@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 
 namespace Cam.Downgrade
@@ -47,7 +48,7 @@ namespace Cam.Downgrade
             foreach (Phase ph in doc.Phases) r.Phases.Add(ph.Name);
 
             var projectNames = ProjectNames(doc);
-            var famNames = new HashSet<string>();
+            var instanceNames = new HashSet<string>();
             var it = ((DefinitionBindingMap)doc.ParameterBindings).ForwardIterator();
             while (it.MoveNext())
             {
@@ -70,7 +71,7 @@ namespace Cam.Downgrade
                     r.Defs.Add(def);
                     // Only instance-bound names are read per element. Type-bound values are not
                     // captured here.
-                    if (def.Instance) famNames.Add(def.Name);
+                    if (def.Instance) instanceNames.Add(def.Name);
                 }
                 catch { }
             }
@@ -86,7 +87,7 @@ namespace Cam.Downgrade
                 Dictionary<string, string> vals = null;
                 // Null values are not stored, and the dictionary is created on first use, so an
                 // element without values adds nothing to Values.
-                void mk(string n, string v)
+                void Put(string n, string v)
                 {
                     if (v == null) return;
                     if (vals == null) r.Values[id] = vals = new Dictionary<string, string>();
@@ -96,7 +97,7 @@ namespace Cam.Downgrade
                 foreach (var b in Copied)
                 {
                     var p = e.get_Parameter(b);
-                    if (p != null) mk("@" + (int)b, Val(p));
+                    if (p != null) Put("@" + (int)b, Val(p));
                 }
 
                 // Phases are stored by name, the created one first, so it is written first and a
@@ -104,16 +105,16 @@ namespace Cam.Downgrade
                 foreach (var b in new[] { BuiltInParameter.PHASE_CREATED, BuiltInParameter.PHASE_DEMOLISHED })
                 {
                     // InvalidElementId means the phase parameter is unset and nothing is recorded.
-                    var l = e.get_Parameter(b)?.AsElementId();
-                    if (l != null && l != ElementId.InvalidElementId && doc.GetElement(l) is Phase ph)
-                        mk("@" + (int)b, "p:" + ph.Name);
+                    var phaseId = e.get_Parameter(b)?.AsElementId();
+                    if (phaseId != null && phaseId != ElementId.InvalidElementId && doc.GetElement(phaseId) is Phase ph)
+                        Put("@" + (int)b, "p:" + ph.Name);
                 }
 
-                foreach (var n in famNames) mk(n, Val(e.LookupParameter(n)));
+                foreach (var n in instanceNames) Put(n, Val(e.LookupParameter(n)));
                 // Family instances also contribute their own writable family parameters. Project
                 // names are excluded, so these keys never collide with the loop above.
                 if (e is FamilyInstance)
-                    foreach (var kv in OwnValues(e, projectNames)) mk(kv.Key, kv.Value);
+                    foreach (var kv in OwnValues(e, projectNames)) Put(kv.Key, kv.Value);
             }
             return r;
         }
@@ -128,13 +129,13 @@ namespace Cam.Downgrade
         /// filled.
         /// </summary>
         internal static void Build(
-            Autodesk.Revit.ApplicationServices.Application app,
+            Application app,
             Document doc,
             ParamsDto d,
             Func<string, Rebuild.Tally> T)
         {
             if (d == null) return;
-            var tx = T("Project parameters");
+            var td = T("Project parameters");
             var saved = app.SharedParametersFilename;
             // External definitions can only be created through a shared parameter file, so a
             // uniquely named temporary one is used.
@@ -161,8 +162,8 @@ namespace Cam.Downgrade
                         {
                             try
                             {
-                                if (have.Contains(def.Name)) { tx.Made++; continue; }   // user already has it
-                                var ad = grp.Definitions.Create(
+                                if (have.Contains(def.Name)) { td.Made++; continue; }   // user already has it
+                                var extDef = grp.Definitions.Create(
                                     new ExternalDefinitionCreationOptions(def.Name, RevitCompat.Forge(def.DataType)));
                                 var cats = app.Create.NewCategorySet();
                                 foreach (var cid in def.Categories)
@@ -172,16 +173,16 @@ namespace Cam.Downgrade
                                 }
                                 // Its external definition stays only in the temporary file and is
                                 // counted as a failure.
-                                if (cats.IsEmpty) { tx.Fail("'" + def.Name + "': none of its categories exist here"); continue; }
+                                if (cats.IsEmpty) { td.Fail("'" + def.Name + "': none of its categories exist here"); continue; }
                                 var bind = def.Instance
                                     ? (Binding)app.Create.NewInstanceBinding(cats)
                                     : app.Create.NewTypeBinding(cats);
                                 var ok = def.Group == null
-                                    ? doc.ParameterBindings.Insert(ad, bind)
-                                    : doc.ParameterBindings.Insert(ad, bind, RevitCompat.Forge(def.Group));
-                                if (ok) tx.Made++; else tx.Fail("'" + def.Name + "' not bound");
+                                    ? doc.ParameterBindings.Insert(extDef, bind)
+                                    : doc.ParameterBindings.Insert(extDef, bind, RevitCompat.Forge(def.Group));
+                                if (ok) td.Made++; else td.Fail("'" + def.Name + "' not bound");
                             }
-                            catch (Exception ex) { tx.Fail("'" + def.Name + "': " + ex.Message); }
+                            catch (Exception ex) { td.Fail("'" + def.Name + "': " + ex.Message); }
                         }
                     }
                     Preprocessor.Commit(t);
