@@ -172,10 +172,10 @@ namespace Cam.Downgrade
             var pieces = m.Shapes.Where(x => x.Owner != 0).ToLookup(x => x.Owner);
             // Union of the boxes of every shape owned by this id. It is null when none of them has
             // a box.
-            Tuple<XYZ, XYZ> LookBox(long on)
+            Tuple<XYZ, XYZ> LookBox(long o)
             {
                 double mx = double.MaxValue, my = mx, mz = mx, Mx = double.MinValue, My = Mx, Mz = Mx;
-                foreach (var s in pieces[on])
+                foreach (var s in pieces[o])
                 {
                     var box = Rebuild.ShapeBox(m, s);
                     if (box == null) continue;
@@ -190,10 +190,10 @@ namespace Cam.Downgrade
             // checked".
             double Off(Element el, long o)
             {
-                var b = LookBox(o); var e = el?.get_BoundingBox(null);
-                if (b == null || e == null) return double.MaxValue;
-                return new[] { e.Min.X - b.Item1.X, e.Min.Y - b.Item1.Y, e.Min.Z - b.Item1.Z,
-                               e.Max.X - b.Item2.X, e.Max.Y - b.Item2.Y, e.Max.Z - b.Item2.Z }.Max(Math.Abs);
+                var look = LookBox(o); var box = el?.get_BoundingBox(null);
+                if (look == null || box == null) return double.MaxValue;
+                return new[] { box.Min.X - look.Item1.X, box.Min.Y - look.Item1.Y, box.Min.Z - look.Item1.Z,
+                               box.Max.X - look.Item2.X, box.Max.Y - look.Item2.Y, box.Max.Z - look.Item2.Z }.Max(Math.Abs);
             }
             // With shapes still standing for the owner, nothing is lost and it counts as a loss.
             // With no shapes, nothing remains, so it is a failure. At most 20 reasons are kept per
@@ -345,16 +345,16 @@ namespace Cam.Downgrade
                         }
                         Preprocessor.Commit(tr);
                     }
-                    ((EditScope)sc).Commit(new Preprocessor());
+                    sc.Commit(new Preprocessor());
                     }
 
                     // Made, and checked against the look of the shapes it stands in for.
-                    var made2 = doc.GetElement(id) as Stairs;
+                    var madeStairs = doc.GetElement(id) as Stairs;
                     // Revit can delete the stairs while resolving failures on commit, so the id is
                     // checked again.
-                    if (made2 != null && made2.IsValidObject)
+                    if (madeStairs != null && madeStairs.IsValidObject)
                     { Rebuild.NewIds[sd.Id] = id; real.Add(sd.Id);
-                      var gap = Off(made2, sd.Id);
+                      var gap = Off(madeStairs, sd.Id);
                       // 0.5 ft is about 15 cm. The report shows feet times 30.48, so a gap of 0.6
                       // prints as 18 cm.
                       if (gap <= 0.5) t.Made++; else Changed("Stairs", gap == double.MaxValue
@@ -374,13 +374,13 @@ namespace Cam.Downgrade
             // Taken before any types are duplicated below, so it holds only names the target
             // already had. A railing counts as an exact match only when its source type is one of
             // these.
-            var barsByName = new HashSet<string>(rtypes.Select(x => x.Name));
+            var targetTypeNames = new HashSet<string>(rtypes.Select(x => x.Name));
 
             // Within 0.01 ft of the height; below picks the highest such level and above the
             // lowest.
-            Level Near(double wt, bool below) =>
-                (below ? levels.Values.Where(l => l.ProjectElevation <= wt + 0.01).OrderByDescending(l => l.ProjectElevation)
-                       : levels.Values.Where(l => l.ProjectElevation >= wt - 0.01).OrderBy(l => l.ProjectElevation)).FirstOrDefault();
+            Level Near(double z, bool below) =>
+                (below ? levels.Values.Where(l => l.ProjectElevation <= z + 0.01).OrderByDescending(l => l.ProjectElevation)
+                       : levels.Values.Where(l => l.ProjectElevation >= z - 0.01).OrderBy(l => l.ProjectElevation)).FirstOrDefault();
 
             var rtype0 = rtypes.FirstOrDefault();
             var made = new List<Tuple<RailingDto, Railing, bool>>();
@@ -416,16 +416,16 @@ namespace Cam.Downgrade
                         }
                         if (lv == null) { NotMade(t, rd.Id, $"railing {rd.Id}: no level"); continue; }
                         if (rtype0 == null) { NotMade(t, rd.Id, $"railing {rd.Id}: no railing type in the template"); continue; }
-                        var bar = rtypes.FirstOrDefault(x => x.Name == rd.Type);
+                        var rtype = rtypes.FirstOrDefault(x => x.Name == rd.Type);
                         // Every path point is flattened to the level's height and the source Z is
                         // dropped. Height comes back only through the base offset set below.
-                        XYZ F(P add) => new XYZ(add.X, add.Y, lv.ProjectElevation);
-                        if (bar == null && rd.Type != null)
+                        XYZ F(P p) => new XYZ(p.X, p.Y, lv.ProjectElevation);
+                        if (rtype == null && rd.Type != null)
                         {
-                            bar = (RailingType)rtype0.Duplicate(rd.Type);
-                            rtypes.Add(bar);
+                            rtype = (RailingType)rtype0.Duplicate(rd.Type);
+                            rtypes.Add(rtype);
                             // A new type takes the source's top rail height.
-                            if (rd.TopRailHeight > 0) { try { bar.TopRailHeight = rd.TopRailHeight; } catch { } }
+                            if (rd.TopRailHeight > 0) { try { rtype.TopRailHeight = rd.TopRailHeight; } catch { } }
                         }
 
                         var curves = new List<Curve>();
@@ -450,7 +450,7 @@ namespace Cam.Downgrade
                             curves.Add(cur);
                             at = p1;
                         }
-                        var railing = Railing.Create(doc, CurveLoop.Create(curves), (bar ?? rtype0).Id, lv.Id);
+                        var railing = Railing.Create(doc, CurveLoop.Create(curves), (rtype ?? rtype0).Id, lv.Id);
                         if (rd.HostId > 0 && Rebuild.NewIds.TryGetValue(rd.HostId, out var hid))
                         {
                             // Hosted on the stairs made in place of its source's host.
@@ -461,7 +461,7 @@ namespace Cam.Downgrade
                         // Flip toggles, so it is called only when the state differs.
                         if (railing.Flipped != rd.Flipped) try { railing.Flip(); } catch { }
                         Rebuild.NewIds[rd.Id] = railing.Id;
-                        made.Add(Tuple.Create(rd, railing, rd.Type != null && barsByName.Contains(rd.Type)));
+                        made.Add(Tuple.Create(rd, railing, rd.Type != null && targetTypeNames.Contains(rd.Type)));
                     }
                     catch (Exception e) { NotMade(t, rd.Id, $"railing {rd.Id}: {e.Message}"); }
                 }
@@ -486,7 +486,7 @@ namespace Cam.Downgrade
                 }
             }
 
-            var rt = T("Railings (real)");
+            var tally = T("Railings (real)");
             foreach (var x in made)
             {
                 var rd = x.Item1;
@@ -495,7 +495,7 @@ namespace Cam.Downgrade
                 if (status != TransactionStatus.Committed || !x.Item2.IsValidObject)
                 {
                     Rebuild.NewIds.Remove(rd.Id);
-                    NotMade(rt, rd.Id, $"railing {rd.Id}: Revit did not keep it");
+                    NotMade(tally, rd.Id, $"railing {rd.Id}: Revit did not keep it");
                 }
                 else
                 {
@@ -503,7 +503,7 @@ namespace Cam.Downgrade
                     var gap = Off(x.Item2, rd.Id);
                     // Made counts only a railing built with a type the target already had that
                     // also matches the shapes within 0.5 ft.
-                    if (x.Item3 && gap <= 0.5) rt.Made++;
+                    if (x.Item3 && gap <= 0.5) tally.Made++;
                     else Changed("Railings", !x.Item3
                         ? $"railing {rd.Id}: real, but made with this Revit's railing type, so its rails and balusters look different"
                         : gap == double.MaxValue
