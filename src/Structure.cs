@@ -46,9 +46,9 @@ namespace Cam.Downgrade
                     // A beam needs the beam category, structural type Beam and a curve location,
                     // so framing of other structural types is left out. A column needs a point
                     // location.
-                    bool beam = cat == -2001320 && fi.StructuralType == StructuralType.Beam &&
+                    bool beam = cat == (long)BuiltInCategory.OST_StructuralFraming && fi.StructuralType == StructuralType.Beam &&
                                 fi.Location is LocationCurve;
-                    bool col = cat == -2001330 && fi.Location is LocationPoint;
+                    bool col = cat == (long)BuiltInCategory.OST_StructuralColumns && fi.Location is LocationPoint;
                     if (!beam && !col)
                     {
                         continue;
@@ -104,20 +104,20 @@ namespace Cam.Downgrade
 
                     foreach (Parameter ps in fi.Symbol.Parameters) // the size the person picked for this place
                     {
-                        var id = ps.Definition as InternalDefinition;
+                        var def = ps.Definition as InternalDefinition;
                         // Only user-made length parameters with a value count as sizes. A value is
                         // stored as "d:" plus round-trip invariant text, so SymFor can cut the
                         // two-character prefix and parse the exact double back.
-                        if (id == null || id.BuiltInParameter != BuiltInParameter.INVALID ||
+                        if (def == null || def.BuiltInParameter != BuiltInParameter.INVALID ||
                             ps.StorageType != StorageType.Double || !ps.HasValue ||
-                            id.GetDataType() != SpecTypeId.Length)
+                            def.GetDataType() != SpecTypeId.Length)
                         {
                             continue;
                         }
 
                         d.Sizes.Add(new FamParamDto
                         {
-                            Name = id.Name, Spec = SpecTypeId.Length.TypeId,
+                            Name = def.Name, Spec = SpecTypeId.Length.TypeId,
                             Value = "d:" + ps.AsDouble().ToString("R", CultureInfo.InvariantCulture)
                         });
                     }
@@ -145,7 +145,7 @@ namespace Cam.Downgrade
             // The summary names these two category ids as the column and beam kinds.
             return new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
                 .Where(fs => fs.Category != null &&
-                    (RevitCompat.Value(fs.Category.Id) == -2001320 || RevitCompat.Value(fs.Category.Id) == -2001330))
+                    (RevitCompat.Value(fs.Category.Id) == (long)BuiltInCategory.OST_StructuralFraming || RevitCompat.Value(fs.Category.Id) == (long)BuiltInCategory.OST_StructuralColumns))
                 .ToList();
         }
 
@@ -292,7 +292,7 @@ namespace Cam.Downgrade
         /// <summary>A size is already loaded when its family and type are both there</summary>
         private static bool HasType(List<FamilySymbol> syms, MemberDto d)
         {
-            long cat = d.Column ? -2001330 : -2001320;
+            long cat = d.Column ? (long)BuiltInCategory.OST_StructuralColumns : (long)BuiltInCategory.OST_StructuralFraming;
             // Only types of the member's own kind are considered.
             List<FamilySymbol> pool = syms.Where(x => RevitCompat.Value(x.Category.Id) == cat).ToList();
             if (pool.Any(x => x.FamilyName == d.Family && x.Name == d.Type))
@@ -323,7 +323,7 @@ namespace Cam.Downgrade
                 return fs;
             }
 
-            long cat = d.Column ? -2001330 : -2001320;
+            long cat = d.Column ? (long)BuiltInCategory.OST_StructuralColumns : (long)BuiltInCategory.OST_StructuralFraming;
             var pool = syms.Where(x => RevitCompat.Value(x.Category.Id) == cat).ToList();
             fs = pool.FirstOrDefault(x => x.FamilyName == d.Family && x.Name == d.Type);
             if (fs == null)
@@ -413,8 +413,8 @@ namespace Cam.Downgrade
             }
 
             var byKey = new Dictionary<string, FamilySymbol>();
-            string colSw = Rebuild.ShapeRow(doc, "OST_StructuralColumns");
-            string beaSw = Rebuild.ShapeRow(doc, "OST_StructuralFraming");
+            string colRow = Rebuild.ShapeRow(doc, "OST_StructuralColumns");
+            string beamRow = Rebuild.ShapeRow(doc, "OST_StructuralFraming");
             var done = new List<Tuple<string, MemberDto, bool>>(); // row, member, look kept
             var wrong = new Dictionary<long, string>(); // member handle, why the place differs
             var notes = new Dictionary<long, string>();
@@ -424,7 +424,7 @@ namespace Cam.Downgrade
                 Preprocessor.Attach(t);
                 foreach (MemberDto d in m.Members)
                 {
-                    string key = d.Column ? colSw : beaSw;
+                    string row = d.Column ? colRow : beamRow;
                     var tally = new Rebuild.Tally();
                     FamilyInstance fi = null;
                     try
@@ -464,10 +464,10 @@ namespace Cam.Downgrade
                             Level top;
                             if (levels.TryGetValue(d.TopLevelId, out top))
                             {
-                                Parameter td = fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM);
-                                if (td != null)
+                                Parameter tl = fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM);
+                                if (tl != null)
                                 {
-                                    td.Set(top.Id);
+                                    tl.Set(top.Id);
                                 }
                             }
 
@@ -508,7 +508,7 @@ namespace Cam.Downgrade
                             LookOnly.Add(d.Id); // its own look and its place; a shape beside it would stack on it
                         }
 
-                        done.Add(Tuple.Create(key, d, look));
+                        done.Add(Tuple.Create(row, d, look));
                         if (tally.Why.Count > 0)
                         {
                             notes[d.Id] = tally.Why[0];
@@ -554,15 +554,15 @@ namespace Cam.Downgrade
                         continue;
                     }
 
-                    // er is the largest shift of any box corner coordinate, in feet.
-                    double er = new[] { bb.Min.X - d.Min.X, bb.Min.Y - d.Min.Y, bb.Min.Z - d.Min.Z,
+                    // shift is the largest move of any box corner coordinate, in feet.
+                    double shift = new[] { bb.Min.X - d.Min.X, bb.Min.Y - d.Min.Y, bb.Min.Z - d.Min.Z,
                         bb.Max.X - d.Max.X, bb.Max.Y - d.Max.Y, bb.Max.Z - d.Max.Z }.Select(Math.Abs).Max();
-                    // The tolerance is 0.1 ft, about 3 cm. Example: er = 0.25 is reported as
+                    // The tolerance is 0.1 ft, about 3 cm. Example: shift = 0.25 is reported as
                     // "differs by 8 cm".
-                    if (er > 0.1)
+                    if (shift > 0.1)
                     {
                         wrong[d.Id] = string.Format("{0} {1} '{2}' differs by {3:0} cm",
-                            d.Column ? "column" : "beam", d.Id, d.Family, er * 30.48);
+                            d.Column ? "column" : "beam", d.Id, d.Family, shift * 30.48);
                     }
                 }
 
@@ -609,11 +609,11 @@ namespace Cam.Downgrade
                     // Look-only members count as changed and get one shared explanation per row.
                     if (rw.Item3)
                     {
-                        Rebuild.Tally ty = T("Changed: " + rw.Item1);
-                        ty.Made++;
-                        if (ty.Why.Count == 0)
+                        Rebuild.Tally changed = T("Changed: " + rw.Item1);
+                        changed.Made++;
+                        if (changed.Why.Count == 0)
                         {
-                            ty.Why.Add(rw.Item1 + ": real members, but their family has no solids of its own, so their look is a shape beside them");
+                            changed.Why.Add(rw.Item1 + ": real members, but their family has no solids of its own, so their look is a shape beside them");
                         }
                     }
                     else if (wrong.TryGetValue(rw.Item2.Id, out s))
