@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 
@@ -110,7 +111,7 @@ namespace Cam.Downgrade
         /// Returns the activated symbol for each opening key. Openings whose family failed, or
         /// whose type was not found after loading, have no entry.
         /// </summary>
-        internal static Dictionary<string, FamilySymbol> Build(Autodesk.Revit.ApplicationServices.Application app, Document doc,
+        internal static Dictionary<string, FamilySymbol> Build(Application app, Document doc,
             CamModel m, Dictionary<string, ElementId> mats, Rebuild.Tally tally, string dir)
         {
             var symbols = new Dictionary<string, FamilySymbol>();
@@ -376,7 +377,7 @@ namespace Cam.Downgrade
 
         // A look that does not close into a solid is saved as a generic model
         // family of its own, built as a direct shape.
-        static void SaveShape(Autodesk.Revit.ApplicationServices.Application app, string rft, ShapeDto def,
+        static void SaveShape(Application app, string rft, ShapeDto def,
             Dictionary<string, ElementId> mats, string path)
         {
             // The file is written only when the build succeeds. The document is closed either way.
