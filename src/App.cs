@@ -207,9 +207,9 @@ namespace Cam.Downgrade
             // -NNNN version suffix.
             try
             {
-                var want = lx(typeId);
+                var want = StripVersion(typeId);
                 var hit = SpecUtils.GetAllSpecs().Concat(ParameterUtils.GetAllBuiltInGroups())
-                    .FirstOrDefault(x => lx(x.TypeId) == want);
+                    .FirstOrDefault(x => StripVersion(x.TypeId) == want);
                 // Takes the first spec or group whose id matches after the suffix is stripped. If
                 // nothing matches or the lookup throws, the id is returned as given.
                 if (hit != null) return hit;
@@ -218,7 +218,7 @@ namespace Cam.Downgrade
             return s;
         }
 
-        internal static string lx(string s)
+        internal static string StripVersion(string s)
         {
             // Cuts at the last '-'. For example, "a:b-2.0.0" becomes "a:b". A '-' at position 0,
             // no '-' at all, or null returns the input unchanged.
@@ -236,12 +236,12 @@ namespace Cam.Downgrade
     // before anything calls JsonConvert.
     public static class JsonResolve
     {
-        private static bool on;
+        private static bool registered;
         public static void Register()
         {
             // The flag keeps the handler from being added twice.
-            if (on) return;
-            on = true;
+            if (registered) return;
+            registered = true;
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
                 try
