@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -128,13 +129,13 @@ namespace Cam.Downgrade
         public static string Path;
 
         // Stages are written to the file as they happen.
-        public static System.Action<string> OnStage;
+        public static Action<string> OnStage;
 
-        public static System.Action<string> OnProgress;
+        public static Action<string> OnProgress;
 
         // Checked before each stage; when it returns true the stage throws
         // and the pass stops.
-        public static System.Func<bool> CancelRequested;
+        public static Func<bool> CancelRequested;
 
         public static void Add(string s)
         {
@@ -146,7 +147,7 @@ namespace Cam.Downgrade
         public static void Stage(string s)
         {
             // The check comes first, so a cancelled stage is never reported, logged or saved.
-            if (CancelRequested != null && CancelRequested()) throw new System.OperationCanceledException("cancelled before " + s);
+            if (CancelRequested != null && CancelRequested()) throw new OperationCanceledException("cancelled before " + s);
             // Callback exceptions are swallowed so a broken listener cannot stop the pass.
             try { OnStage?.Invoke(s); } catch { }
             try { OnProgress?.Invoke(s); } catch { }
@@ -164,21 +165,21 @@ namespace Cam.Downgrade
             var s = "plan|" + string.Join(";", stages.Select(kv =>
                 kv.Key + "="
                 + Math.Max(0.1, kv.Value).ToString("0.###",
-                    System.Globalization.CultureInfo.InvariantCulture)));
+                    CultureInfo.InvariantCulture)));
             try { OnProgress?.Invoke(s); } catch { }
         }
 
-        private static System.DateTime lastTick = System.DateTime.MinValue, lastTickLog = System.DateTime.MinValue;
+        private static DateTime lastTick = DateTime.MinValue, lastTickLog = DateTime.MinValue;
         public static void Tick(int i, int n)
         {
             if (n <= 0 || OnProgress == null) return;
-            var now = System.DateTime.UtcNow;
+            var now = DateTime.UtcNow;
             // Reports at most once per 200 ms, but the final call (i >= n) always passes.
             if ((now - lastTick).TotalMilliseconds < 200 && i < n) return;
             lastTick = now;
             // The fraction is clamped to 0..1. For example, i = 3 and n = 8 gives "at|0.3750".
             var s = "at|" + Math.Min(1, Math.Max(0, (double)i / n))
-                .ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture);
+                .ToString("0.0000", CultureInfo.InvariantCulture);
             try { OnProgress?.Invoke(s); } catch { }
         }
 
