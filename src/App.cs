@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Cam.Downgrade.Ui;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace Cam.Downgrade
 {

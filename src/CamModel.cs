@@ -1,10 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
-using Newtonsoft.Json;
 
 namespace Cam.Downgrade
 {
