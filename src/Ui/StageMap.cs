@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Cam.Downgrade.Ui
@@ -29,7 +31,7 @@ namespace Cam.Downgrade.Ui
                 {
                     int eq = s.LastIndexOf('=');
                     n.Add(s.Substring(0, eq)); st.Add(i);
-                    w.Add(double.Parse(s.Substring(eq + 1), System.Globalization.CultureInfo.InvariantCulture));
+                    w.Add(double.Parse(s.Substring(eq + 1), CultureInfo.InvariantCulture));
                 }
             names = n.ToArray(); step = st.ToArray(); weight = w.ToArray();
         }
@@ -61,7 +63,7 @@ namespace Cam.Downgrade.Ui
 
         public bool Find(string name, out int idx)
         {
-            idx = System.Array.IndexOf(names, name);
+            idx = Array.IndexOf(names, name);
             return idx >= 0;
         }
 
@@ -95,7 +97,7 @@ namespace Cam.Downgrade.Ui
             for (int k = 0; k < names.Length; k++)
             {
                 double v;
-                weight[k] = plan.TryGetValue(names[k], out v) ? System.Math.Max(0, v) : 0;
+                weight[k] = plan.TryGetValue(names[k], out v) ? Math.Max(0, v) : 0;
             }
             Planned = true;
         }
