@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -70,11 +71,11 @@ namespace Cam.Downgrade.Ui
                     new GradientStop(Color.FromArgb(0, 255, 255, 255), 1.0)
                 }, 0.0)
             };
-            var keep = new TranslateTransform();
-            sheen.RenderTransform = keep;
+            var slide = new TranslateTransform();
+            sheen.RenderTransform = slide;
             // The sheen is as wide as its start offset, so it begins fully off the left edge. The
             // fill clips it, so it only shows over the filled part.
-            keep.BeginAnimation(TranslateTransform.XProperty,
+            slide.BeginAnimation(TranslateTransform.XProperty,
                 new DoubleAnimation(-60, 400, TimeSpan.FromSeconds(1.6)) { RepeatBehavior = RepeatBehavior.Forever });
             fill.Child = new Grid { Children = { sheen } };
             barHost.Children.Add(fill);
@@ -161,7 +162,7 @@ namespace Cam.Downgrade.Ui
                     double v;
                     // LastIndexOf lets a key contain '='. Entries with no '=', an empty key or an
                     // unreadable number are dropped, and a repeated key keeps its last value.
-                    if (i > 0 && double.TryParse(r.Substring(i + 1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v))
+                    if (i > 0 && double.TryParse(r.Substring(i + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out v))
                         d[r.Substring(0, i)] = v;
                 }
                 map.SetPlan(d);
@@ -180,8 +181,8 @@ namespace Cam.Downgrade.Ui
             if (name.StartsWith("at|"))
             {
                 double f;
-                if (double.TryParse(name.Substring(3), System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out f))
+                if (double.TryParse(name.Substring(3), NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out f))
                     within = Math.Max(within, Math.Min(1, f));
                 Draw();
                 return;
@@ -269,21 +270,21 @@ namespace Cam.Downgrade.Ui
         {
             over = false;
             // A stage planned at zero still counts as half a second.
-            double p = Math.Max(0.5, map.PlannedSeconds(stage));
-            double sp = (Now() - stageAt).TotalSeconds;
+            double planned = Math.Max(0.5, map.PlannedSeconds(stage));
+            double stageSecs = (Now() - stageAt).TotalSeconds;
             double done = (doneAt - t0).TotalSeconds;
             // what running has actually taken, against what it was going to
             double pace = (done + 60) / (plannedDone + 60);
             // Once the current stage overruns its scaled plan, its own time so far joins the ratio
             // so pace keeps growing.
-            if (sp > p * pace) pace = (done + sp + 60) / (plannedDone + p + 60);
+            if (stageSecs > planned * pace) pace = (done + stageSecs + 60) / (plannedDone + planned + 60);
             // Pace is clamped so one odd stage cannot make the estimate a quarter or six times its
             // plan.
             pace = Math.Max(0.25, Math.Min(6.0, pace));
-            double left = Math.Max(0, p * pace - sp);
+            double left = Math.Max(0, planned * pace - stageSecs);
             // the further the worker says it is through the stage, the more its own figure counts
-            if (within > 0.05 && sp > 3)
-                left = within * (sp * (1 - within) / within) + (1 - within) * left;
+            if (within > 0.05 && stageSecs > 3)
+                left = within * (stageSecs * (1 - within) / within) + (1 - within) * left;
             double rest = 0;
             for (int k = stage + 1; k < map.Count; k++) rest += map.PlannedSeconds(k);
             // Only "over" when this stage is under a second from its plan and at most 10 s is
@@ -297,12 +298,11 @@ namespace Cam.Downgrade.Ui
         {
             if (creep && stage >= 0 && stage != int.MaxValue)
             {
-                // This local shadows the field; this.within is the worker's reported position.
-                double within = (Now() - stageAt).TotalSeconds;
+                double stageSecs = (Now() - stageAt).TotalSeconds;
                 double frac;
-                if (this.within >= 0) frac = this.within;
-                else if (map.Planned) frac = Math.Min(0.95, within / Math.Max(1, map.PlannedSeconds(stage)));
-                else frac = 0.9 * (1 - Math.Exp(-within / 20.0));           // a fallback only
+                if (within >= 0) frac = within;
+                else if (map.Planned) frac = Math.Min(0.95, stageSecs / Math.Max(1, map.PlannedSeconds(stage)));
+                else frac = 0.9 * (1 - Math.Exp(-stageSecs / 20.0));           // a fallback only
                 double p = map.StartOf(stage) + map.WidthOf(stage) * frac;
                 // Only Freeze can show 100%.
                 shown = Math.Max(shown, Math.Min(0.99, p));                 // never to "complete", never backwards
