@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Win32;
@@ -62,7 +63,7 @@ namespace Cam.Downgrade.Ui
             this.api = api;
 
             Background = C.Panel;
-            TextElement_SetFont(this);
+            SetTextDefaults(this);
 
             body.Margin = new Thickness(16, 14, 16, 16);
             var scroll = new ScrollViewer
@@ -138,11 +139,11 @@ namespace Cam.Downgrade.Ui
             updateBar.Visibility = Visibility.Visible;
         }
 
-        private static void TextElement_SetFont(FrameworkElement e)
+        private static void SetTextDefaults(FrameworkElement e)
         {
-            System.Windows.Documents.TextElement.SetFontFamily(e, U.Font);
-            System.Windows.Documents.TextElement.SetFontSize(e, 12);
-            System.Windows.Documents.TextElement.SetForeground(e, C.Ink);
+            TextElement.SetFontFamily(e, U.Font);
+            TextElement.SetFontSize(e, 12);
+            TextElement.SetForeground(e, C.Ink);
         }
 
         // ---- version list --------------------------------------------------
@@ -792,7 +793,7 @@ namespace Cam.Downgrade.Ui
 
         private FrameworkElement Tabs(bool enabled)
         {
-            var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
+            var grid = new UniformGrid { Columns = 2 };
             foreach (var name in new[] { "export", "build" })
             {
                 // The group name carries the hash code, so these buttons only group with each
@@ -829,7 +830,7 @@ namespace Cam.Downgrade.Ui
             return x;
         }
 
-        private static TextBlock Hint(string t, System.Windows.Media.Brush fg = null)
+        private static TextBlock Hint(string t, Brush fg = null)
         {
             var x = U.T(t, 11.5, null, fg ?? C.Muted, wrap: true);
             x.Margin = new Thickness(0, 6, 0, 0);
@@ -903,7 +904,7 @@ namespace Cam.Downgrade.Ui
             var l = U.Link("Sign out", SignOut, 11);
             l.Foreground = C.Muted;
             l.HorizontalAlignment = HorizontalAlignment.Center;
-            ((System.Windows.Documents.Hyperlink)l.Inlines.FirstInline).Foreground = C.Faint;
+            ((Hyperlink)l.Inlines.FirstInline).Foreground = C.Faint;
             Add(l, 18);
         }
 
@@ -1087,7 +1088,7 @@ namespace Cam.Downgrade.Ui
                 if (!targets.Contains(Target))
                     Target = targets.Contains(2024) ? 2024 : targets.Last();
                 // At most five buttons per row. More versions wrap onto the next row.
-                var seg = new System.Windows.Controls.Primitives.UniformGrid { Columns = Math.Min(5, targets.Count) };
+                var seg = new UniformGrid { Columns = Math.Min(5, targets.Count) };
                 foreach (int v in targets)
                 {
                     var r = new RadioButton
