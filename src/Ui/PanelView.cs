@@ -153,11 +153,11 @@ namespace Cam.Downgrade.Ui
         {
             get
             {
-                var last = Math.Max(0, Running - 2022);
+                var count = Math.Max(0, Running - 2022);
                 // Lists the years from 2022 up to the one before the running Revit. Running 2025
                 // gives 2022, 2023 and 2024. Math.Max keeps the count at zero for 2022 or older,
                 // because Enumerable.Range throws on a negative count.
-                return Enumerable.Range(2022, last).ToList();
+                return Enumerable.Range(2022, count).ToList();
             }
         }
 
