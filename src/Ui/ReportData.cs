@@ -19,11 +19,11 @@ namespace Cam.Downgrade.Ui
         /// <summary>
         /// Why and Ids run in parallel, one id list per reason; Ids may be shorter.
         /// </summary>
-        private class Tal { public long Made, Loss, Failed; public List<string> Why = new List<string>(); public List<long[]> Ids = new List<long[]>(); }
+        private class Tally { public long Made, Loss, Failed; public List<string> Why = new List<string>(); public List<long[]> Ids = new List<long[]>(); }
         /// <summary>Combine several categories' tallies into one row's worth: counts added, reasons listed in turn so they stay in step.</summary>
-        private static Tal Sum(params Tal[] ts)
+        private static Tally Sum(params Tally[] ts)
         {
-            var t = new Tal();
+            var t = new Tally();
             foreach (var x in ts)
             {
                 t.Made += x.Made;
@@ -79,7 +79,7 @@ namespace Cam.Downgrade.Ui
                 // Shape 3, Not 2 gives "95 of 100 items. 5 changed a little, 3 kept as shapes, 2
                 // not carried." and a headline of 95%.
                 return U.N(Made + Chg) + " of " + U.N(Total) + " items." +
-                    (parts.Count > 0 ? " " + Cap(string.Join(", ", parts)) + "." : " Nothing changed.");
+                    (parts.Count > 0 ? " " + Capitalize(string.Join(", ", parts)) + "." : " Nothing changed.");
             }
         }
 
@@ -100,7 +100,7 @@ namespace Cam.Downgrade.Ui
         /// <summary>
         /// Null or empty is returned as is; only the first character changes.
         /// </summary>
-        internal static string Cap(string s) { return string.IsNullOrEmpty(s) ? s : char.ToUpperInvariant(s[0]) + s.Substring(1); }
+        internal static string Capitalize(string s) { return string.IsNullOrEmpty(s) ? s : char.ToUpperInvariant(s[0]) + s.Substring(1); }
 
         /// <summary>Build the report from the made block and the log lines. Grouping, naming, counting: all here.</summary>
         /// <param name="made">The converter's counts per category (Made, Loss, Failed, Why).</param>
@@ -111,37 +111,37 @@ namespace Cam.Downgrade.Ui
         {
             // Lines of detail for one kind: distinct reasons, each the count it repeats. One distinct reason is still a number,
             // never 1: '205 1st-F1 (cannot be rebuilt)'.
-            void Lines(ReportRow row, Tal ft, long count, string kind)
+            void Lines(ReportRow row, Tally tally, long count, string kind)
             {
                 // Many items sharing one reason become a single line carrying the count, and only
                 // the first id list.
-                if (ft.Why.Count == 1 && count > 1)
+                if (tally.Why.Count == 1 && count > 1)
                 {
-                    var ru = Plain(ft.Why[0]); ru.Kind = kind;
-                    ru.Label = U.N(count) + (ru.Label == null ? "" : " (" + ru.Label + ")");
-                    if (ft.Ids.Count > 0) ru.Ids = ft.Ids[0];
-                    row.Items.Add(ru);
+                    var item = Plain(tally.Why[0]); item.Kind = kind;
+                    item.Label = U.N(count) + (item.Label == null ? "" : " (" + item.Label + ")");
+                    if (tally.Ids.Count > 0) item.Ids = tally.Ids[0];
+                    row.Items.Add(item);
                     return;
                 }
-                for (int k = 0; k < ft.Why.Count && k < 20; k++)
+                for (int k = 0; k < tally.Why.Count && k < 20; k++)
                 {
-                    var ri = Plain(ft.Why[k]); ri.Kind = kind;
-                    if (k < ft.Ids.Count) ri.Ids = ft.Ids[k];
-                    row.Items.Add(ri);
+                    var item = Plain(tally.Why[k]); item.Kind = kind;
+                    if (k < tally.Ids.Count) item.Ids = tally.Ids[k];
+                    row.Items.Add(item);
                 }
                 // Only the first 20 reasons get a line; the rest of the count is added to what the
                 // row already holds. Example: count 30 with 25 reasons lists 20 and adds 10
                 // unlisted. The result is never negative when there are more reasons than items.
-                row.Unlisted += Math.Max(0L, count - Math.Min(20, ft.Why.Count));
+                row.Unlisted += Math.Max(0L, count - Math.Min(20, tally.Why.Count));
             }
             var d = new ReportData { Src = src, OutPath = outPath, Out = Path.GetFileName(outPath), Minutes = seconds / 60 };
-            var all = new Dictionary<string, Tal>();
+            var all = new Dictionary<string, Tally>();
             // A null block gives a report with no rows.
             foreach (var p in made?.Properties() ?? Enumerable.Empty<JProperty>())
             {
                 if (!(p.Value is JObject o)) continue;
                 // A missing count reads as 0.
-                var t = new Tal { Made = (long?)o["Made"] ?? 0, Loss = (long?)o["Loss"] ?? 0, Failed = (long?)o["Failed"] ?? 0 };
+                var t = new Tally { Made = (long?)o["Made"] ?? 0, Loss = (long?)o["Loss"] ?? 0, Failed = (long?)o["Failed"] ?? 0 };
                 // Null reasons become empty strings, so later string calls on reasons never see
                 // null.
                 if (o["Why"] is JArray w) t.Why = w.Select(x => (string)x ?? "").ToList();
@@ -150,9 +150,9 @@ namespace Cam.Downgrade.Ui
                 all[p.Name] = t;
             }
             // A missing category gives an empty tally, which every row builder skips as zero.
-            Tal get(string k) { return all.TryGetValue(k, out var v) ? v : new Tal(); }
+            Tally TallyOf(string k) { return all.TryGetValue(k, out var v) ? v : new Tally(); }
             // One row from a category's tally; reasons that were kept as shapes move to the shape column.
-            void Group(string cat, Tal t, string sub = null, bool lossIsShape = false)
+            void Group(string cat, Tally t, string sub = null, bool lossIsShape = false)
             {
                 if (t.Made + t.Loss + t.Failed == 0) return;
                 var row = new ReportRow { Cat = cat, Sub = sub, Made = t.Made };
@@ -171,11 +171,11 @@ namespace Cam.Downgrade.Ui
                 // A reason kept as a shape inside the converting count is a shape, not a change.
                 if (!lossIsShape)
                 {
-                    int k = row.Items.Count(x => x.Kind == "shape");
+                    int shapes = row.Items.Count(x => x.Kind == "shape");
                     // Reasons judged to be shapes leave the other columns: first out of Not, then
                     // out of Chg, and Shape gains one per reason. Example: Chg 5, Not 2 and 3
                     // shape reasons give Not 0, Chg 4, Shape 3.
-                    if (k > 0) { long mt = Math.Min(row.Not, k); row.Not -= mt; row.Chg -= Math.Min(row.Chg, k - mt); row.Shape += k; }
+                    if (shapes > 0) { long fromNot = Math.Min(row.Not, shapes); row.Not -= fromNot; row.Chg -= Math.Min(row.Chg, shapes - fromNot); row.Shape += shapes; }
                 }
                 // Counted items with no reason line of their own. Example: Chg 4, Shape 3 and 5
                 // reason lines leave 2 unlisted.
@@ -231,18 +231,18 @@ namespace Cam.Downgrade.Ui
                 if (n > 0) row.Items.Add(new ReportItem { Kind = "shape", Label = label, Reason = reason });
             }
             // The order of these calls is the order of the table rows.
-            Group("Walls", get("Walls")); Group("Floors", get("Floors")); Group("Ceilings", get("Ceilings")); Group("Roofs", get("Roofs"));
-            Group("Toposolids", get("Toposolids")); Group("Topography", get("Topography")); Group("Doors", get("Doors")); Group("Windows", get("Windows"));
-            var cws = get("Curtain walls"); var cps = get("Curtain panels"); var cms = get("Curtain mullions (real)");
+            Group("Walls", TallyOf("Walls")); Group("Floors", TallyOf("Floors")); Group("Ceilings", TallyOf("Ceilings")); Group("Roofs", TallyOf("Roofs"));
+            Group("Toposolids", TallyOf("Toposolids")); Group("Topography", TallyOf("Topography")); Group("Doors", TallyOf("Doors")); Group("Windows", TallyOf("Windows"));
+            var cws = TallyOf("Curtain walls"); var cps = TallyOf("Curtain panels"); var cms = TallyOf("Curtain mullions (real)");
             // Walls, panels and mullions share one row. The breakdown under the name appears only
             // when curtain walls themselves were counted.
             Group("Curtain walls", Sum(cws, cps, cms), cws.Made + cws.Loss + cws.Failed > 0 ? U.N(cws.Made + cws.Loss + cws.Failed) + " walls, " + U.N(cps.Made + cps.Loss + cps.Failed) + " panels, " + U.N(cms.Made + cms.Loss + cms.Failed) + " mullions" : null);
             // Stairs and railings pass true, so their Loss counts as shapes rather than changes.
-            Group("Rooms", get("Rooms")); Group("Areas", get("Areas")); Group("Stairs", get("Stairs (real)"), null, true); Group("Railings", get("Railings (real)"), null, true); Group("Structural Columns", get("Structural columns (real)")); Group("Structural Framing", get("Structural beams (real)"));
+            Group("Rooms", TallyOf("Rooms")); Group("Areas", TallyOf("Areas")); Group("Stairs", TallyOf("Stairs (real)"), null, true); Group("Railings", TallyOf("Railings (real)"), null, true); Group("Structural Columns", TallyOf("Structural columns (real)")); Group("Structural Framing", TallyOf("Structural beams (real)"));
             // Items placed as real families count as made in their category.
-            foreach (var band in all.Where(x => x.Key.StartsWith("Placed as families: ")).OrderByDescending(x => x.Value.Made))
+            foreach (var kv in all.Where(x => x.Key.StartsWith("Placed as families: ")).OrderByDescending(x => x.Value.Made))
             {
-                var row = RowFor(band.Key.Substring("Placed as families: ".Length)); row.Made += band.Value.Made;
+                var row = RowFor(kv.Key.Substring("Placed as families: ".Length)); row.Made += kv.Value.Made;
                 if (string.IsNullOrEmpty(row.Sub)) row.Sub = "real families, same look";
             }
             foreach (var kv in all.Where(x => x.Key.StartsWith("Real: ")))
@@ -274,39 +274,39 @@ namespace Cam.Downgrade.Ui
             }
             // No door or window family in the Revit installed: the hole is cut and the element goes without its look, counted as a shape.
             foreach (var n in new[] { "Doors", "Windows" })
-            { var sh = get(n + " kept as shapes"); AddShapes(n, sh.Made, U.N(sh.Made) + " " + n.ToLowerInvariant(), "No family for them in this Revit, so the hole is cut and their look is kept as a shape", sh.Failed); }
-            var cws2 = get("Curtain walls kept as shapes").Made;
-            AddShapes("Curtain walls", cws2, U.N(cws2) + (cws2 == 1 ? " curtain wall" : " curtain walls"), "Their base line is not a line or an arc, so only their panels and mullions are kept, as shapes", 0);
+            { var sh = TallyOf(n + " kept as shapes"); AddShapes(n, sh.Made, U.N(sh.Made) + " " + n.ToLowerInvariant(), "No family for them in this Revit, so the hole is cut and their look is kept as a shape", sh.Failed); }
+            var shapeWalls = TallyOf("Curtain walls kept as shapes").Made;
+            AddShapes("Curtain walls", shapeWalls, U.N(shapeWalls) + (shapeWalls == 1 ? " curtain wall" : " curtain walls"), "Their base line is not a line or an arc, so only their panels and mullions are kept, as shapes", 0);
             // Pieces kept as shapes, per category.
             foreach (var kv in all.Where(x => x.Key.StartsWith("Kept as shapes: ")).OrderByDescending(x => x.Value.Made))
-            { var type = kv.Key.Substring("Kept as shapes: ".Length); var card = type == "Curtain walls" ? "panels and mullions" : "pieces"; AddShapes(type, kv.Value.Made, U.N(kv.Value.Made) + " " + (kv.Value.Made == 1 ? "piece" : card), "Kept as shapes: the same look, but not real Revit elements", 0); }
+            { var type = kv.Key.Substring("Kept as shapes: ".Length); var noun = type == "Curtain walls" ? "panels and mullions" : "pieces"; AddShapes(type, kv.Value.Made, U.N(kv.Value.Made) + " " + (kv.Value.Made == 1 ? "piece" : noun), "Kept as shapes: the same look, but not real Revit elements", 0); }
             // Views: every kind but schedules, as one row.
             var views = new List<string>(all.Keys.Where(k => k.StartsWith("Views: ") && k != "Views: Schedule"));
-            if (views.Count > 0) Group("Views", Sum(views.Select(k => get(k)).ToArray()), "plans, sections, elevations, 3D");
-            var sh2 = get("Sheets"); var vs = get("Views placed on sheets");
+            if (views.Count > 0) Group("Views", Sum(views.Select(k => TallyOf(k)).ToArray()), "plans, sections, elevations, 3D");
+            var sheets = TallyOf("Sheets"); var placed = TallyOf("Views placed on sheets");
             // Made is the sheets; Not is failed view placements plus failed sheets. The noun is
             // singular only for exactly one failure.
-            Counted("Sheets", vs.Failed + sh2.Failed == 1 ? "view on a sheet" : "views on sheets", sh2.Made, 0, vs.Failed + sh2.Failed, vs.Why.Concat(sh2.Why),
-                sh2.Made > 0 ? U.N(sh2.Made) + " sheets, " + U.N(vs.Made) + " of " + U.N(vs.Made + vs.Failed) + " views placed" : null,
+            Counted("Sheets", placed.Failed + sheets.Failed == 1 ? "view on a sheet" : "views on sheets", sheets.Made, 0, placed.Failed + sheets.Failed, placed.Why.Concat(sheets.Why),
+                sheets.Made > 0 ? U.N(sheets.Made) + " sheets, " + U.N(placed.Made) + " of " + U.N(placed.Made + placed.Failed) + " views placed" : null,
                 null, null, 0);
-            Group("Schedules", get("Views: Schedule"));
-            var tags = get("Tags"); var rt = get("Room tags"); var tg = get("Tags changed");
-            Counted("Tags", tags.Failed + rt.Failed == 1 ? "tag" : "tags", tags.Made + rt.Made, tg.Made, tags.Failed + rt.Failed,
-                tags.Why.Concat(rt.Why), rt.Made > 0 ? "incl. " + U.N(rt.Made) + " room tags" : null,
-                tg.Why.Count > 0 ? Plain(tg.Why[0]).Reason : null, null, 0);
-            var dims = get("Dimensions"); var ld = get("Dimensions changed");
+            Group("Schedules", TallyOf("Views: Schedule"));
+            var tags = TallyOf("Tags"); var roomTags = TallyOf("Room tags"); var tagsChanged = TallyOf("Tags changed");
+            Counted("Tags", tags.Failed + roomTags.Failed == 1 ? "tag" : "tags", tags.Made + roomTags.Made, tagsChanged.Made, tags.Failed + roomTags.Failed,
+                tags.Why.Concat(roomTags.Why), roomTags.Made > 0 ? "incl. " + U.N(roomTags.Made) + " room tags" : null,
+                tagsChanged.Why.Count > 0 ? Plain(tagsChanged.Why[0]).Reason : null, null, 0);
+            var dims = TallyOf("Dimensions"); var dimsChanged = TallyOf("Dimensions changed");
             // Loss counts as not carried, under the fixed reason passed here.
-            Counted("Dimensions", "dimensions", dims.Made, ld.Made, dims.Failed, dims.Why, null,
-                ld.Why.Count > 0 ? Plain(ld.Why[0]).Reason : null,
+            Counted("Dimensions", "dimensions", dims.Made, dimsChanged.Made, dims.Failed, dims.Why, null,
+                dimsChanged.Why.Count > 0 ? Plain(dimsChanged.Why[0]).Reason : null,
                 "What they measured is not carried, so they were left out", dims.Loss);
             // Notes are not elements and are not counted.
             var notes = new List<string>();
             // The converter counts "Kept as shapes"/"Placed as families" as well as the per-category breakdowns, so each total is counted
             // only where no per-category key carries the same amount.
-            long okept = get("Kept as shapes").Made, fams = get("Placed as families").Made;
+            long kept = TallyOf("Kept as shapes").Made, fams = TallyOf("Placed as families").Made;
             // Counted only when no per-category key exists, so the same pieces are not counted
             // twice.
-            if (okept > 0) { if (!all.Keys.Any(k => k.StartsWith("Kept as shapes: "))) AddShapes("Other", okept, U.N(okept) + " pieces", "Kept as shapes: the same look, but not real Revit elements"); }
+            if (kept > 0) { if (!all.Keys.Any(k => k.StartsWith("Kept as shapes: "))) AddShapes("Other", kept, U.N(kept) + " pieces", "Kept as shapes: the same look, but not real Revit elements"); }
             // Same rule as the shapes total above.
             if (fams > 0) { if (!all.Keys.Any(k => k.StartsWith("Placed as families: "))) RowFor("Other").Made += fams; }
             foreach (var kv in all.Where(x => x.Key.StartsWith("Notes: ")))
@@ -360,12 +360,12 @@ namespace Cam.Downgrade.Ui
                 // just below. The number may be negative, and the colon is optional.
                 var kind = mt.Groups[1].Value.ToLowerInvariant().TrimEnd('s');
                 if (kind == "stair") kind = "stairs";
-                var label = Cap(kind) + " " + mt.Groups[2].Value;
+                var label = Capitalize(kind) + " " + mt.Groups[2].Value;
                 return new ReportItem { Label = label, Reason = ElementReason(mt.Groups[3].Value) };
             }
             if ((mt = RoomRx.Match(why)).Success)
             {
-                var label = Cap(mt.Groups[1].Value.ToLowerInvariant()) + " " + mt.Groups[2].Value + " '" + mt.Groups[3].Value + "'";
+                var label = Capitalize(mt.Groups[1].Value.ToLowerInvariant()) + " " + mt.Groups[2].Value + " '" + mt.Groups[3].Value + "'";
                 var r = mt.Groups[4].Value;
                 var ar = Regex.Match(r, @"area ([\d.]+) m2, was ([\d.]+) m2");
                 if (r.StartsWith("is not enclosed")) return new ReportItem { Label = label, Reason = "Not enclosed, so it has no area" };
@@ -374,7 +374,7 @@ namespace Cam.Downgrade.Ui
                 // still carries the two figures somewhere.
                 var am = Regex.Match(why, @"([\d.]+) m2, was ([\d.]+) m2");
                 if (am.Success) return new ReportItem { Label = label, Reason = "Area " + am.Groups[1].Value + " m², was " + am.Groups[2].Value + " m²" };
-                return new ReportItem { Label = label, Reason = Cap(r) };
+                return new ReportItem { Label = label, Reason = Capitalize(r) };
             }
             if ((mt = SchedRx.Match(why)).Success) return new ReportItem { Label = "Schedule '" + mt.Groups[1].Value + "'", Reason = mt.Groups[2].Value + " of " + mt.Groups[3].Value + " columns carried", ViewName = mt.Groups[1].Value };
             if ((mt = SchemeRx.Match(why)).Success) return new ReportItem { Label = "Area plan '" + mt.Groups[1].Value + "'", Reason = "Area scheme '" + mt.Groups[2].Value + "' is missing here, '" + mt.Groups[3].Value + "' used", ViewName = mt.Groups[1].Value };
@@ -390,8 +390,8 @@ namespace Cam.Downgrade.Ui
                 case "schedule not rebuilt": return new ReportItem { Reason = "Not placed, because the schedule was not rebuilt" };
             }
             if (why.StartsWith("There is no loaded tag type", StringComparison.OrdinalIgnoreCase)) return new ReportItem { Reason = "No tag family for this kind of element in the older template" };
-            if ((mt = NamedRx.Match(why)).Success) return new ReportItem { Label = "'" + mt.Groups[1].Value + "'", Reason = Cap(Clean(mt.Groups[2].Value)) };
-            return new ReportItem { Reason = Cap(Clean(why)) };
+            if ((mt = NamedRx.Match(why)).Success) return new ReportItem { Label = "'" + mt.Groups[1].Value + "'", Reason = Capitalize(Clean(mt.Groups[2].Value)) };
+            return new ReportItem { Reason = Capitalize(Clean(why)) };
         }
 
         /// <summary>Revit's own sentence about an element, reduced to what matters, with the measurement it used.</summary>
@@ -425,7 +425,7 @@ namespace Cam.Downgrade.Ui
             if (r.StartsWith("host not set")) return "Could not be attached to its stairs";
             if ((mt = Regex.Match(r, @"^(\d+) of (\d+) grid lines")).Success) return mt.Groups[1].Value + " of " + mt.Groups[2].Value + " grid lines placed";
             if (r.StartsWith("a grid line was not placed")) return "A grid line could not be placed";
-            return Cap(Clean(r));
+            return Capitalize(Clean(r));
         }
 
         private static string Clean(string s)
