@@ -42,13 +42,13 @@ namespace Cam.Downgrade.Ui
         /// <summary>Items made as Revit elements.</summary>
         public long Made { get { return Rows.Sum(r => r.Made); } }
         /// <summary>Items changed a little.</summary>
-        public long Chg { get { return Rows.Sum(r => r.Chg); } }
+        public long Changed { get { return Rows.Sum(r => r.Changed); } }
         /// <summary>Items kept as shapes.</summary>
         public long Shape { get { return Rows.Sum(r => r.Shape); } }
         /// <summary>Items not carried.</summary>
-        public long Not { get { return Rows.Sum(r => r.Not); } }
+        public long NotCarried { get { return Rows.Sum(r => r.NotCarried); } }
         /// <summary>Every item the report counted.</summary>
-        public long Total { get { return Made + Chg + Shape + Not; } }
+        public long Total { get { return Made + Changed + Shape + NotCarried; } }
 
         /// <summary>The summary's headline number: what can be picked up and worked on as Revit elements, out of everything that was carried.</summary>
         public int Percent
@@ -59,10 +59,10 @@ namespace Cam.Downgrade.Ui
                 // Never print 100% when anything was left behind or kept as a shape: those read
                 // as done, but they are not elements. Flooring holds it at 99%; the count itself
                 // stays exact and is shown as made / total in the same sentence.
-                if (Shape + Not > 0) return Math.Min(99, (int)Math.Floor((Made + Chg) * 100.0 / Total));
+                if (Shape + NotCarried > 0) return Math.Min(99, (int)Math.Floor((Made + Changed) * 100.0 / Total));
                 // With no shapes and nothing left out, made plus changed equals Total, so this
                 // comes to 100.
-                return (int)Math.Round((Made + Chg) * 100.0 / Total);
+                return (int)Math.Round((Made + Changed) * 100.0 / Total);
             }
         }
 
@@ -72,13 +72,13 @@ namespace Cam.Downgrade.Ui
             get
             {
                 var parts = new List<string>();
-                if (Chg > 0) parts.Add(U.N(Chg) + " changed a little");
+                if (Changed > 0) parts.Add(U.N(Changed) + " changed a little");
                 if (Shape > 0) parts.Add(U.N(Shape) + (Shape == 1 ? " kept as a shape" : " kept as shapes"));
-                if (Not > 0) parts.Add(U.N(Not) + " not carried");
-                // Made and changed count together in the first number. Example: Made 90, Chg 5,
-                // Shape 3, Not 2 gives "95 of 100 items. 5 changed a little, 3 kept as shapes, 2
-                // not carried." and a headline of 95%.
-                return U.N(Made + Chg) + " of " + U.N(Total) + " items." +
+                if (NotCarried > 0) parts.Add(U.N(NotCarried) + " not carried");
+                // Made and changed count together in the first number. Example: Made 90, Changed 5,
+                // Shape 3, NotCarried 2 gives "95 of 100 items. 5 changed a little, 3 kept as
+                // shapes, 2 not carried." and a headline of 95%.
+                return U.N(Made + Changed) + " of " + U.N(Total) + " items." +
                     (parts.Count > 0 ? " " + Capitalize(string.Join(", ", parts)) + "." : " Nothing changed.");
             }
         }
@@ -88,12 +88,12 @@ namespace Cam.Downgrade.Ui
         {
             var rows = new JObject();
             // A later row with the same Cat replaces an earlier one in the JSON.
-            foreach (var r in Rows) rows[r.Cat] = new JObject { ["made"] = r.Made, ["changed"] = r.Chg, ["kept"] = r.Shape, ["not_carried"] = r.Not };
+            foreach (var r in Rows) rows[r.Cat] = new JObject { ["made"] = r.Made, ["changed"] = r.Changed, ["kept"] = r.Shape, ["not_carried"] = r.NotCarried };
             return new JObject
             {
-                ["percent"] = Total == 0 ? 100.0 : Shape + Not > 0 ? Math.Min(99.9, Math.Floor((Made + Chg) * 1000.0 / Total) / 10.0) : Math.Round((Made + Chg) * 1000.0 / Total) / 10.0,
+                ["percent"] = Total == 0 ? 100.0 : Shape + NotCarried > 0 ? Math.Min(99.9, Math.Floor((Made + Changed) * 1000.0 / Total) / 10.0) : Math.Round((Made + Changed) * 1000.0 / Total) / 10.0,
                 ["seconds"] = Math.Round(seconds),
-                ["made"] = Made, ["changed"] = Chg, ["kept"] = Shape, ["not_carried"] = Not, ["categories"] = rows
+                ["made"] = Made, ["changed"] = Changed, ["kept"] = Shape, ["not_carried"] = NotCarried, ["categories"] = rows
             };
         }
 
@@ -157,14 +157,14 @@ namespace Cam.Downgrade.Ui
                 if (t.Made + t.Loss + t.Failed == 0) return;
                 var row = new ReportRow { Cat = cat, Sub = sub, Made = t.Made };
                 if (lossIsShape) row.Shape = t.Loss; // built, but kept as a shape
-                else row.Chg = t.Loss;               // built, but changed a little
-                row.Not = t.Failed;
+                else row.Changed = t.Loss;           // built, but changed a little
+                row.NotCarried = t.Failed;
                 for (int k = 0; k < t.Why.Count; k++)
                 {
                     var it = Plain(t.Why[k]);
                     it.Ids = k < t.Ids.Count ? t.Ids[k] : new long[0];
-                    // KindOf reads row.Not and row.Chg, so the counts must be set above before any
-                    // reason is classified.
+                    // KindOf reads row.NotCarried and row.Changed, so the counts must be set above
+                    // before any reason is classified.
                     it.Kind = KindOf(t.Why[k], row, lossIsShape);
                     row.Items.Add(it);
                 }
@@ -172,21 +172,21 @@ namespace Cam.Downgrade.Ui
                 if (!lossIsShape)
                 {
                     int shapes = row.Items.Count(x => x.Kind == "shape");
-                    // Reasons judged to be shapes leave the other columns: first out of Not, then
-                    // out of Chg, and Shape gains one per reason. Example: Chg 5, Not 2 and 3
-                    // shape reasons give Not 0, Chg 4, Shape 3.
-                    if (shapes > 0) { long fromNot = Math.Min(row.Not, shapes); row.Not -= fromNot; row.Chg -= Math.Min(row.Chg, shapes - fromNot); row.Shape += shapes; }
+                    // Reasons judged to be shapes leave the other columns: first out of NotCarried,
+                    // then out of Changed, and Shape gains one per reason. Example: Changed 5,
+                    // NotCarried 2 and 3 shape reasons give NotCarried 0, Changed 4, Shape 3.
+                    if (shapes > 0) { long fromNot = Math.Min(row.NotCarried, shapes); row.NotCarried -= fromNot; row.Changed -= Math.Min(row.Changed, shapes - fromNot); row.Shape += shapes; }
                 }
-                // Counted items with no reason line of their own. Example: Chg 4, Shape 3 and 5
+                // Counted items with no reason line of their own. Example: Changed 4, Shape 3 and 5
                 // reason lines leave 2 unlisted.
-                row.Unlisted = Math.Max(0, row.Chg + row.Shape + row.Not - row.Items.Count);
+                row.Unlisted = Math.Max(0, row.Changed + row.Shape + row.NotCarried - row.Items.Count);
                 d.Rows.Add(row);
             }
             // A row from plain counts; the reasons for what was not carried are grouped, the most frequent first.
             void Counted(string cat, string noun, long count, long chg, long failed, IEnumerable<string> notWhy, string sub = null, string chgReason = null, string notReasonExtra = null, long extraNot = 0)
             {
                 if (count + chg + failed + extraNot == 0) return;
-                var row = new ReportRow { Cat = cat, Sub = sub, Made = count, Chg = chg, Not = failed + extraNot };
+                var row = new ReportRow { Cat = cat, Sub = sub, Made = count, Changed = chg, NotCarried = failed + extraNot };
                 if (chg > 0 && chgReason != null) row.Items.Add(new ReportItem { Kind = "chg", Label = U.N(chg) + " " + noun, Reason = chgReason });
                 if (extraNot > 0 && notReasonExtra != null) row.Items.Add(new ReportItem { Kind = "not", Label = U.N(extraNot) + " " + noun, Reason = notReasonExtra });
                 // Reasons are grouped by their plain wording, so log lines that differ only in
@@ -227,7 +227,7 @@ namespace Cam.Downgrade.Ui
                 if (n + notCarried <= 0) return;
                 var row = RowFor(cat);
                 row.Shape += n;
-                row.Not += notCarried;
+                row.NotCarried += notCarried;
                 if (n > 0) row.Items.Add(new ReportItem { Kind = "shape", Label = label, Reason = reason });
             }
             // The order of these calls is the order of the table rows.
@@ -250,19 +250,19 @@ namespace Cam.Downgrade.Ui
                 // The Substring lengths 6, 9, 13 and 15 here and below are the lengths of each key
                 // prefix, so a renamed prefix needs its number changed too.
                 var row = RowFor(kv.Key.Substring(6)); var v = kv.Value;
-                row.Made += v.Made; row.Chg += v.Loss;
+                row.Made += v.Made; row.Changed += v.Loss;
                 if (v.Loss > 0) Lines(row, v, v.Loss, "chg");
             }
             foreach (var kv in all.Where(x => x.Key.StartsWith("Changed: ")))
             {
                 // In "Changed:" and "Not carried:" tallies, Made holds the count for that column,
                 // not items made.
-                var row = RowFor(kv.Key.Substring(9)); row.Chg += kv.Value.Made;
+                var row = RowFor(kv.Key.Substring(9)); row.Changed += kv.Value.Made;
                 Lines(row, kv.Value, kv.Value.Made, "chg");
             }
             foreach (var kv in all.Where(x => x.Key.StartsWith("Not carried: ")))
             {
-                var row = RowFor(kv.Key.Substring(13)); row.Not += kv.Value.Made;
+                var row = RowFor(kv.Key.Substring(13)); row.NotCarried += kv.Value.Made;
                 Lines(row, kv.Value, kv.Value.Made, "not");
             }
             // Reasons for items kept as shapes, listed under their category.
@@ -284,7 +284,7 @@ namespace Cam.Downgrade.Ui
             var views = new List<string>(all.Keys.Where(k => k.StartsWith("Views: ") && k != "Views: Schedule"));
             if (views.Count > 0) Group("Views", Sum(views.Select(k => TallyOf(k)).ToArray()), "plans, sections, elevations, 3D");
             var sheets = TallyOf("Sheets"); var placed = TallyOf("Views placed on sheets");
-            // Made is the sheets; Not is failed view placements plus failed sheets. The noun is
+            // Made is the sheets; NotCarried is failed view placements plus failed sheets. The noun is
             // singular only for exactly one failure.
             Counted("Sheets", placed.Failed + sheets.Failed == 1 ? "view on a sheet" : "views on sheets", sheets.Made, 0, placed.Failed + sheets.Failed, placed.Why.Concat(sheets.Why),
                 sheets.Made > 0 ? U.N(sheets.Made) + " sheets, " + U.N(placed.Made) + " of " + U.N(placed.Made + placed.Failed) + " views placed" : null,
@@ -315,7 +315,7 @@ namespace Cam.Downgrade.Ui
 
             // Rows whose counts were all moved away are dropped, along with their reason lines.
             // This includes rows that "Shape reasons:" created and that never got a count.
-            d.Rows.RemoveAll(r => r.Made + r.Chg + r.Shape + r.Not == 0);
+            d.Rows.RemoveAll(r => r.Made + r.Changed + r.Shape + r.NotCarried == 0);
             return d;
         }
 
@@ -333,11 +333,11 @@ namespace Cam.Downgrade.Ui
             if (s.Contains("kept as shape") || s.Contains("kept as its look") || s.Contains("kept as a shape")) return "shape";
             // For stairs and railings, a reason goes to "not" only when something failed and its
             // text reads as a failure. Otherwise it stays a shape.
-            if (lossIsShape) return row.Not > 0 && Fails.IsMatch(s) ? "not" : "shape";
+            if (lossIsShape) return row.NotCarried > 0 && Fails.IsMatch(s) ? "not" : "shape";
             // When only one of the two columns has items, every reason goes there, whatever its
             // text.
-            if (row.Not == 0) return "chg";
-            if (row.Chg == 0) return "not";
+            if (row.NotCarried == 0) return "chg";
+            if (row.Changed == 0) return "not";
             return Fails.IsMatch(s) ? "not" : "chg";
         }
 
@@ -461,12 +461,12 @@ namespace Cam.Downgrade.Ui
             // Invariant culture keeps the decimal point a dot in CSS on any locale. Example: 3 of
             // 8 is "37.50%".
             string w(long v) { return (v / tot * 100).ToString("0.00", CultureInfo.InvariantCulture) + "%"; }
-            b.Append("<div class=mix><i style='width:" + w(Made) + ";background:#1f3fd1'></i><i style='width:" + w(Chg) + ";background:#e9a23b'></i><i style='width:" + w(Shape) + ";background:#8b96ab'></i><i style='width:" + w(Not) + ";background:#d6454c'></i></div>");
-            b.Append("<div class=leg><span><i style='background:#1f3fd1'></i>Made " + U.N(Made) + "</span><span><i style='background:#e9a23b'></i>Changed " + U.N(Chg) + "</span><span><i style='background:#8b96ab'></i>Kept as shape " + U.N(Shape) + "</span><span><i style='background:#d6454c'></i>Not carried " + U.N(Not) + "</span></div>");
+            b.Append("<div class=mix><i style='width:" + w(Made) + ";background:#1f3fd1'></i><i style='width:" + w(Changed) + ";background:#e9a23b'></i><i style='width:" + w(Shape) + ";background:#8b96ab'></i><i style='width:" + w(NotCarried) + ";background:#d6454c'></i></div>");
+            b.Append("<div class=leg><span><i style='background:#1f3fd1'></i>Made " + U.N(Made) + "</span><span><i style='background:#e9a23b'></i>Changed " + U.N(Changed) + "</span><span><i style='background:#8b96ab'></i>Kept as shape " + U.N(Shape) + "</span><span><i style='background:#d6454c'></i>Not carried " + U.N(NotCarried) + "</span></div>");
             b.Append("<table><tr><th>Category</th><th>Made</th><th>Changed</th><th>Kept as shape</th><th>Not carried</th></tr>");
             foreach (var r in Rows)
             {
-                b.Append("<tr><td>" + E(r.Cat) + (string.IsNullOrEmpty(r.Sub) ? "" : "<small>" + E(r.Sub) + "</small>") + "</td><td>" + Num(r.Made, "") + "</td><td>" + Num(r.Chg, "chg") + "</td><td>" + Num(r.Shape, "shape") + "</td><td>" + Num(r.Not, "not") + "</td></tr>");
+                b.Append("<tr><td>" + E(r.Cat) + (string.IsNullOrEmpty(r.Sub) ? "" : "<small>" + E(r.Sub) + "</small>") + "</td><td>" + Num(r.Made, "") + "</td><td>" + Num(r.Changed, "chg") + "</td><td>" + Num(r.Shape, "shape") + "</td><td>" + Num(r.NotCarried, "not") + "</td></tr>");
                 foreach (var x in r.Items)
                     b.Append("<tr class=d><td colspan=5><span class='k " + x.Kind + "'>" + KindName(x.Kind) + "</span><span class=lab>" + E(x.Label) + "</span>" + E(x.Reason) + "</td></tr>");
                 if (r.Unlisted > 0) b.Append("<tr class=d><td colspan=5 style='color:#5d636e'>" + U.N(r.Unlisted) + " more not listed</td></tr>");

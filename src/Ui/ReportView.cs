@@ -20,12 +20,12 @@ namespace Cam.Downgrade.Ui
     {
         public string Cat;
         public string Sub;
-        public long Made, Chg, Shape, Not;
+        public long Made, Changed, Shape, NotCarried;
         public long Unlisted;
         public List<ReportItem> Items = new List<ReportItem>();
         /// <summary>
         /// Made and Unlisted counts never mark a row as having problems.
         /// </summary>
-        public bool HasProblems { get { return Chg + Shape + Not > 0; } }
+        public bool HasProblems { get { return Changed + Shape + NotCarried > 0; } }
     }
 }

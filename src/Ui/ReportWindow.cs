@@ -80,7 +80,7 @@ namespace Cam.Downgrade.Ui {
             // zero width and only the grey track shows.
             double tot = Math.Max(1, d.Total);
             Grid mix = new Grid { Height = 10, Margin = new Thickness(0, 14, 0, 0) };
-            foreach (Tuple<long, SolidColorBrush> p in new[] { Tuple.Create(d.Made, C.MixMade), Tuple.Create(d.Chg, C.MixChg), Tuple.Create(d.Shape, C.MixShape), Tuple.Create(d.Not, C.MixNot) })
+            foreach (Tuple<long, SolidColorBrush> p in new[] { Tuple.Create(d.Made, C.MixMade), Tuple.Create(d.Changed, C.MixChg), Tuple.Create(d.Shape, C.MixShape), Tuple.Create(d.NotCarried, C.MixNot) })
                 mix.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(0, p.Item1 / tot) + 0, GridUnitType.Star) });
             int ix = 0;
             // This order must match the tuple order above so each colour lands in its own column.
@@ -95,7 +95,7 @@ namespace Cam.Downgrade.Ui {
             // doubling.
             mix.Margin = new Thickness(0);
             WrapPanel leg = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) };
-            foreach (Tuple<string, long, SolidColorBrush> f in new[] { Tuple.Create("Made", d.Made, C.MixMade), Tuple.Create("Changed", d.Chg, C.MixChg), Tuple.Create("Kept as shape", d.Shape, C.MixShape), Tuple.Create("Not carried", d.Not, C.MixNot) }) {
+            foreach (Tuple<string, long, SolidColorBrush> f in new[] { Tuple.Create("Made", d.Made, C.MixMade), Tuple.Create("Changed", d.Changed, C.MixChg), Tuple.Create("Kept as shape", d.Shape, C.MixShape), Tuple.Create("Not carried", d.NotCarried, C.MixNot) }) {
                 StackPanel ls = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0) };
                 ls.Children.Add(new Border { Width = 9, Height = 9, CornerRadius = new CornerRadius(2), Background = f.Item3, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
                 ls.Children.Add(U.T(f.Item1 + " " + U.N(f.Item2), 11.5, null, C.B("#3a3f47")));
@@ -151,7 +151,7 @@ namespace Cam.Downgrade.Ui {
                     nm.Children.Add(sub);
                 }
                 g.Children.Add(nm);
-                Cell(g, 1, cat.Made, C.Ink, false); Cell(g, 2, cat.Chg, C.Amber, true); Cell(g, 3, cat.Shape, C.Slate, true); Cell(g, 4, cat.Not, C.Red, true);
+                Cell(g, 1, cat.Made, C.Ink, false); Cell(g, 2, cat.Changed, C.Amber, true); Cell(g, 3, cat.Shape, C.Slate, true); Cell(g, 4, cat.NotCarried, C.Red, true);
                 if (cat.HasProblems && cat.Items.Count > 0) {
                     g.Cursor = System.Windows.Input.Cursors.Hand;
                     // Remove returns false when the row was closed, so the same click opens it.
