@@ -38,7 +38,7 @@ namespace Cam.Downgrade.Ui {
             Height = Math.Min(860, SystemParameters.WorkArea.Height - 60);
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             UseLayoutRounding = true;
-            Icon = (ImageSource)Mark.Bitmap(32);
+            Icon = Mark.Bitmap(32);
             // At most one row starts expanded: the first with problems and listed items. This is
             // the same condition that makes a row clickable in FillTable.
             foreach (ReportRow row in d.Rows.Where(r => r.HasProblems && r.Items.Count > 0).Take(1)) open.Add(row);
@@ -72,16 +72,16 @@ namespace Cam.Downgrade.Ui {
             top.Children.Add(left);
             // Minutes are rounded, with a floor of 1. For example, 0.3 gives "1 min" and 2.5 gives
             // "2 min" because Math.Round rounds halves to even.
-            TextBlock fl = U.T(d.Src + "\n→ " + d.Out + " · " + Math.Max(1, Math.Round(d.Minutes)) + " min", 11.5, null, C.B("#3a3f47"), true);
-            fl.FontFamily = U.Mono; fl.TextAlignment = TextAlignment.Right; fl.VerticalAlignment = VerticalAlignment.Bottom; fl.Margin = new Thickness(18, 0, 0, 0);
-            Grid.SetColumn(fl, 1); top.Children.Add(fl);
+            TextBlock fileLine = U.T(d.Src + "\n→ " + d.Out + " · " + Math.Max(1, Math.Round(d.Minutes)) + " min", 11.5, null, C.B("#3a3f47"), true);
+            fileLine.FontFamily = U.Mono; fileLine.TextAlignment = TextAlignment.Right; fileLine.VerticalAlignment = VerticalAlignment.Bottom; fileLine.Margin = new Thickness(18, 0, 0, 0);
+            Grid.SetColumn(fileLine, 1); top.Children.Add(fileLine);
             head.Children.Add(top);
             // A floor of 1 avoids dividing by zero when Total is 0. All four segments then get
             // zero width and only the grey track shows.
             double tot = Math.Max(1, d.Total);
             Grid mix = new Grid { Height = 10, Margin = new Thickness(0, 14, 0, 0) };
             foreach (Tuple<long, SolidColorBrush> p in new[] { Tuple.Create(d.Made, C.MixMade), Tuple.Create(d.Changed, C.MixChg), Tuple.Create(d.Shape, C.MixShape), Tuple.Create(d.NotCarried, C.MixNot) })
-                mix.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(0, p.Item1 / tot) + 0, GridUnitType.Star) });
+                mix.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(Math.Max(0, p.Item1 / tot), GridUnitType.Star) });
             int ix = 0;
             // This order must match the tuple order above so each colour lands in its own column.
             foreach (SolidColorBrush b in new[] { C.MixMade, C.MixChg, C.MixShape, C.MixNot }) {
@@ -89,14 +89,14 @@ namespace Cam.Downgrade.Ui {
             }
             // The clip does not follow layout, so its rect is reset on every resize to keep the
             // rounded ends.
-            mix.Clip = new System.Windows.Media.RectangleGeometry { RadiusX = 5, RadiusY = 5 }; mix.SizeChanged += (s, e) => ((System.Windows.Media.RectangleGeometry)mix.Clip).Rect = new Rect(0, 0, mix.ActualWidth, mix.ActualHeight);
+            mix.Clip = new RectangleGeometry { RadiusX = 5, RadiusY = 5 }; mix.SizeChanged += (s, e) => ((RectangleGeometry)mix.Clip).Rect = new Rect(0, 0, mix.ActualWidth, mix.ActualHeight);
             head.Children.Add(new Border { Background = C.B("#eef0f3"), CornerRadius = new CornerRadius(5), Child = mix, Margin = new Thickness(0, 14, 0, 0) });
             // The top gap now belongs to the wrapping border. Clearing it here stops the gap
             // doubling.
             mix.Margin = new Thickness(0);
             WrapPanel leg = new WrapPanel { Margin = new Thickness(0, 7, 0, 0) };
             foreach (Tuple<string, long, SolidColorBrush> f in new[] { Tuple.Create("Made", d.Made, C.MixMade), Tuple.Create("Changed", d.Changed, C.MixChg), Tuple.Create("Kept as shape", d.Shape, C.MixShape), Tuple.Create("Not carried", d.NotCarried, C.MixNot) }) {
-                StackPanel ls = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0) };
+                StackPanel ls = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0) };
                 ls.Children.Add(new Border { Width = 9, Height = 9, CornerRadius = new CornerRadius(2), Background = f.Item3, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
                 ls.Children.Add(U.T(f.Item1 + " " + U.N(f.Item2), 11.5, null, C.B("#3a3f47")));
                 leg.Children.Add(ls);
@@ -107,7 +107,7 @@ namespace Cam.Downgrade.Ui {
             cont.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); cont.RowDefinitions.Add(new RowDefinition());
             Grid hr = RowGrid(); hr.Background = C.B("#f4f5f7"); hr.Height = 30;
             string[] hds = { "Category", "Made", "Changed", "Kept as shape", "Not carried" };
-            for (int c = 0; c < 5; c++) { TextBlock ht = U.T(hds[c], 11.5, FontWeights.SemiBold, C.B("#4a4f58")); ht.VerticalAlignment = VerticalAlignment.Center; ht.HorizontalAlignment = c == 0 ? System.Windows.HorizontalAlignment.Left : System.Windows.HorizontalAlignment.Right; ht.Margin = new Thickness(12, 0, 12, 0); Grid.SetColumn(ht, c); hr.Children.Add(ht); }
+            for (int c = 0; c < 5; c++) { TextBlock ht = U.T(hds[c], 11.5, FontWeights.SemiBold, C.B("#4a4f58")); ht.VerticalAlignment = VerticalAlignment.Center; ht.HorizontalAlignment = c == 0 ? HorizontalAlignment.Left : HorizontalAlignment.Right; ht.Margin = new Thickness(12, 0, 12, 0); Grid.SetColumn(ht, c); hr.Children.Add(ht); }
             cont.Children.Add(new Border { Child = hr, BorderBrush = C.B("#dfe2e7"), BorderThickness = new Thickness(0, 0, 0, 1) });
             ScrollViewer sv = new ScrollViewer { Content = tbody, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
             Grid.SetRow(sv, 1); cont.Children.Add(sv);
@@ -119,7 +119,7 @@ namespace Cam.Downgrade.Ui {
             Grid foot = new Grid { Background = C.B("#f7f8f9"), Margin = new Thickness(0, 14, 0, 0) }; foot.ColumnDefinitions.Add(new ColumnDefinition()); foot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             note = U.T(d.Note ?? "", 11.5, null, C.Muted, true); note.VerticalAlignment = VerticalAlignment.Center; note.Margin = new Thickness(22, 14, 10, 14);
             foot.Children.Add(note);
-            StackPanel fb = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 14, 22, 14) };
+            StackPanel fb = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 22, 14) };
             saveBtn = U.Btn("Save report", SaveHtml, "Btn", U.Ic.Doc, 14); saveBtn.Height = 34; saveBtn.MinWidth = 110; saveBtn.FontSize = 13.5;
             Button cl = U.Btn("Close", Close, "Primary", null, 13); cl.Height = 34; cl.MinWidth = 110; cl.FontSize = 13.5; cl.Margin = new Thickness(8, 0, 0, 0);
             fb.Children.Add(saveBtn); fb.Children.Add(cl);
@@ -136,43 +136,43 @@ namespace Cam.Downgrade.Ui {
         /// </summary>
         private void FillTable() {
             tbody.Children.Clear();
-            foreach (ReportRow cat in d.Rows) {
-                bool op = open.Contains(cat);
+            foreach (ReportRow row in d.Rows) {
+                bool isOpen = open.Contains(row);
                 Grid g = RowGrid(); g.Height = 30;
-                g.Background = op ? C.B("#f7f9ff") : Brushes.White;
-                StackPanel nm = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+                g.Background = isOpen ? C.B("#f7f9ff") : Brushes.White;
+                StackPanel nm = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
                 Border ch = new Border { Width = 14, Margin = new Thickness(0, 0, 7, 0) };
                 // Only rows with problems and at least one item get a chevron and a click toggle.
-                if (cat.HasProblems && cat.Items.Count > 0) ch.Child = U.Icon(op ? U.Ic.Down : U.Ic.Right, 9, C.B("#8a909a"), null, 1.6);
+                if (row.HasProblems && row.Items.Count > 0) ch.Child = U.Icon(isOpen ? U.Ic.Down : U.Ic.Right, 9, C.B("#8a909a"), null, 1.6);
                 nm.Children.Add(ch);
-                nm.Children.Add(U.T(cat.Cat, 12.5, null, C.Ink));
-                if (!string.IsNullOrEmpty(cat.Sub)) {
-                    TextBlock sub = U.T(cat.Sub, 11, null, C.Faint); sub.Margin = new Thickness(8, 1, 0, 0); sub.VerticalAlignment = VerticalAlignment.Center;
+                nm.Children.Add(U.T(row.Cat, 12.5, null, C.Ink));
+                if (!string.IsNullOrEmpty(row.Sub)) {
+                    TextBlock sub = U.T(row.Sub, 11, null, C.Faint); sub.Margin = new Thickness(8, 1, 0, 0); sub.VerticalAlignment = VerticalAlignment.Center;
                     nm.Children.Add(sub);
                 }
                 g.Children.Add(nm);
-                Cell(g, 1, cat.Made, C.Ink, false); Cell(g, 2, cat.Changed, C.Amber, true); Cell(g, 3, cat.Shape, C.Slate, true); Cell(g, 4, cat.NotCarried, C.Red, true);
-                if (cat.HasProblems && cat.Items.Count > 0) {
-                    g.Cursor = System.Windows.Input.Cursors.Hand;
+                Cell(g, 1, row.Made, C.Ink, false); Cell(g, 2, row.Changed, C.Amber, true); Cell(g, 3, row.Shape, C.Slate, true); Cell(g, 4, row.NotCarried, C.Red, true);
+                if (row.HasProblems && row.Items.Count > 0) {
+                    g.Cursor = Cursors.Hand;
                     // Remove returns false when the row was closed, so the same click opens it.
-                    g.MouseLeftButtonUp += (s, e) => { if (!open.Remove(cat)) open.Add(cat); FillTable(); };
+                    g.MouseLeftButtonUp += (s, e) => { if (!open.Remove(row)) open.Add(row); FillTable(); };
                 }
                 // An open row drops its divider because the detail panel below draws its own.
-                tbody.Children.Add(new Border { Child = g, BorderBrush = op ? Brushes.Transparent : C.B("#eef0f3"), BorderThickness = new Thickness(0, 0, 0, 1) });
-                if (op) {
+                tbody.Children.Add(new Border { Child = g, BorderBrush = isOpen ? Brushes.Transparent : C.B("#eef0f3"), BorderThickness = new Thickness(0, 0, 0, 1) });
+                if (isOpen) {
                     StackPanel pn = new StackPanel { Margin = new Thickness(33, 2, 12, 8) };
                     // Shows the first five items until "Show more" is used. The all set persists
                     // when the row is collapsed and reopened.
-                    List<ReportItem> shown = all.Contains(cat) ? cat.Items : cat.Items.Take(5).ToList();
+                    List<ReportItem> shown = all.Contains(row) ? row.Items : row.Items.Take(5).ToList();
                     for (int i = 0; i < shown.Count; i++) pn.Children.Add(ItemRow(shown[i], i == 0));
                     // For example, 12 items with 5 shown gives "Show 7 more".
-                    long more = cat.Items.Count - shown.Count;
+                    long more = row.Items.Count - shown.Count;
                     if (more > 0) {
-                        TextBlock sm = U.Link("Show " + more + " more", () => { all.Add(cat); FillTable(); }, 11.5);
+                        TextBlock sm = U.Link("Show " + more + " more", () => { all.Add(row); FillTable(); }, 11.5);
                         sm.Margin = new Thickness(0, 6, 0, 2); pn.Children.Add(sm);
                     }
                     // Unlisted items are mentioned only once every listed item is visible.
-                    if (cat.Unlisted > 0 && more == 0) { TextBlock un = U.T(U.N(cat.Unlisted) + " more not listed here.", 11.5, null, C.Muted, true); un.Margin = new Thickness(0, 6, 0, 2); pn.Children.Add(un); }
+                    if (row.Unlisted > 0 && more == 0) { TextBlock un = U.T(U.N(row.Unlisted) + " more not listed here.", 11.5, null, C.Muted, true); un.Margin = new Thickness(0, 6, 0, 2); pn.Children.Add(un); }
                     tbody.Children.Add(new Border { Background = C.B("#f7f9ff"), BorderBrush = C.B("#e3e8f8"), BorderThickness = new Thickness(0, 0, 0, 1), Child = pn });
                 }
             }
@@ -181,7 +181,7 @@ namespace Cam.Downgrade.Ui {
         private static void Cell(Grid g, int col, long v, Brush fg, bool bold) {
             // Zero is always drawn in the zero colour and never bold, whatever the column.
             TextBlock t = U.T(U.N(v), 12.5, bold && v != 0 ? FontWeights.SemiBold : FontWeights.Normal, v == 0 ? C.Zero : fg);
-            t.HorizontalAlignment = System.Windows.HorizontalAlignment.Right; t.VerticalAlignment = VerticalAlignment.Center; t.Margin = new Thickness(0, 0, 12, 0);
+            t.HorizontalAlignment = HorizontalAlignment.Right; t.VerticalAlignment = VerticalAlignment.Center; t.Margin = new Thickness(0, 0, 12, 0);
             Grid.SetColumn(t, col); g.Children.Add(t);
         }
 
@@ -194,24 +194,24 @@ namespace Cam.Downgrade.Ui {
             // "chg" is amber, "shape" is slate, and any other kind falls back to red.
             Brush bg = it.Kind == "chg" ? C.AmberSoft : it.Kind == "shape" ? C.SlateSoft : C.RedSoft;
             Brush fg = it.Kind == "chg" ? C.Amber : it.Kind == "shape" ? C.Slate : C.Red;
-            Border b = new Border { Background = bg, CornerRadius = new CornerRadius(3), Padding = new Thickness(6, 1, 6, 2), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), Child = U.T(ReportData.KindName(it.Kind), 11, FontWeights.SemiBold, fg) };
+            Border b = new Border { Background = bg, CornerRadius = new CornerRadius(3), Padding = new Thickness(6, 1, 6, 2), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), Child = U.T(ReportData.KindName(it.Kind), 11, FontWeights.SemiBold, fg) };
             g.Children.Add(b);
             TextBlock nm = U.T(it.Label ?? "", 12, null, C.B("#4a4f58")); nm.VerticalAlignment = VerticalAlignment.Center; nm.ToolTip = it.Label; nm.Margin = new Thickness(10, 0, 10, 0);
             Grid.SetColumn(nm, 1); g.Children.Add(nm);
-            TextBlock ast = U.T(it.Reason ?? "", 12.5, null, C.Ink); ast.VerticalAlignment = VerticalAlignment.Center; ast.ToolTip = it.Reason;
-            Grid.SetColumn(ast, 2); g.Children.Add(ast);
+            TextBlock reason = U.T(it.Reason ?? "", 12.5, null, C.Ink); reason.VerticalAlignment = VerticalAlignment.Center; reason.ToolTip = it.Reason;
+            Grid.SetColumn(reason, 2); g.Children.Add(reason);
             // The selection is updated and the table redrawn before asking the host to show the
             // elements in the new model at OutPath.
-            Button sh = U.Btn("Show", () => { selected = it; FillTable(); host.Show(d.OutPath, it.Ids, it.ViewName); }, "Btn", U.Ic.Zoom, 12);
-            sh.Height = 26; sh.Padding = new Thickness(10, 0, 10, 0); sh.FontSize = 11.5; sh.Margin = new Thickness(10, 0, 0, 0);
-            sh.IsEnabled = it.CanShow;
+            Button show = U.Btn("Show", () => { selected = it; FillTable(); host.Show(d.OutPath, it.Ids, it.ViewName); }, "Btn", U.Ic.Zoom, 12);
+            show.Height = 26; show.Padding = new Thickness(10, 0, 10, 0); show.FontSize = 11.5; show.Margin = new Thickness(10, 0, 0, 0);
+            show.IsEnabled = it.CanShow;
             // WPF hides tooltips on disabled controls unless ShowOnDisabled is set.
-            if (!it.CanShow) { sh.ToolTip = "Not in the new model"; System.Windows.Controls.ToolTipService.SetShowOnDisabled(sh, true); }
-            Grid.SetColumn(sh, 3); g.Children.Add(sh);
+            if (!it.CanShow) { show.ToolTip = "Not in the new model"; ToolTipService.SetShowOnDisabled(show, true); }
+            Grid.SetColumn(show, 3); g.Children.Add(show);
             bool on = it == selected;
             // The selected row shifts left 8 and pads 8, so the highlight extends while the
             // content stays put. The first row has no top divider.
-            return new Border { Child = g, Background = on ? C.B("#e3e9fd") : System.Windows.Media.Brushes.Transparent, CornerRadius = new CornerRadius(4), Margin = on ? new Thickness(-8, 0, 0, 0) : new Thickness(0), Padding = on ? new Thickness(8, 0, 0, 0) : new Thickness(0), BorderBrush = (on || first) ? System.Windows.Media.Brushes.Transparent : C.B("#e6eaf6"), BorderThickness = new Thickness(0, 1, 0, 0) };
+            return new Border { Child = g, Background = on ? C.B("#e3e9fd") : Brushes.Transparent, CornerRadius = new CornerRadius(4), Margin = on ? new Thickness(-8, 0, 0, 0) : new Thickness(0), Padding = on ? new Thickness(8, 0, 0, 0) : new Thickness(0), BorderBrush = (on || first) ? Brushes.Transparent : C.B("#e6eaf6"), BorderThickness = new Thickness(0, 1, 0, 0) };
         }
 
         private void SaveHtml() {
