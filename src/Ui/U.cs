@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Markup;
@@ -68,7 +69,7 @@ namespace Cam.Downgrade.Ui
             {
                 Foreground = fg ?? C.Accent,
                 TextDecorations = null,
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 FocusVisualStyle = null
             };
             h.MouseEnter += delegate { h.TextDecorations = TextDecorations.Underline; };
@@ -134,9 +135,9 @@ namespace Cam.Downgrade.Ui
             };
             if (stroke != null) p.Stroke = stroke;
             else
-                p.SetBinding(Shape.StrokeProperty, new System.Windows.Data.Binding("Foreground")
+                p.SetBinding(Shape.StrokeProperty, new Binding("Foreground")
                 {
-                    RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(Control), 1)
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(Control), 1)
                 });
             return p;
         }
