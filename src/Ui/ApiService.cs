@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -14,7 +15,7 @@ namespace Cam.Downgrade.Ui {
         Task<Reply> Me();
         Task<Reply> Quote(int target);
         Task<Reply> ExportStart(int source, int target);
-        Task<Reply> ExportDone(string jobId, System.Collections.Generic.IDictionary<string, long> counts, string contentSha256);
+        Task<Reply> ExportDone(string jobId, IDictionary<string, long> counts, string contentSha256);
         Task<Reply> ExportFail(string jobId);
         Task<Reply> BuildStart(string ticket, string contentSha256);
         Task<Reply> BuildDone(string jobId, JObject summary);

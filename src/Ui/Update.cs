@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -291,12 +290,12 @@ namespace Cam.Downgrade.Ui
                 int w, h;
                 using (MemoryStream probe = new MemoryStream(bytes, false))
                 {
-                    BitmapDecoder one = png
+                    BitmapDecoder decoder = png
                         ? (BitmapDecoder)new PngBitmapDecoder(probe, BitmapCreateOptions.None, BitmapCacheOption.None)
                         : new JpegBitmapDecoder(probe, BitmapCreateOptions.None, BitmapCacheOption.None);
-                    if (one.Frames.Count < 1) return null;
-                    w = one.Frames[0].PixelWidth;
-                    h = one.Frames[0].PixelHeight;
+                    if (decoder.Frames.Count < 1) return null;
+                    w = decoder.Frames[0].PixelWidth;
+                    h = decoder.Frames[0].PixelHeight;
                 }
                 if (w < 8 || h < 8 || w > 4096 || h > 4096) return null;
 
