@@ -119,7 +119,7 @@ namespace Cam.Downgrade.Ui
         {
             get
             {
-                return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "RenlaVio", "settings.json");
             }
         }
@@ -143,7 +143,7 @@ namespace Cam.Downgrade.Ui
                 Data[key] = value;
                 try
                 {
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(File));
+                    Directory.CreateDirectory(Path.GetDirectoryName(File));
                     System.IO.File.WriteAllText(File, Data.ToString());
                 }
                 catch { }
