@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Newtonsoft.Json;
@@ -13,7 +14,7 @@ namespace Cam.Downgrade {
     /// model elements not in it. Walls must be read before openings and sweeps, and curtain walls
     /// before shapes, because shapes need MullionOwner.
     /// </summary>
-    public static void Read(Autodesk.Revit.ApplicationServices.Application app, Document doc, JobFile job) {
+    public static void Read(Application app, Document doc, JobFile job) {
       var m = new CamModel { SourceVersion = int.Parse(app.VersionNumber), Title = doc.Title };
       // Each of these optional reads leaves its default if it throws.
       try { m.Language = BasicFileInfo.Extract(job.Input).LanguageWhenSaved.ToString(); } catch { }

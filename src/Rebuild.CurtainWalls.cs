@@ -32,7 +32,7 @@ namespace Cam.Downgrade
                     return;
                 }
 
-                var panelSyms = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Where(s => s.Category != null && s.Category.Id.Value == (long)BuiltInCategory.OST_CurtainWallPanels).ToList();
+                var panelSyms = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Where(s => s.Category != null && s.Category.Id.Value == -2000170L).ToList();
                 // Glazed type by preference: a System Panel named with "Glaz", then NamedGlazed,
                 // then any system panel judged glass.
                 FamilySymbol glazed = panelSyms.FirstOrDefault(s => s.FamilyName == "System Panel" && s.Name.IndexOf("Glaz", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -97,7 +97,7 @@ namespace Cam.Downgrade
                             try { existingM.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(mm); } catch { }
                         mtypes[md.Name] = existingM;
                     }
-                    catch (Exception ex) { T_Mullions.Fail("mullion type '" + md.Name + "' not made: " + ex.Message); }
+                    catch (Exception ex) { MullionTally.Fail("mullion type '" + md.Name + "' not made: " + ex.Message); }
                 }
 
                 // One FamilySymbol per distinct panel look.
@@ -173,7 +173,7 @@ namespace Cam.Downgrade
                         wallTr.Start();
                         Preprocessor.Attach(wallTr);
                         // Snapshot of the tallies, restored if the commit below is refused.
-                        int made0 = walls.Made, loss0 = walls.Loss, panelsMade0 = panels.Made, panelsLoss0 = panels.Loss, mulMade0 = T_Mullions.Made;
+                        int made0 = walls.Made, loss0 = walls.Loss, panelsMade0 = panels.Made, panelsLoss0 = panels.Loss, mulMade0 = MullionTally.Made;
                         bool broke = false;
                         try
                         {
@@ -286,7 +286,7 @@ namespace Cam.Downgrade
                                     // Each source border mullion claims at most one placed
                                     // mullion, the nearest within 0.3 ft (about 9 cm).
                                     var md = spare.Where(x => X(x.Mid).DistanceTo(mp) < 0.3).OrderBy(x => X(x.Mid).DistanceTo(mp)).FirstOrDefault();
-                                    if (md != null) { spare.Remove(md); realMullionIds.Add(md.Id); T_Mullions.Made++; }
+                                    if (md != null) { spare.Remove(md); realMullionIds.Add(md.Id); MullionTally.Made++; }
                                     else try { if (mu.Pinned) mu.Pinned = false; doc.Delete(mid); } catch { }
                                 }
                             }
@@ -345,7 +345,7 @@ namespace Cam.Downgrade
                                             for (int i = 0; i < pieces.Count; i++)
                                             {
                                                 var pm = pieces[i].Item1.Evaluate(0.5, true);
-                                                if (n == pieces.Count || mids.Any(q => q.DistanceTo(pm) < 0.3)) { covered.Add(i); T_Mullions.Made++; realMullionIds.Add(pieces[i].Item2.Id); }
+                                                if (n == pieces.Count || mids.Any(q => q.DistanceTo(pm) < 0.3)) { covered.Add(i); MullionTally.Made++; realMullionIds.Add(pieces[i].Item2.Id); }
                                             }
                                         }
                                         catch { }
@@ -355,7 +355,7 @@ namespace Cam.Downgrade
                                         var pc = pieces[i];
                                         if (pc.Item3 == null || covered.Contains(i)) continue;
                                         // A throw here counts as a mullion failure.
-                                        try { if (gridLine.AddMullions(pc.Item1, pc.Item3, true)?.Size > 0) { T_Mullions.Made++; realMullionIds.Add(pc.Item2.Id); } } catch (Exception ex) { T_Mullions.Fail(ex.Message); }
+                                        try { if (gridLine.AddMullions(pc.Item1, pc.Item3, true)?.Size > 0) { MullionTally.Made++; realMullionIds.Add(pc.Item2.Id); } } catch (Exception ex) { MullionTally.Fail(ex.Message); }
                                     }
                                 }
                             }
@@ -612,7 +612,7 @@ namespace Cam.Downgrade
                             // and their mullions; their source shapes move on as
                             // shapes instead.
                             walls.Made = made0; walls.Loss = loss0; panels.Made = panelsMade0; panels.Loss = panelsLoss0;
-                            T_Mullions.Made = mulMade0;
+                            MullionTally.Made = mulMade0;
                             if (!broke) walls.Fail($"curtain wall {c.Id}: Revit refused it, so it is not carried (its mullions stay as shapes)");
                             // All ids this wall recorded are removed, so nothing downstream points
                             // at elements that were never kept.

@@ -3,15 +3,19 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
 
 namespace Cam.Downgrade
 {
     public static partial class Rebuild
     {
-        private static Dictionary<string, Autodesk.Revit.DB.FamilySymbol> BuildFamilies(
-            Autodesk.Revit.ApplicationServices.Application app,
-            Autodesk.Revit.DB.Document doc, CamModel m,
-            Dictionary<string, Autodesk.Revit.DB.ElementId> mats, Tally tally, string dir,
+        private static Dictionary<string, FamilySymbol> BuildFamilies(
+            Application app,
+            Document doc, CamModel m,
+            Dictionary<string, ElementId> mats, Tally tally, string dir,
             // Optional escape hatch: a caller that already knows which definitions it will
             // need hands in the key list and the use counts, so BuildFamilies does not build
             // families that no one asks for.
@@ -19,12 +23,12 @@ namespace Cam.Downgrade
             // Optional: pick the template by the family's category. Without it everything is a
             // Generic Model, which loses the category-specific parameters and behaviour that a
             // placed family is supposed to carry.
-            Func<Autodesk.Revit.DB.BuiltInCategory, string> rftFor = null,
+            Func<BuiltInCategory, string> rftFor = null,
             // How many placements use each definition; a caller that already knows hands
             // them in.
             Dictionary<string, int> uses0 = null)
         {
-            var symbols = new Dictionary<string, Autodesk.Revit.DB.FamilySymbol>();
+            var symbols = new Dictionary<string, FamilySymbol>();
             // The template folder follows the running version. Without the Generic Model template
             // nothing is built and the result is empty.
             var tplDir = @"C:\ProgramData\Autodesk\RVT " + app.VersionNumber + @"\Family Templates\English";
@@ -43,8 +47,8 @@ namespace Cam.Downgrade
             // Only `keys` ever reaches a family document, but every sibling check used to scan
             // the whole project. Walk the existing family names once.
             var doneNames = new HashSet<string>(
-                new Autodesk.Revit.DB.FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Family))
-                    .Cast<Autodesk.Revit.DB.Family>().Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
+                new FilteredElementCollector(doc).OfClass(typeof(Family))
+                    .Cast<Family>().Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
 
             // Group by category first and family name second, so every group becomes one family
             // with one type per definition in it.
@@ -80,11 +84,11 @@ namespace Cam.Downgrade
                     ks = ks.Take(MaxTypes).ToList();
                 }
                 var eg = m.Defs[ks[0]];
-                Autodesk.Revit.DB.Document fdoc = null;
+                Document fdoc = null;
                 try
                 {
                     // An unknown category name throws, which fails only this group.
-                    var cat = (Autodesk.Revit.DB.BuiltInCategory)Enum.Parse(typeof(Autodesk.Revit.DB.BuiltInCategory), eg.Category);
+                    var cat = (BuiltInCategory)Enum.Parse(typeof(BuiltInCategory), eg.Category);
                     var r = rftFor == null ? null : Path.Combine(tplDir, rftFor(cat));
                     // The category template is used only when rftFor gives a file that exists.
                     // Otherwise, and with no rftFor, the Generic Model template is used.
@@ -93,20 +97,20 @@ namespace Cam.Downgrade
 
                     // When a family holds more than one look, each gets a hidden yes/no graphics
                     // parameter, so it shows only in its own type.
-                    var lookParams = new Dictionary<string, Autodesk.Revit.DB.FamilyParameter>();
+                    var lookParams = new Dictionary<string, FamilyParameter>();
                     var typeName = new Dictionary<string, string>();
-                    using (var t = new Autodesk.Revit.DB.Transaction(fdoc, "CAM family"))
+                    using (var t = new Transaction(fdoc, "CAM family"))
                     {
                         t.Start(); Preprocessor.Attach(t);
                         // If the category cannot be set, the family keeps its template category.
-                        try { fdoc.OwnerFamily.FamilyCategory = Autodesk.Revit.DB.Category.GetCategory(fdoc, cat); } catch { }
+                        try { fdoc.OwnerFamily.FamilyCategory = Category.GetCategory(fdoc, cat); } catch { }
                         int lookNo = 0;
                         foreach (var k in ks)
                         {
                             var q = m.Defs[k];
-                            Autodesk.Revit.DB.FamilyParameter bp = ks.Count > 1
-                                ? fm.AddParameter("CAM look " + (++lookNo), Autodesk.Revit.DB.GroupTypeId.Graphics,
-                                    Autodesk.Revit.DB.SpecTypeId.Boolean.YesNo, false) : null;
+                            FamilyParameter bp = ks.Count > 1
+                                ? fm.AddParameter("CAM look " + (++lookNo), GroupTypeId.Graphics,
+                                    SpecTypeId.Boolean.YesNo, false) : null;
 
                             if (bp != null) lookParams[k] = bp;
                             // A look that AddLook can put straight into the family is counted as a
@@ -118,10 +122,10 @@ namespace Cam.Downgrade
                             // project has it. If that fails, Build falls back to InvalidElementId.
                             if (bp == null)
                             {
-                                var rmapN = new Dictionary<string, Autodesk.Revit.DB.ElementId>(StringComparer.OrdinalIgnoreCase);
+                                var rmapN = new Dictionary<string, ElementId>(StringComparer.OrdinalIgnoreCase);
                                 if (q.Material != null && mats.ContainsKey(q.Material))
-                                { try { rmapN[q.Material] = Autodesk.Revit.DB.Material.Create(fdoc, q.Material); } catch { } }
-                                Autodesk.Revit.DB.DirectShape.CreateElement(fdoc, new Autodesk.Revit.DB.ElementId(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel)).SetShape(Build(q, rmapN));
+                                { try { rmapN[q.Material] = Material.Create(fdoc, q.Material); } catch { } }
+                                DirectShape.CreateElement(fdoc, new ElementId(BuiltInCategory.OST_GenericModel)).SetShape(Build(q, rmapN));
                                 continue;
                             }
 
@@ -133,32 +137,32 @@ namespace Cam.Downgrade
                                 var lf = app.NewFamilyDocument(generic);
                                 try
                                 {
-                                    using (var lt = new Autodesk.Revit.DB.Transaction(lf, "CAM look"))
+                                    using (var lt = new Transaction(lf, "CAM look"))
                                     {
                                         lt.Start(); Preprocessor.Attach(lt);
-                                        var rmapL = new Dictionary<string, Autodesk.Revit.DB.ElementId>(StringComparer.OrdinalIgnoreCase);
+                                        var rmapL = new Dictionary<string, ElementId>(StringComparer.OrdinalIgnoreCase);
                                         if (q.Material != null && mats.ContainsKey(q.Material))
-                                        { try { rmapL[q.Material] = Autodesk.Revit.DB.Material.Create(lf, q.Material); } catch { } }
-                                        Autodesk.Revit.DB.DirectShape.CreateElement(lf, new Autodesk.Revit.DB.ElementId(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel)).SetShape(Build(q, rmapL));
+                                        { try { rmapL[q.Material] = Material.Create(lf, q.Material); } catch { } }
+                                        DirectShape.CreateElement(lf, new ElementId(BuiltInCategory.OST_GenericModel)).SetShape(Build(q, rmapL));
                                         Preprocessor.Commit(lt);
                                     }
                                     Purge(lf);
-                                    lf.SaveAs(lookPath, new Autodesk.Revit.DB.SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
+                                    lf.SaveAs(lookPath, new SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
                                 }
                                 finally { lf.Close(false); }
                             }
-                            Autodesk.Revit.DB.Family lfam;
+                            Family lfam;
                             // Throwing here reaches the outer catch: the whole group is reported
                             // as failed and fdoc is closed in the finally block.
                             if (!fdoc.LoadFamily(lookPath, out lfam) || lfam == null)
                                 throw new InvalidOperationException("look family not loaded");
-                            var lSym = (Autodesk.Revit.DB.FamilySymbol)fdoc.GetElement(lfam.GetFamilySymbolIds().First());
+                            var lSym = (FamilySymbol)fdoc.GetElement(lfam.GetFamilySymbolIds().First());
                             if (!lSym.IsActive) lSym.Activate();
                             // The nested look sits at the family origin, and its visibility is
                             // bound to this key's yes/no parameter, so each type shows only its
                             // own look.
-                            var visParam = fdoc.FamilyCreate.NewFamilyInstance(Autodesk.Revit.DB.XYZ.Zero, lSym, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
-                                .get_Parameter(Autodesk.Revit.DB.BuiltInParameter.IS_VISIBLE_PARAM);
+                            var visParam = fdoc.FamilyCreate.NewFamilyInstance(XYZ.Zero, lSym, StructuralType.NonStructural)
+                                .get_Parameter(BuiltInParameter.IS_VISIBLE_PARAM);
                             if (visParam != null) fm.AssociateElementParameterToFamilyParameter(visParam, bp);
                         }
 
@@ -203,19 +207,19 @@ namespace Cam.Downgrade
                     while (!doneNames.Add(fam)) fam = fam0 + " (converted " + fn++ + ")";
                     var path = Path.Combine(fdir, fam + ".rfa");
                     Purge(fdoc);
-                    fdoc.SaveAs(path, new Autodesk.Revit.DB.SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
+                    fdoc.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true, Compact = true, MaximumBackups = 1 });
                     // Nulled so the finally block does not close the document a second time.
                     fdoc.Close(false); fdoc = null;
 
-                    using (var t = new Autodesk.Revit.DB.Transaction(doc, "CAM load family"))
+                    using (var t = new Transaction(doc, "CAM load family"))
                     {
                         t.Start(); Preprocessor.Attach(t);
-                        Autodesk.Revit.DB.Family f;
+                        Family f;
                         // When the load fails, none of this group's keys get a symbol, but the
                         // transaction is still committed.
                         if (doc.LoadFamily(path, out f) && f != null)
                         {
-                            var loaded = f.GetFamilySymbolIds().Select(id => (Autodesk.Revit.DB.FamilySymbol)doc.GetElement(id)).ToList();
+                            var loaded = f.GetFamilySymbolIds().Select(id => (FamilySymbol)doc.GetElement(id)).ToList();
                             foreach (var key in ks)
                             {
                                 // Types are matched by the name settled above. Only a group with a
@@ -237,7 +241,7 @@ namespace Cam.Downgrade
                 finally { if (fdoc != null) { try { fdoc.Close(false); } catch { } } }
             }
             // Reports the OpeningFamilies counters as they stand after all groups.
-            T_Looks = string.Format("{0} as solids, {1} as shapes/nested", OpeningFamilies.SolidLooks, OpeningFamilies.NestedLooks);
+            LooksSummary = string.Format("{0} as solids, {1} as shapes/nested", OpeningFamilies.SolidLooks, OpeningFamilies.NestedLooks);
             return symbols;
         }
 
@@ -246,19 +250,19 @@ namespace Cam.Downgrade
         /// resolves the dependencies between them, so keep going until a round frees
         /// nothing, bounded in case of no progress.
         /// </summary>
-        internal static int Purge(Autodesk.Revit.DB.Document d)
+        internal static int Purge(Document d)
         {
             int removed = 0;
             // At most four rounds. It stops early when the query throws, finds nothing, or deletes
             // nothing.
             for (int pass = 0; pass < 4; pass++)
             {
-                ICollection<Autodesk.Revit.DB.ElementId> ids;
+                ICollection<ElementId> ids;
                 try { ids = UnusedFamiliesAndTypes(d); }
                 catch { break; }
                 if (ids == null || ids.Count == 0) break;
                 var n = 0;
-                using (var t = new Autodesk.Revit.DB.Transaction(d, "CAM purge"))
+                using (var t = new Transaction(d, "CAM purge"))
                 {
                     t.Start(); Preprocessor.Attach(t);
                     foreach (var id in ids)
@@ -279,15 +283,15 @@ namespace Cam.Downgrade
         /// <summary>
         /// The unused families and types in a document, without deleting.
         /// </summary>
-        private static ICollection<Autodesk.Revit.DB.ElementId> UnusedFamiliesAndTypes(Autodesk.Revit.DB.Document d)
+        private static ICollection<ElementId> UnusedFamiliesAndTypes(Document d)
         {
-            var pa = Autodesk.Revit.DB.PerformanceAdviser.GetPerformanceAdviser();
+            var pa = PerformanceAdviser.GetPerformanceAdviser();
             var rule = pa.GetAllRuleIds().FirstOrDefault(r => r.Guid == PurgeRule);
             // When this version has no rule with that Guid, nothing is reported and Purge removes
             // nothing.
-            if (rule == null) return new List<Autodesk.Revit.DB.ElementId>();
-            var msgs = pa.ExecuteRules(d, new List<Autodesk.Revit.DB.PerformanceAdviserRuleId> { rule });
-            if (msgs == null || msgs.Count == 0) return new List<Autodesk.Revit.DB.ElementId>();
+            if (rule == null) return new List<ElementId>();
+            var msgs = pa.ExecuteRules(d, new List<PerformanceAdviserRuleId> { rule });
+            if (msgs == null || msgs.Count == 0) return new List<ElementId>();
             return msgs[0].GetFailingElements();
         }
 
@@ -300,7 +304,7 @@ namespace Cam.Downgrade
 
         // Placed on the highest level at or below the origin, or on the first level when
         // the origin is below all of them.
-        private static bool Place(Autodesk.Revit.DB.Document doc, ShapeDto s, Autodesk.Revit.DB.FamilySymbol sym, double angle, List<Autodesk.Revit.DB.Level> levels, Tally tally)
+        private static bool Place(Document doc, ShapeDto s, FamilySymbol sym, double angle, List<Level> levels, Tally tally)
         {
             try
             {
@@ -310,20 +314,20 @@ namespace Cam.Downgrade
                 // recorded as a failure.
                 var level = levels.LastOrDefault(l => l.ProjectElevation <= origin.Z + 1e-6) ?? levels.First();
                 if (!sym.IsActive) sym.Activate();
-                var fi = doc.Create.NewFamilyInstance(origin, sym, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                var fi = doc.Create.NewFamilyInstance(origin, sym, level, StructuralType.NonStructural);
 
                 // These parameters hold an offset above the level the instance is hosted on.
                 double off = origin.Z - level.ProjectElevation;
-                var po = fi.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.INSTANCE_ELEVATION_PARAM)
-                      ?? fi.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM);
+                var po = fi.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM)
+                      ?? fi.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM);
                 if (po != null) po.Set(off);
 
                 // Rotation is about the vertical line through the origin. Near-zero angles are
                 // skipped.
                 if (Math.Abs(angle) > 1e-9)
                 {
-                    var axis = Autodesk.Revit.DB.Line.CreateBound(origin, origin + Autodesk.Revit.DB.XYZ.BasisZ);
-                    Autodesk.Revit.DB.ElementTransformUtils.RotateElement(doc, fi.Id, axis, angle);
+                    var axis = Line.CreateBound(origin, origin + XYZ.BasisZ);
+                    ElementTransformUtils.RotateElement(doc, fi.Id, axis, angle);
                 }
 
                 // Later placements of the same source id overwrite the mapping.
@@ -334,10 +338,10 @@ namespace Cam.Downgrade
             catch (Exception e) { tally.Fail(s.Category + ": " + e.Message); return false; }
         }
 
-        internal static IList<Autodesk.Revit.DB.GeometryObject> Build(ShapeDto s, Dictionary<string, Autodesk.Revit.DB.ElementId> mats)
+        internal static IList<GeometryObject> Build(ShapeDto s, Dictionary<string, ElementId> mats)
         {
-            var mid = s.Material != null && mats.TryGetValue(s.Material, out var mm) ? mm : Autodesk.Revit.DB.ElementId.InvalidElementId;
-            var b = new Autodesk.Revit.DB.TessellatedShapeBuilder { Target = Autodesk.Revit.DB.TessellatedShapeBuilderTarget.Solid, Fallback = Autodesk.Revit.DB.TessellatedShapeBuilderFallback.Abort };
+            var mid = s.Material != null && mats.TryGetValue(s.Material, out var mm) ? mm : ElementId.InvalidElementId;
+            var b = new TessellatedShapeBuilder { Target = TessellatedShapeBuilderTarget.Solid, Fallback = TessellatedShapeBuilderFallback.Abort };
             b.OpenConnectedFaceSet(false);
             // A frustum cap is a polyline, so it can repeat a point or round to one. A degenerate
             // triangle aborts the whole shape on Revit.
@@ -347,29 +351,29 @@ namespace Cam.Downgrade
                 // The cross product's length is twice the triangle's area, so triangles under
                 // 5e-10 in area are dropped.
                 if ((c - a).CrossProduct(d - a).GetLength() < 1e-9) continue;   // coincident, zero-size or nearly flat
-                b.AddFace(new Autodesk.Revit.DB.TessellatedFace(new List<Autodesk.Revit.DB.XYZ> { a, c, d }, mid));
+                b.AddFace(new TessellatedFace(new List<XYZ> { a, c, d }, mid));
             }
             b.CloseConnectedFaceSet();
             b.Build();
             return b.GetBuildResult().GetGeometricalObjects();
         }
 
-        private static Autodesk.Revit.DB.ElementId Cat(Autodesk.Revit.DB.Document doc, string category)
+        private static ElementId Cat(Document doc, string category)
         {
-            Autodesk.Revit.DB.BuiltInCategory bic;
+            BuiltInCategory bic;
             // Unknown names, and categories a DirectShape may not take, fall back to Generic
             // Model.
-            var cat = Enum.TryParse(category, out bic) ? new Autodesk.Revit.DB.ElementId(bic) : new Autodesk.Revit.DB.ElementId(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel);
-            return Autodesk.Revit.DB.DirectShape.IsValidCategoryId(cat, doc) ? cat : new Autodesk.Revit.DB.ElementId(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel);
+            var cat = Enum.TryParse(category, out bic) ? new ElementId(bic) : new ElementId(BuiltInCategory.OST_GenericModel);
+            return DirectShape.IsValidCategoryId(cat, doc) ? cat : new ElementId(BuiltInCategory.OST_GenericModel);
         }
 
-        private static void MakeShape(Autodesk.Revit.DB.Document doc, ShapeDto s, CamModel m,
-            Dictionary<string, Autodesk.Revit.DB.ElementId> mats, Tally tally)
+        private static void MakeShape(Document doc, ShapeDto s, CamModel m,
+            Dictionary<string, ElementId> mats, Tally tally)
         {
             try
             {
                 var cat = Cat(doc, s.Category);
-                Autodesk.Revit.DB.DirectShape inst;
+                DirectShape inst;
                 if (s.Def != null && m.Defs.TryGetValue(s.Def, out var d))
                 {
                     var typeKey = s.Def + "|" + cat.Value;
@@ -377,11 +381,11 @@ namespace Cam.Downgrade
                     // deleted.
                     if (!defTypes.TryGetValue(typeKey, out var typeId) || doc.GetElement(typeId) == null)
                     {
-                        var ds = Autodesk.Revit.DB.DirectShapeType.Create(doc, string.IsNullOrEmpty(d.Name) ? "CAM shape" : d.Name, cat);
+                        var ds = DirectShapeType.Create(doc, string.IsNullOrEmpty(d.Name) ? "CAM shape" : d.Name, cat);
                         ds.SetShape(Build(d, mats));
                         // A library key can still point at a type that is gone; move on to a
                         // free one.
-                        var lib = Autodesk.Revit.DB.DirectShapeLibrary.GetDirectShapeLibrary(doc);
+                        var lib = DirectShapeLibrary.GetDirectShapeLibrary(doc);
                         var key = typeKey; int n = 2;
                         // For example, "k|123" held by a deleted type moves on to "k|123#2".
                         while (lib.ContainsType(key) && doc.GetElement(lib.FindDefinitionType(key)) == null)
@@ -394,18 +398,18 @@ namespace Cam.Downgrade
                     }
                     if (!defLibKey.TryGetValue(typeKey, out var libKey)) libKey = typeKey;
                     var tf = s.Tf;
-                    var trsf = Autodesk.Revit.DB.Transform.Identity;
+                    var trsf = Transform.Identity;
                     // Tf holds 12 numbers: the origin, then the X, Y and Z basis vectors.
-                    trsf.Origin = new Autodesk.Revit.DB.XYZ(tf[0], tf[1], tf[2]);
-                    trsf.BasisX = new Autodesk.Revit.DB.XYZ(tf[3], tf[4], tf[5]);
-                    trsf.BasisY = new Autodesk.Revit.DB.XYZ(tf[6], tf[7], tf[8]);
-                    trsf.BasisZ = new Autodesk.Revit.DB.XYZ(tf[9], tf[10], tf[11]);
-                    inst = Autodesk.Revit.DB.DirectShape.CreateElementInstance(doc, typeId, cat, libKey, trsf);
+                    trsf.Origin = new XYZ(tf[0], tf[1], tf[2]);
+                    trsf.BasisX = new XYZ(tf[3], tf[4], tf[5]);
+                    trsf.BasisY = new XYZ(tf[6], tf[7], tf[8]);
+                    trsf.BasisZ = new XYZ(tf[9], tf[10], tf[11]);
+                    inst = DirectShape.CreateElementInstance(doc, typeId, cat, libKey, trsf);
                     inst.SetTypeId(typeId);
                 }
                 else
                 {
-                    inst = Autodesk.Revit.DB.DirectShape.CreateElement(doc, cat);
+                    inst = DirectShape.CreateElement(doc, cat);
                     inst.SetShape(Build(s, mats));
                 }
                 NewIds[s.Id] = inst.Id;
@@ -419,11 +423,11 @@ namespace Cam.Downgrade
             catch (Exception ex) { tally.Fail(s.Category + ": " + ex.Message); }
         }
 
-        internal static readonly Dictionary<long, Autodesk.Revit.DB.ElementId> NewIds
-            = new Dictionary<long, Autodesk.Revit.DB.ElementId>();
+        internal static readonly Dictionary<long, ElementId> NewIds
+            = new Dictionary<long, ElementId>();
 
-        private static string T_Looks = "";
-        private static Tally T_Mullions = new Tally();
+        private static string LooksSummary = "";
+        private static Tally MullionTally = new Tally();
         private static readonly HashSet<long> mullionWalls = new HashSet<long>();
         private static readonly HashSet<long> realMullionIds = new HashSet<long>();
         private static readonly HashSet<long> realPanelIds = new HashSet<long>();
@@ -434,7 +438,7 @@ namespace Cam.Downgrade
 
         // The categories that become families, gathered from the enum by name so the list
         // holds up across versions.
-        private static readonly HashSet<Autodesk.Revit.DB.BuiltInCategory> FamilyCats = new HashSet<Autodesk.Revit.DB.BuiltInCategory>(
+        private static readonly HashSet<BuiltInCategory> FamilyCats = new HashSet<BuiltInCategory>(
             new[]{"OST_Furniture","OST_FurnitureSystems","OST_Casework","OST_PlumbingFixtures",
                 "OST_LightingFixtures","OST_SpecialityEquipment","OST_Planting","OST_Entourage",
                 "OST_GenericModel","OST_Parking","OST_MechanicalEquipment","OST_ElectricalFixtures",
@@ -443,43 +447,43 @@ namespace Cam.Downgrade
                 "OST_FireAlarmDevices","OST_DataDevices","OST_CommunicationDevices","OST_SecurityDevices",
                 "OST_NurseCallDevices","OST_TelephoneDevices","OST_LightingDevices","OST_Sprinklers",
                 "OST_PlumbingEquipment","OST_FireProtection","OST_Hardscape","OST_VerticalCirculation",
-                "OST_Roads","OST_TemporaryStructure"}.Select(n => { Autodesk.Revit.DB.BuiltInCategory bc; return Enum.TryParse(n, out bc) ? bc : Autodesk.Revit.DB.BuiltInCategory.INVALID; }).Where(c => c != Autodesk.Revit.DB.BuiltInCategory.INVALID));
+                "OST_Roads","OST_TemporaryStructure"}.Select(n => { BuiltInCategory bc; return Enum.TryParse(n, out bc) ? bc : BuiltInCategory.INVALID; }).Where(c => c != BuiltInCategory.INVALID));
         /// <summary>
         /// Keyed by shape id; it supplies the default keys and the use counts.
         /// </summary>
         private static readonly Dictionary<long, FamilyPlacement> famPlace = new Dictionary<long, FamilyPlacement>();
         internal static readonly List<Tuple<string, string>> CappedLooks = new List<Tuple<string, string>>();
         private static readonly Guid PurgeRule = new Guid("e8c63650-70b7-435a-9010-ec97660c1bda");
-        private static readonly Dictionary<string, Autodesk.Revit.DB.ElementId> defTypes = new Dictionary<string, Autodesk.Revit.DB.ElementId>();
+        private static readonly Dictionary<string, ElementId> defTypes = new Dictionary<string, ElementId>();
         private static readonly Dictionary<string, string> defLibKey = new Dictionary<string, string>();
 
         /// <summary>
         /// Only X and Y are compared, each within 0.01; Z is ignored.
         /// </summary>
-        internal static bool SamePlanPoint(Autodesk.Revit.DB.XYZ a, P b)
+        internal static bool SamePlanPoint(XYZ a, P b)
             => Math.Abs(a.X - b.X) < 0.01 && Math.Abs(a.Y - b.Y) < 0.01;
 
         /// <summary>
         /// The tolerance is the larger of 2% and 1: 4 for an area of 200, 1 for an area of 30. A
         /// room with no positive area always differs.
         /// </summary>
-        internal static bool AreaDiffers(RoomDto rd, Autodesk.Revit.DB.Architecture.Room rm)
+        internal static bool AreaDiffers(RoomDto rd, Room rm)
             => rm.Area <= 0d || Math.Abs(rm.Area - rd.Area) > Math.Max(0.02 * rd.Area, 1d);
 
         /// <summary>
         /// A symbol without a family does not count as locked.
         /// </summary>
-        internal static bool IsLockedFamily(Autodesk.Revit.DB.FamilySymbol s)
+        internal static bool IsLockedFamily(FamilySymbol s)
             => s.Family != null && !s.Family.IsEditable;
 
-        internal static bool HasTypeParameter(Autodesk.Revit.DB.FamilySymbol s)
-            => s.get_Parameter((Autodesk.Revit.DB.BuiltInParameter)(-1010304)) != null;
+        internal static bool HasTypeParameter(FamilySymbol s)
+            => s.get_Parameter((BuiltInParameter)(-1010304)) != null;
 
         /// <summary>
         /// Skips read-only parameters and values that are zero or negative; a failed set is
         /// ignored.
         /// </summary>
-        private static void SetPositive(Autodesk.Revit.DB.Element el, Autodesk.Revit.DB.BuiltInParameter bp, double v)
+        private static void SetPositive(Element el, BuiltInParameter bp, double v)
         {
             var p = el.get_Parameter(bp);
             if (p != null && !p.IsReadOnly && v > 0d)

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 
 namespace Cam.Downgrade
@@ -11,7 +12,7 @@ namespace Cam.Downgrade
     public static partial class Rebuild
     {
         // Copies one tag family for each tag category the new model lacks from the English template.
-        private static void TopUpTags(Autodesk.Revit.ApplicationServices.Application app, Document doc, string current)
+        private static void TopUpTags(Application app, Document doc, string current)
         {
             var english = Path.Combine(@"C:\ProgramData\Autodesk\RVT " + app.VersionNumber + @"\Templates",
                 @"English\Default-Multi-Discipline_Metric.rte");

@@ -4,6 +4,7 @@ namespace Cam.Downgrade
     using System.IO;
     using System.Collections.Generic;
     using System.Linq;
+    using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.DB;
     using Autodesk.Revit.DB.Architecture;
     using Autodesk.Revit.DB.Structure;
@@ -17,7 +18,7 @@ namespace Cam.Downgrade
         /// transaction. Each tally row counts an element once, as made, failed or lossy. The
         /// document is always closed in the finally block.
         /// </summary>
-        public static void Run(Autodesk.Revit.ApplicationServices.Application app, JobFile job)
+        public static void Run(Application app, JobFile job)
         {
             var m = JsonConvert.DeserializeObject<CamModel>(File.ReadAllText(job.Input));
             try { PlanProgress(m); } catch (Exception ex) { Log.Add("progress plan: " + ex.Message); }
@@ -648,7 +649,7 @@ namespace Cam.Downgrade
                     }
                 }
                 Log.Stage("curtain walls");
-                T_Mullions = Row("Curtain mullions (real)");
+                MullionTally = Row("Curtain mullions (real)");
                 var panelLooks = new Dictionary<long, FamilySymbol>();
                 if (m.CurtainWalls.Count > 0)
                 {
@@ -1288,7 +1289,7 @@ namespace Cam.Downgrade
                 Log.OnStage = null;
                 foreach (var kv in Docs.Why.OrderByDescending(x => x.Value).Take(25))
                     Log.Add(string.Format("why {0}x {1}", kv.Value, kv.Key));
-                Log.Add("looks: " + T_Looks + string.Format("; door/window looks {0} solids / {1} other (totals)", OpeningFamilies.SolidLooks, OpeningFamilies.NestedLooks));
+                Log.Add("looks: " + LooksSummary + string.Format("; door/window looks {0} solids / {1} other (totals)", OpeningFamilies.SolidLooks, OpeningFamilies.NestedLooks));
                 // Maps each owner id to its shape ids, which TallyIds uses.
                 var owners = m.Shapes.Where(x => x.Owner != 0).ToLookup(x => x.Owner, x => x.Id);
                 // The live element ids of each Why, in order.

@@ -201,9 +201,9 @@ namespace Cam.Downgrade
                                     continue;
                                 }
                                 // Only writable element-id parameters whose built-in name contains
-                                // PROFILE, or which already point at a family type of the profile
-                                // category, get the new profile.
-                                if (!bip.ToString().Contains("PROFILE") && !(doc.GetElement(param.AsElementId()) is FamilySymbol familySymbol && familySymbol.Category != null && familySymbol.Category.Id.Value == (long)BuiltInCategory.OST_ProfileFamilies))
+                                // PROFILE, or which already point at a family type of category
+                                // -2003000, get the new profile.
+                                if (!bip.ToString().Contains("PROFILE") && !(doc.GetElement(param.AsElementId()) is FamilySymbol familySymbol && familySymbol.Category != null && familySymbol.Category.Id.Value == -2003000L))
                                 {
                                     continue;
                                 }

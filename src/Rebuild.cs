@@ -22,8 +22,8 @@ namespace Cam.Downgrade
         {
             NewIds.Clear();
             mullionWalls.Clear(); realMullionIds.Clear(); realPanelIds.Clear(); realSweepIds.Clear();
-            defTypes.Clear(); defLibKey.Clear(); CappedLooks.Clear(); T_Looks = "";
-            T_Mullions = new Tally(); OpeningFamilies.SolidLooks = 0; OpeningFamilies.NestedLooks = 0;
+            defTypes.Clear(); defLibKey.Clear(); CappedLooks.Clear(); LooksSummary = "";
+            MullionTally = new Tally(); OpeningFamilies.SolidLooks = 0; OpeningFamilies.NestedLooks = 0;
             Docs.Why.Clear(); Docs.SkipWhy.Clear();
         }
 

@@ -46,9 +46,9 @@ namespace Cam.Downgrade
                     // A beam needs the beam category, structural type Beam and a curve location,
                     // so framing of other structural types is left out. A column needs a point
                     // location.
-                    bool beam = cat == (long)BuiltInCategory.OST_StructuralFraming && fi.StructuralType == StructuralType.Beam &&
+                    bool beam = cat == -2001320 && fi.StructuralType == StructuralType.Beam &&
                                 fi.Location is LocationCurve;
-                    bool col = cat == (long)BuiltInCategory.OST_StructuralColumns && fi.Location is LocationPoint;
+                    bool col = cat == -2001330 && fi.Location is LocationPoint;
                     if (!beam && !col)
                     {
                         continue;
@@ -145,7 +145,7 @@ namespace Cam.Downgrade
             // The summary names these two category ids as the column and beam kinds.
             return new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
                 .Where(fs => fs.Category != null &&
-                    (RevitCompat.Value(fs.Category.Id) == (long)BuiltInCategory.OST_StructuralFraming || RevitCompat.Value(fs.Category.Id) == (long)BuiltInCategory.OST_StructuralColumns))
+                    (RevitCompat.Value(fs.Category.Id) == -2001320 || RevitCompat.Value(fs.Category.Id) == -2001330))
                 .ToList();
         }
 
@@ -292,7 +292,7 @@ namespace Cam.Downgrade
         /// <summary>A size is already loaded when its family and type are both there</summary>
         private static bool HasType(List<FamilySymbol> syms, MemberDto d)
         {
-            long cat = d.Column ? (long)BuiltInCategory.OST_StructuralColumns : (long)BuiltInCategory.OST_StructuralFraming;
+            long cat = d.Column ? -2001330 : -2001320;
             // Only types of the member's own kind are considered.
             List<FamilySymbol> pool = syms.Where(x => RevitCompat.Value(x.Category.Id) == cat).ToList();
             if (pool.Any(x => x.FamilyName == d.Family && x.Name == d.Type))
@@ -323,7 +323,7 @@ namespace Cam.Downgrade
                 return fs;
             }
 
-            long cat = d.Column ? (long)BuiltInCategory.OST_StructuralColumns : (long)BuiltInCategory.OST_StructuralFraming;
+            long cat = d.Column ? -2001330 : -2001320;
             var pool = syms.Where(x => RevitCompat.Value(x.Category.Id) == cat).ToList();
             fs = pool.FirstOrDefault(x => x.FamilyName == d.Family && x.Name == d.Type);
             if (fs == null)
